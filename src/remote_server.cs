@@ -1,0 +1,277 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace memo_terminal;
+
+/// <summary>
+/// When Bytes is set it becomes the body and Json is ignored, so binary replies pass an empty Json.
+/// </summary>
+sealed record RemoteResponse(int Status, string Json, string ContentType = "application/json; charset=utf-8", byte[] Bytes = null);
+
+/// <summary>伝言 を スマホ へ 届ける HTTP の 口 — loopback と Tailscale の NIC だけに 聞く。</summary>
+sealed class RemoteInputServer {
+  readonly RemoteInputConfig _cfg;
+  readonly Func<RemoteRequest, CancellationToken, Task<RemoteResponse>> _handle;
+  readonly List<TcpListener> _listeners = new();
+  readonly CancellationTokenSource _cts = new();
+  public string Status { get; private set; } = "";
+
+  public RemoteInputServer(RemoteInputConfig cfg, Func<RemoteRequest, CancellationToken, Task<RemoteResponse>> handle) {
+    _cfg = cfg;
+    _handle = handle;
+  }
+
+  public void Start() {
+    var ips = new List<IPAddress> { IPAddress.Loopback };
+    ips.AddRange(TailscaleAddresses());
+    foreach (var ip in ips)
+      try {
+        var l = new TcpListener(ip, _cfg.Port);
+        l.Start();
+        _listeners.Add(l);
+        _ = AcceptLoop(l);
+      } catch { /* 掴めない NIC は 飛ばす */ }
+    Status = string.Join(", ", _listeners.Select(l => l.LocalEndpoint.ToString()));
+    // StartTls runs without being awaited, so Status gains its https part only after the
+    // certificate lookup finishes.
+    _ = StartTls();                          // ブラウザの 通知は https でしか 動かない (http は secure context じゃない)。
+  }
+  public static int HttpsPort { get; private set; }
+  async Task StartTls() {
+    var cert = await TlsCert.Get();
+    // If Stop ran while the certificate was loading, no listeners are opened after shutdown.
+    if (cert == null || _cts.IsCancellationRequested) return;   // 証明書が 無い — http だけで 走る。
+    // HTTPS sits at a fixed offset from the http port; for example, 8000 gives 8044.
+    HttpsPort = _cfg.Port + 44;
+    // Loopback gets no TLS listener, so local clients stay on plain http.
+    foreach (var ip in TailscaleAddresses())                        // ここに listen するのは tailnet へ 出した時だけ — LAN には出さない。
+      try {
+        var l = new TcpListener(ip, HttpsPort);
+        l.Start();
+        _listeners.Add(l);
+        _ = AcceptLoop(l, cert);
+      } catch { }
+    Status += $" · https://{TlsCert.Host}:{HttpsPort}";
+  }
+  public void Stop() { _cts.Cancel(); foreach (var l in _listeners) try { l.Stop(); } catch { } }
+
+  public static string TailscaleIp() => TailscaleAddresses().FirstOrDefault()?.ToString();
+  static IEnumerable<IPAddress> TailscaleAddresses()
+    => from nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+       where nic.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up
+       from ua in nic.GetIPProperties().UnicastAddresses
+       let b = ua.Address.GetAddressBytes()
+       where ua.Address.AddressFamily == AddressFamily.InterNetwork && b[0] == 100 && (b[1] & 0xC0) == 64
+       select ua.Address;
+
+  async Task AcceptLoop(TcpListener l, System.Security.Cryptography.X509Certificates.X509Certificate2 cert = null) {
+    while (!_cts.IsCancellationRequested) {
+      TcpClient c;
+      // Cancellation or a stopped listener throws here, and that ends the loop.
+      try { c = await l.AcceptTcpClientAsync(_cts.Token); } catch { break; }
+      _ = Serve(c, cert);
+    }
+  }
+
+  async Task Serve(TcpClient c, System.Security.Cryptography.X509Certificates.X509Certificate2 cert = null) {
+    using var _ = c;
+    try {
+      var ns = c.GetStream();
+      ns.ReadTimeout = 10000;                                    // 声を掛けただけで 黙る口 を 残さない。
+      Stream s = ns;
+      if (cert != null) {                                       // tailnet — 証明書を 出して 暗号を 始める。
+        var ssl = new System.Net.Security.SslStream(ns, false);
+        using var hs = new CancellationTokenSource(10000);
+        await ssl.AuthenticateAsServerAsync(new System.Net.Security.SslServerAuthenticationOptions { ServerCertificate = cert }, hs.Token);
+        s = ssl;
+      }
+      var req = await ReadRequest(s);
+      RemoteResponse res = null;
+      // The icons are served before the token check, and a missing file gives 404 rather than 500.
+      if (req is { Item1: { Method: "GET", Path: "/boss-icon-180.png" or "/boss-icon-512.png" } icon })
+        try { res = new RemoteResponse(200, "", "image/png", File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "web", icon.Path.TrimStart('/')))); }
+        catch (Exception e) { res = new RemoteResponse(404, Err(e.Message)); }
+      // Order matters here. The public pages come before the auth test, every other path needs the
+      // bearer token, and null means the request goes to the handler.
+      res ??= req is null ? new RemoteResponse(400, Err("bad request")) :
+        req.Value.Item1 is { Method: "GET", Path: "/" } ? PhonePage() :
+        req.Value.Item1 is { Method: "GET", Path: "/boss" } ? PhonePage("boss-phone.html", "text/html; charset=utf-8") :
+        req.Value.Item1 is { Method: "GET", Path: "/map" } ? PhonePage("boss.html", "text/html; charset=utf-8") :
+        req.Value.Item1 is { Method: "GET", Path: "/boss-manifest.json" } ? PhonePage("boss-manifest.json", "application/manifest+json; charset=utf-8") :
+        req.Value.Item1 is { Method: "GET", Path: "/boss-sw.js" } ? PhonePage("boss-sw.js", "text/javascript; charset=utf-8") :
+        req.Value.Item1 is { Method: "GET", Path: "/bosslog.js" } ? PhonePage("bosslog.js", "text/javascript; charset=utf-8") :
+        req.Value.Item1 is { Method: "GET", Path: "/vendor/three.module.js" } ? PhonePage("vendor/three.module.js", "text/javascript; charset=utf-8") :
+        !Authorized(req.Value.Item2) ? new RemoteResponse(401, Err("unauthorized")) :
+        null;
+      if (res == null) {
+        var addr = (c.Client.RemoteEndPoint as IPEndPoint)?.Address;
+        // IPv4-mapped addresses are unwrapped so the handler sees a dotted IPv4 peer; with no
+        // endpoint the peer is "".
+        var peer = addr != null ? (addr.IsIPv4MappedToIPv6 ? addr.MapToIPv4() : addr).ToString() : "";
+        try { res = await _handle(req.Value.Item1 with { Peer = peer }, _cts.Token); }
+        catch (Exception e) { res = new RemoteResponse(500, Err(e.Message)); }
+      }
+      var body = res.Bytes ?? Encoding.UTF8.GetBytes(res.Json);   // バイト列 の 返事 — Json 欄に 画像を 押し込まない。
+      // A one-day cache (86400 s) applies only to byte replies and to scripts other than the
+      // service worker and bosslog. Everything else is no-store, and every non-200 status is
+      // labelled "Error".
+      var head = $"HTTP/1.1 {res.Status} {(res.Status == 200 ? "OK" : "Error")}\r\n" +
+                 $"Content-Type: {res.ContentType}\r\nCache-Control: {((res.ContentType.StartsWith("text/javascript") && req?.Item1.Path is not ("/boss-sw.js" or "/bosslog.js")) || res.Bytes != null ? "max-age=86400" : "no-store")}\r\n" +
+                 $"Content-Length: {body.Length}\r\nConnection: close\r\n\r\n";
+      await s.WriteAsync(Encoding.ASCII.GetBytes(head));
+      await s.WriteAsync(body);
+    } catch { /* 切れた 口 */ }
+  }
+
+  bool Authorized(string auth) {
+    // A missing header arrives as "", fails this prefix test and gets 401.
+    if (!auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return false;
+    var got = Encoding.UTF8.GetBytes(auth["Bearer ".Length..].Trim());
+    var want = Encoding.UTF8.GetBytes(_cfg.Token);
+    // FixedTimeEquals returns false when the lengths differ, so a shorter or longer token never
+    // matches.
+    return CryptographicOperations.FixedTimeEquals(got, want);
+  }
+
+  public static string Err(string msg) => JsonSerializer.Serialize(new { ok = false, error = msg });
+
+  static RemoteResponse PhonePage(string file = "phone.html", string type = "text/html; charset=utf-8") {
+    try { return new RemoteResponse(200, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "web", file)), type); }
+    catch (Exception e) { return new RemoteResponse(500, Err(e.Message)); }
+  }
+
+  static async Task<(RemoteRequest, string)?> ReadRequest(Stream s) {
+    var buf = new List<byte>();
+    var one = new byte[4096];
+    int idx = -1;
+    while (idx < 0) {
+      int n = await s.ReadAsync(one);
+      // The cap is checked before appending, so the header buffer can reach 65536 + 4096 bytes
+      // before rejection.
+      if (n <= 0 || buf.Count > 65536) return null;
+      buf.AddRange(one.AsSpan(0, n).ToArray());
+      idx = IndexOf(buf, "\r\n\r\n"u8.ToArray());
+    }
+    var head = Encoding.UTF8.GetString(buf.GetRange(0, idx).ToArray()).Split("\r\n");
+    var first = head[0].Split(' ');
+    // The request line needs at least a method and a target.
+    if (first.Length < 2) return null;
+    string auth = ""; int len = 0;
+    foreach (var h in head.Skip(1)) {
+      int p = h.IndexOf(':');
+      if (p < 0) continue;
+      var key = h[..p].Trim(); var val = h[(p + 1)..].Trim();
+      if (key.Equals("Authorization", StringComparison.OrdinalIgnoreCase)) auth = val;
+      else if (key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase)) int.TryParse(val, out len);
+    }
+    // 本文は 64KB まで — ただし /boss/msg と /boss/decide は スクショの base64 を 運び得るので、それだけは 広い枠を 開ける。
+    var bossPath = first[1].Split('?', 2)[0];
+    // 1 << 24 = 16,777,216 bytes, the same size as RvProto.MaxFrame.
+    int maxBody = (bossPath == "/boss/msg" || bossPath == "/boss/decide") ? (1 << 24) : 64 * 1024;
+    // A missing or unparsable Content-Length leaves len at 0, so the body is empty.
+    if (len < 0 || len > maxBody) return null;
+    // Bytes already read past the blank line count toward the body; Take(len) drops anything
+    // beyond Content-Length.
+    var body = buf.Skip(idx + 4).ToList();
+    while (body.Count < len) { int n = await s.ReadAsync(one); if (n <= 0) return null; body.AddRange(one.AsSpan(0, n).ToArray()); }
+    var path = first[1].Split('?', 2);
+    // Only the path is unescaped; the query string is passed on raw.
+    var query = Uri.UnescapeDataString(path[0]);
+    var bodyText = Encoding.UTF8.GetString(body.Take(len).ToArray());
+    return (new RemoteRequest(first[0].ToUpperInvariant(), query, bodyText, path.Length > 1 ? path[1] : ""), auth);
+  }
+
+  static int IndexOf(List<byte> h, byte[] n) {
+    for (int i = 0; i + n.Length <= h.Count; i++) {
+      int j = 0; while (j < n.Length && h[i + j] == n[j]) j++;
+      if (j == n.Length) return i;
+    }
+    return -1;
+  }
+}
+
+/// <summary>中継先と 同じ形 — magic の 後に 長さ付きの 枠。 16MB = 画像 枠。</summary>
+static class RvProto {
+  // 開発機を 本番と 同居させるため (kRvPortEnv と 揃える)。
+  public static readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("MEMO_TERMINAL_RVPORT"), out var p) && p is > 1024 and < 65536 ? p : 47831;
+  public const int MaxFrame = 16 * 1024 * 1024;
+  public const string Magic = "memo-rv2\n";
+  public const byte List = 76, Attach = 65, Input = 105, Size = 114, Take = 84, Image = 80, Command = 75, ListResult = 108, Attached = 97, Error = 101, Output = 111, State = 115, CommandResult = 107, PtySize = 122, NotifyAsk = 78, NotifyCfg = 110, Ping = 112;
+  /// <summary>id の 末尾 kind (kRvKindTag) — GUI 台帳を・セッションを 開かずに 返す。</summary>
+  public const byte Kind = 103;
+  /// <summary>ブラウザ(=許可の発信元)の URL を 詰める — xdotool は フォーカスしか 見ない。</summary>
+  public const byte RcUrl = 117;
+
+  /// <summary>
+  /// Layout is one type byte, a 4-byte big-endian length, then the body. A 3-byte body gives an
+  /// 8-byte frame with length bytes 00 00 00 03.
+  /// </summary>
+  public static byte[] Frame(byte type, ReadOnlySpan<byte> body) {
+    var f = new byte[5 + body.Length];
+    f[0] = type;
+    System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(f.AsSpan(1), body.Length);
+    body.CopyTo(f.AsSpan(5));
+    return f;
+  }
+  public static byte[] Frame(byte type, string text) => Frame(type, Encoding.UTF8.GetBytes(text));
+
+  public static async Task<(byte type, byte[] body)> ReadFrame(Stream s, int max, CancellationToken ct) {
+    var head = new byte[5];
+    await s.ReadExactlyAsync(head, ct);
+    int len = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(1));
+    // The length is rejected before allocation, so a hostile header cannot force a large buffer.
+    if (len < 0 || len > max) throw new InvalidDataException("frame too big");
+    var b = new byte[len];
+    // Zero-length frames are valid and skip the body read.
+    if (len > 0) await s.ReadExactlyAsync(b, ct);
+    return (head[0], b);
+  }
+
+  /// <summary>100.64/10 — tailnet に居る者 だけを 「うぬのもの」と 数える。</summary>
+  public static bool IsTailscale(IPAddress a) {
+    // Mapped addresses must be unwrapped first, or the IPv4 family test would reject them.
+    if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();
+    if (a.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) return false;
+    var b = a.GetAddressBytes();
+    return b[0] == 100 && (b[1] & 0xC0) == 64;
+  }
+
+  /// <summary>こちらの Tailscale 側 IP (100.64/10)。</summary>
+  public static IPAddress LocalTailscaleIp() {
+    try {
+      foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()) {
+        if (nic.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
+        foreach (var ua in nic.GetIPProperties().UnicastAddresses)
+          if (IsTailscale(ua.Address)) return ua.Address;
+      }
+    } catch { }
+    // Null when no up interface has a 100.64/10 address or enumeration throws.
+    return null;
+  }
+
+  public static async Task<TcpClient> Connect(string host, int timeoutMs, CancellationToken ct) {
+    // 我が₍うぬ₎ マシンでなければ 繋がない。
+    if (!await RvIdentity.IsMine(host)) throw new UnauthorizedAccessException();
+    var c = new TcpClient { NoDelay = true };
+    // On any failure the client is disposed before rethrowing; on success the caller owns it.
+    try {
+      using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+      cts.CancelAfter(timeoutMs);                                    // 繋ぎと 挨拶の 両方に 時間切れを 効かせる。
+      await c.ConnectAsync(host, Port, cts.Token);
+      var ns = c.GetStream();
+      var hello = new byte[Magic.Length];
+      try { await ns.ReadExactlyAsync(hello, cts.Token); }
+      // 枯れた記録を 引く / 別物が返した — どちらも 拒まれた ものと して 扱う。
+      catch (EndOfStreamException) { throw new UnauthorizedAccessException(); }
+      catch (IOException) { throw new UnauthorizedAccessException(); }
+      // A wrong greeting means the peer is not this protocol, which is distinct from the refusal
+      // cases above.
+      if (Encoding.ASCII.GetString(hello) != Magic) throw new InvalidDataException();
+      return c;
+    } catch { c.Dispose(); throw; }
+  }
+}
