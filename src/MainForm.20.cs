@@ -14,7 +14,7 @@ sealed partial class MainForm : Form
     private readonly ConcurrentDictionary<int, byte> _cxRecBusy = new();
     private long _cxBindGap = 5000;
 
-    private readonly ConcurrentDictionary<string, (string Path, object Box, long At, MailItem? Held, long HeldAt)> _cxLastPaste = new();
+    private readonly ConcurrentDictionary<string, (string Id, object Pty, long Gen, MailItem? Item, long Tick)> _cxLastPaste = new();
     private readonly Dictionary<string, long> _cxHeldSince = new();
     private readonly HashSet<string> _cxTabBusy = new();
 
@@ -322,7 +322,7 @@ sealed partial class MainForm : Form
         };
         WatchForeground();
         Load += async (_, _) => await InitApp();
-        FormClosing += MainForm_FormClosing;
+        FormClosing += OnMainFormClosing;
         SetupTray();
         StartShowSignalWatch();
         RestoreWindow();

@@ -15,6 +15,14 @@ internal sealed partial class MainForm : Form
 {
     private void OnMainFormClosing(object sender, FormClosingEventArgs e)
     {
+        if (IsUpdating) { e.Cancel = true; ShowUpdatingDialog(); return; }
+        if (ClosingIsPointless(e.CloseReason))
+        {
+            e.Cancel = true;
+            Hide();
+            RearmCaptionOnMin();
+            return;
+        }
         // Only a user close with close-to-tray on and no real exit is turned into a minimise;
         // system shutdown and app-initiated closes fall through. The balloon tip shows once per
         // run.
@@ -67,7 +75,6 @@ internal sealed partial class MainForm : Form
 
     private sealed record CxSession(string Id, string Cwd, DateTime StartUtc, DateTime WriteUtc, string File);
 
-    private sealed record PickedSession(string Host, string Pc, string Sid, string Name);
 
     private sealed class CxPvState
     {

@@ -19,9 +19,7 @@ sealed partial class MainForm : Form
     static readonly object _rmLock = new();                                // 파일 잠금 조사(Restart Manager) — 호출이 겹치지 않게
     static (string Key, HashSet<int> Pids, long At) _rmLast;               // 같은 목록의 마지막 조사 결과
     static readonly System.Collections.Concurrent.ConcurrentDictionary<int, string> _cxLiveLast = new(); // 세션ID별 마지막 제목, 호출 사이 유지
-    readonly System.Collections.Concurrent.ConcurrentDictionary<int, (string Name, bool Tab, long At)> _cxRecCache = new();
-    readonly System.Collections.Concurrent.ConcurrentDictionary<int, byte> _cxRecBusy = new();
-    long _cxBindLast, _cxBindGap;
+    long _cxBindLast;
     bool _cxBinding;
     long _memTick;
     /// <summary>
@@ -125,7 +123,6 @@ sealed partial class MainForm : Form
     static readonly Regex PastedOnlyRe;
     static readonly string[] CxPlaceholders = { "(기본 값)$$", "사령관 이름$$", "감사합니다$$", "(You can keep going)$$",
         "사령관이 있는 폭에서 3줄 이하가 되게 나누고, 둘째 줄부터는 문장 앞쪽을 비워 들여쓰기하세요. 보조 기능 설명문을 그대로 쓰지 마세요" };
-    readonly System.Collections.Concurrent.ConcurrentDictionary<string, (string Tok, object Tab, long Long, MailItem? Mail, long Time)> _cxLastPaste = new();
     long _cxPasteGen;
 
     /// <summary>
@@ -135,9 +132,7 @@ sealed partial class MainForm : Form
     /// </summary>
     static readonly System.Text.RegularExpressions.Regex PastedFoldRe =      // Claude Code가 거는 붙여넣기 접기 표시
         new(@"\[Pasted text #(\d+)( \+\d+ lines?)? *\]", System.Text.RegularExpressions.RegexOptions.Compiled);
-    readonly Dictionary<string, long> _cxHeldSince = new();             // 붙잡기가 계속되는 동안만
     const int CxMaxRecEnters = 2;
-    readonly HashSet<string> _cxTabBusy = new();                      // 작업 중인 탭 — 중복 실행 방지
     RemoteInputServer? _remote;
     /// <summary>
     /// One client is shared by every window, and the 8-second timeout applies to every request sent
@@ -478,9 +473,6 @@ sealed partial class MainForm : Form
     static (DateTime, List<(DateTime, string, string, string, string)>) _mailCache;
     int _rvSnapId;
     readonly Dictionary<int, (TabInfo, List<RvConn>)> _rvSnapWait = new();
-    static long _lockTick;
-    static bool _locked;
-    static readonly Regex RcRe;
     static readonly Regex AnsiRe;
     readonly Dictionary<string, TidyRun> _tidy = new();
     readonly Dictionary<string, long> _tidyLast = new();

@@ -118,6 +118,8 @@ static class Program
 
     // `--workspace` 인자로 받은 작업공간
     public static string? StartWorkspace;
+    // 새 탭 대화상자가 먼저 고르는 에이전트
+    public static string DefaultAgent => "claude";
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr h);
     [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr h, int cmd);
     private const int SW_RESTORE = 9;

@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
+namespace memo_terminal;
+
 // 내려받는 동안의 진행창 — 진도(총량·속도·남은시간)를 보여 준다.
 // 진행창은 앱 창 가운데에 둔다. 닫거나 취소(버튼·Esc)하면 받기를 멈춘다.
 sealed class UpdateProgressDialog : System.Windows.Forms.Form

@@ -190,7 +190,7 @@ internal static class Updater
             url, HttpCompletionOption.ResponseHeadersRead, attempt.Token).ConfigureAwait(false);
         resp.EnsureSuccessStatusCode();
         var total = resp.Content.Headers.ContentLength;
-        await using var src = await resp.Content.ReadAsStreamAsync(attempt.Token).ConfigureAwait(false);
+        using var src = await resp.Content.ReadAsStreamAsync(attempt.Token).ConfigureAwait(false);
         var readTimeout = limit ? t.SpeedWindow : t.StallTimeout;
         var buf = new byte[81920];
         var magic = new byte[2];
@@ -200,7 +200,7 @@ internal static class Updater
         var windowStart = TimeSpan.Zero;
         // 첫 바이트 전에도 0 보고로 화면 멈춤과 구분
         progress?.Report(new DownloadProgress(0, total, 0, switched));
-        await using (var dst = File.Create(dest))
+        using (var dst = File.Create(dest))
         {
             while (true)
             {
@@ -259,7 +259,7 @@ internal static class Updater
             throw new InvalidDataException("업데이트 정보에 설치 파일 확인값(SHA256)이 없어 실행하지 않았어요");
         }
         string got;
-        await using (var fs = File.OpenRead(file))
+        using (var fs = File.OpenRead(file))
             got = Convert.ToHexString(await SHA256.HashDataAsync(fs, ct));
         if (got.Equals(sha256, StringComparison.OrdinalIgnoreCase)) return;
         try { File.Delete(file); } catch { }

@@ -419,3 +419,28 @@ static class WebPush
         return null;
     }
 }
+
+// 폰 푸시 구독 하나(subs.json)
+sealed class PushSub
+{
+    public string Endpoint { get; set; } = "";
+    public string P256dh { get; set; } = "";
+    public string Auth { get; set; } = "";
+    public string Dev { get; set; } = "";   // 기기 서명 공개키(무압축 P-256, base64url)
+    public string Ip { get; set; } = "";
+    public string T { get; set; } = "";
+}
+
+// 폰에 보낸 결정·보고 하나(decisions.json)
+sealed class PushDecision
+{
+    public string Id { get; set; } = "";
+    public string T { get; set; } = "";
+    public string Key { get; set; } = "";
+    public string Text { get; set; } = "";
+    public string From { get; set; } = "";
+    public string Kind { get; set; } = "decision";
+    public string NonceHash { get; set; } = "";
+    public bool Used { get; set; }
+    public string UsedAct { get; set; } = "";
+}

@@ -17,6 +17,8 @@ internal static class Endpoints
     /// The order matters: Primary is always tried before Backup.
     /// </summary>
     public static readonly string[] All = { Primary, Backup };
+    /// <summary>MEMO_TERMINAL_SERVER (a base URL such as http://127.0.0.1:8791) replaces both hosts.</summary>
+    static Endpoints() { if (Environment.GetEnvironmentVariable("MEMO_TERMINAL_SERVER") is { Length: > 0 } s) All = new[] { s.TrimEnd('/') }; }
 
     /// <summary>
     /// 목록의 서버를 차례로 시도해 처음 성공한 응답을 돌려준다. 모두 실패하면 마지막 예외를 던진다.

@@ -1,0 +1,289 @@
+// What the program uses from .NET 8 and .NET Framework 4.8 lacks (after what the Polyfill package
+// gives), filled here so that the call sites stay as they are. EC keys, AES-GCM and PEM come from
+// BouncyCastle, since net48 has no AES-GCM or HKDF and Mono implements no EC algorithm.
+global using WinTimer = System.Windows.Forms.Timer;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Channels;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Agreement;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Security;
+using BcInt = Org.BouncyCastle.Math.BigInteger;
+
+namespace memo_terminal
+{
+    static class Compat
+    {
+        static readonly ConditionalWeakTable<TextBox, Label> _cues = new();
+
+        extension(Environment)
+        {
+            /// <summary>Milliseconds of a monotonic clock, as .NET's TickCount64.</summary>
+            public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+        }
+
+        extension(Convert)
+        {
+            public static string ToBase64String(ReadOnlySpan<byte> bytes) => Convert.ToBase64String(bytes.ToArray());
+        }
+
+        extension(TextBox tb)
+        {
+            /// <summary>Grey hint text shown while the box is empty.</summary>
+            public string PlaceholderText
+            {
+                get => _cues.TryGetValue(tb, out var l) ? l.Text : "";
+                set
+                {
+                    var l = _cues.GetValue(tb, b =>
+                    {
+                        var c = new Label { AutoSize = true, ForeColor = SystemColors.GrayText, BackColor = Color.Transparent, Location = new Point(1, 1), Cursor = Cursors.IBeam };
+                        c.Click += (_, _) => b.Focus();
+                        b.TextChanged += (_, _) => c.Visible = b.TextLength == 0;
+                        b.Controls.Add(c);
+                        return c;
+                    });
+                    l.Text = value;
+                    l.Visible = tb.TextLength == 0;
+                }
+            }
+        }
+
+        extension(Task t)
+        {
+            public bool IsCompletedSuccessfully => t.Status == TaskStatus.RanToCompletion;
+        }
+
+        extension<T>(ChannelReader<T> reader)
+        {
+            public async IAsyncEnumerable<T> ReadAllAsync([EnumeratorCancellation] CancellationToken ct = default)
+            {
+                while (await reader.WaitToReadAsync(ct).ConfigureAwait(false))
+                    while (reader.TryRead(out var item)) yield return item;
+            }
+        }
+
+        extension(TcpListener l)
+        {
+            public async Task<TcpClient> AcceptTcpClientAsync(CancellationToken ct)
+            {
+                var accept = l.AcceptTcpClientAsync();
+                if (await Task.WhenAny(accept, Task.Delay(Timeout.Infinite, ct)) != accept) throw new OperationCanceledException(ct);
+                return await accept;
+            }
+        }
+
+        extension(SslStream s)
+        {
+            public Task AuthenticateAsServerAsync(SslServerAuthenticationOptions o, CancellationToken ct)
+                => s.AuthenticateAsServerAsync(o.ServerCertificate);
+        }
+
+        extension(X509Certificate2)
+        {
+            /// <summary>A certificate with its private key from two PEM files (through a PKCS#12 blob).</summary>
+            public static X509Certificate2 CreateFromPemFile(string certPemFile, string keyPemFile)
+            {
+                Org.BouncyCastle.X509.X509Certificate cert;
+                using (var r = new StreamReader(certPemFile)) cert = (Org.BouncyCastle.X509.X509Certificate)new Org.BouncyCastle.OpenSsl.PemReader(r).ReadObject();
+                object k;
+                using (var r = new StreamReader(keyPemFile)) k = new Org.BouncyCastle.OpenSsl.PemReader(r).ReadObject();
+                var key = k as AsymmetricKeyParameter ?? ((AsymmetricCipherKeyPair)k).Private;
+                var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+                store.SetKeyEntry("key", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(key), new[] { new Org.BouncyCastle.Pkcs.X509CertificateEntry(cert) });
+                using var ms = new MemoryStream();
+                store.Save(ms, "pem".ToCharArray(), new SecureRandom());
+                return new X509Certificate2(ms.ToArray(), "pem", X509KeyStorageFlags.Exportable);
+            }
+        }
+
+        extension(MatchCollection mc)
+        {
+            public IEnumerable<Match> Take(int n) => mc.Cast<Match>().Take(n);
+            public IEnumerable<TResult> Select<TResult>(Func<Match, TResult> f) => mc.Cast<Match>().Select(f);
+        }
+
+        // ---- P-256 (the only curve the program uses) ----
+        internal static readonly ECDomainParameters P256 = new(Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-256"));
+        internal static byte[] U32(BcInt v) => Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, v);
+        internal static BcInt Big(byte[] b) => new(1, b);
+    }
+
+    /// <summary>What the framework's ApplicationConfiguration.Initialize does, for net48.</summary>
+    static class ApplicationConfiguration
+    {
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+        }
+    }
+
+    /// <summary>net48 carries the code pages itself; registering this changes nothing.</summary>
+    sealed class CodePagesEncodingProvider : EncodingProvider
+    {
+        public static CodePagesEncodingProvider Instance { get; } = new();
+        public override Encoding? GetEncoding(int codepage) => null;
+        public override Encoding? GetEncoding(string name) => null;
+    }
+
+    enum DSASignatureFormat { IeeeP1363FixedFieldConcatenation, Rfc3279DerSequence }
+
+    /// <summary>An EC key on P-256 (private part optional), shared by ECDsa and ECDiffieHellman.</summary>
+    abstract class EcKey : IDisposable
+    {
+        protected BcInt? D;
+        protected Org.BouncyCastle.Math.EC.ECPoint Q = null!;
+
+        protected void Generate()
+        {
+            var g = new ECKeyPairGenerator();
+            g.Init(new ECKeyGenerationParameters(Compat.P256, new SecureRandom()));
+            var kp = g.GenerateKeyPair();
+            D = ((ECPrivateKeyParameters)kp.Private).D;
+            Q = ((ECPublicKeyParameters)kp.Public).Q;
+        }
+
+        public void ImportParameters(ECParameters p)
+        {
+            D = p.D is { } d ? Compat.Big(d) : null;
+            Q = p.Q.X is { } x ? Compat.P256.Curve.CreatePoint(Compat.Big(x), Compat.Big(p.Q.Y!)) : Compat.P256.G.Multiply(D).Normalize();
+        }
+
+        public ECParameters ExportParameters(bool includePrivate) => new()
+        {
+            Curve = ECCurve.NamedCurves.nistP256,
+            D = includePrivate ? Compat.U32(D ?? throw new CryptographicException("no private key")) : null,
+            Q = new System.Security.Cryptography.ECPoint { X = Compat.U32(Q.AffineXCoord.ToBigInteger()), Y = Compat.U32(Q.AffineYCoord.ToBigInteger()) },
+        };
+
+        protected ECPrivateKeyParameters Private => new(D ?? throw new CryptographicException("no private key"), Compat.P256);
+        protected ECPublicKeyParameters Public => new(Q, Compat.P256);
+        public void Dispose() { }
+    }
+
+    sealed class ECDsa : EcKey
+    {
+        public static ECDsa Create(ECCurve curve) { var k = new ECDsa(); k.Generate(); return k; }
+        public static ECDsa Create(ECParameters p) { var k = new ECDsa(); k.ImportParameters(p); return k; }
+
+        static byte[] Hash(byte[] data) => SHA256.HashData(data);
+
+        public byte[] SignData(byte[] data, HashAlgorithmName hash, DSASignatureFormat format)
+        {
+            var s = new ECDsaSigner(new HMacDsaKCalculator(new Sha256Digest()));
+            s.Init(true, Private);
+            var rs = s.GenerateSignature(Hash(data));
+            return [.. Compat.U32(rs[0]), .. Compat.U32(rs[1])];
+        }
+
+        public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format)
+        {
+            if (signature.Length != 64) return false;
+            var s = new ECDsaSigner();
+            s.Init(false, Public);
+            return s.VerifySignature(Hash(data), Compat.Big(signature[..32]), Compat.Big(signature[32..]));
+        }
+    }
+
+    sealed class ECDiffieHellman : EcKey
+    {
+        public static ECDiffieHellman Create(ECCurve curve) { var k = new ECDiffieHellman(); k.Generate(); return k; }
+        public static ECDiffieHellman Create(ECParameters p) { var k = new ECDiffieHellman(); k.ImportParameters(p); return k; }
+
+        public ECDiffieHellman PublicKey => this;
+
+        /// <summary>The X coordinate of the shared point, as .NET's DeriveRawSecretAgreement.</summary>
+        public byte[] DeriveRawSecretAgreement(ECDiffieHellman other)
+        {
+            var a = new ECDHBasicAgreement();
+            a.Init(Private);
+            return Compat.U32(a.CalculateAgreement(other.Public));
+        }
+    }
+
+    /// <summary>RFC 5869 with HMAC.</summary>
+    static class HKDF
+    {
+        static HMAC Mac(HashAlgorithmName h, byte[] key) => h == HashAlgorithmName.SHA256 ? new HMACSHA256(key) : throw new NotSupportedException(h.Name);
+
+        public static byte[] Extract(HashAlgorithmName h, byte[] ikm, byte[]? salt = null)
+        {
+            using var m = Mac(h, salt ?? []);
+            return m.ComputeHash(ikm);
+        }
+
+        public static byte[] Expand(HashAlgorithmName h, byte[] prk, int length, byte[]? info = null)
+        {
+            using var m = Mac(h, prk);
+            var o = new List<byte>();
+            byte[] t = [];
+            for (byte i = 1; o.Count < length; i++)
+            {
+                t = m.ComputeHash([.. t, .. info ?? [], i]);
+                o.AddRange(t);
+            }
+            return o.Take(length).ToArray();
+        }
+    }
+
+    sealed class AesGcm(byte[] key, int tagSizeInBytes) : IDisposable
+    {
+        byte[] Run(bool encrypt, byte[] nonce, byte[] input)
+        {
+            var c = new GcmBlockCipher(AesUtilities.CreateEngine());
+            c.Init(encrypt, new AeadParameters(new KeyParameter(key), tagSizeInBytes * 8, nonce));
+            var o = new byte[c.GetOutputSize(input.Length)];
+            c.DoFinal(o, c.ProcessBytes(input, 0, input.Length, o, 0));
+            return o;
+        }
+
+        public void Encrypt(byte[] nonce, byte[] plaintext, byte[] ciphertext, byte[] tag)
+        {
+            var o = Run(true, nonce, plaintext);
+            Array.Copy(o, ciphertext, plaintext.Length);
+            Array.Copy(o, plaintext.Length, tag, 0, tag.Length);
+        }
+
+        public void Decrypt(byte[] nonce, byte[] ciphertext, byte[] tag, byte[] plaintext)
+        {
+            try { Run(false, nonce, [.. ciphertext, .. tag]).CopyTo(plaintext, 0); }
+            catch (InvalidCipherTextException e) { throw new CryptographicException(e.Message, e); }
+        }
+
+        public void Dispose() { }
+    }
+}
+
+namespace System.Net.Security
+{
+    sealed class SslServerAuthenticationOptions
+    {
+        public X509Certificate? ServerCertificate { get; set; }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>What the compiler needs for array ranges (a[1..33]).</summary>
+    static class RuntimeHelpers
+    {
+        public static T[] GetSubArray<T>(T[] array, Range range)
+        {
+            var (off, len) = range.GetOffsetAndLength(array.Length);
+            var r = new T[len];
+            Array.Copy(array, off, r, 0, len);
+            return r;
+        }
+    }
+}
