@@ -56,23 +56,23 @@ internal static class Endpoints
 }
 
 /// <summary>지역 지도 그래프 — 노드=주제·파일, 엣지=연관.</summary>
-sealed class KmNode { public string Id = ""; public string Type = ""; public string Label = ""; public string Desc = ""; public int Count; public string Path = ""; public string Mtime = ""; public string Sid = ""; public List<string> Asks = new(); [System.Text.Json.Serialization.JsonIgnore] public string Parent = ""; }   // asks=달라붙은 변경요청 / parent=직렬화하지 않는 화면용 값
+sealed class KmNode { public string Id = ""; public string Type = ""; public string Label = ""; public string Desc = ""; public int Count; public string Path = ""; public string Mtime = ""; public string Sid = ""; public List<string> Asks = new(); public string Parent = ""; }   // asks=달라붙은 변경요청 / parent=담은 폴더·작업 노드(map.json 에도 저장 — 불러온 지도의 검색 범위·주제 상속이 쓴다)
 sealed class KmEdge { public string A = ""; public string B = ""; public string Why = ""; }
 sealed class KmMap
 {
     public int Unsorted; public bool Sorted; public string Built = ""; public List<KmNode> Nodes = new();
     public List<KmEdge> Edges = new();
-    public List<KmNode> Docs = new();   // 열어 본 파일 링크(경로)
+    public List<KmNode> Docs = new();   // 지도에 그리지 않고 검색만 되는 나머지 파일들
 }
 
-/// <summary>자동 추가 설정 — Auto/Roots는 예전 저장분 호환용</summary>
+/// <summary>지도 설정 — Roots: 읽을 자료 폴더들, Auto: 자동 다시 만들기 ON/OFF</summary>
 sealed class KmSettings
 {
     public bool AutoDone;        // 첫 머지 완료됨
     /// <summary>
     /// Null means the setting was never saved, which is distinct from off.
     /// </summary>
-    public bool? Auto;           // (예전 전역) ON/OFF
+    public bool? Auto;           // 자동 다시 만들기 ON/OFF
     public List<string> Roots = new();
 }
 
@@ -84,5 +84,5 @@ sealed class KmTopics
 {
     public string Built = "";   // 반영 시각
     public List<KmTopic> Topics = new();                              // 대주제 = 횡단 카테고리 노드
-    public Dictionary<string, List<string>> Assign = new();           // 파일 경로 → 주제 이름들(여러 개 가능)
+    public Dictionary<string, List<string>> Assign = new();           // 노드 id → 주제 id들(여러 개 가능)
 }

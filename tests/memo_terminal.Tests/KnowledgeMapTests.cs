@@ -23,5 +23,10 @@ public class KnowledgeMapTests
         Assert.Contains(map.Nodes, n => n.Path == sub && n.Type == "folder");
         var hits = KnowledgeMap.Search(map, "펭귄물류");
         Assert.Contains(hits, h => map.Nodes.Concat(map.Docs).Any(n => n.Id == h.Id && n.Path.EndsWith("분기.docx")));
+
+        // a map loaded back from map.json keeps each file's folder, so a search scoped to the folder finds it
+        var cached = KnowledgeMap.LoadCached()!;
+        Assert.NotEmpty(KnowledgeMap.Search(cached, "펭귄물류", new HashSet<string> { "d:" + sub }, out _, out _));
+        Assert.Empty(KnowledgeMap.Search(cached, "펭귄물류", new HashSet<string> { "d:" + root + "/없음" }, out _, out _));
     }
 }
