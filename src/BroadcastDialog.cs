@@ -8,6 +8,7 @@ using System.Windows.Forms;
 /// <summary>동시 입력(F11) — 보낼 문장 하나와, 같이 받을 세션 선택. 전송은 '적힌 글을 그대로' — 끝에 알아서 붙지 않고, 쓰기 칸에 적어 둘 수도 있게.</summary>
 sealed class BroadcastDialog : Form
 {
+    new int DeviceDpi => Compat.DeviceDpi(this);   // Mono's Windows Forms has no Control.DeviceDpi
     public List<string> SelectedIds { get; } = new();
     public string Message { get; private set; } = "";
 

@@ -113,10 +113,102 @@ namespace memo_terminal
             public IEnumerable<TResult> Select<TResult>(Func<Match, TResult> f) => mc.Cast<Match>().Select(f);
         }
 
+        static readonly System.Reflection.PropertyInfo? _deviceDpi = typeof(Control).GetProperty("DeviceDpi");
+
+        /// <summary>Control.DeviceDpi where the runtime has it; Mono's Windows Forms has not (its screen is 96 DPI).</summary>
+        internal static int DeviceDpi(Control c) => _deviceDpi is { } p ? (int)p.GetValue(c)! : 96;
+
         // ---- P-256 (the only curve the program uses) ----
         internal static readonly ECDomainParameters P256 = new(Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-256"));
         internal static byte[] U32(BcInt v) => Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, v);
         internal static BcInt Big(byte[] b) => new(1, b);
+    }
+
+    /// <summary>
+    /// A named mutex seen by every process, as Windows gives it. Mono's named handles live in one
+    /// process only, so there it is a lock on a file in the temp folder.
+    /// </summary>
+    sealed class Mutex : IDisposable
+    {
+        internal static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+        readonly System.Threading.Mutex? _m;
+        readonly FileStream? _f;
+
+        internal static string FileFor(string name, string ext)
+        {
+            var d = Path.Combine(Path.GetTempPath(), "memo_terminal_handles");
+            Directory.CreateDirectory(d);
+            return Path.Combine(d, name.Replace("Local\\", "").Replace('\\', '_').Replace('/', '_') + ext);
+        }
+
+        Mutex(FileStream? f) => _f = f;
+
+        public Mutex(bool initiallyOwned, string name, out bool createdNew)
+        {
+            if (!OnMono) { _m = new System.Threading.Mutex(initiallyOwned, name, out createdNew); return; }
+            _f = TryLock(name);
+            createdNew = _f != null;
+        }
+
+        static FileStream? TryLock(string name)
+        {
+            var f = new FileStream(FileFor(name, ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            try { f.Lock(0, 1); return f; } catch (IOException) { f.Dispose(); return null; }
+        }
+
+        public static bool TryOpenExisting(string name, out Mutex result)
+        {
+            if (!OnMono)
+            {
+                var ok = System.Threading.Mutex.TryOpenExisting(name, out var m);
+                result = ok ? new Mutex(null) : null!;
+                m?.Dispose();
+                return ok;
+            }
+            var held = File.Exists(FileFor(name, ".lock")) && TryLock(name) is not { } mine;
+            if (!held) { try { File.Delete(FileFor(name, ".lock")); } catch { } }
+            result = held ? new Mutex(null) : null!;
+            return held;
+        }
+
+        public void Dispose() { _m?.Dispose(); _f?.Dispose(); }
+    }
+
+    /// <summary>
+    /// A named event seen by every process. On Mono (named handles in one process only) Set leaves
+    /// a signal file that the creating process picks up and turns into its own Set.
+    /// </summary>
+    sealed class EventWaitHandle : System.Threading.EventWaitHandle
+    {
+        readonly string _file = "";
+        bool _sender;   // this process signals another one: it does not take its own signal
+
+        public EventWaitHandle(bool initialState, EventResetMode mode, string name)
+            : base(initialState, mode, Mutex.OnMono ? null : name)
+        {
+            if (!Mutex.OnMono) return;
+            _file = Mutex.FileFor(name, ".signal");
+            try { File.Delete(_file); } catch { }
+            var me = new WeakReference<EventWaitHandle>(this);
+            new Thread(() =>
+            {
+                while (me.TryGetTarget(out var h))
+                {
+                    lock (h) if (!h._sender && File.Exists(_file)) { try { File.Delete(_file); } catch { } h.BaseSet(); }
+                    h = null;
+                    Thread.Sleep(250);
+                }
+            }) { IsBackground = true, Name = "memo named event" }.Start();
+        }
+
+        bool BaseSet() => base.Set();
+
+        public new bool Set()
+        {
+            if (!Mutex.OnMono) return base.Set();
+            lock (this) { _sender = true; File.WriteAllText(_file, ""); }
+            return true;
+        }
     }
 
     /// <summary>What the framework's ApplicationConfiguration.Initialize does, for net48.</summary>

@@ -8,6 +8,7 @@ using System.Windows.Forms;
 /// </summary>
 sealed class DecoyEditDialog : Form
 {
+    new int DeviceDpi => Compat.DeviceDpi(this);   // Mono's Windows Forms has no Control.DeviceDpi
     public string DecoyText { get; private set; } = "";
 
     public DecoyEditDialog(string current, string help)

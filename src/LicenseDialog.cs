@@ -190,7 +190,7 @@ internal sealed class LicenseDialog : Form
             : offline ? "지금 오프라인이에요. 키는 저장됐고, 인터넷이 연결되면 자동 적용됩니다."
             : NasBackend.LastReason switch
             {
-                "device_limit" => "기기 한도를 초과했어요 (최대 3대). 다른 기기에서 '라이선스 해제'를 한 뒤 다시 시도해 주세요.",
+                "device_limit" => $"기기 한도를 초과했어요 (최대 {License.MaxDevices}대). 다른 기기에서 '라이선스 해제'를 한 뒤 다시 시도해 주세요.",
                 "expired" => "구독이 만료됐어요. 갱신 후 다시 시도해 주세요.",
                 "inactive" => "비활성 상태인 라이선스예요. 문의해 주세요.",
                 _ => "키가 올바르지 않습니다. 이메일과 키를 다시 확인해 주세요.",

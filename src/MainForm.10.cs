@@ -114,7 +114,7 @@ sealed partial class MainForm {
     PostTo(src, JsonSerializer.Serialize(new { type = "fwdopen", oid, full = SwitcherLabel(src.Name), sel = (selText.Length > 0), warn,
       opts = items, groups, pickFull = opts[0].Item2.Length, pickOver = FwdOverflow(opts[0].Item2) }));
     try {
-      var ids = await RvIdentity.Peers(true);                                        // opt-in 한 기기만
+      var ids = await RvIdentity.Peers(true);                                        // 켜진 내 기기(macOS 포함) — 내주기를 켠 기기만 세션을 준다
       int n = 0, k = 0;
       await Task.WhenAll(ids.Select(async id => {                                   // 내 다른 기기들의 세션
         var (host, label) = id;

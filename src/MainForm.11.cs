@@ -295,6 +295,39 @@ sealed partial class MainForm
             if (!ok) { RoleLog("코덱스 편지 #" + m.Id + ": Enter 안 누름(상한·사람 입력·쓰기 실패) — " + t.Name); return; }
             pressed = true;
         }
+
+        // 넣지 못함 — 편지는 대기열로 돌아가 다음 차례에 다시(이유는 상세에 보임)
+        void CxBack(string why)
+        {
+            void Back()
+            {
+                if (m.State == "typing") { m.State = "q"; m.Why = why; MailSave(); }
+                RoleLog($"코덱스 편지 #{m.Id}: 안 넣음 — {why} ({t.Name})");
+            }
+            if (InvokeRequired) { try { BeginInvoke(new Action(Back)); } catch { } }
+            else Back();
+        }
+        // 입력칸이 빈 채 그대로일 때만 글을 붙여 넣는다(괄호 붙여넣기) — 붙여넣기 차례(myGen)를 새로 받는다
+        Task<bool> CxWriteIfIdle()
+        {
+            if (t.Pty != pty || t.LastKeyTick >= tick || CxPasteGen(t) != genBefore || t.LastOutputTick != outBefore && Environment.TickCount64 - t.LastOutputTick < 1500)
+                return Task.FromResult(false);
+            myGen = ++_cxPasteGen;
+            _cxLastPaste[t.Id] = (m.Id, pty!, myGen, m, Environment.TickCount64);
+            var data = System.Text.Encoding.UTF8.GetBytes("\x1b[200~" + m.Text.Replace("\r\n", "\n") + "\x1b[201~");
+            if (!PtyTryWrite(pty, data)) return Task.FromResult(false);
+            // 붙여 넣은 뒤로는 sent — 기록에서 제출을 확인하고, 30초 넘게 못 찾으면 미확인에서 Enter 를 다시 눌러 본다
+            m.SentPty = pty; m.SentTick = Environment.TickCount64; m.SentUtc = DateTime.UtcNow;
+            if (m.State == "typing") { m.State = "sent"; MailSave(); }
+            return Task.FromResult(true);
+        }
+        // 우리 Enter 뒤 입력칸이 빔 — 제출로 보고 대기열의 확인(기록)으로 넘긴다
+        Task<int> CxFinish()
+        {
+            t.MailSubmitId = m.Id;
+            RoleLog($"코덱스 편지 #{m.Id}: Enter 뒤 입력칸 빔 → 제출로 봄({t.Name})");
+            return Task.FromResult(0);
+        }
     }
     bool CxRecoverable(TabInfo t, MailItem x)
         => x.SentTick > 0 && x.SentPty != null && x.SentPty == t.Pty && t.LastKeyTick < x.SentTick;
@@ -418,7 +451,7 @@ sealed partial class MainForm
                 var lateCopy = l;
                 _ = Task.Run(async () =>
                 {
-                    var (ok, msg) = await RemoteConnectDialog.Command(lateCopy.Host, lateCopy.RSid, lateCopy.Name, lateCopy.Body, true, null, photoPayload: BossPhotoPayload(lateCopy.Photos));
+                    var (ok, msg) = await RemoteConnectDialog.Command(lateCopy.Host, lateCopy.RSid, lateCopy.Name, lateCopy.Body, true, null, images: BossPhotoPayload(lateCopy.Photos));
                     BeginInvoke(new Action(() =>
                     {
                         if (ok) MailNote(lateCopy.Id, lateCopy.From, lateCopy.Name, lateCopy.Host, lateCopy.Text);

@@ -177,7 +177,7 @@ sealed partial class MainForm
                 // Only items without submenus become commands. Parents are not added but are
                 // walked for their children, labelled as "Parent › Child".
                 if (dropItems.Count == 0 && top.HasDropDownItems == false) leaf = top;
-                if (leaf?.Enabled == true && leaf.Visible)
+                if (leaf?.Enabled == true && leaf.Available)
                 {
                     var act = leaf.Tag as Action;
                     // A checked item is unchecked and its Tag action is called directly, instead
@@ -197,6 +197,7 @@ sealed partial class MainForm
         var f = ToolForm("명령 팔레트", 640, 480);
         var box = new TextBox { Dock = DockStyle.Top, PlaceholderText = "기능·탭 이름 일부 — ↑↓ 고르고 Enter" };
         var lb = new FastWheelListBox { Dock = DockStyle.Fill, IntegralHeight = false };
+        lb.FormattingEnabled = true; lb.Format += (_, e) => { if (e.ListItem is ValueTuple<string, Action> c) e.Value = c.Item1; };
         f.Controls.Add(lb); f.Controls.Add(box);
         void Show()
         {
@@ -216,7 +217,7 @@ sealed partial class MainForm
         void Run()
         {
             Action act;
-            if (lb.SelectedItem is not (string _nm, Action _act) __) return;
+            if (lb.SelectedItem is not ValueTuple<string, Action>(_, var _act)) return;
             act = _act;
             // The palette closes first, and the command is posted to run after that. If posting
             // fails, the command runs directly.

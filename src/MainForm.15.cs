@@ -38,7 +38,7 @@ namespace memo_terminal
                     ev.SuppressKeyPress = true;
                     var txt = box.Text;
                     voiceOn = false;
-                    VoiceInput.End(_cur, false);
+                    VoiceInput.End(t, false);
                     // The trailing "\r" submits the text in the terminal as an Enter would.
                     t.Pty.Write(txt + "\r");
                     if (voice)
@@ -60,18 +60,18 @@ namespace memo_terminal
                 }
                 else if (ev.KeyCode == Keys.F4) { listen.PerformClick(); ev.SuppressKeyPress = true; }
             };
-            send.Click += (s, ev) => { voiceOn = false; VoiceInput.End(_cur, false); t.Pty.Write(box.Text + "\r"); f.Close(); if (voice) MainInput(t); };
-            close.Click += (s, ev) => { voiceOn = false; VoiceInput.End(_cur, false); f.Close(); };
+            send.Click += (s, ev) => { voiceOn = false; VoiceInput.End(t, false); t.Pty.Write(box.Text + "\r"); f.Close(); if (voice) MainInput(t); };
+            close.Click += (s, ev) => { voiceOn = false; VoiceInput.End(t, false); f.Close(); };
             listen.Click += async (s, ev) =>
             {
                 // A listen press while already listening ends that session first, so Begin is
                 // never stacked.
-                if (voiceOn) { voiceOn = false; VoiceInput.End(_cur, false); }
-                box.Focus(); VoiceInput.Begin(_cur);
+                if (voiceOn) { voiceOn = false; VoiceInput.End(t, false); }
+                box.Focus(); VoiceInput.Begin(t);
                 listen.Text = "🎤 듣는 중…";
                 if (!voiceOn) voiceStopSw = System.Diagnostics.Stopwatch.StartNew();
                 voiceOn = true;
-                await VoiceInput.Listen(_cur);
+                await VoiceInput.Listen(t);
                 if (!f.IsDisposed) listen.Text = "🎤 다시 듣기";
             };
             f.Show(this);
@@ -111,18 +111,18 @@ namespace memo_terminal
             {
                 rows.Clear();
                 list.Items.Clear();
-                foreach (var t in Tabs)
+                foreach (var t in _tabs)
                 {
                     // The current tab, pinned tabs and command tabs are never offered for closing.
-                    if (t == null || t == _cur || t.Pinned || IsCommandTab(t)) continue;
+                    if (t == null || t == _cur || t.Pinned || IsRoleTab(t)) continue;
                     // A tab that never sent anything has LastSentTime = MinValue, so its age is
                     // huge and it is always listed, shown as "없음".
-                    var age = (DateTime.Now - t.LastSentTime).TotalDays;
+                    var age = (DateTime.Now - t.LastUserAt).TotalDays;
                     if (age < (double)nd.Value) continue;
                     rows.Add(t);
                     // The age is truncated: 3.7 days shows as "3일 전" and is listed when the limit
                     // is 3.
-                    list.Items.Add($"{t.Name}   사령관 전달 {(t.LastSentTime == DateTime.MinValue ? "없음" : ((int)age) + "일 전")}");
+                    list.Items.Add($"{t.Name}   사령관 전달 {(t.LastUserAt == DateTime.MinValue ? "없음" : ((int)age) + "일 전")}");
                 }
                 if (rows.Count == 0) list.Items.Add("— 정리할 탭이 없어요");
             }
@@ -133,15 +133,15 @@ namespace memo_terminal
                 // Row i of the list matches rows[i] because Refresh fills both in the same order.
                 // The placeholder row has no entry in rows, so checking it does nothing. The
                 // conversation is captured before the tab is removed.
-                for (int i = 0; i < rows.Count; i++) if (list.GetItemChecked(i)) { var t = rows[i]; if (!t.Closed) { TarCapture(t); tabs.TabPages.Remove(t.Page); Tabs.Remove(t); n++; } }
+                for (int i = 0; i < rows.Count; i++) if (list.GetItemChecked(i)) { var t = rows[i]; if (_tabs.Contains(t)) { CloseTab(t.Id, false); n++; } }
                 if (n > 0)
                 {
                     // At least one tab always stays open.
-                    if (Tabs.Count == 0) NewTerminalTab("터미널", recordLast: false);
+                    if (_tabs.Count == 0) NewTabFlow();
                     // Clamps the selection, since removed tabs may have held the selected index or
                     // those after it.
-                    SelectTabAt(Math.Min(tabs.SelectedIndex, Tabs.Count - 1));
-                    SaveSession();
+                    if (_cur == null && StripTabs.FirstOrDefault() is { } nx) SwitchTo(nx.Id);
+                    SaveLayout();
                     FlashStatus(n + "개 탭을 닫았어요 (대화는 보관됨)");
                 }
                 f.Close();
@@ -216,7 +216,7 @@ namespace memo_terminal
             Btn("🧠 지식 지도", "지식 지도 — 자료 폴더·지난 작업·Claude 기억을 엮어 본문까지 찾기 (Ctrl+Shift+G)", KnowledgeMapFlow, right);
             _topTeamOff = Btn("🎖 팀 소대장", "지금 팀의 팀 소대장 — 오른쪽 서랍으로 열기/닫기(세션은 계속)", TeamOfficerToggle, right);
             _topOff = Btn("🚩 중대장", "중대장 — 오른쪽 서랍(세션 답 모음 + 중대장 터미널)", () => ShowOfficerPane(!OfficerSideOpen), right);
-            _topCmd = Btn("⭐ 사령관", "사령관 탭", () => { ShowAppHelp(); }, right);
+            _topCmd = Btn("⭐ 사령관", "사령관 탭", () => RoleBtnClick(IsCommanderTab), right);
             Btn("🎨 디자인", "디자인·터미널 색 고르기", ShowDesignPicker, right);
             Btn("☰", "전체 메뉴(파일·편집·서식·보기…)를 위에 펼치기 / 접기", () => { _classicShown = !_classicShown; ApplyTopBar(); }, right);
             t.Controls.Add(left, 0, 0);

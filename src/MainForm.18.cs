@@ -166,9 +166,9 @@ internal sealed partial class MainForm : Form
                     catch (Exception ex) { tcs.TrySetResult(JsonSerializer.Serialize(new { error = ex.Message })); }
                 });
                 // This call must run off the UI thread. On the UI thread the wait would block the
-                // posted route, and every call would time out. After 30 s the caller gets a
-                // timeout error, but the route keeps running and its result is dropped.
-                body = tcs.Task.Wait(TimeSpan.FromSeconds(30)) ? tcs.Task.Result : "{\"error\":\"timeout\"}";
+                // posted route, and every call would time out. After 45 s (inbox waits up to 30) the
+                // caller gets a timeout error, but the route keeps running and its result is dropped.
+                body = tcs.Task.Wait(TimeSpan.FromSeconds(45)) ? tcs.Task.Result : "{\"error\":\"timeout\"}";
             }
         }
         catch (Exception ex) { body = JsonSerializer.Serialize(new { error = ex.Message }); }
@@ -316,7 +316,7 @@ internal sealed partial class MainForm : Form
             return Json(new { ok = true, detached = t.Detached != null, tabs = StripTabs.Select(x => x.Name), wins = _detached.Select(w => new { title = w.Text, bounds = w.Bounds }) });
         }
         if (route == "/pv/find") return await KmFindText(a["q"] ?? "");
-        if (route == "/pv/inbox") return await PvInbox(a["sid"], int.TryParse(a["wait"], out var wms) ? wms : 0); // wait=도착 대기(ms)
+        if (route == "/pv/inbox") return await PvInbox(a["sid"], int.TryParse(a["wait"], out var wms) ? wms : 0); // wait=도착 대기(초, 30초까지)
         // Whole minutes only: 150000 ms since sending shows as 2.
         if (route == "/pv/assign") return Json(_assign.Select(x => new { worker = x.Worker, host = x.Host, minutes = (Environment.TickCount64 - x.Sent) / 60000 }));
         if (route == "/pv/close") return await PvClose(a["sid"], a["to"] ?? "");

@@ -79,12 +79,9 @@ internal sealed partial class MainForm
         var mine = RvSnapshot();                                    // 내 세션
         // The local list is built while the remote peers are being asked over the network.
         var local = Task.Run(() =>                                  // 내 세션은 네트워크를 안 탄다 — 먼저 나간다
-            _tabs.Where(x => !x.Dormant && x.Agent is "claude" or "codex" or "shell" && x.Custom.Length > 0 && x.Cwd?.Length > 0)
-                .Select(x => new RvSessionInfo(x.Custom, x.Name, x.Agent, x.Cwd, x.LastCols, x.LastRows,
-                    x.HistFull?.Length > 0, mine.TryGetValue(x.Custom, out var hj) ? hj : "", RvPending(x.Custom)))
-                .ToList());
-        List<(string id, string name, bool sc, bool online)> all = await RvIdentity.PeersAll(true);   // (id, 이름, sidecar, 온라인)
-        var remote = await Task.WhenAll(all.Where(p => p.sc).Select(async p =>   // sidecar 노트북에 세션 목록을 묻는다
+            mine.ToList());
+        List<(string id, string name, bool online, bool mac)> all = await RvIdentity.PeersAll(true);   // (id, 이름, 온라인, macOS)
+        var remote = await Task.WhenAll(all.Where(p => p.online).Select(async p =>   // sidecar 노트북에 세션 목록을 묻는다
         {
             // A null list places that peer under sesameUnreachable instead of listing its
             // sessions.

@@ -141,6 +141,7 @@ namespace memo_terminal
             if (now - _teamTickLast < 5000) return;
             _teamTickLast = now;
             TeamLoadJobs(); TeamReconcile(); TeamPurgeStopped();
+            TeamAutoPair(); // 같은 이름의 클로드·코덱스 탭 한 짝은 팀으로 묶는다
             foreach (var j in _teamJobs.Where(Running).ToList())
             {
                 var t = TeamTab(j.Stage == "work" ? j.WorkSid : j.ReviewSid);

@@ -115,7 +115,7 @@ internal sealed partial class MainForm : Form
         public string t0 { get; set; } = "";
     }
 
-    private sealed record ConvHit(string Sid, string Cwd, DateTime T, string Who, string Snip);
+    private sealed record ConvHit(string Sid, string Cwd, DateTime T, string Who, string Snippet);
 
     private sealed class FlatBtn : Button
     {
@@ -132,7 +132,7 @@ internal sealed partial class MainForm : Form
         public override void NotifyDefault(bool value) => base.NotifyDefault(false);
     }
 
-    private sealed record OffRow(string Key, string Sid, string Name, string Agent, string State, string Pc, string Reply, DateTime When, string TabId);
+    private sealed record OffRow(string Key, string Sid, string Name, string Agent, string State, string Pc, string Reply, DateTime When = default, string TabId = "");
 
     private sealed class WorkspaceDto
     {

@@ -22,7 +22,7 @@ internal sealed partial class MainForm : Form
                 var s = sess?.FirstOrDefault(x =>
                         string.Equals(x.name, a.Worker, StringComparison.OrdinalIgnoreCase));
                 // Any mail written at or after the send time counts as the report.
-                if (s?.mails != null && s.mails.Any(m => m.time >= a.Sent))
+                if (s?.mails != null && s.mails.Any(m => now - m.ago * 1000L >= a.Sent))
                 {
                     AssignDone(a.Worker);
                     RoleLog($"보고 확인(다른 PC 기록): {a.Worker}");

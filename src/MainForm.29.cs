@@ -35,6 +35,7 @@ internal sealed partial class MainForm : Form
     {
         var m = new ToolStripMenuItem(text) { ShortcutKeys = keys };
         m.Click += click;
+        m.Tag = new Action(() => click(m, EventArgs.Empty));   // 명령 팔레트가 부른다
         return m;
     }
 

@@ -185,7 +185,7 @@ internal sealed partial class MainForm : Form
         using var p = Process.Start(psi) ?? throw new Exception("claude 를 못 띄웠어요");
         // The prompt goes through stdin. Disposing the writer closes stdin, which gives the CLI
         // end of input. UTF8Encoding(false) keeps a BOM out of the prompt.
-        await using (var stdin = new StreamWriter(p.StandardInput.BaseStream, new System.Text.UTF8Encoding(false)))
+        using (var stdin = new StreamWriter(p.StandardInput.BaseStream, new System.Text.UTF8Encoding(false)))
             await stdin.WriteAsync(j.Prompt);
         // Both streams are read before waiting for exit. Otherwise a full pipe could block the
         // child and the wait would never end.
@@ -254,7 +254,7 @@ internal sealed partial class MainForm : Form
         if (body.Length > 12000) body = body[..12000] + $"\n…(뒤는 {Environment.MachineName} 의 {file})";
         var text = $"[인수인계] {Environment.MachineName} 의 '{src.Name}' 세션에서 넘어온 일이에요. 아래를 읽고 이어서 해 주세요.\n\n{body}";
         // 3) 보내요 — 같은 PC 면 대기열, 다른 PC 면 보물상자 심부름
-        var (ok, msg) = await BossSend(to.Host, to.Sid, to.Name, text, null);
+        var (ok, msg) = await BossSendToWorkerAsync(to.Sid, to.Name, text, null, to.Host);
         BossLogAdd(new BossLogItem { Kind = "send", Text = "🤝 인수인계: " + src.Name + " → " + to.Name, To = to.Name, Pc = to.Pc, Host = to.Host, Sid = to.Sid, Marker = "[인수인계]", Ok = ok, Msg = msg });
         FlashStatus(ok ? $"🤝 '{src.Name}' → '{to.Name}' 인수인계를 넘겼어요" : "인수인계를 못 넘겼어요: " + msg);
     }

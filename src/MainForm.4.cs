@@ -175,8 +175,8 @@ internal sealed partial class MainForm : Form
     {
         var res = new List<string>();
         // Only peers whose terminal is on, excluding this PC, are asked, all in parallel.
-        var up = (await RvIdentity.PeersAll()).Where(p => p.termOn && !p.thisPc);
-        var qs = await Task.WhenAll(up.Select(async p => (p.nick, list: await RemoteConnectDialog.Ask(p.host))));
+        var up = (await RvIdentity.PeersAll()).Where(p => p.online);
+        var qs = await Task.WhenAll(up.Select(async p => (nick: p.name, list: await RemoteConnectDialog.Ask(p.ip))));
         foreach (var (nick, list) in qs)
         {
             if (list == null) continue;          // 못 물어본 상대는 이번 기회엔 빼고(다음 확인에 또 물어요)
@@ -438,7 +438,7 @@ internal sealed partial class MainForm : Form
         // A local tab with that name is closed first; peers are asked only when none matches here.
         if (_tabs.Where(RvHostable).Any(x => x.Name.Equals(target, StringComparison.OrdinalIgnoreCase)))
         {
-            var (ok, msg) = await CmdClose(target, me.Name);
+            var (ok, msg) = await RvCloseTabAsync(target, me.Name);
             return Json(new { ok, message = msg, pc = "이 PC" });
         }
         // The first peer holding that name closes it; later peers are not asked.

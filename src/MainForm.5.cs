@@ -405,7 +405,7 @@ sealed partial class MainForm
         int sent = 0;
         foreach (var s in WebPush.Subs())   // 구독한 폰마다 보낸다
         {
-            var json = JsonSerializer.Serialize(new { id = rec.Id, level, title = "👑 " + first, body, url = "/boss?d=" + rec.Id });
+            var json = JsonSerializer.Serialize(new { id = rec.Id, n = level, title = "👑 " + first, body, url = "/boss?d=" + rec.Id });
             var code = await WebPush.Send(s, json);
             // Only 404 and 410 remove the subscription. Other failures keep it for the next
             // decision.

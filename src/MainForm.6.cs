@@ -100,11 +100,14 @@ sealed partial class MainForm : Form
     void BossTabInit(TabInfo t, CoreWebView2 core)
     {
         t.Ready = true;
+        // 화면의 말(k = send·order·seen…)은 /boss/msg 와 같이 처리해 답을 화면으로, 다 뜨면 지도를 바로 한 번
+        core.WebMessageReceived += (_, e) => { string b; try { b = e.WebMessageAsJson; } catch { return; } _ = BossTabMsg(t, b); };
+        core.NavigationCompleted += (_, _) => { _ = BossTabPullAsync(true); };
         core.Navigate("https://memoterminal.local/boss.html?tab=1");
         // The Enabled check stops another boss tab from attaching a second Tick handler.
         if (!_bossTabTimer.Enabled)
         {
-            _bossTabTimer.Tick += (_, _) => { _ = BossTabPull(false); };
+            _bossTabTimer.Tick += (_, _) => { _ = BossTabPullAsync(false); };
             _bossTabTimer.Start();
         }
     }
@@ -161,7 +164,7 @@ sealed partial class MainForm : Form
         catch { return false; }
     }
 
-    (bool, string) BossTypeInto(TabInfo t, string text)
+    (bool Ok, string Msg) BossTypeInto(TabInfo t, string text)
     {
         text = CleanRemoteText(text);
         if (text.Length == 0) return (false, "보낼 말이 비어 있어요");

@@ -81,7 +81,7 @@ internal sealed partial class MainForm
                 // Both flags are cleared so a later update request is not refused.
                 _remoteUpdating = false; _updating = false;
                 RvLog($"폰 대장실 업데이트 실패: {e.Message} — 옛 버전 v{cur} 그대로");
-                Notify("⚠ 업데이트 실패", PcNick() + " — " + e.Message + ". 옛 버전 v" + cur + " 그대로예요.");
+                Notify("⚠ 업데이트 실패", PcNick() + " — " + e.Message + ". 옛 버전 v" + cur + " 그대로예요.", "", CancellationToken.None);
             }
         });
         return Json(new { ok = true, current = cur, latest = nv, commander = cmd,

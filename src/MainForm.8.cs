@@ -196,7 +196,7 @@ internal sealed partial class MainForm
         OfficerFeedTick(now);
         RefreshTopRoleButtons();
         // Periodic jobs run every 60 s, 30 s, 15 s and 30 s, timed with the monotonic TickCount64.
-        if (now - _lastWatch > 60_000) { _lastWatch = now; AssignWatch(); }
+        if (now - _lastWatch > 60_000) { _lastWatch = now; _ = RvReportHookAsync(); }
         if (now - _lastTidy > 30_000) { _lastTidy = now; RoleTidyTick(); }
         if (now - _lastTrack > 15_000){ _lastTrack = now; BossTrack(); }
         if (now - _lastLogin > 30_000) { _lastLogin = now; LoginWatch(); }
@@ -421,7 +421,7 @@ internal sealed partial class MainForm
     }
 
     // 편지 기록을 남기고, 위에서 내려간 편지면 맡긴 일로 적는다. 위로 올라온 편지면 그 일은 끝
-    private void MailNote(string id, string from, string to, string host, string text, TabInfo me)
+    private void MailNote(string id, string from, string to, string host, string text, TabInfo me = null)
     {
         try
         {

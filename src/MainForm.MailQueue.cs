@@ -28,6 +28,7 @@ internal sealed class MailLater
     /// <summary>
     /// The time is stamped in UTC when the object is created.
     /// </summary>
+    [System.Text.Json.Serialization.JsonPropertyName("at")]   // mail_later.json 에는 at 으로 적힘
     public DateTime AtUtc = DateTime.UtcNow;
     public string LastErr = "";
 }

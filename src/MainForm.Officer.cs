@@ -307,7 +307,7 @@ internal sealed partial class MainForm
                 {
                     using var doc = JsonDocument.Parse(e.WebMessageAsJson);
                     var root = doc.RootElement;
-                    if (root.TryGetProperty("esc", out _)) { HideOfficerSide(); return; }
+                    if (root.TryGetProperty("esc", out var _)) { HideOfficerSide(); return; }
                     // Only the esc message is handled after the drawer has closed.
                     if (!OfficerSideOpen) { return; }   // 옛 답 칸의 클릭이면 답 모음은 이미 닫힌 상태예요
                     string sid = root.TryGetProperty("sid", out var s) ? s.GetString() ?? "" : "";
@@ -411,9 +411,9 @@ internal sealed partial class MainForm
                 List<RvSessionInfo>? list = null;
                 // Each peer gets 5 s; a failure leaves its list null, and the peers are asked in
                 // parallel.
-                try { list = await RemoteConnectDialog.Ask(p.Key, false).WaitAsync(TimeSpan.FromSeconds(5)); }
+                try { list = await RemoteConnectDialog.Ask(p.host, false).WaitAsync(TimeSpan.FromSeconds(5)); }
                 catch { }
-                return (pc: p.Name.Trim(), list);
+                return (pc: p.name.Trim(), list);
             }));
             var remote = new List<OffRow>();
             foreach (var (pc, list) in peersR)
@@ -455,12 +455,12 @@ internal sealed partial class MainForm
                 used += body.Length;
                 return (object)new
                 {
-                    key = r.Key, sid = r.Sid, name = SwitcherLabel(r.Name),
+                    k = r.Key, sid = r.Sid, name = SwitcherLabel(r.Name),
                     meta = AgentWord(r.Agent) + " · " + r.Pc + (r.When == default ? "" : " · " + r.When.ToString("HH:mm")),
-                    state = r.State, body, covered = cov, empty = r.Pc == "이 PC" ? "아직 답이 없어요" : "(그 PC 가 답을 안 줌)",
+                    st = r.State, reply = body, cov, none = r.Pc == "이 PC" ? "아직 답이 없어요" : "(그 PC 가 답을 안 줌)",
                 };
             }).ToList();
-        string json = JsonSerializer.Serialize(new { at = DateTime.Now.ToString("HH:mm:ss"), featTeams = hidden, rows });
+        string json = JsonSerializer.Serialize(new { time = DateTime.Now.ToString("HH:mm:ss"), hidden, rows });
         try { _offFeed.CoreWebView2.PostWebMessageAsJson(json); } catch { }
     }
 

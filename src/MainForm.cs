@@ -41,7 +41,7 @@ sealed partial class MainForm : Form
     bool _autoTestSkipLogged;
     static string? _latest;                                              // Codex 최신 버전 캐시
     static long _latestAt;
-    readonly Dictionary<string, (DateTime At, string Clip)> _loginSeen = new(); // tab Id → 로그인 링크
+    readonly Dictionary<string, (DateTime at, string bid)> _loginSeen = new(); // tab Id → 로그인 링크
     static readonly object _bossLogLock = new();                          // 여러 창이 동시에 쓰는 로그 잠금
     long _lastTrack;
     bool _tracking;                                                      // 사령실 보고 폴링(BossRoomForm)
@@ -61,9 +61,10 @@ sealed partial class MainForm : Form
     /// and its closing quote is optional, so a value that was cut off still matches. The line must
     /// end in a literal backslash-n or backslash-r (two characters each) or at the end of the
     /// input. There is no Multiline, so ^ anchors only to the start of the input.
+    /// A -C or --cd option (value in escaped quotes, or bare) matches too; group 2 is the folder.
     /// </summary>
     static readonly System.Text.RegularExpressions.Regex CxWorkdirRx =
-        new("""^\s*Workdir:\s*"(\\.|[^"\\])*"?\s*(?:\\n|\\r|$)""", System.Text.RegularExpressions.RegexOptions.Compiled);
+        new("""(?<1>^\s*Workdir:)\s*"(?<2>(?:\\.|[^"\\])*)"?\s*(?:\\n|\\r|$)|(?<1>(?<![\w-])(?:-C|--cd))(?:=|\s+)(?:\\"(?<2>(?:\\\\|[^"\\])*)\\"|(?<2>[^\s"\\]+))""", System.Text.RegularExpressions.RegexOptions.Compiled);
     // 줄 끝 = 이스케이프되지 않은 \n·\r / 진짜 줄바꿈 / 끝
     const string CxEol = "(?=(?<!\\\\)(?:\\\\\\\\)*\\\\[nr]|[\\r\\n]|$)";
     static readonly Regex CxPatchRx;
@@ -110,7 +111,7 @@ sealed partial class MainForm : Form
     const string KoStart = "<!-- memo-terminal:korean:start -->";
     const string KoEnd = "<!-- memo-terminal:korean:end -->";
     readonly Dictionary<string, List<MailItem>> _mailQ = new();
-    readonly List<(string, string, MailItem)> _mailUnconfirmed = new();
+    readonly List<(string Sid, string Name, MailItem Item)> _mailUnconfirmed = new();
     readonly List<MailLater> _mailLater = new();
     bool _mailTicking;
     static readonly Regex MailIdRe;
@@ -126,12 +127,12 @@ sealed partial class MainForm : Form
     long _cxPasteGen;
 
     /// <summary>
-    /// Group 1 is the paste number and group 2 the optional line count. "[Pasted text #2 +40
-    /// lines]" gives "2" and " +40 lines"; "[Pasted text #2]" leaves group 2 empty. Spaces before
-    /// the closing ] are allowed.
+    /// Group 1 is the text before the fold and group 2 the character count, as BoxIsMail reads
+    /// them. The box text has its whitespace removed, so "안녕[PastedContent1234chars]" gives "안녕"
+    /// and "1234"; spaces inside the marker are allowed.
     /// </summary>
-    static readonly System.Text.RegularExpressions.Regex PastedFoldRe =      // Claude Code가 거는 붙여넣기 접기 표시
-        new(@"\[Pasted text #(\d+)( \+\d+ lines?)? *\]", System.Text.RegularExpressions.RegexOptions.Compiled);
+    static readonly System.Text.RegularExpressions.Regex PastedFoldRe =      // Codex가 거는 붙여넣기 접기 표시
+        new(@"^(.*?)\[\s*Pasted\s*Content\s*(\d+)\s*chars?\s*\]", System.Text.RegularExpressions.RegexOptions.Compiled);
     const int CxMaxRecEnters = 2;
     RemoteInputServer? _remote;
     /// <summary>
@@ -197,7 +198,7 @@ sealed partial class MainForm : Form
     bool _offFeedBusy;
     Label? _offFail;
     TaskCompletionSource<bool>? _offFeedReady;
-    readonly Dictionary<string, (DateTime, string)> _offReplyCache = new();
+    readonly Dictionary<string, (DateTime t, string last)> _offReplyCache = new();
     List<OffRow>? _offLocalRows;
     List<OffRow>? _offRemoteRows;
     string? _offCoverSig;
@@ -267,7 +268,7 @@ sealed partial class MainForm : Form
     readonly Panel _content = null!;
     readonly Panel _statusBar = null!;
     readonly Label _stateLbl = null!, _emptyHint = null!, _rightLbl = null!;
-    readonly UsageMeter _usage = new() { Dock = DockStyle.Left, Width = 274 };
+    readonly UsageMeter _usage;
     readonly ToolTip _usageTip = new();
     bool _usageBusy;                                                // 측정 중(중첩 방지)
     long _usageDue;                                                // 다음 측정 시각
@@ -397,7 +398,7 @@ sealed partial class MainForm : Form
     // 브라우저 주소 막대 높이
     const int BrowserBarH = 34;
     long _hiddenSizeDue;
-    static readonly (string, string)[] PermModes;
+    static readonly (string Mode, string Label)[] PermModes;
     const int PermCount = 4;
     static readonly byte[] ShiftTab;
     string? _monKey;
@@ -470,9 +471,9 @@ sealed partial class MainForm : Form
     volatile bool _rvOn;
     readonly List<RvConn> _rvConns = new();
     System.Windows.Forms.Timer? _rvTimer;
-    static (DateTime, List<(DateTime, string, string, string, string)>) _mailCache;
+    static (DateTime mt, List<(DateTime t, string from, string to, string id, string text)> rows) _mailCache;
     int _rvSnapId;
-    readonly Dictionary<int, (TabInfo, List<RvConn>)> _rvSnapWait = new();
+    readonly Dictionary<int, (TabInfo tab, List<RvConn> conns)> _rvSnapWait = new();
     static readonly Regex AnsiRe;
     readonly Dictionary<string, TidyRun> _tidy = new();
     readonly Dictionary<string, long> _tidyLast = new();
@@ -482,18 +483,18 @@ sealed partial class MainForm : Form
     /// <summary>
     /// Property names bind regardless of case, so "name" and "Name" fill the same field.
     /// </summary>
-    static readonly JsonSerializerOptions TeamJsonOpt = new() { PropertyNameCaseInsensitive = true };
+    static readonly JsonSerializerOptions TeamJsonOpt = new() { PropertyNameCaseInsensitive = true, IncludeFields = true };
     List<TeamDef>? _teams;
     readonly List<TeamJob> _teamJobs = new();
     bool _teamJobsLoaded;
     long _teamTickLast;
     readonly Dictionary<string, long> _teamReconAsk = new();        // 새 세션 탭 — 소속 매칭을 묻는 쿨다운
     /// <summary>
-    /// Names are 1 to 24 characters. The first must be a Hangul syllable, a Latin letter or a
-    /// digit; the rest may also be a space, underscore or hyphen. So "-x" and any 25-character name
-    /// are rejected.
+    /// Names are 1 to 40 Hangul syllables, Latin letters, digits, underscores, hyphens or dots (no
+    /// spaces), as TeamNameOk's message says. TeamNameOk rejects a leading or trailing dot and the
+    /// reserved names, so "a b" and any 41-character name are rejected here.
     /// </summary>
-    static readonly Regex TeamNameRe = new(@"^[가-힣A-Za-z0-9][가-힣A-Za-z0-9 _\-]{0,23}$", RegexOptions.Compiled);
+    static readonly Regex TeamNameRe = new(@"^[가-힣A-Za-z0-9_.\-]{1,40}$", RegexOptions.Compiled);
     const char OutSep = '\x1F';                                      // 출력 구분자
     readonly HashSet<string> _teamFlushing = new();
     bool _teamReconciled;
@@ -512,7 +513,7 @@ sealed partial class MainForm : Form
     readonly HashSet<string> _pvOffHidden = new();
     const string TeamStripPre = "team:";
     readonly Dictionary<string, TabStrip.Item> _teamStripItems = new();
-    Dictionary<string, (TeamDef td, TabInfo a, TabInfo b)>? _stripTeams;
+    Dictionary<string, (TeamDef Def, TabInfo Work, TabInfo Review)>? _stripTeams;
 
     /// <summary>
     /// On failure this returns INVALID_HANDLE_VALUE (-1), not 0. A valid snapshot handle must be

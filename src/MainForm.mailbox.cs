@@ -365,7 +365,7 @@ bash ""{PvShPath}"" find 낱말 [낱말…]
             }
             if (File.Exists(MailLaterFile))
             {
-                var loaded = JsonSerializer.Deserialize<List<MailLater>>(File.ReadAllText(MailLaterFile), new JsonSerializerOptions { IncludeFields = true });
+                var loaded = JsonSerializer.Deserialize<List<MailLater>>(File.ReadAllText(MailLaterFile), new JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true });
                 if (loaded is not null) _mailLater.AddRange(loaded);
             }
         }

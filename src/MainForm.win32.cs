@@ -56,5 +56,16 @@ sealed partial class MainForm
     [StructLayout(LayoutKind.Sequential)]
     struct LASTINPUTINFO { public uint cbSize, dwTime; }
 
+    new int DeviceDpi => Compat.DeviceDpi(this);   // Mono's Windows Forms has no Control.DeviceDpi
+
+    /// <summary>96 DPI 기준 글꼴 크기를 실제 창 DPI 에 맞춘다.</summary>
+    float Sc(float v) => v * RealDpi() / 96f;
+
     delegate void WinEventProc(nint hook, uint ev, nint hwnd, int idObject, int idChild, uint thread, uint time);
+}
+
+/// <summary>이 컴퓨터의 실행 환경 — 윈도우 빌드 번호(윈도우가 아니면 그 OS 의 버전 번호).</summary>
+static class RunCore
+{
+    public static readonly int WinBuild = Environment.OSVersion.Version.Build;
 }

@@ -12,6 +12,7 @@ using System.Windows.Forms;
 /// </summary>
 sealed class NewTabDialog : Form
 {
+    new int DeviceDpi => Compat.DeviceDpi(this);   // Mono's Windows Forms has no Control.DeviceDpi
     public string TabName { get; private set; } = "";
     public string Mode { get; private set; } = "";
     public bool Remote { get; private set; }

@@ -8,6 +8,7 @@ using System.Windows.Forms;
 /// <summary>세션 앞머리 — 세션 이름과 앞머리 아이콘을 고르는 대화상자(고르지 않으면 A가 나온다).</summary>
 sealed class PrefixDialog : Form
 {
+    new int DeviceDpi => Compat.DeviceDpi(this);   // Mono's Windows Forms has no Control.DeviceDpi
     public string NewPrefix { get; private set; } = "";
     public string NewIcon { get; private set; } = "";
 

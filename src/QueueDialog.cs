@@ -11,6 +11,7 @@ using System.Windows.Forms;
 /// </summary>
 sealed class QueueDialog : Form
 {
+    new int DeviceDpi => Compat.DeviceDpi(this);   // Mono's Windows Forms has no Control.DeviceDpi
     public string? TargetSessionId { get; private set; }
     public string TargetName { get; private set; } = "";
     public string Message { get; private set; } = "";

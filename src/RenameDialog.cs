@@ -6,6 +6,7 @@ using System.Windows.Forms;
 /// <summary>탭 이름 바꾸기.</summary>
 sealed class RenameDialog : Form
 {
+    new int DeviceDpi => Compat.DeviceDpi(this);   // Mono's Windows Forms has no Control.DeviceDpi
     public string NewName { get; private set; } = "";
 
     public RenameDialog(string current)
@@ -26,5 +27,12 @@ sealed class RenameDialog : Form
         Shown += (_, __) => { name.SelectAll(); name.Focus(); };
         Controls.AddRange(new Control[] { nL, name, ok, cancel });
         AcceptButton = ok; CancelButton = cancel;
+    }
+
+    // 제목과 안내 글을 따로 주는 판 (이 PC 별명 등) — 크기는 이 창의 DPI 를 따른다
+    public RenameDialog(string current, string title, string prompt, int dpi) : this(current)
+    {
+        Text = title;
+        Controls[0].Text = prompt;
     }
 }

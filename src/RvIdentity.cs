@@ -103,7 +103,7 @@ static class RvIdentity
     }
 
     // 같은 계정의 온라인 PC 들
-    public static async Task<List<(string ip, string name)>> Peers(bool withMac = false)
+    public static async Task<List<(string host, string name)>> Peers(bool withMac = false)
         => (await PeersAll(withMac)).Where(p => p.online).Select(p => (p.ip, p.name)).ToList();
 
     // 같은 계정의 Windows(선택적으로 macOS) 기기 목록 — 온라인 여부 포함
