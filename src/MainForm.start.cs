@@ -364,6 +364,7 @@ sealed partial class MainForm
         if (t.Item != null && t.Item.Busy != (st == 1)) { t.Item.Busy = st == 1; _tabStrip.Invalidate(); }
         UpdateStateLabel(t);
         if (ev == "Stop" && was is 1 or 3) ClaudeTurnDone(t);
+        if (ev == "Stop" && IsCommanderTab(t)) _ = CommanderTurnEnded(t.SessionId);
     }
 
     TabInfo? HookTab(string sid, int pid, string cwd)
@@ -931,6 +932,8 @@ sealed partial class MainForm
         });
         Step("떼어 둔 창", RestoreDetachedSoon);
         Step("폰 원격 입력", StartRemoteInput);
+        Step("사용량 미터", StartUsageMeter);
+        Step("라이선스 재확인", StartLicenseRecheck);
         Step("탭 사용량", StartTabUsage);
         Step("소식함", () =>
         {

@@ -92,6 +92,8 @@ sealed partial class MainForm
     /// <summary>새로 연 세션 — 잠깐 동안 가리기에서 빼고, 준비되면 앞으로 부른다.</summary>
     void MarkNewSession(TabInfo t)
     {
+        Stats.BumpAgent(t.Agent);
+        Stats.BumpSessionCount(_tabs.Count(x => !IsRoleTab(x) && !IsBrowser(x)));
         _newSessionId = t.Id;
         _newSessionGuardUntil = Environment.TickCount64 + 8000;
         _focusOnReadyId = t.Id;
@@ -396,6 +398,7 @@ sealed partial class MainForm
             if (type == "fwdstart") _ = ForwardStart(t, Str("sel"), r.TryGetProperty("selFail", out var sf) && sf.ValueKind == JsonValueKind.True);
             else if (type == "fwdgo") ForwardGo(t, Str("id"), Str("note"), Int("pick"));
             else if (type == "fwdcancel") { _fwdActs.Remove(t.Id); _fwdChoices.Remove(t.Id); }
+            else if (type == "fwdremote") ForwardRemoteGo(t, Str("remote"), Str("sid"), Str("full"), Str("agent"), Str("note"), Int("pick"));
             return;
         }
         switch (Str("k"))

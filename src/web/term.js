@@ -209,8 +209,14 @@
   });
 
   // 첫 맞춤 뒤에 준비됐다고 알린다 — 프로그램은 이 크기로 PTY 를 켠다
-  requestAnimationFrame(function () {
+  // (가려진 페이지는 그리기 틀(requestAnimationFrame)을 받지 못하니 잠시 뒤에도 한 번)
+  var hello = false;
+  function ready() {
+    if (hello) return;
+    hello = true;
     doFit();
     post({ k: 'ready', c: term.cols, r: term.rows });
-  });
+  }
+  requestAnimationFrame(ready);
+  setTimeout(ready, 300);
 })();

@@ -249,6 +249,7 @@ new MutationObserver(()=>{if(document.title!==T&&W['" + Binding + @"']){T=docume
             case "Page.frameNavigated":
                 var f = p.GetProperty("frame");
                 if (f.TryGetProperty("parentId", out _)) break;
+                _ = Cdp("Runtime.addBinding", J(new { name = Binding }));   // a page in a new renderer process needs it again
                 _failed = f.TryGetProperty("unreachableUrl", out var unreachable);
                 Source = _failed ? unreachable.GetString() : f.GetProperty("url").GetString() + (f.TryGetProperty("urlFragment", out var frag) ? frag.GetString() : "");
                 var history = History();

@@ -1,0 +1,61 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace memo_terminal.Tests;
+
+/// <summary>The main window as the program starts it: tabs running the agent stand-ins in the pseudo console, shown by the page.</summary>
+public class MainFormTests
+{
+    internal static object? Call(object o, string name, params object?[] a) =>
+        o.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+            .First(m => m.Name == name && m.GetParameters().Length == a.Length).Invoke(o, a);
+
+    internal static void Pump(Func<bool> until, int ms)
+    {
+        var end = Environment.TickCount + ms;
+        while (!until() && Environment.TickCount < end) { Application.DoEvents(); Thread.Sleep(20); }
+    }
+
+    internal static string Screen(MainForm f, TabInfo t)
+    {
+        var task = (Task<string?>)Call(f, "ExecJs", t, "(function(){var b=term.buffer.active,o=[];for(var i=0;i<b.length;i++){var l=b.getLine(i);if(l)o.push(l.translateToString(true));}return o.join('\\n');})()", 3000)!;
+        Pump(() => task.IsCompleted, 4000);
+        return task.IsCompleted && task.Result is { } s && s != "null" ? System.Text.Json.JsonSerializer.Deserialize<string>(s) ?? "" : "";
+    }
+
+    internal static List<TabInfo> Tabs(MainForm f) => (List<TabInfo>)typeof(MainForm).GetField("_tabs", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
+
+    [Fact]
+    public void ATabRunsTheAgentTakesTypingAndComesBackAfterARestart()
+    {
+        TestEnv.InstallAgents();
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());   // as Application.Run gives the program
+        var dir = Path.Combine(TestEnv.TempDir(), "새 작업");   // a folder the program makes, so it trusts it by itself
+        var f = new MainForm();
+        f.Show();
+        Pump(() => f.IsHandleCreated, 3000);
+        var t = (TabInfo)Call(f, "NewTab", "작업일", "default", false, "", dir, "claude", "", "", -1)!;
+        Call(f, "PlaceNew", t);   // as the new-tab flow does
+        Call(f, "SwitchTo", t.Id);
+        string s = "";
+        Pump(() => (s = Screen(f, t)).Contains("Claude Code stand-in"), 30000);
+        Assert.Contains("Claude Code stand-in", s);
+        Assert.Contains(dir, s);
+
+        t.Pty.Write("세어 줘 사과 배\r");   // typed into the pseudo console; the stand-in answers in the page
+        Pump(() => (s = Screen(f, t)).Contains("사과"), 15000);
+        Assert.Contains("사과", s);
+
+        Call(f, "MenuExit_Click", null, EventArgs.Empty);   // 파일 → 끝내기
+        f.Dispose();
+        var g = new MainForm();
+        g.Show();
+        Pump(() => Tabs(g).Any(x => x.Name == "작업일"), 15000);
+        var back = Tabs(g).First(x => x.Name == "작업일");
+        Assert.Equal(dir, back.WorkDir);
+        Assert.Equal(t.SessionId, back.SessionId);   // the conversation goes on (--resume)
+        Call(g, "MenuExit_Click", null, EventArgs.Empty);
+        g.Dispose();
+    }
+}
