@@ -58,4 +58,30 @@ public class MainFormTests
         Call(g, "MenuExit_Click", null, EventArgs.Empty);
         g.Dispose();
     }
+
+    [Fact]
+    public void TabsSwitchPinReorderAndClose()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var f = new MainForm();
+        f.Show();
+        Pump(() => f.IsHandleCreated, 3000);
+        var strip = (TabStrip)typeof(MainForm).GetField("_tabStrip", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
+        var a = (TabInfo)Call(f, "NewTab", "가", "default", false, "", "", "web", "about:blank", "", -1)!;
+        var b = (TabInfo)Call(f, "NewTab", "나", "default", false, "", "", "web", "about:blank", "", -1)!;
+        string[] Order() => strip.Items.Select(x => x.Id).Where(id => id == a.Id || id == b.Id).ToArray();
+        Assert.Equal(new[] { a.Id, b.Id }, Order());
+
+        Call(f, "SwitchTo", b.Id);
+        Assert.Equal(b.Id, strip.SelectedId);
+        Call(f, "TogglePin", a.Id);
+        Assert.True(a.Pinned && a.Item.Pinned);
+        Call(f, "ReorderTabs", (IReadOnlyList<string>)new[] { b.Id, a.Id });
+        Assert.Equal(new[] { b.Id, a.Id }, Order());
+        Call(f, "CloseTab", b.Id, false);
+        Assert.DoesNotContain(Tabs(f), x => x.Id == b.Id);
+        Assert.DoesNotContain(strip.Items, x => x.Id == b.Id);
+        Call(f, "MenuExit_Click", null, EventArgs.Empty);
+        f.Dispose();
+    }
 }
