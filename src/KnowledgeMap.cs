@@ -338,7 +338,7 @@ internal static class KnowledgeMap
                         Label = cwd.Length > 0 ? (Path.GetFileName(cwd.TrimEnd('\\', '/')) is { Length: > 0 } cn ? cn : cwd) : key,
                         Desc = q.Count > 0 ? "첫 질문: " + q[0] : "(질문 기록 없음)",
                         Asks = q, Count = jsonl.Count, Sid = Path.GetFileNameWithoutExtension(jsonl[0].Name), Mtime = Day(jsonl[0].LastWriteTime) }, ref graph);
-                    var parent = cwd.Length > 0 ? folders.FirstOrDefault(p => cwd.Equals(p.Path, StringComparison.OrdinalIgnoreCase) || cwd.StartsWith(p.Path.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) : null;
+                    var parent = cwd.Length > 0 ? folders.FirstOrDefault(p => cwd.Equals(p.Path, StringComparison.OrdinalIgnoreCase) || cwd.StartsWith(p.Path.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) : null;
                     if (parent != null) AddEdge(wid, parent.Id, "작업 위치", ref graph);
                 }
                 if (hasMem)
@@ -1523,7 +1523,7 @@ internal static class KnowledgeMap
     /// path is never under anything.
     /// </summary>
     internal static bool IsUnder(string p, string root)
-        => p.Length > 0 && (p.Equals(root, StringComparison.OrdinalIgnoreCase) || p.StartsWith(root.TrimEnd('\\', '/') + "\\", StringComparison.OrdinalIgnoreCase));
+        => p.Length > 0 && (p.Equals(root, StringComparison.OrdinalIgnoreCase) || p.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Graph is a struct, so every helper takes it by ref. The docs counter is a plain int field
