@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -81,6 +82,33 @@ public class MainFormTests
         Call(f, "CloseTab", b.Id, false);
         Assert.DoesNotContain(Tabs(f), x => x.Id == b.Id);
         Assert.DoesNotContain(strip.Items, x => x.Id == b.Id);
+        Call(f, "MenuExit_Click", null, EventArgs.Empty);
+        f.Dispose();
+    }
+
+    [Fact]
+    public void TheAgentsApiAnswersPvShAndRefusesAWrongToken()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var f = new MainForm();
+        f.Show();
+        Pump(() => f.IsHandleCreated, 3000);
+        Call(f, "NewTab", "pvtab1", "default", false, "", "", "web", "about:blank", "", -1);
+        var json = Path.Combine(Program.LocalDir, "preview.json");
+        var psi = new System.Diagnostics.ProcessStartInfo("bash", $"\"{Path.Combine(AppContext.BaseDirectory, "web", "pv.sh")}\" tabs") { UseShellExecute = false, RedirectStandardOutput = true };
+        psi.EnvironmentVariables["MEMO_PV_JSON"] = json;
+        var p = System.Diagnostics.Process.Start(psi)!;
+        var output = p.StandardOutput.ReadToEndAsync();
+        Pump(() => p.HasExited && output.IsCompleted, 20000);
+        Assert.Contains("pvtab1", output.Result);
+
+        using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(json));
+        using var http = new HttpClient();
+        var req = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{doc.RootElement.GetProperty("port").GetInt32()}/pv/tabs");
+        req.Headers.Add("X-Pv-Token", "wrong");
+        var res = http.SendAsync(req);
+        Pump(() => res.IsCompleted, 10000);
+        Assert.Equal(403, (int)res.Result.StatusCode);
         Call(f, "MenuExit_Click", null, EventArgs.Empty);
         f.Dispose();
     }
