@@ -112,4 +112,40 @@ public class MainFormTests
         Call(f, "MenuExit_Click", null, EventArgs.Empty);
         f.Dispose();
     }
+
+    [Fact]
+    public void ThePhoneServerServesItsPageAndTheTabsToTheTokenOnly()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var token = "phone-token-0123456789";
+        Directory.CreateDirectory(Program.LocalDir);
+        File.WriteAllText(RemoteInputConfig.PathOf, $"{{\"Enabled\":true,\"Port\":{port},\"Token\":\"{token}\"}}");
+        var f = new MainForm();
+        f.Show();
+        Pump(() => f.IsHandleCreated, 3000);
+        Call(f, "NewTab", "phonetab", "default", false, "", Path.Combine(TestEnv.TempDir(), "p"), "claude", "", "", -1);
+        using var http = new HttpClient();
+        HttpResponseMessage Get(string path, string? bearer)
+        {
+            var req = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}{path}");
+            if (bearer != null) req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", bearer);
+            var t = http.SendAsync(req);
+            Pump(() => t.IsCompleted, 15000);
+            return t.Result;
+        }
+        Pump(() => { try { return Get("/", null).IsSuccessStatusCode; } catch { return false; } }, 15000);
+        Assert.Contains("<html", Get("/", null).Content.ReadAsStringAsync().Result, StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(401, (int)Get("/tabs", null).StatusCode);
+        Assert.Equal(401, (int)Get("/tabs", "wrong-token-0123456789").StatusCode);
+        var tabs = Get("/tabs", token);
+        Assert.Equal(200, (int)tabs.StatusCode);
+        Assert.Contains("phonetab", tabs.Content.ReadAsStringAsync().Result);
+        File.Delete(RemoteInputConfig.PathOf);
+        Call(f, "MenuExit_Click", null, EventArgs.Empty);
+        f.Dispose();
+    }
 }
