@@ -37,7 +37,8 @@ public class MainFormTests
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         var t = (TabInfo)Call(f, "NewTab", "작업일", "default", false, "", dir, "claude", "", "", -1)!;
-        Call(f, "PlaceNew", t);   // as the new-tab flow does
+        Call(f, "MarkNewSession", t);   // as the new-tab flow does
+        Call(f, "PlaceNew", t);
         Call(f, "SwitchTo", t.Id);
         string s = "";
         Pump(() => (s = Screen(f, t)).Contains("Claude Code stand-in"), 30000);
@@ -47,6 +48,13 @@ public class MainFormTests
         t.Pty.Write("세어 줘 사과 배\r");   // typed into the pseudo console; the stand-in answers in the page
         Pump(() => (s = Screen(f, t)).Contains("사과"), 15000);
         Assert.Contains("사과", s);
+
+        var flush = Stats.FlushAsync();   // a new tab counts its agent and the number of sessions at the stats service
+        Pump(() => flush.IsCompleted, 10000);
+        var counts = new HttpClient().GetStringAsync(TestEnv.ServerUrl + "/stats");
+        Pump(() => counts.IsCompleted, 10000);
+        Assert.Contains("agent_claude", counts.Result);
+        Assert.Contains("sesscnt_1", counts.Result);
 
         Call(f, "MenuExit_Click", null, EventArgs.Empty);   // 파일 → 끝내기
         f.Dispose();
