@@ -69,7 +69,7 @@ public class MainFormTests
     }
 
     [Fact]
-    public void TabsSwitchPinReorderAndClose()
+    public void TabsSwitchPinReorderRenameAndCloseAndTheWindowComesBack()
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var f = new MainForm();
@@ -90,8 +90,32 @@ public class MainFormTests
         Call(f, "CloseTab", b.Id, false);
         Assert.DoesNotContain(Tabs(f), x => x.Id == b.Id);
         Assert.DoesNotContain(strip.Items, x => x.Id == b.Id);
+
+        // rename through the program's dialog, typed and confirmed while it is up
+        var typer = new System.Windows.Forms.Timer { Interval = 200 };
+        typer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<RenameDialog>().FirstOrDefault() is not { } d) return;
+            typer.Stop();
+            d.Controls.OfType<TextBox>().First().Text = "다";
+            d.Controls.OfType<Button>().First(x => x.DialogResult == DialogResult.OK).PerformClick();
+        };
+        typer.Start();
+        Call(f, "RenameTab", a);
+        Assert.Equal("다", a.Name);
+        Assert.Equal("다", strip.Items.First(x => x.Id == a.Id).Title);
+
+        // the window comes back where it was
+        f.Bounds = new System.Drawing.Rectangle(40, 30, 900, 640);
         Call(f, "MenuExit_Click", null, EventArgs.Empty);
         f.Dispose();
+        var g = new MainForm();
+        g.Show();
+        Pump(() => g.IsHandleCreated, 3000);
+        Assert.Equal(new System.Drawing.Rectangle(40, 30, 900, 640), g.Bounds);
+        Assert.Contains(Tabs(g), x => x.Name == "다");
+        Call(g, "MenuExit_Click", null, EventArgs.Empty);
+        g.Dispose();
     }
 
     [Fact]
