@@ -544,15 +544,15 @@ sealed partial class MainForm : Form
             || !uri.Host.Equals(p.UHost, StringComparison.OrdinalIgnoreCase))
             return;
 
-        // The trailing backslash stops the prefix check from accepting a sibling. For example,
+        // The trailing separator stops the prefix check from accepting a sibling. For example,
         // root C:\site\ does not match C:\site2\a.html.
-        string root = Path.GetFullPath(p.HostDir).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(p.HostDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         string file;
         try
         {
             // GetFullPath collapses ".." segments, so the containment check below sees the
             // resolved path. A path that cannot be resolved becomes "" and gets a 404.
-            file = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/').Replace('/', '\\')));
+            file = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/').Replace('/', Path.DirectorySeparatorChar)));
         }
         catch
         {

@@ -180,4 +180,40 @@ public class MainFormTests
         Call(f, "MenuExit_Click", null, EventArgs.Empty);
         f.Dispose();
     }
+
+    [Fact]
+    public void ThePreviewPaneShowsAPageAndGoesBack()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var f = new MainForm();
+        f.Show();
+        Pump(() => f.IsHandleCreated, 3000);
+        var dir = TestEnv.TempDir();
+        File.WriteAllText(Path.Combine(dir, "a.html"), "<html><head><title>첫 쪽</title></head><body>하나</body></html>");
+        File.WriteAllText(Path.Combine(dir, "b.txt"), "둘째 글");
+        var t = (TabInfo)Call(f, "NewTab", "미리", "default", false, "", dir, "claude", "", "", -1)!;
+        Call(f, "SwitchTo", t.Id);
+        bool Show(string target)
+        {
+            var task = (Task<bool>)Call(f, "PvShow", t, target, false, true)!;
+            Pump(() => task.IsCompleted, 20000);
+            return task.IsCompleted && task.Result;
+        }
+        string Text()
+        {
+            var task = t.Pv!.V.CoreWebView2.ExecuteScriptAsync("document.body ? document.body.innerText : ''");
+            Pump(() => task.IsCompleted, 5000);
+            return task.IsCompleted && task.Result.StartsWith("\"") ? System.Text.Json.JsonSerializer.Deserialize<string>(task.Result) ?? "" : "";
+        }
+        Assert.True(Show(Path.Combine(dir, "a.html")));   // UTF-8 without a charset: served by the program itself (PvServeU)
+        Pump(() => Text().Contains("하나"), 10000);
+        Assert.Contains("하나", Text());
+        Assert.True(Show(Path.Combine(dir, "b.txt")));
+        Assert.True(t.Pv!.IsText);
+        Pump(() => Text().Contains("둘째 글"), 10000);
+        Assert.Contains("둘째 글", Text());
+        Assert.Equal(2, t.PvHist.Count);   // history for Back/Forward
+        Call(f, "MenuExit_Click", null, EventArgs.Empty);
+        f.Dispose();
+    }
 }
