@@ -65,6 +65,10 @@ public class RemoteTests
         f.Show();
         Pump(() => (string?)Field(f, "_rvBound") == ip, 20000);
         Assert.Equal(ip, (string?)Field(f, "_rvBound"));
+        // while the window starts, the tailscale stand-in can miss the 5 s the program gives it: wait until it answers
+        var mine = false;
+        for (var end = Environment.TickCount + 30000; !mine && Environment.TickCount < end;) mine = Wait(RvIdentity.IsMine(ip), 12000);
+        Assert.True(mine);
         return (f, ip);
     }
 
