@@ -428,6 +428,7 @@ internal sealed partial class MainForm
                     var s = CodexLiveSession(pty.ProcessId, all);
                     if (s == null) continue;
                     live++;
+                    if (!s.Id.Equals(t.SessionId, StringComparison.OrdinalIgnoreCase)) { var sid = s.Id; BeginInvoke(new Action(() => { SetSessionId(t, sid); SaveLayoutSoon(); })); }   // 탭이 그 세션을 잇게
                     if (s.Id != bound)
                     {
                         try
