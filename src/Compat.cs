@@ -102,9 +102,15 @@ namespace memo_terminal
                 var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
                 store.SetKeyEntry("key", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(key), new[] { new Org.BouncyCastle.Pkcs.X509CertificateEntry(cert) });
                 using var ms = new MemoryStream();
-                store.Save(ms, "pem".ToCharArray(), new SecureRandom());
-                return new X509Certificate2(ms.ToArray(), "pem", X509KeyStorageFlags.Exportable);
+                store.Save(ms, Array.Empty<char>(), new SecureRandom());
+                return new PemCertificate(ms.ToArray());
             }
+        }
+
+        /// <summary>Mono cannot read back the PKCS#12 its own Export writes: Pfx gives the blob the certificate came from.</summary>
+        sealed class PemCertificate(byte[] pfx) : X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable)
+        {
+            public override byte[] Export(X509ContentType contentType) => contentType == X509ContentType.Pfx ? (byte[])pfx.Clone() : base.Export(contentType);
         }
 
         extension(MatchCollection mc)
