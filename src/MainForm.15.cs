@@ -218,7 +218,7 @@ namespace memo_terminal
             _topOff = Btn("🚩 중대장", "중대장 — 오른쪽 서랍(세션 답 모음 + 중대장 터미널)", () => ShowOfficerPane(!OfficerSideOpen), right);
             _topCmd = Btn("⭐ 사령관", "사령관 탭", () => RoleBtnClick(IsCommanderTab), right);
             Btn("🎨 디자인", "디자인·터미널 색 고르기", ShowDesignPicker, right);
-            Btn("☰", "전체 메뉴(파일·편집·서식·보기…)를 위에 펼치기 / 접기", () => { _classicShown = !_classicShown; ApplyTopBar(); }, right);
+            Btn("☰", "전체 메뉴(파일·편집·서식·보기…)를 위에 펼치기 / 접기", () => { _classicShown = !_classicShown; _menu.Visible = _classicShown; }, right);
             t.Controls.Add(left, 0, 0);
             t.Controls.Add(mid, 1, 0);
             t.Controls.Add(right, 2, 0);
