@@ -6,6 +6,7 @@ namespace memo_terminal;
 sealed partial class MainForm
 {
     string _findText = "";                                               // 찾기 창에 마지막으로 넣은 말
+    string? _prevCurId;                                                  // 바로 전 현재 탭(직전 세션 토글) — _lastCurId 는 배치 갱신이 쓴다
     static string WorkspaceDir => Path.Combine(Program.LocalDir, "workspaces");
     static string WindowMarkFile => Path.Combine(Program.LocalDir, "window_mark.txt");
     // Claude 탭 모델 목록(/model 로 보낸다)
@@ -543,7 +544,7 @@ sealed partial class MainForm
 
     void MenuToggleLastSession_Click(object? sender, EventArgs e)
     {
-        var last = _lastCurId == null ? null : _tabs.FirstOrDefault(x => x.Id == _lastCurId);
+        var last = _prevCurId == null ? null : _tabs.FirstOrDefault(x => x.Id == _prevCurId);
         if (last == null) { FlashStatus("직전 세션이 없어요"); return; }
         SwitchTo(last.Id);
     }

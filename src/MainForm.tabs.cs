@@ -566,7 +566,7 @@ sealed partial class MainForm
     // ── 전환·닫기·이름·고정·순서 ──
     void SetCur(TabInfo t)
     {
-        if (!ReferenceEquals(_cur, t)) _lastCurId = _cur?.Id;
+        if (!ReferenceEquals(_cur, t)) _prevCurId = _cur?.Id;
         _cur = t;
         _tabStrip.SelectedId = StripSelId();
         UpdateTitle();
