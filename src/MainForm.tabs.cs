@@ -379,7 +379,7 @@ sealed partial class MainForm
             try { core.Navigate(t.Custom.Length > 0 ? t.Custom : "about:blank"); } catch { }
             return;
         }
-        core.Navigate($"https://{TermHostName}/term.html?fs={_fsize}&skin={Uri.EscapeDataString(_ui.Skin ?? "light")}");
+        core.Navigate($"https://{TermHostName}/term.html?fs={_fsize}&skin={Uri.EscapeDataString(_ui.Skin ?? "light")}" + (_ui.QuestionColor is { } qc ? "&qc=" + Uri.EscapeDataString(qc) : ""));
     }
 
     void OnTermMessage(TabInfo t, WebView2 v, CoreWebView2WebMessageReceivedEventArgs e)

@@ -1,6 +1,6 @@
 // 메모 터미널 — 탭 하나의 터미널 화면(xterm.js). 프로그램(MainForm)과는 chrome.webview 메시지로 주고받는다.
 //  받는 것(k): o(출력, base64) · focusterm · snap(화면 글자) · fixsize/unfix(원격 PTY 크기 고정) · cover(가림막)
-//              font(글자 크기) · skin(밝은/어두운 바탕) · theme · selectall · copy · clear · find
+//              font(글자 크기) · skin(밝은/어두운 바탕) · theme · qcolor(내 질문 색) · selectall · copy · clear · find
 //             (type): fwdopen · fwdaddlater · fwdbeat · fwdgone — ⑬ 전달 고르기
 //  보내는 것(k): ready · i(입력) · resize · focus · drop(파일, postMessageWithAdditionalObjects) · snap · copy · paste
 //             (type): fwdstart · fwdgo · fwdcancel
@@ -177,6 +177,19 @@
   }
   document.addEventListener('keydown', function (e) { if (e.key === 'Escape' && fwdState) { e.preventDefault(); fwdClose(true); } }, true);
 
+  // ── 내 질문 색 ── 보낸 질문 줄('> '로 시작, 커서 줄 제외)에 고른 색(qc / qcolor, 없으면 기본색)
+  var qcolor = qs.get('qc'), qdecos = [];
+  function qpaint(all) {
+    if (!qcolor) return;
+    var b = term.buffer.active, end = b.baseY + b.cursorY;
+    for (var y = all ? 0 : Math.max(0, end - term.rows); y < end; y++) {
+      var l = b.getLine(y), tx = l ? l.translateToString(true) : '';
+      if (tx.indexOf('> ') !== 0 || tx.length < 3 || qdecos.some(function (d) { return d.marker.line === y; })) continue;
+      try { var d = term.registerDecoration({ marker: term.registerMarker(y - end), width: term.cols, foregroundColor: qcolor }); if (d) qdecos.push(d); } catch (e) { }
+    }
+  }
+  term.onWriteParsed(function () { qpaint(false); });
+
   function onMsg(m) {
     if (m.type) {
       if (m.type === 'fwdopen') fwdOpen(m);
@@ -187,6 +200,7 @@
       return;
     }
     switch (m.k) {
+      case 'qcolor': qdecos.forEach(function (d) { d.dispose(); }); qdecos = []; qcolor = m.color || null; qpaint(true); break;
       case 'o': term.write(b64(m.d)); break;
       case 'focusterm': if (cover.hidden) focusTerm(); break;
       case 'snap': post({ k: 'snap', id: m.id, s: snapshot() }); break;
