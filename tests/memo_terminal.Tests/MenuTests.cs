@@ -197,6 +197,36 @@ public class MenuTests
     }
 
     [Fact]
+    public void TheQuestionColourReachesThePageAndGoesBackToTheDefault()
+    {
+        TestEnv.InstallAgents();
+        var f = Start();
+        var t = (TabInfo)Call(f, "NewTab", "색", "default", false, "", Path.Combine(TestEnv.TempDir(), "색"), "claude", "", "", -1)!;
+        Call(f, "SwitchTo", t.Id);
+        Pump(() => Screen(f, t).Contains("Claude Code stand-in"), 20000);
+        t.Pty.Write("빨간 질문\r");
+        Pump(() => Screen(f, t).Contains("받았어요"), 20000);
+        bool Red()
+        {
+            var task = (Task<string?>)Call(f, "ExecJs", t, "document.querySelector('.xterm-rows').innerHTML.indexOf('d03030') >= 0", 3000)!;
+            Pump(() => task.IsCompleted, 4000);
+            return task.IsCompleted && task.Result == "true";
+        }
+        Assert.False(Red());
+        typeof(UiSettings).GetProperty("QuestionColor")!.SetValue(Field<UiSettings>(f, "_ui"), "#d03030");   // the colour the dialog opens on
+        WhenUp(d => d.Modal, d => d.DialogResult = DialogResult.OK);
+        Click(f, "내 질문 색 바꾸기");
+        Assert.Equal("#d03030", Ui().GetProperty("QuestionColor").GetString());
+        Pump(Red, 5000);
+        Assert.True(Red());
+        Click(f, "내 질문 색 기본으로");
+        Pump(() => !Red(), 5000);
+        Assert.False(Red());
+        Assert.Equal(JsonValueKind.Null, Ui().GetProperty("QuestionColor").ValueKind);
+        End(f);
+    }
+
+    [Fact]
     public void ASavedWorkspaceOpensFromTheMenu()
     {
         var f = Start();
