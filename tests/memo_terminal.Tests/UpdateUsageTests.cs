@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Xunit;
 using static memo_terminal.Tests.MainFormTests;
@@ -10,10 +9,6 @@ namespace memo_terminal.Tests;
 /// <summary>Updates, the usage meter, the licence dialog and voice input, through MainForm's menu and windows.</summary>
 public class UpdateUsageTests
 {
-    /// <summary>The program's test switch: an update is downloaded and checked, never run.</summary>
-    [ModuleInitializer]
-    internal static void DryRun() => Environment.SetEnvironmentVariable("MEMO_TERMINAL_UPDATE_DRYRUN", "1");
-
     static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
 
     static MainForm Start()
@@ -89,7 +84,7 @@ public class UpdateUsageTests
 
         Check();
         Assert.Contains("v99.1.0", boxes[0]);   // the newer version is offered
-        Assert.Contains("확인값(SHA-256)까지 맞췄어요", boxes[1]);
+        Assert.Contains("받기·확인만 했어요", boxes[1]);   // a test profile stops short of running the installer
         var dlg = Assert.Single(dialogs);
         Assert.Equal(1000, F<ProgressBar>(dlg, "_bar").Value);   // the download ran to the end in the progress window
 
@@ -98,6 +93,7 @@ public class UpdateUsageTests
         Assert.Contains("v99.2.0", boxes[0]);
         Assert.Contains("확인값(SHA256)이 공개 값과 달라", boxes[1]);
         File.Delete(Path.Combine(dir, "version.json"));
+        File.Delete(Path.Combine(dir, "memo_terminal-99.1.0-setup.exe"));
         End(f);
     }
 
