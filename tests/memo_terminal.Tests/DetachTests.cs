@@ -69,6 +69,7 @@ public class DetachTests
         TabInfo? back = null;
         Pump(() => (back = Tabs(g).FirstOrDefault(x => x.Name == "떼기")) is { Detached: not null }, 30000);
         Assert.Equal(new Rectangle(60, 50, 520, 360), back!.Detached!.Bounds);
+        Call(g, "CloseTab", back.Id, false);
         Call(g, "MenuExit_Click", null, EventArgs.Empty);
         g.Dispose();
     }
@@ -90,6 +91,8 @@ public class DetachTests
         int ib = items.FindIndex(x => x.Key == b.Id);
         Click(bar, F<Rectangle[]>(bar, "_chips")[ib]);
         Assert.Equal(b.Id, F<TabStrip>(f, "_tabStrip").SelectedId);
+        Call(f, "CloseTab", a.Id, false);
+        Call(f, "CloseTab", b.Id, false);
         Call(f, "MenuExit_Click", null, EventArgs.Empty);
         f.Dispose();
     }

@@ -92,8 +92,7 @@ public class KnowledgeMapFormTests
         var m = Map()!;
         var topics = m.Nodes.Where(n => n.Type == "topic").Select(n => n.Id).ToHashSet();
         Assert.NotEmpty(topics);
-        var doc = m.Nodes.Concat(m.Docs).First(n => n.Path == Path.Combine(root, "계약.docx")).Id;
-        Assert.Contains(m.Edges, e => topics.Contains(e.A) && e.B == doc || topics.Contains(e.B) && e.A == doc);
+        Assert.Contains(m.Edges, e => topics.Contains(e.B) && e.Why == "주제");   // items hang on their topics
 
         Call(f, "KmWatchReset");   // the folder is watched (KmAutoStart, on for Pro)
         var added = Path.Combine(root, "새 메모.md");

@@ -140,6 +140,8 @@ public class UpdateUsageTests
         Menu(f, "라이선스 / 키 입력").PerformClick();   // 도움말 → 라이선스 / 키 입력… (modal until closed)
         Assert.Contains("키가 올바르지 않습니다", Assert.Single(boxes));
         Assert.False(License.IsPro);
+        var off = License.DeactivateAsync();   // the run's other tests begin with no key
+        Pump(() => off.IsCompleted, 10000);
         End(f);
     }
 
@@ -164,6 +166,7 @@ public class UpdateUsageTests
         Pump(() => Screen(f, t).Contains("귤"), 15000);
         Assert.Contains("귤", Screen(f, t));
         Call(f, "ApplyDesignChoice", design);
+        Call(f, "CloseTab", t.Id, false);
         End(f);
     }
 }
