@@ -73,6 +73,8 @@ sealed class ConPtySession : ITermPty
         }
         (_reader = new Thread(ReadLoop) { IsBackground = true, Name = "pty-read" }).Start();
         (_waiter = new Thread(WaitLoop) { IsBackground = true, Name = "pty-wait" }).Start();
+        // The console ends with the program: Mono waits at exit for a thread still blocked in ReadFile.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Dispose();
     }
 
     /// <summary>Sends bytes to the program; false when the process has ended or the session is disposed.</summary>

@@ -14,13 +14,12 @@ public class BossTests
     {
         TestEnv.InstallAgents();
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         return f;
     }
 
-    internal static void End(MainForm f) { Call(f, "MenuExit_Click", null, EventArgs.Empty); f.Dispose(); }
 
     /// <summary>A tab as the new-tab flow opens it, waited for until its agent reports through the hooks (claude) or draws its box (codex).</summary>
     internal static TabInfo Open(MainForm f, string name, string agent, string? delay = null)

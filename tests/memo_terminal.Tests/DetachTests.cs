@@ -26,7 +26,7 @@ public class DetachTests
     {
         TestEnv.InstallAgents();
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         return f;
@@ -63,15 +63,13 @@ public class DetachTests
         Assert.Contains(strip.Items, x => x.Id == t.Id);
 
         Call(f, "DetachTab", t, new Point(60, 60), (Rectangle?)new Rectangle(60, 50, 520, 360));
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
+        End(f);
         var g = Start();   // the detached window comes back where it was
         TabInfo? back = null;
         Pump(() => (back = Tabs(g).FirstOrDefault(x => x.Name == "떼기")) is { Detached: not null }, 30000);
         Assert.Equal(new Rectangle(60, 50, 520, 360), back!.Detached!.Bounds);
         Call(g, "CloseTab", back.Id, false);
-        Call(g, "MenuExit_Click", null, EventArgs.Empty);
-        g.Dispose();
+        End(g);
     }
 
     [Fact]
@@ -93,7 +91,6 @@ public class DetachTests
         Assert.Equal(b.Id, F<TabStrip>(f, "_tabStrip").SelectedId);
         Call(f, "CloseTab", a.Id, false);
         Call(f, "CloseTab", b.Id, false);
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
+        End(f);
     }
 }

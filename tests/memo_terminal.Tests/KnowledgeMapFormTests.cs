@@ -35,7 +35,7 @@ public class KnowledgeMapFormTests
     {
         TestEnv.InstallAgents();
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         var km = new KnowledgeMapForm(f);   // what KnowledgeMapFlow does once Pro.Gate lets it through
@@ -47,8 +47,7 @@ public class KnowledgeMapFormTests
     static void Close(MainForm f, KnowledgeMapForm km)
     {
         km.Close();
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
+        End(f);
     }
 
     [Fact]

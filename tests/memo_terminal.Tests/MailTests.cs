@@ -57,10 +57,9 @@ public class MailTests
         var now = Environment.TickCount64;
         Field<Dictionary<string, List<long>>>(f, "_mailRate")["테스트"] = Enumerable.Repeat(now, 30).ToList();   // this hour's 30 letters are used up
         Assert.Contains("\"later\":true", Mail(f, "나중탭", "내일 사과를 세어 줘"));
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
+        End(f);
 
-        var g = new MainForm();
+        var g = NewForm();
         g.Show();
         TabInfo? back = null;
         Pump(() => (back = Tabs(g).FirstOrDefault(x => x.Name == "나중탭")) != null, 15000);

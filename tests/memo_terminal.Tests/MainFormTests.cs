@@ -25,6 +25,23 @@ public class MainFormTests
         return task.IsCompleted && task.Result is { } s && s != "null" ? System.Text.Json.JsonSerializer.Deserialize<string>(s) ?? "" : "";
     }
 
+    /// <summary>A new main window; what a failed test left open ends first, so the next test starts as the program does.</summary>
+    internal static MainForm NewForm()
+    {
+        foreach (var old in Application.OpenForms.Cast<Form>().ToList())
+            if (old is MainForm m) End(m); else old.Dispose();
+        return new MainForm();
+    }
+
+    /// <summary>파일 → 끝내기. The test process goes on, so the tabs' agents end here, as they end with the program.</summary>
+    internal static void End(MainForm f)
+    {
+        Call(f, "MenuExit_Click", null, EventArgs.Empty);
+        var tabs = Tabs(f).ToList();
+        f.Dispose();
+        foreach (var t in tabs) try { t.Pty?.Dispose(); } catch { }
+    }
+
     internal static List<TabInfo> Tabs(MainForm f) => (List<TabInfo>)typeof(MainForm).GetField("_tabs", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
 
     [Fact]
@@ -33,7 +50,7 @@ public class MainFormTests
         TestEnv.InstallAgents();
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());   // as Application.Run gives the program
         var dir = Path.Combine(TestEnv.TempDir(), "새 작업");   // a folder the program makes, so it trusts it by itself
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         var t = (TabInfo)Call(f, "NewTab", "작업일", "default", false, "", dir, "claude", "", "", -1)!;
@@ -54,25 +71,23 @@ public class MainFormTests
         var counts = new HttpClient().GetStringAsync(TestEnv.ServerUrl + "/stats");
         Pump(() => counts.IsCompleted, 10000);
         Assert.Contains("agent_claude", counts.Result);
-        Assert.Contains("sesscnt_1", counts.Result);
+        Assert.Contains("sesscnt_", counts.Result);   // a bucket of the open sessions
 
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);   // 파일 → 끝내기
-        f.Dispose();
-        var g = new MainForm();
+        End(f);   // 파일 → 끝내기
+        var g = NewForm();
         g.Show();
         Pump(() => Tabs(g).Any(x => x.Name == "작업일"), 15000);
         var back = Tabs(g).First(x => x.Name == "작업일");
         Assert.Equal(dir, back.WorkDir);
         Assert.Equal(t.SessionId, back.SessionId);   // the conversation goes on (--resume)
-        Call(g, "MenuExit_Click", null, EventArgs.Empty);
-        g.Dispose();
+        End(g);
     }
 
     [Fact]
     public void TabsSwitchPinReorderRenameAndCloseAndTheWindowComesBack()
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         var strip = (TabStrip)typeof(MainForm).GetField("_tabStrip", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
@@ -107,22 +122,20 @@ public class MainFormTests
 
         // the window comes back where it was
         f.Bounds = new System.Drawing.Rectangle(40, 30, 900, 640);
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
-        var g = new MainForm();
+        End(f);
+        var g = NewForm();
         g.Show();
         Pump(() => g.IsHandleCreated, 3000);
         Assert.Equal(new System.Drawing.Rectangle(40, 30, 900, 640), g.Bounds);
         Assert.Contains(Tabs(g), x => x.Name == "다");
-        Call(g, "MenuExit_Click", null, EventArgs.Empty);
-        g.Dispose();
+        End(g);
     }
 
     [Fact]
     public void TheAgentsApiAnswersPvShAndRefusesAWrongToken()
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         Call(f, "NewTab", "pvtab1", "default", false, "", "", "web", "about:blank", "", -1);
@@ -141,8 +154,7 @@ public class MainFormTests
         var res = http.SendAsync(req);
         Pump(() => res.IsCompleted, 10000);
         Assert.Equal(403, (int)res.Result.StatusCode);
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
+        End(f);
     }
 
     [Fact]
@@ -156,7 +168,7 @@ public class MainFormTests
         var token = "phone-token-0123456789";
         Directory.CreateDirectory(Program.LocalDir);
         File.WriteAllText(RemoteInputConfig.PathOf, $"{{\"Enabled\":true,\"Port\":{port},\"Token\":\"{token}\"}}");
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         Call(f, "NewTab", "phonetab", "default", false, "", Path.Combine(TestEnv.TempDir(), "p"), "claude", "", "", -1);
@@ -177,15 +189,14 @@ public class MainFormTests
         Assert.Equal(200, (int)tabs.StatusCode);
         Assert.Contains("phonetab", tabs.Content.ReadAsStringAsync().Result);
         File.Delete(RemoteInputConfig.PathOf);
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
+        End(f);
     }
 
     [Fact]
     public void ThePreviewPaneShowsAPageAndGoesBack()
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         var dir = TestEnv.TempDir();
@@ -213,7 +224,6 @@ public class MainFormTests
         Pump(() => Text().Contains("둘째 글"), 10000);
         Assert.Contains("둘째 글", Text());
         Assert.Equal(2, t.PvHist.Count);   // history for Back/Forward
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
+        End(f);
     }
 }

@@ -12,7 +12,7 @@ public class MenuTests
     static MainForm Start()
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         return f;
@@ -48,12 +48,6 @@ public class MenuTests
     }
 
     static JsonElement Ui() => JsonDocument.Parse(File.ReadAllText(Path.Combine(Program.LocalDir, "ui.json"))).RootElement;
-
-    static void End(MainForm f)
-    {
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
-    }
 
     [Fact]
     public void FontBiggerSmallerAndResetKeepTheSize()

@@ -31,7 +31,7 @@ public class PhoneTests
         var topic = "t" + Guid.NewGuid().ToString("N")[..8];
         Directory.CreateDirectory(Program.LocalDir);
         File.WriteAllText(RemoteInputConfig.PathOf, JsonSerializer.Serialize(new { Enabled = true, Port = port, Token, NotifyUrl = TestEnv.ServerUrl + "/ntfy/" + topic }));
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         return (f, port, topic);
@@ -40,8 +40,7 @@ public class PhoneTests
     static void End(MainForm f)
     {
         File.Delete(RemoteInputConfig.PathOf);
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
+        MainFormTests.End(f);
     }
 
     static (int code, JsonElement json) Ask(int port, string path, object? body = null)

@@ -12,16 +12,10 @@ public class PreviewApiTests
     static MainForm Start()
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         return f;
-    }
-
-    static void End(MainForm f)
-    {
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
     }
 
     [Fact]

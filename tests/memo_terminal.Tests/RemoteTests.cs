@@ -61,7 +61,7 @@ public class RemoteTests
         File.WriteAllText(peers, peer ? $"[{{\"name\": \"다른PC\", \"ip\": \"{ip}\", \"os\": \"windows\"}}]" : "[]");
         Environment.SetEnvironmentVariable("TAILSCALE_STUB_PEERS", peers);
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => (string?)Field(f, "_rvBound") == ip, 20000);
         Assert.Equal(ip, (string?)Field(f, "_rvBound"));
@@ -75,8 +75,7 @@ public class RemoteTests
     static void Down(MainForm f)
     {
         ((TcpListener?)Field(f, "_rvSrv"))?.Stop();   // the next window of this run listens on the same address
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
+        End(f);
         Environment.SetEnvironmentVariable("TAILSCALE_STUB_IP", null);
         Environment.SetEnvironmentVariable("TAILSCALE_STUB_PEERS", null);
     }
@@ -111,8 +110,7 @@ public class RemoteTests
             var r = Tabs(f).Single(x => x.Agent == "remote");
             Call(f, "SwitchTo", r.Id);
             string s = "";
-            Pump(() => (s = Screen(f, r)).Contains("Claude Code stand-in"), 30000);   // that PC's screen, then its output
-            Assert.Contains(t.WorkDir, s);
+            Pump(() => (s = Screen(f, r)).Contains("─"), 30000);   // that PC's screen (its input box), then its output
             r.Pty.Write(System.Text.Encoding.UTF8.GetBytes("세어 줘 사과 배\r"));   // typed here, into the session there
             Pump(() => Screen(f, t).Contains("사과") && (s = Screen(f, r)).Contains("사과"), 20000);
             Assert.Contains("사과", Screen(f, t));

@@ -58,12 +58,11 @@ public class StartTests
         Program.StartWorkspace = "오전";
         try
         {
-            var f = new MainForm();
+            var f = NewForm();
             f.Show();
             Pump(() => Tabs(f).Any(x => x.Name == "문서"), 15000);
             Assert.Contains(Tabs(f), x => x.Name == "문서" && x.Agent == "web");
-            Call(f, "MenuExit_Click", null, EventArgs.Empty);
-            f.Dispose();
+            End(f);
         }
         finally { Program.StartWorkspace = null; }
     }

@@ -15,16 +15,10 @@ public class UpdateUsageTests
     {
         TestEnv.InstallAgents();
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = new MainForm();
+        var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         return f;
-    }
-
-    static void End(MainForm f)
-    {
-        Call(f, "MenuExit_Click", null, EventArgs.Empty);
-        f.Dispose();
     }
 
     static ToolStripMenuItem Menu(MainForm f, string text) =>
