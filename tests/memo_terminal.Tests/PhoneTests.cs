@@ -67,7 +67,7 @@ public class PhoneTests
         var (f, port, topic) = Start();
         var t = (TabInfo)Call(f, "NewTab", "폰탭", "default", false, "", Path.Combine(TestEnv.TempDir(), "폰"), "claude", "", "", -1)!;
         var sh = (TabInfo)Call(f, "NewTab", "폰셸", "default", false, "", TestEnv.TempDir(), "shell", "", "", -1)!;
-        Pump(() => Screen(f, t).Contains("Claude Code stand-in") && Screen(f, sh).Trim().Length > 0, 30000);
+        Pump(() => t.HookSeen && Screen(f, t).Contains("Claude Code stand-in") && Screen(f, sh).Trim().Length > 0, 30000);   // idle: its hooks have reported
 
         var (code, sent) = Ask(port, "/send", new { tab = "폰탭", text = "폰에서 세어 줘 감 귤", wait = true });
         Assert.Equal(200, code);
