@@ -22,16 +22,6 @@ public class DetachTests
         Mouse(c, "MouseUp", MouseButtons.Left, p);
     }
 
-    static MainForm Start()
-    {
-        TestEnv.InstallAgents();
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = NewForm();
-        f.Show();
-        Pump(() => f.IsHandleCreated, 3000);
-        return f;
-    }
-
     [Fact]
     public void ATabDraggedOffTheStripWorksInItsOwnWindowMergesBackAndComesBackAfterARestart()
     {

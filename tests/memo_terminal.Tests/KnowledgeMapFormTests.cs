@@ -33,11 +33,7 @@ public class KnowledgeMapFormTests
 
     static (MainForm, KnowledgeMapForm) Open()
     {
-        TestEnv.InstallAgents();
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = NewForm();
-        f.Show();
-        Pump(() => f.IsHandleCreated, 3000);
+        var f = Start();
         var km = new KnowledgeMapForm(f);   // what KnowledgeMapFlow does once Pro.Gate lets it through
         typeof(MainForm).GetField("_kmForm", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(f, km);
         km.Show();

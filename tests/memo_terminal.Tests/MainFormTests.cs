@@ -33,6 +33,17 @@ public class MainFormTests
         return new MainForm();
     }
 
+    /// <summary>The main window as the program shows it, with the agent stand-ins where it looks for them.</summary>
+    internal static MainForm Start()
+    {
+        TestEnv.InstallAgents();
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var f = NewForm();
+        f.Show();
+        Pump(() => f.IsHandleCreated, 3000);
+        return f;
+    }
+
     /// <summary>파일 → 끝내기. The test process goes on, so the tabs' agents end here, as they end with the program.</summary>
     internal static void End(MainForm f)
     {

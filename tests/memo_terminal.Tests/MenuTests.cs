@@ -9,15 +9,6 @@ namespace memo_terminal.Tests;
 /// <summary>The menu items and top-bar buttons as the program builds them, clicked.</summary>
 public class MenuTests
 {
-    static MainForm Start()
-    {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = NewForm();
-        f.Show();
-        Pump(() => f.IsHandleCreated, 3000);
-        return f;
-    }
-
     static T Field<T>(MainForm f, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
 
     /// <summary>The item of the form's menu whose text (without the mnemonic) starts with text.</summary>

@@ -9,15 +9,6 @@ namespace memo_terminal.Tests;
 /// <summary>The preview pane beside a tab, and the agents' /pv API through web/pv.sh over the real listener.</summary>
 public class PreviewApiTests
 {
-    static MainForm Start()
-    {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = NewForm();
-        f.Show();
-        Pump(() => f.IsHandleCreated, 3000);
-        return f;
-    }
-
     [Fact]
     public void ThePaneListsTheFolderMakesRenamesAndDeletesReloadsAndGoesBackAndForth()
     {

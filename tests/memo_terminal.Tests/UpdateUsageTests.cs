@@ -11,16 +11,6 @@ public class UpdateUsageTests
 {
     static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
 
-    static MainForm Start()
-    {
-        TestEnv.InstallAgents();
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = NewForm();
-        f.Show();
-        Pump(() => f.IsHandleCreated, 3000);
-        return f;
-    }
-
     static ToolStripMenuItem Menu(MainForm f, string text) =>
         F<MenuStrip>(f, "_menu").Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>()).First(i => i.Text.StartsWith(text, StringComparison.Ordinal));
 
