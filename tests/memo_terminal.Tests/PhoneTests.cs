@@ -65,6 +65,7 @@ public class PhoneTests
     public void ThePhoneReadsAScreenAndLogSendsTextAndKeysAndHearsTheTurnEndByNtfy()
     {
         var (f, port, topic) = Start();
+        Environment.SetEnvironmentVariable("SHELL", "/bin/bash");   // a shell tab's ↑ needs a shell with history (without SHELL it is sh)
         var t = (TabInfo)Call(f, "NewTab", "폰탭", "default", false, "", Path.Combine(TestEnv.TempDir(), "폰"), "claude", "", "", -1)!;
         var sh = (TabInfo)Call(f, "NewTab", "폰셸", "default", false, "", TestEnv.TempDir(), "shell", "", "", -1)!;
         Pump(() => t.HookSeen && Screen(f, t).Contains("Claude Code stand-in") && Screen(f, sh).Trim().Length > 0, 30000);   // idle: its hooks have reported
