@@ -54,7 +54,7 @@ public class DetachTests
 
         Call(f, "DetachTab", t, new Point(60, 60), (Rectangle?)new Rectangle(60, 50, 520, 360));
         End(f);
-        var g = Start();   // the detached window comes back where it was
+        var g = Start(restart: true);   // the detached window comes back where it was
         TabInfo? back = null;
         Pump(() => (back = Tabs(g).FirstOrDefault(x => x.Name == "떼기")) is { Detached: not null }, 30000);
         Assert.Equal(new Rectangle(60, 50, 520, 360), back!.Detached!.Bounds);

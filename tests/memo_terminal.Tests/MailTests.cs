@@ -59,7 +59,7 @@ public class MailTests
         Assert.Contains("\"later\":true", Mail(f, "나중탭", "내일 사과를 세어 줘"));
         End(f);
 
-        var g = NewForm();
+        var g = NewForm(restart: true);
         g.Show();
         TabInfo? back = null;
         Pump(() => (back = Tabs(g).FirstOrDefault(x => x.Name == "나중탭")) != null, 15000);

@@ -25,20 +25,22 @@ public class MainFormTests
         return task.IsCompleted && task.Result is { } s && s != "null" ? System.Text.Json.JsonSerializer.Deserialize<string>(s) ?? "" : "";
     }
 
-    /// <summary>A new main window; what a failed test left open ends first, so the next test starts as the program does.</summary>
-    internal static MainForm NewForm()
+    /// <summary>A new main window; what a failed test left open ends first, and unless it is the same test's restart the
+    /// window starts with no tabs an earlier test saved, so each test starts as the program does.</summary>
+    internal static MainForm NewForm(bool restart = false)
     {
         foreach (var old in Application.OpenForms.Cast<Form>().ToList())
             if (old is MainForm m) End(m); else old.Dispose();
+        if (!restart) File.Delete(Path.Combine(Program.LocalDir, "layout.json"));
         return new MainForm();
     }
 
     /// <summary>The main window as the program shows it, with the agent stand-ins where it looks for them.</summary>
-    internal static MainForm Start()
+    internal static MainForm Start(bool restart = false)
     {
         TestEnv.InstallAgents();
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var f = NewForm();
+        UiContext.Install();
+        var f = NewForm(restart);
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
         return f;
@@ -59,7 +61,7 @@ public class MainFormTests
     public void ATabRunsTheAgentTakesTypingAndComesBackAfterARestart()
     {
         TestEnv.InstallAgents();
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());   // as Application.Run gives the program
+        UiContext.Install();   // as Application.Run gives the program
         var dir = Path.Combine(TestEnv.TempDir(), "새 작업");   // a folder the program makes, so it trusts it by itself
         var f = NewForm();
         f.Show();
@@ -85,7 +87,7 @@ public class MainFormTests
         Assert.Contains("sesscnt_", counts.Result);   // a bucket of the open sessions
 
         End(f);   // 파일 → 끝내기
-        var g = NewForm();
+        var g = NewForm(restart: true);
         g.Show();
         Pump(() => Tabs(g).Any(x => x.Name == "작업일"), 15000);
         var back = Tabs(g).First(x => x.Name == "작업일");
@@ -97,7 +99,7 @@ public class MainFormTests
     [Fact]
     public void TabsSwitchPinReorderRenameAndCloseAndTheWindowComesBack()
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        UiContext.Install();
         var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
@@ -134,7 +136,7 @@ public class MainFormTests
         // the window comes back where it was
         f.Bounds = new System.Drawing.Rectangle(40, 30, 900, 640);
         End(f);
-        var g = NewForm();
+        var g = NewForm(restart: true);
         g.Show();
         Pump(() => g.IsHandleCreated, 3000);
         Assert.Equal(new System.Drawing.Rectangle(40, 30, 900, 640), g.Bounds);
@@ -145,7 +147,7 @@ public class MainFormTests
     [Fact]
     public void TheAgentsApiAnswersPvShAndRefusesAWrongToken()
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        UiContext.Install();
         var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);
@@ -171,7 +173,7 @@ public class MainFormTests
     [Fact]
     public void ThePhoneServerServesItsPageAndTheTabsToTheTokenOnly()
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        UiContext.Install();
         var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
         int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
@@ -206,7 +208,7 @@ public class MainFormTests
     [Fact]
     public void ThePreviewPaneShowsAPageAndGoesBack()
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        UiContext.Install();
         var f = NewForm();
         f.Show();
         Pump(() => f.IsHandleCreated, 3000);

@@ -23,7 +23,7 @@ public class PhoneTests
     static (MainForm f, int port, string topic) Start()
     {
         TestEnv.InstallAgents();
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        UiContext.Install();
         var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
         int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;

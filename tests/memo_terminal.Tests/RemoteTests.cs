@@ -60,7 +60,7 @@ public class RemoteTests
         var peers = Path.Combine(TestEnv.TempDir(), "peers.json");
         File.WriteAllText(peers, peer ? $"[{{\"name\": \"다른PC\", \"ip\": \"{ip}\", \"os\": \"windows\"}}]" : "[]");
         Environment.SetEnvironmentVariable("TAILSCALE_STUB_PEERS", peers);
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        UiContext.Install();
         var f = NewForm();
         f.Show();
         Pump(() => (string?)Field(f, "_rvBound") == ip, 20000);

@@ -51,7 +51,7 @@ public class StartTests
     [Fact]
     public void WorkspaceOpensItsSavedTabs()
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        UiContext.Install();
         var ws = Path.Combine(Program.LocalDir, "workspaces");
         Directory.CreateDirectory(ws);
         File.WriteAllText(Path.Combine(ws, "오전.json"), "{\"Cols\":1,\"Rows\":1,\"Panes\":[{\"Name\":\"문서\",\"Agent\":\"web\",\"Custom\":\"about:blank\",\"Mode\":\"default\"}]}");
