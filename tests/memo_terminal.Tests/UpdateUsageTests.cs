@@ -85,7 +85,8 @@ public class UpdateUsageTests
     public void TheUsageMeterShowsWhatTheAgentsLeftOnDisk()
     {
         TestEnv.InstallAgents();
-        foreach (var (exe, args) in new[] { (Program.ClaudeExe, "-p \"안녕\""), ("codex", "exec \"안녕\"") })
+        var question = string.Concat(Enumerable.Repeat("사과 ", 2000));   // long enough to show in the 5-hour budget by itself
+        foreach (var (exe, args) in new[] { (Program.ClaudeExe, $"-p \"{question}\""), ("codex", "exec \"안녕\"") })
         {
             var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = TestEnv.TempDir() })!;
             p.StandardOutput.ReadToEnd();
