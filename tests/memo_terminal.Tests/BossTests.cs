@@ -10,7 +10,6 @@ namespace memo_terminal.Tests;
 /// <summary>대장실: 사령관·중대장 탭, 대장실 창, 팀, 예약 작업, 인수인계 — 에이전트 stand-in 으로.</summary>
 public class BossTests
 {
-
     /// <summary>A tab as the new-tab flow opens it, waited for until its agent reports through the hooks (claude) or draws its box (codex).</summary>
     internal static TabInfo Open(MainForm f, string name, string agent, string? delay = null)
     {

@@ -60,12 +60,8 @@ public class MainFormTests
     [Fact]
     public void ATabRunsTheAgentTakesTypingAndComesBackAfterARestart()
     {
-        TestEnv.InstallAgents();
-        UiContext.Install();   // as Application.Run gives the program
         var dir = Path.Combine(TestEnv.TempDir(), "새 작업");   // a folder the program makes, so it trusts it by itself
-        var f = NewForm();
-        f.Show();
-        Pump(() => f.IsHandleCreated, 3000);
+        var f = Start();
         var t = (TabInfo)Call(f, "NewTab", "작업일", "default", false, "", dir, "claude", "", "", -1)!;
         Call(f, "MarkNewSession", t);   // as the new-tab flow does
         Call(f, "PlaceNew", t);
@@ -99,10 +95,7 @@ public class MainFormTests
     [Fact]
     public void TabsSwitchPinReorderRenameAndCloseAndTheWindowComesBack()
     {
-        UiContext.Install();
-        var f = NewForm();
-        f.Show();
-        Pump(() => f.IsHandleCreated, 3000);
+        var f = Start();
         var strip = (TabStrip)typeof(MainForm).GetField("_tabStrip", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
         var a = (TabInfo)Call(f, "NewTab", "가", "default", false, "", "", "web", "about:blank", "", -1)!;
         var b = (TabInfo)Call(f, "NewTab", "나", "default", false, "", "", "web", "about:blank", "", -1)!;
@@ -147,10 +140,7 @@ public class MainFormTests
     [Fact]
     public void TheAgentsApiAnswersPvShAndRefusesAWrongToken()
     {
-        UiContext.Install();
-        var f = NewForm();
-        f.Show();
-        Pump(() => f.IsHandleCreated, 3000);
+        var f = Start();
         Call(f, "NewTab", "pvtab1", "default", false, "", "", "web", "about:blank", "", -1);
         var json = Path.Combine(Program.LocalDir, "preview.json");
         var psi = new System.Diagnostics.ProcessStartInfo("bash", $"\"{Path.Combine(AppContext.BaseDirectory, "web", "pv.sh")}\" tabs") { UseShellExecute = false, RedirectStandardOutput = true };
@@ -173,7 +163,6 @@ public class MainFormTests
     [Fact]
     public void ThePhoneServerServesItsPageAndTheTabsToTheTokenOnly()
     {
-        UiContext.Install();
         var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
         int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
@@ -181,9 +170,7 @@ public class MainFormTests
         var token = "phone-token-0123456789";
         Directory.CreateDirectory(Program.LocalDir);
         File.WriteAllText(RemoteInputConfig.PathOf, $"{{\"Enabled\":true,\"Port\":{port},\"Token\":\"{token}\"}}");
-        var f = NewForm();
-        f.Show();
-        Pump(() => f.IsHandleCreated, 3000);
+        var f = Start();
         Call(f, "NewTab", "phonetab", "default", false, "", Path.Combine(TestEnv.TempDir(), "p"), "claude", "", "", -1);
         using var http = new HttpClient();
         HttpResponseMessage Get(string path, string? bearer)
@@ -208,10 +195,7 @@ public class MainFormTests
     [Fact]
     public void ThePreviewPaneShowsAPageAndGoesBack()
     {
-        UiContext.Install();
-        var f = NewForm();
-        f.Show();
-        Pump(() => f.IsHandleCreated, 3000);
+        var f = Start();
         var dir = TestEnv.TempDir();
         File.WriteAllText(Path.Combine(dir, "a.html"), "<html><head><title>첫 쪽</title></head><body>하나</body></html>");
         File.WriteAllText(Path.Combine(dir, "b.txt"), "둘째 글");

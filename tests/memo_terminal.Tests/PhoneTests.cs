@@ -22,8 +22,6 @@ public class PhoneTests
 
     static (MainForm f, int port, string topic) Start()
     {
-        TestEnv.InstallAgents();
-        UiContext.Install();
         var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
         int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
@@ -31,9 +29,7 @@ public class PhoneTests
         var topic = "t" + Guid.NewGuid().ToString("N")[..8];
         Directory.CreateDirectory(Program.LocalDir);
         File.WriteAllText(RemoteInputConfig.PathOf, JsonSerializer.Serialize(new { Enabled = true, Port = port, Token, NotifyUrl = TestEnv.ServerUrl + "/ntfy/" + topic }));
-        var f = NewForm();
-        f.Show();
-        Pump(() => f.IsHandleCreated, 3000);
+        var f = MainFormTests.Start();
         return (f, port, topic);
     }
 
