@@ -9,7 +9,7 @@ function mk(tag, cls, text) {
 }
 
 function state(it) {
-  if (it.kind === 'report') return it.decision ? (it.used ? '답함 · ' + (it.usedAct || '') : it.stale ? '지남' : '결정 필요') : '';
+  if (it.kind === 'report') return it.decision ? (it.used ? '답함 · ' + (it.usedAct || '') : it.stale ? '지남' : '결정 필요') : it.seen ? '읽음' : '';
   if (!it.ok) return '못 보냄';
   if (it.done) return '답함';
   if (it.busy) return '일하는 중';

@@ -1,9 +1,9 @@
 // 메모 터미널 — 탭 하나의 터미널 화면(xterm.js). 프로그램(MainForm)과는 chrome.webview 메시지로 주고받는다.
 //  받는 것(k): o(출력, base64) · focusterm · snap(화면 글자) · fixsize/unfix(원격 PTY 크기 고정) · cover(가림막)
 //              font(글자 크기) · skin(밝은/어두운 바탕) · theme · qcolor(내 질문 색) · selectall · copy · clear · find
-//             (type): fwdopen · fwdaddlater · fwdbeat · fwdgone — ⑬ 전달 고르기
+//             (type): fwdopen · fwdaddlater · fwdbeat · fwdautopick · fwdgone — ⑬ 전달 고르기
 //  보내는 것(k): ready · i(입력) · resize · focus · drop(파일, postMessageWithAdditionalObjects) · snap · copy · paste
-//             (type): fwdstart · fwdgo · fwdcancel
+//             (type): fwdstart · fwdgo · fwdremote · fwdcancel
 (function () {
   'use strict';
   var wv = window.chrome && window.chrome.webview;
@@ -146,8 +146,9 @@
     if (g.busy) b.appendChild(el('span', 'busy', '일하는 중 — 끝나면 넣어요'));
     b.addEventListener('click', function () {
       if (!fwdState) return;
-      post({ type: 'fwdgo', id: g.type === 'fwdremote' ? 'fwdremote' : g.type, remote: g.remote || '', sid: g.sid || '',
-             note: fwdState.noteBox.value, pick: fwdState.pick });
+      post(g.type === 'fwdremote'
+        ? { type: 'fwdremote', remote: g.remote, sid: g.sid, agent: g.agent, full: g.full, note: fwdState.noteBox.value, pick: fwdState.pick }
+        : { type: 'fwdgo', id: g.type, note: fwdState.noteBox.value, pick: fwdState.pick });
       fwdClose(false);
     });
     return b;
@@ -196,6 +197,11 @@
       else if (!fwdState) return;
       else if (m.type === 'fwdaddlater' && m.g) fwdState.list.appendChild(fwdGroup(m.g));
       else if (m.type === 'fwdbeat') { fwdState.beats++; fwdState.bar.style.setProperty('--p', Math.min(95, 30 + fwdState.beats * 15) + '%'); }
+      else if (m.type === 'fwdautopick') {   // 모든 PC 가 답함: 막대를 채우고, 일하지 않는 첫 곳을 골라 둔다(Enter 로 보냄)
+        fwdState.bar.style.setProperty('--p', '100%');
+        var gs = fwdState.list.querySelectorAll('button.grp'), d = [].find.call(gs, function (b) { return !b.querySelector('.busy'); }) || gs[0];
+        if (d) d.focus();
+      }
       else if (m.type === 'fwdgone' && (!m.oid || m.oid === fwdState.oid)) fwdClose(false);
       return;
     }

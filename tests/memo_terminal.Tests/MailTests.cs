@@ -85,6 +85,9 @@ public class MailTests
         Js("document.getElementById('fwdbtn').click()");   // ⑬ — no selection: the last replies are offered
         Pump(() => Js("document.getElementById('fwd').textContent").Contains("받을탭"), 15000);
         Assert.Contains("사과는 셋", Js("document.getElementById('fwd').textContent"));
+        var picked = "String(document.activeElement.textContent.includes('받을탭') && document.querySelector('#fwd .bar').style.getPropertyValue('--p') === '100%')";
+        Pump(() => Js(picked) == "true", 10000);   // every PC has answered: the bar is full and a free session is picked
+        Assert.Equal("true", Js(picked));
         Js("[...document.querySelectorAll('#fwd button.grp')].find(b => b.textContent.includes('받을탭')).click()");
         Pump(() => Said(to).Contains("[다른 세션에서 전달 · 보낼탭"), 30000);
         Assert.Contains("사과는 셋", Said(to));

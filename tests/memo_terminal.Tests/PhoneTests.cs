@@ -17,10 +17,10 @@ namespace memo_terminal.Tests;
 /// <summary>The phone server (remote input) as the program starts it, over loopback, with the ntfy and push stand-ins.</summary>
 public class PhoneTests
 {
-    const string Token = "phone-token-0123456789";
+    internal const string Token = "phone-token-0123456789";
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(120) };
 
-    static (MainForm f, int port, string topic) Start()
+    internal static (MainForm f, int port, string topic) Start()
     {
         var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
@@ -33,13 +33,13 @@ public class PhoneTests
         return (f, port, topic);
     }
 
-    static void End(MainForm f)
+    internal static void End(MainForm f)
     {
         File.Delete(RemoteInputConfig.PathOf);
         MainFormTests.End(f);
     }
 
-    static (int code, JsonElement json) Ask(int port, string path, object? body = null)
+    internal static (int code, JsonElement json) Ask(int port, string path, object? body = null)
     {
         var req = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, $"http://127.0.0.1:{port}{path}");
         req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Token);
