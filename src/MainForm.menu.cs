@@ -748,7 +748,7 @@ sealed partial class MainForm
         foreach (var n in names)
         {
             var name = n;
-            m.DropDownItems.Add(Item("📂 " + name, (_, _) => OpenWorkspace(name), Keys.None));
+            m.DropDownItems.Add(Item(Pro.Label("📂 " + name), (_, _) => OpenWorkspace(name), Keys.None));
         }
         var del = new ToolStripMenuItem("지우기");
         foreach (var n in names)
@@ -792,6 +792,11 @@ sealed partial class MainForm
     /// <summary>저장한 워크스페이스를 연다(--workspace 이름도 여기로) — 이미 열린 세션은 다시 열지 않는다.</summary>
     void OpenWorkspace(string name)
     {
+        if (!Pro.Gate(this, "워크스페이스", "배치를 이름 붙여 저장하고 한 번에 복원해요.", RealDpi()))
+        {
+            if (_tabs.Count == 0) RestoreLayout();
+            return;
+        }
         WorkspaceDto? dto = null;
         try { var p = WorkspaceFile(name); if (File.Exists(p)) dto = JsonSerializer.Deserialize<WorkspaceDto>(File.ReadAllText(p)); }
         catch { }

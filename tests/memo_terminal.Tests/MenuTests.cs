@@ -26,7 +26,7 @@ public class MenuTests
     }
 
     /// <summary>Once a modal dialog matching is up, act on it (the click that opened it waits for it).</summary>
-    static void WhenUp(Func<Form, bool> match, Action<Form> act)
+    internal static void WhenUp(Func<Form, bool> match, Action<Form> act)
     {
         var tm = new System.Windows.Forms.Timer { Interval = 150 };
         tm.Tick += (_, _) =>
@@ -101,11 +101,11 @@ public class MenuTests
         Assert.Equal(("web", "about:blank"), (dup.Agent, dup.Custom));
         WhenUp(d => d.Text == "브라우저 주소 바꾸기", d =>
         {
-            d.Controls.OfType<TextBox>().First().Text = "example.org";
+            d.Controls.OfType<TextBox>().First().Text = new Uri(TestEnv.ServerUrl).Authority + "/page";   // this machine's server stand-in
             d.Controls.OfType<Button>().First(x => x.DialogResult == DialogResult.OK).PerformClick();
         });
         Click(f, "브라우저 주소 바꾸기");
-        Assert.Equal("https://example.org", dup.Custom);
+        Assert.Equal("https://" + new Uri(TestEnv.ServerUrl).Authority + "/page", dup.Custom);
         Click(f, "탭 닫기");
         Assert.DoesNotContain(dup, Tabs(f));
 
@@ -212,7 +212,7 @@ public class MenuTests
     }
 
     [Fact]
-    public void ASavedWorkspaceOpensFromTheMenu()
+    public void ASavedWorkspaceFromTheMenuStaysBehindTheProGate()
     {
         var f = Start();
         Directory.CreateDirectory(Path.Combine(Program.LocalDir, "workspaces"));
@@ -220,8 +220,11 @@ public class MenuTests
             "{\"Cols\":2,\"Rows\":1,\"Panes\":[{\"Col\":0,\"Row\":0,\"ColSpan\":1,\"RowSpan\":1,\"Name\":\"ws탭\",\"Mode\":\"default\",\"Agent\":\"web\",\"Custom\":\"about:blank\"}]}");
         var ws = Menu(f, "워크스페이스");
         ws.ShowDropDown();
-        ws.DropDownItems.OfType<ToolStripMenuItem>().First(x => x.Text == "📂 오전").PerformClick();
-        Assert.Contains(Tabs(f), x => x.Name == "ws탭" && x.Agent == "web");
+        var gate = false;
+        WhenUp(d => d is ProDialog, d => { gate = true; d.Close(); });   // the free plan: the Pro window, closed
+        ws.DropDownItems.OfType<ToolStripMenuItem>().First(x => x.Text == "📂 오전   (PRO)").PerformClick();
+        Assert.True(gate);
+        Assert.DoesNotContain(Tabs(f), x => x.Name == "ws탭");
         End(f);
     }
 

@@ -49,7 +49,7 @@ public class StartTests
     }
 
     [Fact]
-    public void WorkspaceOpensItsSavedTabs()
+    public void WorkspaceAtTheStartStaysBehindTheProGate()
     {
         UiContext.Install();
         var ws = Path.Combine(Program.LocalDir, "workspaces");
@@ -58,10 +58,13 @@ public class StartTests
         Program.StartWorkspace = "오전";
         try
         {
+            var gate = false;
+            MenuTests.WhenUp(d => d is ProDialog, d => { gate = true; d.Close(); });   // the free plan: the Pro window, closed
             var f = NewForm();
             f.Show();
-            Pump(() => Tabs(f).Any(x => x.Name == "문서"), 15000);
-            Assert.Contains(Tabs(f), x => x.Name == "문서" && x.Agent == "web");
+            Pump(() => gate, 15000);
+            Assert.True(gate);
+            Assert.DoesNotContain(Tabs(f), x => x.Name == "문서");
             End(f);
         }
         finally { Program.StartWorkspace = null; }
