@@ -1,6 +1,6 @@
 // 메모 터미널 — 탭 하나의 터미널 화면(xterm.js). 프로그램(MainForm)과는 chrome.webview 메시지로 주고받는다.
 //  받는 것(k): o(출력, base64) · focusterm · snap(화면 글자) · fixsize/unfix(원격 PTY 크기 고정) · cover(가림막)
-//              font(글자 크기) · skin(밝은/어두운 바탕) · theme · qcolor(내 질문 색) · selectall · copy · clear · find
+//              font(글자 크기) · skin(밝은/어두운 바탕) · qcolor(내 질문 색) · selectall · copy · find
 //             (type): fwdopen · fwdaddlater · fwdbeat · fwdautopick · fwdgone — ⑬ 전달 고르기
 //  보내는 것(k): ready · i(입력) · resize · focus · drop(파일, postMessageWithAdditionalObjects) · snap · copy · paste
 //             (type): fwdstart · fwdgo · fwdremote · fwdcancel
@@ -64,7 +64,6 @@
       return false;
     }
     if (e.ctrlKey && !e.altKey && k === 'v') { e.preventDefault(); post({ k: 'paste' }); return false; }
-    if (e.ctrlKey && e.shiftKey && k === 'a') { term.selectAll(); e.preventDefault(); return false; }
     return true;
   });
   // 브라우저 자체 붙여넣기는 막는다(프로그램이 Ctrl+V 를 맡음)
@@ -215,10 +214,8 @@
       case 'cover': setCover(!!m.on, m.decoy); break;
       case 'font': if (m.size > 4) { term.options.fontSize = m.size; doFit(); } break;
       case 'skin': { var th = m.dark || m.skin === 'dark' ? dark : light; term.options.theme = th; document.body.style.background = th.background; break; }
-      case 'theme': if (m.theme) { term.options.theme = m.theme; if (m.theme.background) document.body.style.background = m.theme.background; } break;
       case 'selectall': term.selectAll(); break;
       case 'copy': { var s = term.getSelection(); post({ k: 'copy', text: s }); break; }
-      case 'clear': term.clear(); break;
       case 'find': find(m.text, !!m.back); break;
     }
   }
