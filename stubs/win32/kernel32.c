@@ -97,20 +97,6 @@ HANDLE OpenProcess(DWORD rights, BOOL inherit, int pid)
     return pid > 0 && pid < (1 << 22) && !access(path, F_OK) ? PID_HANDLE + pid : FAIL(87);
 }
 
-/* Long and short names are the same here: copies the path of an existing file. */
-DWORD GetShortPathName(const WCHAR *lp, WCHAR *out, DWORD cch)
-{
-    struct stat st;
-    char *u = w2u(lp, -1);
-    int ok = !stat(u, &st), n = 0;
-    free(u);
-    if (!ok) return FAIL(2);
-    while (lp[n]) n++;
-    if ((DWORD)n >= cch) return n + 1;
-    memcpy(out, lp, (n + 1) * sizeof *lp);
-    return n;
-}
-
 /* ---- process snapshot ---- */
 HANDLE CreateToolhelp32Snapshot(DWORD flags, DWORD pid)
 {

@@ -1,10 +1,8 @@
 /* Stands in for user32.dll (Windows): the window, hotkey, input and desktop calls memo_terminal
    makes. Windows Forms on Mono owns the real windows, so these give plain answers: 96 DPI, hotkeys
-   and hooks accepted (they never fire), no raw input, no foreground window known, cursor at 0,0,
-   the input desktop named "Default" (not locked). */
+   and hooks accepted (they never fire), no foreground window known, the input desktop named
+   "Default" (not locked). */
 #include "w32.h"
-
-typedef struct { int x, y; } POINT;
 
 DWORD GetDpiForWindow(HANDLE h) { return h ? 96 : 0; }
 DWORD GetDpiForSystem(void) { return 96; }
@@ -23,13 +21,6 @@ HANDLE GetAncestor(HANDLE h, DWORD flags) { return h; }
 void keybd_event(uint8_t vk, uint8_t scan, DWORD flags, uintptr_t extra) { }
 HANDLE SetFocus(HANDLE h) { return 0; }
 BOOL SetWindowPos(HANDLE h, HANDLE after, int x, int y, int w, int hh, DWORD flags) { return 1; }
-int16_t GetAsyncKeyState(int vk) { return 0; }
-BOOL RegisterRawInputDevices(void *devs, DWORD n, DWORD cb) { return FAIL(120); } /* ERROR_CALL_NOT_IMPLEMENTED */
-DWORD GetRawInputData(HANDLE h, DWORD cmd, void *data, DWORD *cb, DWORD cbHeader) { return (DWORD)-1; }
-BOOL GetCursorPos(POINT *p) { p->x = p->y = 0; return 1; }
-HANDLE WindowFromPoint(POINT p) { return 0; }
-BOOL IsWindowVisible(HANDLE h) { return h != 0; }
-BOOL IsIconic(HANDLE h) { return 0; }
 BOOL SetForegroundWindow(HANDLE h) { return h != 0; }
 BOOL ShowWindow(HANDLE h, int cmd) { return h != 0; }
 BOOL GetLastInputInfo(void *li) { return 0; } /* unknown: callers take the user as present */
