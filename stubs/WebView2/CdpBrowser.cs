@@ -26,12 +26,12 @@ internal sealed class CdpBrowser
     Task _sendChain = Task.CompletedTask;
     int _id, _pid;
 
-    internal static Task<CdpBrowser> Get(string exeFolder, string dataDir, string extraArgs)
+    internal static Task<CdpBrowser> Get(string exeFolder, string dataDir)
     {
         lock (Running)
         {
             if (!Running.TryGetValue(dataDir, out var t) || t.IsFaulted || t.IsCanceled || t.IsCompleted && !t.Result.Alive)
-                Running[dataDir] = t = Task.Run(() => StartAsync(exeFolder, dataDir, extraArgs));
+                Running[dataDir] = t = Task.Run(() => StartAsync(exeFolder, dataDir));
             return t;
         }
     }
@@ -40,7 +40,7 @@ internal sealed class CdpBrowser
 
     static string Quote(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
-    static async Task<CdpBrowser> StartAsync(string exeFolder, string dir, string extraArgs)
+    static async Task<CdpBrowser> StartAsync(string exeFolder, string dir)
     {
         Directory.CreateDirectory(dir);
         string portFile = Path.Combine(dir, "DevToolsActivePort");
@@ -55,12 +55,8 @@ internal sealed class CdpBrowser
             "--disable-background-networking", "--disable-component-update", "--disable-sync",
             "--no-default-browser-check", "--disable-background-timer-throttling",
             "--disable-renderer-backgrounding", "--disable-backgrounding-occluded-windows",
-            "--remote-debugging-port=0", "--user-data-dir=" + dir,
+            "--remote-debugging-port=0", "--user-data-dir=" + dir, "about:blank",
         };
-        // Extra switches, as WebView2 takes them: the environment variable and the options.
-        foreach (var more in new[] { Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS"), extraArgs })
-            if (!string.IsNullOrWhiteSpace(more)) args.AddRange(more.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
-        args.Add("about:blank");
 
         var all = new[] { "-c", Watchdog, "sh", Process.GetCurrentProcess().Id.ToString(), Path.Combine(dir, "chromium.log"), exe }.Concat(args);
         var psi = new ProcessStartInfo("/bin/sh", string.Join(" ", all.Select(Quote)))
@@ -154,16 +150,11 @@ internal sealed class CdpBrowser
             if (_bySession.TryGetValue(sid.GetString(), out var core)) core.OnEvent(method, p);
             return;
         }
-        if (method is not ("Target.targetCreated" or "Target.targetInfoChanged")) return;
+        if (method != "Target.targetCreated") return;
         var info = p.GetProperty("targetInfo");
         // A pop-up that one of our pages opened: it has nowhere to show, so it is closed at once
         // (the page's NewWindowRequested has already been raised from Page.windowOpen).
-        if (method == "Target.targetCreated")
-        {
-            if (info.TryGetProperty("openerId", out var op) && ByTarget.ContainsKey(op.GetString()))
-                _ = Call("Target.closeTarget", "{\"targetId\":\"" + info.GetProperty("targetId").GetString() + "\"}");
-        }
-        else if (ByTarget.TryGetValue(info.GetProperty("targetId").GetString(), out var page))
-            page.OnTitle(info.GetProperty("title").GetString());
+        if (info.TryGetProperty("openerId", out var op) && ByTarget.ContainsKey(op.GetString()))
+            _ = Call("Target.closeTarget", "{\"targetId\":\"" + info.GetProperty("targetId").GetString() + "\"}");
     }
 }

@@ -16,18 +16,15 @@ public class CoreWebView2
     const string Binding = "__webview2StandinPost";
     // window.chrome.webview: postMessage goes to the binding (Runtime.bindingCalled); PostWebMessage*
     // calls __r, which hands {data} to the 'message' listeners. __f maps dropped file names to paths.
-    // Title changes go to the binding too, as {t}.
     const string Shim = @"(()=>{const W=window;if(W.chrome&&W.chrome.webview)return;const L=[];
 const send=(m,f)=>{const b=W['" + Binding + @"'];if(!b)throw new Error('chrome.webview is not available');
-b(JSON.stringify({m:m===undefined?'null':JSON.stringify(m),u:location.href,f:f||[]}))};
+b(JSON.stringify({m:m===undefined?'null':JSON.stringify(m),f:f||[]}))};
 const wv={postMessage:m=>send(m),
 postMessageWithAdditionalObjects:(m,o)=>send(m,Array.from(o||[]).map(x=>x&&((wv.__f||{})[x.name]||x.path||x.name)||'')),
 addEventListener:(t,f)=>{if(t==='message'&&f&&!L.includes(f))L.push(f)},
 removeEventListener:(t,f)=>{const i=L.indexOf(f);if(i>=0)L.splice(i,1)},
 __r:d=>{const e={data:d,source:wv};for(const f of L.slice())try{f.handleEvent?f.handleEvent(e):f.call(wv,e)}catch(x){setTimeout(()=>{throw x})}}};
-W.chrome=W.chrome||{};W.chrome.webview=wv;let T;
-new MutationObserver(()=>{if(document.title!==T&&W['" + Binding + @"']){T=document.title;W['" + Binding + @"'](JSON.stringify({t:T}))}})
-.observe(document,{subtree:true,childList:true,characterData:true});})()";
+W.chrome=W.chrome||{};W.chrome.webview=wv;})()";
 
     static readonly Dictionary<string, string> Mime = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -76,7 +73,6 @@ new MutationObserver(()=>{if(document.title!==T&&W['" + Binding + @"']){T=docume
     public CoreWebView2Settings Settings { get; } = new();
     /// The document's address (updated when a navigation commits).
     public string Source { get; private set; } = "about:blank";
-    public string DocumentTitle { get; private set; } = "";
     public bool CanGoBack => _history.Item1 > 0;
     public bool CanGoForward => _history.Item1 < _history.Item2.Length - 1;
     /// Low stops painting the page into the control (no screencast) until Normal again.
@@ -91,7 +87,6 @@ new MutationObserver(()=>{if(document.title!==T&&W['" + Binding + @"']){T=docume
     public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
     public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
     public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
-    public event EventHandler<object> DocumentTitleChanged;
 
     public void Navigate(string uri)
     {
@@ -216,19 +211,6 @@ new MutationObserver(()=>{if(document.title!==T&&W['" + Binding + @"']){T=docume
     }
 
     // ---- from the browser (socket thread) ----
-    internal void OnTitle(string title)
-    {
-        if (title == DocumentTitle) return;
-        DocumentTitle = title;
-        Post(() => DocumentTitleChanged?.Invoke(this, null));
-    }
-
-    async Task Title()
-    {
-        try { OnTitle((await _b.Call("Target.getTargetInfo", J(new { targetId = TargetId }))).GetProperty("targetInfo").GetProperty("title").GetString()); }
-        catch { }
-    }
-
     bool Main(JsonElement p) => p.TryGetProperty("frameId", out var f) && f.GetString() == TargetId;
 
     internal void OnEvent(string method, JsonElement p)
@@ -262,7 +244,6 @@ new MutationObserver(()=>{if(document.title!==T&&W['" + Binding + @"']){T=docume
                 _ = History();
                 break;
             case "Page.loadEventFired":
-                _ = Title();
                 bool ok = !_failed;
                 // CanGoBack/CanGoForward are current by the time NavigationCompleted is raised.
                 History().ContinueWith(_ => Post(() => Completed(ok, ok ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.CannotConnect)), TaskScheduler.Default);
@@ -288,9 +269,8 @@ new MutationObserver(()=>{if(document.title!==T&&W['" + Binding + @"']){T=docume
                 break;
             case "Runtime.bindingCalled" when p.GetProperty("name").GetString() == Binding:
                 var m = JsonSerializer.Deserialize<JsonElement>(p.GetProperty("payload").GetString());
-                if (m.TryGetProperty("t", out var title)) { OnTitle(title.GetString()); break; }
                 var files = m.GetProperty("f").EnumerateArray().Select(x => (object)new CoreWebView2File(x.GetString())).ToList();
-                var msg = new CoreWebView2WebMessageReceivedEventArgs(m.GetProperty("m").GetString(), m.GetProperty("u").GetString(), files);
+                var msg = new CoreWebView2WebMessageReceivedEventArgs(m.GetProperty("m").GetString(), files);
                 Post(() => WebMessageReceived?.Invoke(this, msg));
                 break;
             case "Fetch.requestPaused":
@@ -350,7 +330,7 @@ new MutationObserver(()=>{if(document.title!==T&&W['" + Binding + @"']){T=docume
     {
         string id = p.GetProperty("requestId").GetString();
         var rq = p.GetProperty("request");
-        string url = rq.GetProperty("url").GetString(), method = rq.GetProperty("method").GetString(), type = p.GetProperty("resourceType").GetString();
+        string url = rq.GetProperty("url").GetString(), type = p.GetProperty("resourceType").GetString();
         var ctx = type switch
         {
             "XHR" => CoreWebView2WebResourceContext.XmlHttpRequest,
@@ -363,7 +343,7 @@ new MutationObserver(()=>{if(document.title!==T&&W['" + Binding + @"']){T=docume
         if (!filtered) { Answer(id, url, null); return; }
         Post(() =>
         {
-            var e = new CoreWebView2WebResourceRequestedEventArgs(new CoreWebView2WebResourceRequest(url, method), ctx);
+            var e = new CoreWebView2WebResourceRequestedEventArgs(new CoreWebView2WebResourceRequest(url));
             try { WebResourceRequested?.Invoke(this, e); }
             finally { Answer(id, url, e.Response); }
         });

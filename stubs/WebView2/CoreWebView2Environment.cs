@@ -6,11 +6,7 @@ using System.Text.Json;
 
 namespace Microsoft.Web.WebView2.Core;
 
-public class CoreWebView2EnvironmentOptions
-{
-    /// Extra Chromium switches, separated by spaces.
-    public string AdditionalBrowserArguments { get; set; }
-}
+public class CoreWebView2EnvironmentOptions { }
 
 public class CoreWebView2Environment
 {
@@ -23,7 +19,7 @@ public class CoreWebView2Environment
         // WebView2's default data folder is "<exe name>.WebView2" beside the program.
         string dir = Path.GetFullPath(userDataFolder is { Length: > 0 } ? userDataFolder
             : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.FriendlyName.Replace(".exe", "") + ".WebView2"));
-        return new CoreWebView2Environment { Browser = await CdpBrowser.Get(browserExecutableFolder, dir, options?.AdditionalBrowserArguments) };
+        return new CoreWebView2Environment { Browser = await CdpBrowser.Get(browserExecutableFolder, dir) };
     }
 
     /// headers: "Name: value" lines separated by CRLF, as WebView2 takes them.
@@ -55,16 +51,14 @@ public class CoreWebView2WebResourceResponse
 
 public class CoreWebView2WebResourceRequest
 {
-    internal CoreWebView2WebResourceRequest(string uri, string method) { Uri = uri; Method = method; }
+    internal CoreWebView2WebResourceRequest(string uri) { Uri = uri; }
     public string Uri { get; }
-    public string Method { get; }
 }
 
 public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
 {
-    internal CoreWebView2WebResourceRequestedEventArgs(CoreWebView2WebResourceRequest r, CoreWebView2WebResourceContext c) { Request = r; ResourceContext = c; }
+    internal CoreWebView2WebResourceRequestedEventArgs(CoreWebView2WebResourceRequest r) { Request = r; }
     public CoreWebView2WebResourceRequest Request { get; }
-    public CoreWebView2WebResourceContext ResourceContext { get; }
     /// Left null, the request goes on to the network (or to a virtual host folder).
     public CoreWebView2WebResourceResponse Response { get; set; }
 }
@@ -95,9 +89,8 @@ public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
 
 public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 {
-    internal CoreWebView2WebMessageReceivedEventArgs(string json, string source, IReadOnlyList<object> objects)
-    { WebMessageAsJson = json; Source = source; AdditionalObjects = objects; }
-    public string Source { get; }
+    internal CoreWebView2WebMessageReceivedEventArgs(string json, IReadOnlyList<object> objects)
+    { WebMessageAsJson = json; AdditionalObjects = objects; }
     public string WebMessageAsJson { get; }
     /// Files the page passed to chrome.webview.postMessageWithAdditionalObjects (CoreWebView2File).
     public IReadOnlyList<object> AdditionalObjects { get; }
