@@ -337,26 +337,14 @@ namespace memo_terminal
 
     sealed class AesGcm(byte[] key, int tagSizeInBytes) : IDisposable
     {
-        byte[] Run(bool encrypt, byte[] nonce, byte[] input)
-        {
-            var c = new GcmBlockCipher(AesUtilities.CreateEngine());
-            c.Init(encrypt, new AeadParameters(new KeyParameter(key), tagSizeInBytes * 8, nonce));
-            var o = new byte[c.GetOutputSize(input.Length)];
-            c.DoFinal(o, c.ProcessBytes(input, 0, input.Length, o, 0));
-            return o;
-        }
-
         public void Encrypt(byte[] nonce, byte[] plaintext, byte[] ciphertext, byte[] tag)
         {
-            var o = Run(true, nonce, plaintext);
+            var c = new GcmBlockCipher(AesUtilities.CreateEngine());
+            c.Init(true, new AeadParameters(new KeyParameter(key), tagSizeInBytes * 8, nonce));
+            var o = new byte[c.GetOutputSize(plaintext.Length)];
+            c.DoFinal(o, c.ProcessBytes(plaintext, 0, plaintext.Length, o, 0));
             Array.Copy(o, ciphertext, plaintext.Length);
             Array.Copy(o, plaintext.Length, tag, 0, tag.Length);
-        }
-
-        public void Decrypt(byte[] nonce, byte[] ciphertext, byte[] tag, byte[] plaintext)
-        {
-            try { Run(false, nonce, [.. ciphertext, .. tag]).CopyTo(plaintext, 0); }
-            catch (InvalidCipherTextException e) { throw new CryptographicException(e.Message, e); }
         }
 
         public void Dispose() { }

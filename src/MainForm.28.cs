@@ -226,13 +226,10 @@ internal sealed class TabInfo
     public string Note = "";              // 탭 메모(예: "검토용")
     public string WorkMode = "";
     public bool IsCui;
-    public string? HistFull;              // 대화 전체 기록(있으면)
     public DateTime LastUserAt;           // 사람이 마지막으로 보낸 시각
     public readonly List<string> MacroSends = new();   // 최근에 보낸 글(매크로 기록)
     /// <summary>작업 폴더 — 비어 있으면 앱 기본 폴더.</summary>
     public string Cwd => string.IsNullOrWhiteSpace(WorkDir) ? Program.WorkDir : WorkDir;
-    /// <summary>터미널이 꺼져 있는 탭.</summary>
-    public bool Dormant => Pty == null;
     public bool IsBoard => Agent == "boss";
     public string Kind => Item.Kind;
     /// <summary>탭 화면 — 아직 없으면 버려진 것으로 본다.</summary>

@@ -131,7 +131,6 @@ static class UserStore
 // 세션 기분 표시(대장실 폴더의 mood.json) — 안 읽은 수만 대장실 지도에 싣는다
 sealed class MoodItem
 {
-    public string Name { get; set; } = "";
     public int Unread { get; set; }
 }
 

@@ -26,8 +26,8 @@ sealed partial class MainForm
         // 도구 인자를 다시 쓸 때 한글·기호는 그대로 두고(\uXXXX 로 바꾸지 않음) 따옴표·역슬래시·제어문자만 이스케이프.
         CxRelaxed = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-        // 보고 없는 일꾼을 중대장에게 다시 알리는 간격(일꾼마다). 기본 15분.
-        AssignNudgeMs = Math.Max(1, EnvInt("MEMO_TERMINAL_NUDGE_MIN", 15)) * 60_000L;
+        // 보고 없는 일꾼을 중대장에게 다시 알리는 간격(일꾼마다): 15분.
+        AssignNudgeMs = 15 * 60_000L;
 
         // 지식 지도 감시에서 무시할 경로 조각 — 빌드 산출물·저장소 속·임시 파일(윈도·유닉스 구분자 둘 다).
         var noise = new List<string> { "~$", ".tmp", ".temp", ".crdownload", ".partial", ".swp", ".lock" };
