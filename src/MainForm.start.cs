@@ -197,7 +197,7 @@ sealed partial class MainForm
         ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true,
     };
 
-    /// <summary>UiSettings 를 읽는다. 없으면 기본값(처음 실행), 못 읽으면 기본값으로 시작하고 그 파일은 .broken 으로 떠 둔다.</summary>
+    /// <summary>UiSettings 를 읽는다. 없으면(처음 실행)·못 읽으면 기본값.</summary>
     void LoadUi()
     {
         _ui = new UiSettings();
@@ -206,33 +206,22 @@ sealed partial class MainForm
             if (!File.Exists(UiPath)) _firstRun = true;
             else _ui = JsonSerializer.Deserialize<UiSettings>(File.ReadAllText(UiPath), UiJson) ?? new UiSettings();
         }
-        catch (Exception ex)
-        {
-            _uiLoadError = ex.Message;
-            _ui = new UiSettings();
-            try { File.Copy(UiPath, UiPath + ".broken", true); } catch { }
-        }
+        catch { }
         _ui.FontByMonitor ??= new();
         _ui.Design ??= DesignConstants.Default.Id;
         if (_ui.FontSize is < 6 or > 48) _ui.FontSize = 12;
         _fsize = _ui.FontSize;
     }
 
-    /// <summary>UiSettings 를 ui.json 에 쓴다(임시 파일에 쓴 뒤 바꿔 넣어, 쓰다 꺼져도 반쪽 파일이 남지 않게).</summary>
+    /// <summary>UiSettings 를 ui.json 에 쓴다.</summary>
     void SaveUi()
     {
         try
         {
             Directory.CreateDirectory(Program.LocalDir);
-            var tmp = UiPath + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(_ui, UiJson), new UTF8Encoding(false));
-            if (File.Exists(UiPath)) File.Replace(tmp, UiPath, null);
-            else File.Move(tmp, UiPath);
+            File.WriteAllText(UiPath, JsonSerializer.Serialize(_ui, UiJson), new UTF8Encoding(false));
         }
-        catch
-        {
-            try { File.WriteAllText(UiPath, JsonSerializer.Serialize(_ui, UiJson), new UTF8Encoding(false)); } catch { }
-        }
+        catch { }
     }
 
     void SaveSettings() => SaveUi();
@@ -240,7 +229,7 @@ sealed partial class MainForm
     // ── 붙여넣기 스풀: LocalDir\paste 의 image-N.png 등(N = ++_pasteSeq) ──
     static string PasteSpoolDir => Path.Combine(Program.LocalDir, "paste");
 
-    /// <summary>스풀 폴더 파일 이름의 가장 큰 번호(…-N.확장자, 없으면 0) — 다시 켜도 번호가 겹치지 않게. 30일 지난 것은 지운다.</summary>
+    /// <summary>스풀 폴더 파일 이름의 가장 큰 번호(…-N.확장자, 없으면 0) — 다시 켜도 번호가 겹치지 않게.</summary>
     static int ScanPasteSeq()
     {
         int max = 0;
@@ -251,7 +240,6 @@ sealed partial class MainForm
             {
                 var m = Regex.Match(Path.GetFileNameWithoutExtension(f), @"-(\d+)$");
                 if (m.Success && int.TryParse(m.Groups[1].Value, out var n) && n > max) max = n;
-                try { if (DateTime.Now - File.GetLastWriteTime(f) > TimeSpan.FromDays(30)) File.Delete(f); } catch { }
             }
         }
         catch { }
@@ -920,8 +908,6 @@ sealed partial class MainForm
         _statusTimer.Tick += (_, _) => StatusTick();
         _statusTimer.Start();
         Step("글꼴", () => ApplyMonitorFont(true));
-        if (_uiLoadError is { Length: > 0 } err)
-            FlashLong("설정 파일(ui.json)을 못 읽어 기본값으로 시작했어요 — 옛 파일은 ui.json.broken 에 있어요 (" + err + ")", 12000);
 
         // 탭: --workspace 로 고른 작업공간이 있으면 그것을, 아니면 지난번 배치를 되살린다.
         var ws = Program.StartWorkspace;
