@@ -101,7 +101,7 @@ sealed partial class MainForm
                 if (pid > 0 && PvTabOfPid(pid) is { } tab)
                     path = PvWithSid(path, tab.SessionId);
 
-                byte[] reply = HandleHookRequest(path, "", pid) ? Encoding.ASCII.GetBytes("HTTP/1.1 204 No Content\r\nConnection: close\r\n\r\n") : PvHandleHttp(path, hdr, pid);
+                byte[] reply = HandleHookRequest(path, pid) ? Encoding.ASCII.GetBytes("HTTP/1.1 204 No Content\r\nConnection: close\r\n\r\n") : PvHandleHttp(path, hdr, pid);
                 s.Write(reply, 0, reply.Length);
                 s.Flush();
             }

@@ -293,16 +293,17 @@ sealed partial class MainForm
 
     /// <summary>
     /// 훅 서버가 부른다: path 가 "/hook?e=이벤트" 면 처리하고 true(답은 빈 200/204 면 된다), 아니면 false.
-    /// body 는 Claude 훅 입력 JSON(본문을 질의에 이어 붙인 path 를 받았으면 비워 둬도 path 에서 꺼낸다),
+    /// Claude 훅 입력 JSON 은 질의에 이어 붙어 와서 path 에서 꺼낸다.
     /// callerPid 는 요청을 보낸 프로세스(모르면 0). 어느 스레드에서 불러도 된다.
     /// </summary>
-    internal bool HandleHookRequest(string path, string body = "", int callerPid = 0)
+    internal bool HandleHookRequest(string path, int callerPid = 0)
     {
         int q = path.IndexOf('?');
         if ((q < 0 ? path : path[..q]).TrimEnd('/') != "/hook") return false;
         var query = q < 0 ? "" : path[(q + 1)..];
         int a = query.IndexOf('{'), b = query.LastIndexOf('}');
-        if (string.IsNullOrWhiteSpace(body) && a >= 0 && b > a) { body = query.Substring(a, b - a + 1); query = query[..a]; }
+        string body = "";
+        if (a >= 0 && b > a) { body = query.Substring(a, b - a + 1); query = query[..a]; }
         var ev = System.Web.HttpUtility.ParseQueryString(query)["e"] ?? "";
         OnClaudeHook(ev, body, callerPid);
         return true;
