@@ -116,11 +116,11 @@ sealed partial class MainForm
     static string BossOf(JsonElement e, string key)
         => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
-    // 줄바꿈을 한 칸으로 편 앞 n 자 — 넘치면 " …".
-    static string BossCut(string? s, int n)
+    // 줄바꿈을 한 칸으로 편 앞 n 자 — 넘치면 more(" …")를 붙인다.
+    static string BossCut(string? s, int n, string more = " …")
     {
         s = string.Join(" ", (s ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
-        return s.Length <= n ? s : s[..n] + " …";
+        return s.Length <= n ? s : s[..n] + more;
     }
 
     // 사령관이 물을 때 내놓는 후보 하나 — 마지막 세션 목록의 i 번.

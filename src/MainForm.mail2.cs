@@ -39,11 +39,7 @@ sealed partial class MainForm
     }
 
     // 편지 목록(pv.sh mailq)에 보일 짧은 글 — 한 줄로 펴서 앞 80자
-    static string bet(string? s)
-    {
-        s = string.Join(" ", (s ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
-        return s.Length <= 80 ? s : s[..80] + "…";
-    }
+    static string bet(string? s) => BossCut(s, 80, "…");
 
     // ── Codex 세션 묶기 ──
     // 탭별 묶인 세션 id(sid_<열쇠>.txt)를 두는 폴더 — 못 만들면 null
@@ -102,11 +98,7 @@ sealed partial class MainForm
 
     // ── ⑬ 전달 ──
     // 고르기 칸에 보일 한 줄 요약 — 앞 140자
-    static string FwdSummary(string text)
-    {
-        var s = string.Join(" ", (text ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
-        return s.Length <= 140 ? s : s[..140] + "…";
-    }
+    static string FwdSummary(string text) => BossCut(text, 140, "…");
 
     const int FwdMaxChars = 12000;   // 편지 한 통에 담는 글 상한(인수인계서와 같은 폭)
     // 한 번에 보내기엔 긴 글인지 — 고르기 칸에 "길어요" 표시

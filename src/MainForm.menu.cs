@@ -441,6 +441,7 @@ sealed partial class MainForm
         catch (Exception ex) { FlashStatus("자동 실행 설정 실패: " + ex.Message); }
     }
 
+    /// <summary>화면 치우기 — 누를 때마다 가림/보임. sender 가 null 이면 전역 단축키(PanicHotkey)에서 왔다.</summary>
     void MenuPanic_Click(object? sender, EventArgs e)
     {
         _panic = !_panic;
@@ -448,7 +449,8 @@ sealed partial class MainForm
         try { ApplyCover(); } catch { }
         try { OfficerFeedCoverSync(); } catch { }
         UpdateTitle();
-        FlashStatus(_panic ? "🙈 화면을 치웠어요 — 보기 → 지금 바로 가리기를 다시 누르면 보여요" : "화면을 다시 보여요");
+        string again = sender == null ? _panicHotkeyName + " 를" : "보기 → 지금 바로 가리기를";
+        FlashStatus(_panic ? $"🙈 화면을 치웠어요 — {again} 다시 누르면 보여요" : "화면을 다시 보여요");
     }
 
     void MenuEditDecoy_Click(object? sender, EventArgs e)

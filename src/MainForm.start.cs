@@ -812,16 +812,8 @@ sealed partial class MainForm
         base.WndProc(ref m);
     }
 
-    /// <summary>화면 치우기 전역 단축키 — 누를 때마다 가림/보임.</summary>
-    void PanicHotkey()
-    {
-        _panic = !_panic;
-        if (_panicMenuItem != null) _panicMenuItem.Checked = _panic;
-        try { ApplyCover(); } catch { }
-        try { OfficerFeedCoverSync(); } catch { }
-        UpdateTitle();
-        FlashStatus(_panic ? $"🙈 화면을 치웠어요 — {_panicHotkeyName} 를 다시 누르면 보여요" : "화면을 다시 보여요");
-    }
+    /// <summary>화면 치우기 전역 단축키 — 메뉴의 지금 바로 가리기와 같다.</summary>
+    void PanicHotkey() => MenuPanic_Click(null, EventArgs.Empty);
 
     static string HotkeyFile => Path.Combine(Program.LocalDir, "hotkeys.json");
 
