@@ -81,7 +81,7 @@ internal sealed partial class MainForm
         var local = Task.Run(() =>                                  // 내 세션은 네트워크를 안 탄다 — 먼저 나간다
             mine.ToList());
         List<(string id, string name, bool online, bool mac)> all = await RvIdentity.PeersAll(true);   // (id, 이름, 온라인, macOS)
-        var remote = await Task.WhenAll(all.Where(p => p.online).Select(async p =>   // sidecar 노트북에 세션 목록을 묻는다
+        var remote = await Task.WhenAll(all.Where(p => p.online).Select(async p =>   // 켜져 있는 다른 PC 들에 세션 목록을 묻는다
         {
             // A null list places that peer under sesameUnreachable instead of listing its
             // sessions.

@@ -75,7 +75,7 @@ sealed partial class MainForm
                 if (parts.Length < 2) return;
                 string path = parts[1];
 
-                // A form body (curl --data-urlencode) is read as more query parameters.
+                // A body (the hook's JSON post, curl --data-binary @-) is added to the query, where HandleHookRequest finds it.
                 int len = 0;
                 foreach (var line in hdr.Split(new[] { "\r\n" }, StringSplitOptions.None))
                     if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) int.TryParse(line[15..].Trim(), out len);
