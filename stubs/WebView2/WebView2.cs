@@ -127,6 +127,8 @@ public class WebView2 : Control
 
     // ---- keys: text goes in as Input.insertText, other keys as key events ----
     protected override bool IsInputKey(Keys keyData) => true;
+    // typed characters are the page's, not menu mnemonics of the form (Alt+letter comes as WM_SYSCHAR and still opens the menu)
+    protected override bool IsInputChar(char charCode) => charCode >= ' ' && charCode != '\x7f';
 
     bool KeyOf(KeyEventArgs e, out string key, out string code)
     {
