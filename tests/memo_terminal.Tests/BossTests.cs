@@ -24,7 +24,7 @@ public class BossTests
     }
 
     /// <summary>What the tab's Claude session has written to its transcript so far.</summary>
-    internal static string Said(TabInfo t) => !Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude", "projects")) ? "" : typeof(MainForm).GetMethod("SessionFile", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object?[] { t.SessionId }) is string p ? File.ReadAllText(p) : "";
+    internal static string Said(TabInfo t) => typeof(MainForm).GetMethod("SessionFile", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object?[] { t.SessionId }) is string p ? File.ReadAllText(p) : "";
 
     internal static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
 
