@@ -56,12 +56,7 @@ public class BossTests
         Call(f, "MenuCommandRoom_Click", null, EventArgs.Empty);   // 👑 대장실
         var room = Application.OpenForms.OfType<BossRoomForm>().Single();
         var view = Field<WebView2>(room, "_view");
-        string Js(string js)
-        {
-            var r = view.CoreWebView2?.ExecuteScriptAsync(js);
-            Pump(() => r == null || r.IsCompleted, 5000);
-            return r is { IsCompletedSuccessfully: true } && r.Result.StartsWith("\"") ? JsonSerializer.Deserialize<string>(r.Result)! : "";
-        }
+        string Js(string js) => PageJs(view, js);
         Pump(() => Js("document.getElementById('list').textContent").Contains("보스일"), 30000);
         Assert.Contains("보스일", Js("document.getElementById('list').textContent"));
         Js("[...document.querySelectorAll('#list .s')].find(r => r.textContent.includes('보스일')).click();" +

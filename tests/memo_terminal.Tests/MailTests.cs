@@ -76,12 +76,7 @@ public class MailTests
         var src = Open(f, "보낼탭", "claude");
         src.Pty.Write("'사과는 셋' 한 줄로\r");
         Pump(() => Said(src).Contains("\"text\":\"사과는 셋\""), 15000);
-        string Js(string js)
-        {
-            var r = src.View!.CoreWebView2.ExecuteScriptAsync(js);
-            Pump(() => r.IsCompleted, 5000);
-            return r.IsCompletedSuccessfully && r.Result.StartsWith("\"") ? System.Text.Json.JsonSerializer.Deserialize<string>(r.Result)! : "";
-        }
+        string Js(string js) => PageJs(src.View!, js);
         Js("document.getElementById('fwdbtn').click()");   // ⑬ — no selection: the last replies are offered
         Pump(() => Js("document.getElementById('fwd').textContent").Contains("받을탭"), 15000);
         Assert.Contains("사과는 셋", Js("document.getElementById('fwd').textContent"));

@@ -55,6 +55,14 @@ public class MainFormTests
         foreach (var t in tabs) try { t.Pty?.Dispose(); } catch { }
     }
 
+    /// <summary>A script's answer in a page: a string's text, else the JSON as WebView2 gives it ("" without an answer).</summary>
+    internal static string PageJs(Microsoft.Web.WebView2.WinForms.WebView2 view, string js)
+    {
+        var r = view.CoreWebView2?.ExecuteScriptAsync(js);
+        Pump(() => r == null || r.IsCompleted, 10000);
+        return r is not { IsCompletedSuccessfully: true } ? "" : r.Result.StartsWith("\"") ? System.Text.Json.JsonSerializer.Deserialize<string>(r.Result)! : r.Result;
+    }
+
     internal static List<TabInfo> Tabs(MainForm f) => (List<TabInfo>)typeof(MainForm).GetField("_tabs", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
 
     [Fact]

@@ -135,12 +135,7 @@ public class RemoteTests
             var src = Claude(f, "이쪽", Path.Combine(TestEnv.TempDir(), "이쪽"));
             src.Pty.Write(System.Text.Encoding.UTF8.GetBytes("'배는 넷' 한 줄로\r"));
             Pump(() => BossTests.Said(src).Contains("\"text\":\"배는 넷\""), 15000);
-            string Js(string js)
-            {
-                var r = src.View!.CoreWebView2.ExecuteScriptAsync(js);
-                Pump(() => r.IsCompleted, 5000);
-                return r.IsCompletedSuccessfully && r.Result.StartsWith("\"") ? System.Text.Json.JsonSerializer.Deserialize<string>(r.Result)! : "";
-            }
+            string Js(string js) => PageJs(src.View!, js);
             Js("document.getElementById('fwdbtn').click()");   // ⑬
             Pump(() => Js("document.getElementById('fwd').textContent").Contains("🖥 다른PC"), 20000);   // that PC's first session, listed after this PC's
             Js("[...document.querySelectorAll('#fwd button.grp')].find(b => b.textContent.includes('🖥')).click()");
