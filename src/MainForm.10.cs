@@ -87,7 +87,7 @@ sealed partial class MainForm {
   async Task ForwardStart(TabInfo src, string? sel, bool selFail = false) {
     var selText = (sel ?? "").Trim();
     var replies = await Task.Run(() => src.Agent == "claude" ? ClaudeReplies(src.SessionId!, 30)
-      : src.Agent == "codex" ? CodexReplies(src.Path, 30) : new List<string>());   // 이 세션(경로) 것만
+      : src.Agent == "codex" ? CodexReplies(CodexFileForTab(src) ?? "", 30) : new List<string>());   // 이 세션(경로) 것만
     var opts = new List<(string, string)>();
     if (selText.Length > 0) opts.Add(("끌어 선택한 글", selText));
     for (int i = 0; i < replies.Count; i++) opts.Add((i == 0 ? "마지막 답" : $"{i + 1}번째 전 답", replies[i]));

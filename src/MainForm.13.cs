@@ -175,6 +175,8 @@ internal sealed partial class MainForm
         return items;
     }
 
+    const int LogTextMax = 20000;   // 로그 한 글의 글자 수 상한
+
     /// 로그에 남겨도 될 줄 — system-reminder 블록은 떼어내고, 주입된 커맨드 메시지(<command-name> 등)·빈 줄은 버린다
     static void AddLogText(System.Collections.Generic.List<object> items, string role, string? s)
     {
@@ -184,7 +186,7 @@ internal sealed partial class MainForm
         s = System.Text.RegularExpressions.Regex.Replace(s, @"<system-reminder>[\s\S]*?</system-reminder>", "").Trim();
         // Checked after stripping, so a message that held only reminders is dropped.
         if (s.Length == 0 || s.StartsWith("<command-") || s.StartsWith("<local-command-") || s.StartsWith("<task-notification")) return;
-        items.Add(new { role, text = s.Length > PressEnterGapMs ? s[..PressEnterGapMs] + " …" : s });
+        items.Add(new { role, text = s.Length > LogTextMax ? s[..LogTextMax] + " …" : s });
     }
 
     /// tool_use 한 줄짜리 표식 — 도구 이름 + 관측용 핵심 인자 하나(짧게 잘라서)

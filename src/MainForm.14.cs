@@ -212,13 +212,13 @@ sealed partial class MainForm
             }
             finally { lb.EndUpdate(); }
         }
-        // Enter and double-click can both fire. This flag lets only the first one run a command.
+        // Enter and double-click can both fire. This flag lets only the first one that finds a command run it.
         bool handled = false;
         void Run()
         {
             Action act;
             if (lb.SelectedItem is not ValueTuple<string, Action>(_, var _act)) return;
-            act = _act;
+            act = _act; handled = true;
             // The palette closes first, and the command is posted to run after that. If posting
             // fails, the command runs directly.
             f.Close();
@@ -233,10 +233,10 @@ sealed partial class MainForm
                 // is clamped to the list's bounds.
                 case Keys.Down: if (lb.Items.Count > 0) lb.SelectedIndex = Math.Min(lb.Items.Count - 1, lb.SelectedIndex + 1); e.SuppressKeyPress = true; break;
                 case Keys.Up: if (lb.Items.Count > 0) lb.SelectedIndex = Math.Max(0, lb.SelectedIndex - 1); e.SuppressKeyPress = true; break;
-                case Keys.Enter: if (!handled) { handled = true; Run(); } e.SuppressKeyPress = true; break;
+                case Keys.Enter: if (!handled) Run(); e.SuppressKeyPress = true; break;
             }
         };
-        lb.DoubleClick += (_, __) => { if (!handled) { handled = true; Run(); } };
+        lb.DoubleClick += (_, __) => { if (!handled) Run(); };
         Show();
         f.Show(this);
         box.Focus();

@@ -258,6 +258,7 @@ namespace memo_terminal
             // In compact mode the label is only "🎨", so no match is found and the menu opens at
             // the cursor.
             var btn = _topBtns.FirstOrDefault(b => b.Text.Contains("디자인"));
+            m.Closed += (_, __) => BeginInvoke(new Action(() => m.Dispose()));
             if (btn != null) m.Show(btn, new System.Drawing.Point(0, btn.Height));
             else m.Show(this, PointToClient(Cursor.Position));
         }

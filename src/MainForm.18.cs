@@ -270,6 +270,7 @@ internal sealed partial class MainForm : Form
                     _ = fc.ExecuteScriptAsync($"{{const e=Date.now()+{(int.TryParse(a["ms"], out var ms) ? ms : 60000)};while(Date.now()<e){{}}}}1");
                     return "{\"ok\":true}";
                 }
+                return "{\"ok\":false}";
             }
             if (a["op"] == "probe") // 한 탭의 응답을 잰다
             {
@@ -298,7 +299,7 @@ internal sealed partial class MainForm : Form
             // {ENTER} becomes CR, {DOWN} the cursor-down escape, and {ESC} a bare escape.
             if (a["op"] == "keys") { t.Pty?.Write(System.Text.Encoding.UTF8.GetBytes((a["k"] ?? "").Replace("{ENTER}", "\r").Replace("{DOWN}", "\x1b[B").Replace("{ESC}", "\x1b"))); return "{\"ok\":true}"; }
             if (a["op"] == "paste") { PasteToTab(t); return "{\"ok\":true}"; }
-            if (a["op"] == "js") { if (t.View?.CoreWebView2 is { } wv) return await wv.ExecuteScriptAsync(a["s"] ?? "null"); }
+            if (a["op"] == "js") { if (t.View?.CoreWebView2 is { } wv) return await wv.ExecuteScriptAsync(a["s"] ?? "null"); return "{\"ok\":false}"; }
             if (a["op"] == "cxbox") // 코덱스 입력칸 상태
             {
                 var cx = await ReadCodexBox(t);
@@ -306,10 +307,10 @@ internal sealed partial class MainForm : Form
                                   mail = cx != null && (a["text"] ?? "").Length > 0 && BoxIsMail(cx, a["text"] ?? "") });
             }
             if (a["op"] == "mail") { MailEnqueue(t, a["text"] ?? "시험 편지"); return Json(new { ok = true }); }
-            if (a["op"] == "dump") { if (t.View?.CoreWebView2 is { } wv) return JsonSerializer.Deserialize<string>(await wv.ExecuteScriptAsync(@"(function(){const b=term.buffer.active,o=[];for(let i=Math.max(0,b.baseY-80);i<b.length;i++){const l=b.getLine(i);if(i===b.baseY)o.push('=====SCREEN=====');o.push(i+(l&&l.isWrapped?'w':' ')+'|'+(l?l.translateToString(true):''));}return o.join(String.fromCharCode(10));})()")) ?? ""; }
+            if (a["op"] == "dump") { if (t.View?.CoreWebView2 is { } wv) return JsonSerializer.Deserialize<string>(await wv.ExecuteScriptAsync(@"(function(){const b=term.buffer.active,o=[];for(let i=Math.max(0,b.baseY-80);i<b.length;i++){const l=b.getLine(i);if(i===b.baseY)o.push('=====SCREEN=====');o.push(i+(l&&l.isWrapped?'w':' ')+'|'+(l?l.translateToString(true):''));}return o.join(String.fromCharCode(10));})()")) ?? ""; return "{\"ok\":false}"; }
             // missing counts how many of 1 to 300 never appear after "줄" in the buffer; dup counts
             // numbers seen more than once.
-            if (a["op"] == "buf") { if (t.View?.CoreWebView2 is { } wv) return JsonSerializer.Deserialize<string>(await wv.ExecuteScriptAsync(@"(function(){if(typeof term==='undefined'||!term)return '{}';const b=term.buffer.active,o=[];let n=0,first='',last='';for(let i=0;i<b.length;i++){const l=b.getLine(i);const s=l?l.translateToString(true):'';if(s.trim()){n++;if(!first)first=s;last=s;}}const c={};for(let i=0;i<b.length;i++){const l=b.getLine(i);const m=(l?l.translateToString(true):'').match(/줄 ([0-9]+)/);if(m)c[m[1]]=(c[m[1]]||0)+1;}const ks=Object.keys(c);return JSON.stringify({len:b.length,nonEmpty:n,cols:term.cols,rows:term.rows,first:first.slice(0,40),distinct:ks.length,dup:ks.filter(k=>c[k]>1).length,missing:Array.from({length:300},(_,i)=>i+1).filter(i=>!c[i]).length});})()")) ?? "{}"; }
+            if (a["op"] == "buf") { if (t.View?.CoreWebView2 is { } wv) return JsonSerializer.Deserialize<string>(await wv.ExecuteScriptAsync(@"(function(){if(typeof term==='undefined'||!term)return '{}';const b=term.buffer.active,o=[];let n=0,first='',last='';for(let i=0;i<b.length;i++){const l=b.getLine(i);const s=l?l.translateToString(true):'';if(s.trim()){n++;if(!first)first=s;last=s;}}const c={};for(let i=0;i<b.length;i++){const l=b.getLine(i);const m=(l?l.translateToString(true):'').match(/줄 ([0-9]+)/);if(m)c[m[1]]=(c[m[1]]||0)+1;}const ks=Object.keys(c);return JSON.stringify({len:b.length,nonEmpty:n,cols:term.cols,rows:term.rows,first:first.slice(0,40),distinct:ks.length,dup:ks.filter(k=>c[k]>1).length,missing:Array.from({length:300},(_,i)=>i+1).filter(i=>!c[i]).length});})()")) ?? "{}"; return "{\"ok\":false}"; }
             if (a["op"] == "pin") TogglePin(t.Id);
             else if (a["op"] == "merge") MergeTab(t);
             else { int x = int.TryParse(a["x"], out var X) ? X : Bounds.Right + 20, y = int.TryParse(a["y"], out var Y) ? Y : Bounds.Top; DetachTabAnimated(t, new System.Drawing.Point(x, y)); }

@@ -356,10 +356,13 @@ internal sealed partial class MainForm : Form
         {
             FlashStatus("이름에 쓸 수 없는 글자가 있어요"); return;
         }
-        // The compare is ordinal, so a rename that only changes case still goes through.
+        // The compare is ordinal, so a rename that only changes case still goes through, by way of a
+        // temporary name, since on a case-insensitive drive the new name is taken by the item itself.
         if (newName == Path.GetFileName(path)) return;
         try
         {
+            if (string.Equals(newName, Path.GetFileName(path), StringComparison.OrdinalIgnoreCase))
+            { var tmp = path + "." + Guid.NewGuid().ToString("N")[..8]; if (isDir) Directory.Move(path, tmp); else File.Move(path, tmp); path = tmp; }
             if (isDir) Microsoft.VisualBasic.FileIO.FileSystem.RenameDirectory(path, newName);
             else Microsoft.VisualBasic.FileIO.FileSystem.RenameFile(path, newName);
             FlashStatus("이름을 바꿨어요");
@@ -369,7 +372,7 @@ internal sealed partial class MainForm : Form
     }
     private void PvDelete(List<string> paths)
     {
-        int done = 0;
+        int done = 0; string one = "";
         foreach (var p in paths)
         {
             try
@@ -384,12 +387,12 @@ internal sealed partial class MainForm : Form
                         p, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs,
                         Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
                 else continue; // 이미 비워짐
-                done++;
+                done++; one = p;
             }
             catch (OperationCanceledException) { /* 대화상자에서 취소 — 조용히 건너뜀 */ }
             catch (Exception ex) { FlashStatus("못 지웠어요: " + ex.Message); }
         }
-        if (done > 0) FlashStatus(done == 1 ? "휴지통으로 보냈어요: " + Path.GetFileName(paths[0]) : $"{done}개를 휴지통으로 보냈어요");
+        if (done > 0) FlashStatus(done == 1 ? "휴지통으로 보냈어요: " + Path.GetFileName(one) : $"{done}개를 휴지통으로 보냈어요");
         PvRefreshList();
     }
     private void PvNewFolder()

@@ -36,7 +36,7 @@ sealed partial class MainForm : Form
             return new RemoteResponse(400, RemoteInputServer.Err("답장 글이 비어 있어요"), "application/json; charset=utf-8", null);
         // The signature is checked only after the shape checks pass, and every refusal is logged
         // with the peer.
-        var why = WebPush.Check(id, n, ts, act, text, sig, req.Peer);
+        var why = WebPush.Check(id, n, ts, act, text, sig, req.Peer, images);
         if (why != null)
         {
             RvLog($"결정 답 거절 #{id}: {req.Peer} — {why}");

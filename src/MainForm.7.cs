@@ -74,7 +74,7 @@ internal sealed partial class MainForm
                     null, CancellationToken.None, !dry, info.Sha256);
                 // A dry run clears the flag so the update can be tried again.
                 if (dry) { RvLog($"시험(MEMO_TERMINAL_UPDATE_DRYRUN): v{nv} 설치 파일을 받았고 실행은 건너뜀"); _remoteUpdating = false; return; }
-                if (ok) BeginInvoke(new Action(() => Application.Exit()));
+                if (ok) BeginInvoke(new Action(() => Application.Exit())); else { _remoteUpdating = false; _updating = false; }
             }
             catch (Exception e)
             {
@@ -213,9 +213,10 @@ internal sealed partial class MainForm
             if (got < n) Array.Resize(ref data, got);
         }
         // Pos only advances past the last newline, so a half-written last line is read again on
-        // the next tick. If a chunk has no newline at all, null comes back and Pos stays put.
+        // the next tick. If a chunk has no newline at all, null comes back and Pos stays put,
+        // unless the chunk is full: a line longer than that is skipped to the next line's start.
         var cut = Array.LastIndexOf(data, (byte)'\n'); // 다 온 줄만 읽어요
-        if (cut < 0) return null; // 온전한 줄이 아직 안 왔어요 — 다음 번에
+        if (cut < 0) { if (data.Length == CxPvMaxFirst) st.Pos = CodexPvLineStart(file, st.Pos + data.Length); return null; } // 온전한 줄이 아직 안 왔어요 — 다음 번에
         st.Pos += cut + 1;
         var res = new CxPvResult();
         if (st.Cwd.Length == 0) st.Cwd = tabCwd; // turn_context 가 아직 없으면 탭의 작업 폴더

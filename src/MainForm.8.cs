@@ -477,7 +477,7 @@ internal sealed partial class MainForm
     // 사장님께 알림(ntfy). 보낸 것도 편지 기록에 남긴다
     private async Task<string> PvNotify(string sid, string text, bool high)
     {
-        TabInfo me = _tabs.FirstOrDefault(x => x.SessionId.Equals(sid ?? "", StringComparison.OrdinalIgnoreCase));
+        TabInfo me = _tabs.FirstOrDefault(x => !string.IsNullOrEmpty(sid) && string.Equals(x.SessionId, sid, StringComparison.OrdinalIgnoreCase));
         var cfg = await NotifySettings.Get();
         if (cfg == null)
             return Json(new { ok = false, error = "알림 주소(ntfy)가 이 PC 에도, 켜져 있는 내 다른 PC 에도 없어요. 한 PC 의 remote-input.json 에 notifyUrl 을 채우면 나머지 PC 는 그걸 받아 써요(그 PC 가 1.15.63 이상이고 켜져 있어야 해요)." });

@@ -281,7 +281,7 @@ sealed partial class MainForm : Form
                 // The width - 1 and height - 1 keep the 1-pixel border inside the bitmap.
                 g.DrawRectangle(pen, 0, 0, bmp.Width - 1, bmp.Height - 1);
                 if (Icon != null)
-                    try { g.DrawIcon(new Icon(Icon, (int)(16 * dpi), (int)(16 * dpi)), new Rectangle((int)(10 * dpi), (cap - (int)(16 * dpi)) / 2, (int)(16 * dpi), (int)(16 * dpi))); } catch { }
+                    try { using var ic = new Icon(Icon, (int)(16 * dpi), (int)(16 * dpi)); g.DrawIcon(ic, new Rectangle((int)(10 * dpi), (cap - (int)(16 * dpi)) / 2, (int)(16 * dpi), (int)(16 * dpi))); } catch { }
                 using var font = new Font("Malgun Gothic", 9.5f);
                 // 160 logical pixels are left free on the right for the three 46-pixel caption
                 // buttons.

@@ -356,7 +356,7 @@ sealed partial class MainForm : Form
     }
 
     // 일꾼의 탭 항목(팀 탭) — 세션 Id 일치 아니면 전신 Id 까지(돌면서 Id 가 그 Id 로 바뀐 탭 대비)
-    TabInfo? TeamTab(string? sid) => _tabs.FirstOrDefault(x => sid.Length > 0 && (x.SessionId == sid || x.PrevSessionIds.Contains(sid!)));
+    TabInfo? TeamTab(string? sid) => _tabs.FirstOrDefault(x => !string.IsNullOrEmpty(sid) && (x.SessionId == sid || x.PrevSessionIds.Contains(sid!)));
 
     /// <summary>
     /// Only these two stages count as a running job. Any other stage lets the team be re-bound.

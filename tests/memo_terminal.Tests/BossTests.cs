@@ -28,7 +28,7 @@ public class BossTests
 
     internal static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
 
-    static string CmdRoot => Path.Combine(Program.LocalDir, "대장실");
+    internal static string CmdRoot => Path.Combine(Program.LocalDir, "대장실");
 
     [Fact]
     public void CommanderAndOfficerTabsStartInTheirFoldersWithTheirGuide()
@@ -45,6 +45,17 @@ public class BossTests
             Pump(() => Said(t).Contains("tool_result"), 15000);   // the stand-in answers pwd from the folder it runs in
             Assert.Contains($"\"cwd\":\"{t.WorkDir}\"", Said(t));
         }
+        Call(f, "ToggleOfficerSide");   // the officer drawer: 터미널 ↕ makes the terminal smaller, then bigger again
+        var body = Field<SplitContainer>(f, "_offBody");
+        Pump(() => body.Height > 200, 5000);
+        Control? Btn(Control c) => c.Text == "터미널 ↕" ? c : c.Controls.Cast<Control>().Select(Btn).FirstOrDefault(x => x != null);
+        var toggle = Btn(Field<Panel>(f, "_offPanel"))!;
+        int open = body.SplitterDistance;
+        Call(toggle, "OnClick", EventArgs.Empty);
+        int small = body.SplitterDistance;
+        Assert.True(small > open);
+        Call(toggle, "OnClick", EventArgs.Empty);
+        Assert.True(body.SplitterDistance < small);
         End(f);
     }
 
@@ -72,6 +83,12 @@ public class BossTests
     {
         var f = Start();
         var w = Open(f, "짝", "claude");
+        var other = Open(f, "둘째", "claude");
+        string review = "";
+        MenuTests.WhenUp(d => d.Text == "팀 정하기", d => { review = d.Controls.OfType<ComboBox>().Last().Text; d.DialogResult = DialogResult.Cancel; });
+        Call(f, "TeamPickFlow", w);   // 팀 정하기… with two Claude tabs and no Codex tab: the other Claude tab is proposed for review
+        Assert.EndsWith("둘째", review);
+        Assert.Null(Call(f, "TeamTab", (string?)null));   // a team seat with no session id has no tab
         var r = Open(f, "짝", "codex");
         Pump(() => ((List<TeamDef>)Call(f, "Teams")!).Any(d => d.WorkSid == w.SessionId), 20000);   // 같은 이름의 클로드·코덱스는 저절로 팀으로
         var team = ((List<TeamDef>)Call(f, "Teams")!).Single(d => d.WorkSid == w.SessionId);

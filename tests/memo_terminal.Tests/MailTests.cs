@@ -66,6 +66,14 @@ public class MailTests
         Pump(() => Said(back!).Contains("내일 사과를 세어 줘"), 40000);   // read back from mail_later.json, sent when the hour allows
         Assert.Contains("[대장실 편지 #", Said(back!));
         End(g);
+
+        var pending = Path.Combine(CmdRoot, "mail_pending.json");   // a file that cannot be read back is not written over
+        File.WriteAllText(pending, "[{\"sid\":\"x\",\"text\":\"잃으면 안 되는 편지\"");
+        var h = NewForm(restart: true);
+        h.Show();
+        Pump(() => Field<bool>(h, "_mailLoaded"), 15000);
+        Assert.Contains("잃으면 안 되는 편지", string.Concat(Directory.GetFiles(CmdRoot, "mail_pending.json*").Select(File.ReadAllText)));
+        End(h);
     }
 
     [Fact]
@@ -86,6 +94,12 @@ public class MailTests
         Js("[...document.querySelectorAll('#fwd button.grp')].find(b => b.textContent.includes('받을탭')).click()");
         Pump(() => Said(to).Contains("[다른 세션에서 전달 · 보낼탭"), 30000);
         Assert.Contains("사과는 셋", Said(to));
+        var cx = Open(f, "코덱스탭", "codex");   // ⑬ on a Codex tab offers the replies of its rollout file
+        cx.Pty.Write("'배는 둘' 한 줄로\r");
+        Pump(() => (string)Call(f, "CodexReplyForTab", cx)! == "배는 둘", 20000);
+        PageJs(cx.View!, "document.getElementById('fwdbtn').click()");
+        Pump(() => PageJs(cx.View!, "document.getElementById('fwd').textContent").Contains("배는 둘"), 15000);
+        Assert.Contains("배는 둘", PageJs(cx.View!, "document.getElementById('fwd').textContent"));
         End(f);
     }
 }

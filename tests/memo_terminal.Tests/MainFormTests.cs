@@ -231,4 +231,20 @@ public class MainFormTests
         Assert.Equal(2, t.PvHist.Count);   // history for Back/Forward
         End(f);
     }
+
+    [Fact]
+    public void CodexProjectTrackingReadsOnPastARecordLongerThanOneRead()
+    {
+        var dir = TestEnv.TempDir();
+        var file = Path.Combine(dir, "rollout.jsonl");
+        File.WriteAllText(file, "{\"type\":\"turn_context\",\"payload\":{\"cwd\":\"" + dir + "\"}}\n");
+        var st = Activator.CreateInstance(typeof(MainForm).GetNestedType("CxPvState", BindingFlags.NonPublic)!, true)!;
+        object? Read() => typeof(MainForm).GetMethod("CodexPvRead", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { file, true, dir, st });
+        Read();
+        File.AppendAllText(file, "{\"type\":\"response_item\",\"payload\":{\"output\":\"" + new string('x', 4_000_100) + "\"}}\n"
+            + "{\"type\":\"response_item\",\"payload\":{\"type\":\"function_call\",\"name\":\"shell\",\"arguments\":\"{}\"}}\n");
+        Read();   // a large tool output: more than one read holds
+        Assert.NotNull(Read());   // the tool call after it is read
+        Assert.Equal(new FileInfo(file).Length, (long)st.GetType().GetField("Pos")!.GetValue(st)!);
+    }
 }

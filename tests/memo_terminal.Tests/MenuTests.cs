@@ -129,10 +129,13 @@ public class MenuTests
         bool was = notify.Checked;
         Click(f, "명령 팔레트");
         var pal = Application.OpenForms.Cast<Form>().First(x => x.Text == "명령 팔레트");
+        void Enter() => typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(pal.Controls.OfType<TextBox>().First(), new object[] { new KeyEventArgs(Keys.Enter) });
+        pal.Controls.OfType<TextBox>().First().Text = "없는명령없는명령";
+        Enter();   // nothing matches: nothing runs, and the palette still takes the next Enter
         pal.Controls.OfType<TextBox>().First().Text = "세션 완료 알림";
         var lb = pal.Controls.OfType<ListBox>().First();
         Assert.Equal("보기 › 세션 완료 알림", lb.GetItemText(lb.Items[0]));
-        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(pal.Controls.OfType<TextBox>().First(), new object[] { new KeyEventArgs(Keys.Enter) });
+        Enter();
         Pump(() => notify.Checked != was, 3000);
         Assert.Equal(!was, Ui().GetProperty("NotifyDone").GetBoolean());
         End(f);

@@ -130,17 +130,18 @@ public class PhoneTests
         string id = msg.GetProperty("id").GetString()!, n = msg.GetProperty("n").GetString()!;
         Assert.StartsWith("👑 결정 필요 1건", msg.GetProperty("title").GetString());
 
-        // the answer, signed by the device key over "id\nnonce\nts\nact\ntext" (IEEE P1363)
-        int Decide(Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair key)
+        // the answer, signed by the device key over "id\nnonce\nts\nact\ntext" and each photo (IEEE P1363)
+        int Decide(Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair key, string[]? sent = null)
         {
             long ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var s = new ECDsaSigner();
             s.Init(true, key.Private);
             var rs = s.GenerateSignature(System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes($"{id}\n{n}\n{ts}\n허락\n")));
             var sig = WebPush.B64u([.. Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, rs[0]), .. Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, rs[1])]);
-            return Ask(port, "/boss/decide", new { d = id, n, ts, act = "허락", text = "", sig }).code;
+            return Ask(port, "/boss/decide", new { d = id, n, ts, act = "허락", text = "", sig, images = sent ?? [] }).code;
         }
         Assert.Equal(403, Decide(gen.GenerateKeyPair()));   // another key
+        Assert.Equal(403, Decide(dev, ["data:image/png;base64,iVBORw0KGgo="]));   // a photo the phone did not sign
         Assert.Equal(200, Decide(dev));
         Pump(() => Screen(f, cmd).Contains("결정 #" + id + ": 허락"), 20000);
         Assert.Contains("결정 #" + id + ": 허락", Screen(f, cmd));   // BossOrder put it into the commander tab
