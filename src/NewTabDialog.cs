@@ -79,11 +79,6 @@ sealed class NewTabDialog : Form
         var aL = new Label { Text = "에이전트:", Left = 16, Top = Px(18), Width = Px(136) };
         var agent = new ComboBox { Left = Px(136), Top = Px(14), Width = Px(260), DropDownStyle = ComboBoxStyle.DropDownList, Font = new("맑은 고딕", 9.5f) };
         foreach (var a in Agents) agent.Items.Add(a.Ko);
-        // [기본 에이전트] 우선 · 없으면 목록 첫 항목
-        var order = Program.DefaultAgent;
-        // FindIndex returns -1 when the default agent is not listed, and Max turns that into the
-        // first entry.
-        agent.SelectedIndex = Math.Max(0, Array.FindIndex(Agents, a => a.Id == order));
 
         var nL = new Label { Text = "이름:", Left = 20, Top = Px(58), Width = Px(120) };
         var name = new TextBox { Text = defaultName, Left = Px(136), Top = Px(52), Width = Px(260), BorderStyle = BorderStyle.FixedSingle, Multiline = true, MinimumSize = new(0, Px(58)), Font = new("맑은 고딕", 9.5f) };
@@ -165,6 +160,11 @@ sealed class NewTabDialog : Form
             // 직접 입력으로 바꾸면 채워 둔 주소(web/preview)는 치운다 — 명령어 칸에 주소가 남지 않게
             else if (sel == "custom" && cmd.Text is ("http://localhost:3000" or "https://www.google.com")) cmd.Text = "";
         };
+        // [기본 에이전트] 우선 · 없으면 목록 첫 항목
+        var order = Program.DefaultAgent;
+        // FindIndex returns -1 when the default agent is not listed, and Max turns that into the
+        // first entry.
+        agent.SelectedIndex = Math.Max(0, Array.FindIndex(Agents, a => a.Id == order));
         // Free users get defaultMode and Claude. This runs after the handler is attached, so an
         // agent change here goes through it.
         if (!pro) { combo.SelectedIndex = Array.FindIndex(Modes, m => m.Id == defaultMode); combo.Enabled = false; agent.SelectedIndex = Array.FindIndex(Agents, a => a.Id == "claude"); }

@@ -104,6 +104,16 @@ public class TabsTests
     }
 
     [Fact]
+    public void TheNewTabDialogOpensWithTheDefaultAgentsChoices()
+    {
+        using var d = new NewTabDialog("나", "default");
+        var boxes = d.Controls.OfType<TextBox>().ToList();   // name, folder, command
+        Assert.True(d.Controls.OfType<CheckBox>().Single().Enabled);   // Claude takes the phone link
+        Assert.False(boxes[2].Enabled);                                 // the command is for custom, preview and web
+        Assert.Equal(License.IsPro, boxes[1].Enabled);                  // free: the folder follows the name
+    }
+
+    [Fact]
     public void TheGhostGrabsTheScreenAndAnimatesToItsTarget()
     {
         using (var shot = TabGhost.Shot(new Rectangle(0, 0, 64, 48))) Assert.Equal(new Size(64, 48), shot.Size);
