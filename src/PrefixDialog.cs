@@ -14,7 +14,7 @@ sealed class PrefixDialog : Form
 
     public PrefixDialog(string curName, string sel, (string id, string kr)[] opts)
     {
-        Text = "세션 앞머리"; ClientSize = new(480, 176);
+        Text = "세션 앞머리"; ClientSize = new(520, 176);
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false; StartPosition = FormStartPosition.CenterParent;
         Font = new("맑은 고딕", 9.5f);
         var s = DeviceDpi / 96f;
@@ -30,7 +30,7 @@ sealed class PrefixDialog : Form
         // Tile height is the width divided by 3.2, truncated, then scaled: 90 / 3.2 = 28.125 gives
         // 28, which becomes 42 at 144 DPI.
         int btnH = Px((int)(btnW / 3.2));
-        var rowLeft = (ClientSize.Width - cols * btnW - (cols - 1) * gap) / 2;
+        var rowLeft = Px((ClientSize.Width - cols * btnW - (cols - 1) * gap) / 2);
         // This holds the current choice and is shared by every tile's Paint and Click handler.
         string sel2 = sel;
         var btns = new List<Button>();
@@ -70,8 +70,8 @@ sealed class PrefixDialog : Form
         Controls.AddRange(new Control[] { nL, name, ok, cancel });
         Controls.AddRange(btns.Cast<Control>().ToArray());
         // 버튼 높이만큼 폼 높이 키우기 — 버튼 상단(92) + 2줄 + 확인/취소 행
-        ClientSize = new(ClientSize.Width, Px(92) + 2 * (btnH + Px(gap)) + Px(50));
-        ok.Left = Px(ClientSize.Width / 2) - Px(76) - Px(6); cancel.Left = Px(ClientSize.Width / 2) + Px(6); ok.Top = cancel.Top = ClientSize.Height - Px(50);
+        ClientSize = new(Px(ClientSize.Width), Px(92) + 2 * (btnH + Px(gap)) + Px(50));
+        ok.Left = ClientSize.Width / 2 - Px(76) - Px(6); cancel.Left = ClientSize.Width / 2 + Px(6); ok.Top = cancel.Top = ClientSize.Height - Px(50);
         AcceptButton = ok; CancelButton = cancel;
     }
 }

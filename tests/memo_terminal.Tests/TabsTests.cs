@@ -114,6 +114,15 @@ public class TabsTests
     }
 
     [Fact]
+    public void ThePrefixDialogShowsEveryTileInsideTheWindow()
+    {
+        using var d = new PrefixDialog("PC_가", "", TabStrip.PcIconChoices);
+        var tiles = d.Controls.OfType<Button>().Where(b => b.Tag is string).ToList();
+        Assert.Equal(TabStrip.PcIconChoices.Length, tiles.Count);
+        Assert.All(d.Controls.OfType<Button>(), b => Assert.InRange(b.Left, 0, d.ClientSize.Width - b.Width));
+    }
+
+    [Fact]
     public void TheGhostGrabsTheScreenAndAnimatesToItsTarget()
     {
         using (var shot = TabGhost.Shot(new Rectangle(0, 0, 64, 48))) Assert.Equal(new Size(64, 48), shot.Size);
