@@ -52,10 +52,10 @@ sealed class PrefixDialog : Form
                 var glyph = Color.FromArgb(0x4a, 0x45, 0x3e);   // 탭 리본 글머리기호와 같은 색
                 // An empty id draws "A", "none" draws "PC_", and any other id draws its icon
                 // through TabStrip.DrawPcIcon.
-                if (id == "") TextRenderer.DrawText(g, "A", new Font("맑은 고딕", 11, FontStyle.Bold), new Rectangle(0, (int)(cy - 11 * s), ((Button)o).Width, (int)(22 * s)), glyph, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);   // 앞머리 없음 = 예전처럼 A
-                else if (id == "none") TextRenderer.DrawText(g, "PC_", new Font("맑은 고딕", 9f), new Rectangle(0, (int)(cy - 11 * s), ((Button)o).Width, (int)(22 * s)), glyph, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                if (id == "") using (var f = new Font("맑은 고딕", 11, FontStyle.Bold)) TextRenderer.DrawText(g, "A", f, new Rectangle(0, (int)(cy - 11 * s), ((Button)o).Width, (int)(22 * s)), glyph, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);   // 앞머리 없음 = 예전처럼 A
+                else if (id == "none") using (var f = new Font("맑은 고딕", 9f)) TextRenderer.DrawText(g, "PC_", f, new Rectangle(0, (int)(cy - 11 * s), ((Button)o).Width, (int)(22 * s)), glyph, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 else TabStrip.DrawPcIcon(g, id, ((Button)o).Width / 2f - 6.5f * s * 1.3f, cy, s * 1.3f, glyph);
-                TextRenderer.DrawText(g, kr, new Font("맑은 고딕", 8f), new Rectangle(0, (int)(((Button)o).Height * 0.64f), ((Button)o).Width, (int)(((Button)o).Height * 0.32f)), Color.FromArgb(85, 91, 99), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                using (var f = new Font("맑은 고딕", 8f)) TextRenderer.DrawText(g, kr, f, new Rectangle(0, (int)(((Button)o).Height * 0.64f), ((Button)o).Width, (int)(((Button)o).Height * 0.32f)), Color.FromArgb(85, 91, 99), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             };
             // Repaint every tile so the previous choice loses its highlight.
             b.Click += (_, __) => { sel2 = id; foreach (var x in btns) x.Invalidate(); };
