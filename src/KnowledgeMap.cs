@@ -576,8 +576,9 @@ internal static class KnowledgeMap
                 var name = e.GetProperty("name").GetString() ?? "";
                 if (id.Length == 0 || name.Length == 0) continue;
                 // The id is "a", then month, day, hour and minute as eight digits, then a running
-                // count.
+                // count, the first one that no topic has yet.
                 var newId = "a" + DateTime.Now.ToString("MMddHHmm") + rename.Count;
+                for (var k = rename.Count + 1; known.Contains(newId); k++) newId = "a" + DateTime.Now.ToString("MMddHHmm") + k;
                 rename[id] = newId;
                 known.Add(newId);
                 tp.Topics.Add(new KmTopic { Id = newId, Name = name, Desc = e.TryGetProperty("desc", out var dd) ? dd.GetString() ?? "" : "" });
