@@ -1052,7 +1052,7 @@ internal static class KnowledgeMap
         }
     }
     static string IndexFile => Path.Combine(Dir, "body-index.gz");
-    const int IndexFileVer = 1;
+    const int IndexFileVer = 2;
     /// <summary>
     /// Format: version, IndexChars, count, then id, stamp and body per entry as length-prefixed
     /// UTF-8 strings. A version or size mismatch, or any read error, returns an empty index, which
@@ -1135,7 +1135,7 @@ internal static class KnowledgeMap
         if (path.Length == 0) return "";
         if (n.Type == "memory") return StripFrontmatter(ReadHead(path, 60000));
         if (n.Type == "file") return DocText(path);
-        return ReadHead(path, MaxSearchDocs);
+        return ReadHead(path, IndexChars);
     }
 
     /// Lower case, runs of whitespace as one space.
