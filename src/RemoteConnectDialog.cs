@@ -12,6 +12,7 @@ internal sealed class RemoteConnectDialog : Form
     private readonly Label _msg;
     private readonly ListView _list;
     private readonly Button _ok, _again;
+    private int _scans;   // 마지막으로 시작한 찾기 — 앞선 찾기는 결과를 버린다
     /// <summary>체크해서 고른 항목 — (형제 호스트, 세션 정보).</summary>
     public List<(string host, RvSessionInfo info)> Picked { get; } = new();
 
@@ -134,6 +135,7 @@ internal sealed class RemoteConnectDialog : Form
     /// 응답이 없는 PC 는 회색 안내 행으로 남긴다.</summary>
     private async Task Scan()
     {
+        var mine = ++_scans;
         _again.Enabled = false;
         _ok.Enabled = false;
         _list.Items.Clear(); _msg.Text = "내 Tailscale PC 들을 찾는 중…";
@@ -141,7 +143,8 @@ internal sealed class RemoteConnectDialog : Form
         // 각 PC 는 (호스트, 표시 이름)
         var rows = await Task.WhenAll(peers.Select(async p => (p, list: await Ask(p.Item1, false))));
         // The dialog may have closed during the scan, so its controls must not be touched.
-        if (IsDisposed) return;
+        // A scan started after this one (the setup guide closed meanwhile) fills the list instead.
+        if (IsDisposed || mine != _scans) return;
         Color dim = Color.FromArgb(138, 143, 150);
         int shown = 0;
         // Row order: PCs with sessions first, then PCs with no sessions, then PCs that gave no
