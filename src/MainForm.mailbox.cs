@@ -370,7 +370,7 @@ bash ""{PvShPath}"" find 낱말 [낱말…]
             }
         }
         // What could not be read is kept beside the files, since MailSave below writes only what was restored.
-        catch { foreach (var p in new[] { MailPendingFile, MailLaterFile }) try { if (File.Exists(p)) File.Copy(p, p + ".bad", true); } catch { } }
+        catch { foreach (var p in new[] { MailPendingFile, MailLaterFile }) try { File.Copy(p, p + ".bad", true); } catch { } }
         if (back + unconf + _mailLater.Count > 0)
             RoleLog($"편지 스냅숏: 고리 {back} · 미확인 {unconf} · 한도 {_mailLater.Count}");
         TeamLoadJobs();

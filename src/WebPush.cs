@@ -367,13 +367,13 @@ static class WebPush
 
     // 반환: null이면 승인, 아니면 글(실패 이유). 보낸 IP의 기기 키 서명, 시각(±5분),
     // 확인값을 보고 결정마다 한 번만(24시간 안) 받는다.
-    public static string? Check(string id, string nonce, long ts, string act, string text, string sig, string peer, IEnumerable<string>? images = null)
+    public static string? Check(string id, string nonce, long ts, string act, string text, string sig, string peer, IEnumerable<string> images)
     {
         var now = DateTimeOffset.UtcNow;
         // ts is Unix milliseconds, and the window is 300000 ms either side.
         if (Math.Abs(now.ToUnixTimeMilliseconds() - ts) > 5 * 60 * 1000L) return "시각이 5분 넘게 어긋나요";
         // The phone must sign exactly these five fields, then each photo, joined by '\n'.
-        var msg = $"{id}\n{nonce}\n{ts}\n{act}\n{text}" + string.Concat((images ?? []).Select(x => "\n" + x));
+        var msg = $"{id}\n{nonce}\n{ts}\n{act}\n{text}" + string.Concat(images.Select(x => "\n" + x));
         byte[] sigB;
         try { sigB = UnB64u(sig); } catch { return "서명 형식이 틀려요"; }
         var ok = false;
