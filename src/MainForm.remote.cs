@@ -237,15 +237,15 @@ sealed partial class MainForm : Form
             var sidNow = OnUi(() => t.SessionId);
             if (state == "timeout")
             {
-                var remote2= RemoteInputConfig.Load()??cfg;
-                if (!string.IsNullOrWhiteSpace(remote2.NotifyUrl))
+                var fresh = RemoteInputConfig.Load() ?? cfg;
+                if (!string.IsNullOrWhiteSpace(fresh.NotifyUrl))
                 {
                     _ = Notify(t.Name, "아직 하는 중이야. 끝나면 알림으로 보내줄게.", t.Name, ct);
                     _ = FollowUp(t, sidNow, sentTick, sent, ct);
                 }
                 return new RemoteResponse(200, JsonSerializer.Serialize(new {
                         ok = true, tab = t.Name, state,
-                        note = string.IsNullOrWhiteSpace(remote2.NotifyUrl) ? "아직 하는 중이야. 끝나면 화면에서 확인해줘." : "아직 하는 중이야. 끝나면 알림으로 보내줄게." }),
+                        note = string.IsNullOrWhiteSpace(fresh.NotifyUrl) ? "아직 하는 중이야. 끝나면 화면에서 확인해줘." : "아직 하는 중이야. 끝나면 알림으로 보내줄게." }),
                         "application/json; charset=utf-8");
             }
 
@@ -381,8 +381,8 @@ sealed partial class MainForm
 
     private static string CleanRemoteText(string s)
     {
-        var 스톤 = new StringBuilder(s.Length);
-        for (var n = 0; n < s.Length; n++) 스톤.Append((char)(s[n] < 32 || s[n] == 127 ? ' ' : s[n]));
-        return 스톤.ToString().Trim();
+        var sb = new StringBuilder(s.Length);
+        for (var n = 0; n < s.Length; n++) sb.Append(s[n] < 32 || s[n] == 127 ? ' ' : s[n]);
+        return sb.ToString().Trim();
     }
 }
