@@ -120,13 +120,13 @@ sealed partial class MainForm
             if (m.State == "sent")
             {
                 var recFile = MailRecordFile(t);
-                var gone = recFile != null;
+                var hasRecord = recFile != null;
                 var isSubmitted = recFile != null && RecordHasMail(recFile, m);
-                // `gone` is true when a record file exists. Without one, Codex counts as confirmed
+                // `hasRecord` is true when a record file exists. Without one, Codex counts as confirmed
                 // once `MailSubmitId` holds this id, and other non-Claude agents count output seen
                 // more than 1 s after sending.
-                var confirmed = isSubmitted || (!gone && t.Agent == "codex" && t.MailSubmitId == m.Id) // 코덱스: 입력칸이 비면 제출로 본다(확정은 기록으로)
-                                || (!gone && t.Agent != "claude" && t.Agent != "codex" && t.LastOutputTick > m.SentTick + 1000);
+                var confirmed = isSubmitted || (!hasRecord && t.Agent == "codex" && t.MailSubmitId == m.Id) // 코덱스: 입력칸이 비면 제출로 본다(확정은 기록으로)
+                                || (!hasRecord && t.Agent != "claude" && t.Agent != "codex" && t.LastOutputTick > m.SentTick + 1000);
                 // 제출을 기록에서 확인한 편지만 팀 전달 확인을 기다린다 — 앞 사람을 분실로 굳히지 않음
                 if (confirmed && isSubmitted && !TeamLetterConfirmed(m.Tag!)) continue;
                 if (confirmed)
@@ -164,8 +164,7 @@ sealed partial class MainForm
                 if (_cxTabBusy.Add(t.Id))
                 {
                     m.State = "typing"; MailSave(); // Codex 납품은 화면·입력칸을 확인하며 느리게 진행
-                    var tCx = t;
-                    CodexDeliver(t, m).ContinueWith(_ => BeginInvoke(new Action(() => _cxTabBusy.Remove(tCx.Id))));
+                    CodexDeliver(t, m).ContinueWith(_ => BeginInvoke(new Action(() => _cxTabBusy.Remove(t.Id))));
                 }
                 continue;
             }
@@ -333,7 +332,7 @@ sealed partial class MainForm
         => x.SentTick > 0 && x.SentPty != null && x.SentPty == t.Pty && t.LastKeyTick < x.SentTick;
     bool CxClaimEnter(TabInfo t, MailItem x, ITermPty pty, long tick, long outTick, long readGen)
     {
-        if (x.RecEnters >= 2 || t.Pty != pty || t.LastKeyTick >= tick)
+        if (x.RecEnters >= CxMaxRecEnters || t.Pty != pty || t.LastKeyTick >= tick)
             return false;
         // A changed paste generation means another text was pasted after the box was read, so the
         // read can't vouch for the box.
@@ -372,7 +371,7 @@ sealed partial class MainForm
     }
     async Task<bool> CodexRecoverEnter(TabInfo t, MailItem x, ITermPty pty, long tick, long outTick, long readGen)
     {
-        if (x.RecEnters >= 2)
+        if (x.RecEnters >= CxMaxRecEnters)
         {
             // The marker text in Why makes the alert and log happen once per hold, and it also
             // lets CodexRecoverTick skip this item.
@@ -408,7 +407,7 @@ sealed partial class MainForm
             var t = _tabs.FirstOrDefault(y => y.SessionId == sid);
             if (t == null || t.Agent != "codex" || t.Pty is not ConPtySession || !CxRecoverable(t, x))
                 continue;
-            if (x.RecEnters >= 2 && x.Why.Contains("Enter 두 번"))
+            if (x.RecEnters >= CxMaxRecEnters && x.Why.Contains("Enter 두 번"))
                 continue;
             // Recovery gives up 30 minutes after sending. It also waits while the remote side is
             // busy or output arrived in the last 1.5 s.
@@ -421,9 +420,9 @@ sealed partial class MainForm
             // most one at a time.
             if (!_cxTabBusy.Add(t.Id))
                 continue;
-            var tCx = t; var pty = t.Pty!; var m = x; var tick = m.SentTick;
+            var pty = t.Pty!; var tick = x.SentTick;
             // The busy flag is released on the UI thread even if recovery throws.
-            _ = Task.Run(async () => { try { await CodexRecoverEnter(tCx, m, pty, tick, tCx.LastOutputTick, CxPasteGen(tCx)); } finally { BeginInvoke(new Action(() => _cxTabBusy.Remove(tCx.Id))); } });
+            _ = Task.Run(async () => { try { await CodexRecoverEnter(t, x, pty, tick, t.LastOutputTick, CxPasteGen(t)); } finally { BeginInvoke(new Action(() => _cxTabBusy.Remove(t.Id))); } });
         }
     }
     void MailLaterTick(long now)
