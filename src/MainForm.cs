@@ -156,7 +156,7 @@ sealed partial class MainForm : Form
         ["right"] = "\x1b[C",
         ["left"] = "\x1b[D",
     };
-    readonly Dictionary<string, (long, DateTime, long)> _usageScan = new();
+    readonly Dictionary<string, (long pos, DateTime day, long sum)> _usageScan = new();
     readonly System.Windows.Forms.Timer _usageTimer;
     /// <summary>
     /// Returns only the visible rows, from baseY to baseY + rows, each with trailing blanks trimmed

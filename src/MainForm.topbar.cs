@@ -198,7 +198,7 @@ namespace memo_terminal
             Btn("＋ 새 탭", "새 탭 (Ctrl+T)", NewTabFlow, left);
             Btn("🕘 지난 대화", "지난 대화 검색 (Ctrl+Shift+F)", ConversationSearchFlow, left);
             Btn("✎ 큰 입력", "큰 입력창 (Ctrl+Shift+E)", BigInputFlow, left);
-            Btn("🎤 말하기", "말로 입력 — 윈도우 음성 입력(Win+H)으로 받아 적어 지금 탭에 보내요 (Ctrl+Alt+X 또는 F4) · 다시 누르면 끝내고 Enter", () => { if (VoiceInput.On) VoiceInput.End(_cur, false); BigInputFlow(_cur, true); Action trigger = () => VoiceInput.Begin(_cur); trigger(); }, left);
+            Btn("🎤 말하기", "말로 입력 — 윈도우 음성 입력(Win+H)으로 받아 적어 지금 탭에 보내요 (Ctrl+Alt+X 또는 F4) · 다시 누르면 끝내고 Enter", () => { if (VoiceInput.On) VoiceInput.End(_cur, false); BigInputFlow(_cur, true); VoiceInput.Begin(_cur); }, left);
             Btn("▦ 배치", "여러 세션 한 화면 배치", EnterGridView, left);
             Btn("◧ 미리보기", "미리보기 칸 (Ctrl+Shift+P)", () => PreviewModeFlow(_cur), left);
             _topSearch = new FlatBtn { FlatStyle = FlatStyle.Flat, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Cursor = Cursors.IBeam, TabStop = false, UseMnemonic = false, Text = "  ⌕   명령·탭 찾기        Ctrl+Shift+K", Font = new System.Drawing.Font("Malgun Gothic", 9.5F) };

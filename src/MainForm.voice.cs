@@ -216,9 +216,8 @@ sealed partial class MainForm
         bool handled = false;
         void Run()
         {
-            Action act;
-            if (lb.SelectedItem is not ValueTuple<string, Action>(_, var _act)) return;
-            act = _act; handled = true;
+            if (lb.SelectedItem is not ValueTuple<string, Action>(_, var act)) return;
+            handled = true;
             // The palette closes first, and the command is posted to run after that. If posting
             // fails, the command runs directly.
             f.Close();
@@ -277,7 +276,7 @@ sealed partial class MainForm
         // The cache holds one entry per session file: byte position, day and running sum. An entry
         // from an earlier day is ignored, so a new day starts from byte 0 with a sum of 0.
         lock (_usageScan)
-            st = _usageScan.TryGetValue(fp, out var v) && v.Item2 == today ? v : (0L, today, 0L);
+            st = _usageScan.TryGetValue(fp, out var v) && v.day == today ? v : (0L, today, 0L);
         try
         {
             using var fs = new FileStream(fp, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
