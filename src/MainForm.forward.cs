@@ -105,9 +105,9 @@ sealed partial class MainForm {
     var groups = new List<object>();                                                 // [(type,agent,name,full,busy)]
     foreach (var dst in _tabs.Where(d => d != src && !d.IsBoard && d.Detached == null && !d.IsCui && d.Kind != "folder" && d.WorkMode != "cleanup"))
     {
-      var dst2 = dst; int gi = groups.Count;
+      int gi = groups.Count;
       var aid = oid + "L" + gi;
-      acts[aid] = (note, text) => ForwardLocal(src, dst2, text, note);
+      acts[aid] = (note, text) => ForwardLocal(src, dst, text, note);
       groups.Add(new { type = aid, agent = dst.Agent, name = SwitcherLabel(dst.Name), full = dst.Name, busy = RemoteState(dst) != "idle" });   // 바쁜 곳 표시
     }
     var items = opts.Select((c, i) => new { i, label = c.Item1, summary = FwdSummary(c.Item2), full = c.Item2.Length, overflow = FwdOverflow(c.Item2) }).ToList();
@@ -133,7 +133,7 @@ sealed partial class MainForm {
       }));
       // Runs once every peer has answered or come back empty.
       BeginInvoke(ForwardAutoPick);
-    } catch { BeginInvoke(() => { if (!((src.View as Cui)?.FwdChoosing ?? true)) return; var oidA = oid; PostTo(src, $"{{\"type\":\"fwdgone\",\"oid\":\"{oidA}\"}}"); FlashLong("원격 기기를 못 부른 채 끝났어요 — 다시 ⑬을 눌러 주세요", 4000); }); }
+    } catch { BeginInvoke(() => { if (!((src.View as Cui)?.FwdChoosing ?? true)) return; PostTo(src, $"{{\"type\":\"fwdgone\",\"oid\":\"{oid}\"}}"); FlashLong("원격 기기를 못 부른 채 끝났어요 — 다시 ⑬을 눌러 주세요", 4000); }); }
   }
 
   void ForwardGo(TabInfo src, string id, string note, int pick = 0) {

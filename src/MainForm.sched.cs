@@ -51,8 +51,8 @@ internal sealed partial class MainForm : Form
             return last.HasValue ? last.Value.AddHours(Math.Max(1, j.Hours)) : DateTime.Today;
         // A missing or unparsable time falls back to 09:00.
         if (!TimeSpan.TryParse(j.At, out var t)) t = TimeSpan.FromHours(9);
-        var today9 = DateTime.Today + t;
-        if (last == null) return today9;                     // 처음 — 오늘 그 시각
+        var todayAt = DateTime.Today + t;
+        if (last == null) return todayAt;                    // 처음 — 오늘 그 시각
         // Example with At 09:00. A run at 09:00:05 gives that same day's 09:00, which is not after
         // the run, so the next run is 09:00 the next day. A manual run at 08:00 still leaves 09:00
         // that day due.
@@ -272,15 +272,15 @@ internal sealed partial class MainForm : Form
         {
             // Peers are asked in parallel. A null list skips that peer, and sessions marked off
             // are left out.
-            foreach (var (t, list2) in await Task.WhenAll((await RvIdentity.Peers(true)).Select(async p =>
+            foreach (var (peer, sessions) in await Task.WhenAll((await RvIdentity.Peers(true)).Select(async p =>
             {
-                var s = await RemoteConnectDialog.Ask(p.Item1, false);
+                var s = await RemoteConnectDialog.Ask(p.host, false);
                 return (p, s);
             })))
             {
-                if (list2 == null) continue;
-                foreach (var s in list2.Where(x => x.off != true))
-                    list.Add(new PickedSession(t.Item1, t.Item2, s.sid, s.name));
+                if (sessions == null) continue;
+                foreach (var s in sessions.Where(x => x.off != true))
+                    list.Add(new PickedSession(peer.host, peer.name, s.sid, s.name));
             }
         }
         catch { }

@@ -43,9 +43,9 @@ internal sealed partial class MainForm
         await Task.Delay(1500, ct);   // 출발직전 남은 출력이 가는 탭을 일찍 완료로 보지 않는다
         while (Environment.TickCount64 < until)
         {
-            var s = OnUi(() => (t.HookSeen, t.HookState, t.HookTick, t.LastOutputTick, t.Pty != null));
-            // Item5 is "Pty != null". A tab whose process ended stops the wait at once.
-            if (!s.Item5) return "stopped";
+            var s = OnUi(() => (t.HookSeen, t.HookState, t.HookTick, t.LastOutputTick, HasPty: t.Pty != null));
+            // A tab whose process ended stops the wait at once.
+            if (!s.HasPty) return "stopped";
             // 훅을 보고 '이번 전송 이후' 관측됐을 때만 훅 상태를 믿는다(이전 턴 유물 방지)
             if (s.HookSeen && s.HookTick > sentTick && s.HookState is 2 or 3)
                 return s.HookState == 3 ? "needs-approval" : "idle";
@@ -213,8 +213,8 @@ internal sealed partial class MainForm
 
     // 트레이(벨)용 세션 꼬리 — 마지막 사용자 말 + 답한 일
     static (string Said, string Did) TranscriptTail(string? sessionId)
-    { var (said, did, _) = TranscriptTail3(sessionId); return (said, did); }
-    static (string Said, string Did, DateTime? Ended) TranscriptTail3(string? sessionId)
+    { var (said, did, _) = TranscriptTailEnded(sessionId); return (said, did); }
+    static (string Said, string Did, DateTime? Ended) TranscriptTailEnded(string? sessionId)
     {
         // Clip collapses every whitespace run to one space, then cuts to n characters plus "…".
         static string Clip(string s, int n) { s = string.Join(' ', s.Split((char[])null!, StringSplitOptions.RemoveEmptyEntries)); return s.Length <= n ? s : s[..n] + "…"; }
