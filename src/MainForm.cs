@@ -426,7 +426,9 @@ sealed partial class MainForm : Form
     bool _online;
     System.Windows.Forms.Timer? _netTimer;
     long _flashUntil;
-    const int CtrlHintDelayMs = 800;
+    // A short wait for the window or a terminal to settle: the layout-save debounce, the trust
+    // prompt's Enter and the first look at a Codex input box.
+    const int SettleDelayMs = 800;
     long _ctrlDownSince;
     int _menuDpi;
     static readonly bool _toastLog;

@@ -263,9 +263,9 @@ sealed partial class MainForm
         // paste (same id, pty and gen). A newer paste is never overwritten.
         await OnUiAsync(() => { if (_cxLastPaste.TryGetValue(t.Id, out var v) && v.Id == m.Id && v.Pty == pty && v.Gen == myGen) { _cxLastPaste[t.Id] = (v.Id, v.Pty, v.Gen, m, Environment.TickCount64); } return Task.FromResult(0); });
         var pressed = false;
-        // At most five checks, after CtrlHintDelayMs and then 1, 1.4, 2 and 3 s. An empty box
+        // At most five checks, after SettleDelayMs and then 1, 1.4, 2 and 3 s. An empty box
         // counts as submitted only after one of our Enters.
-        foreach (var w in new[] { CtrlHintDelayMs, 1000, 1400, 2000, 3000 })
+        foreach (var w in new[] { SettleDelayMs, 1000, 1400, 2000, 3000 })
         {
             await Task.Delay(w);
             // Stop if the pty was replaced or a person pressed a key since delivery began.

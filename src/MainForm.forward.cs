@@ -31,9 +31,9 @@ sealed partial class MainForm {
   }
 
   void SaveLayoutSoon() {
-    _detSaveTimer ??= new System.Windows.Forms.Timer { Interval = CtrlHintDelayMs };
+    _detSaveTimer ??= new System.Windows.Forms.Timer { Interval = SettleDelayMs };
     // Removing first keeps exactly one handler. Stop then Start restarts the wait, so rapid calls
-    // save once, CtrlHintDelayMs after the last.
+    // save once, SettleDelayMs after the last.
     _detSaveTimer.Tick -= DetSaveTick; _detSaveTimer.Tick += DetSaveTick;
     _detSaveTimer.Stop(); _detSaveTimer.Start();
   }

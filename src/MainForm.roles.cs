@@ -223,9 +223,9 @@ internal sealed partial class MainForm
         var pty = t.Pty;
         // Marks the prompt as tried before writing anything, so later ticks never press keys here
         // again. The Down arrow moves to the second choice. Enter is sent only if TrustPicked is
-        // true after CtrlHintDelayMs.
+        // true after SettleDelayMs.
         try { pty?.Write("\u001B[B"u8.ToArray()); } catch { return; }
-        Task.Delay(CtrlHintDelayMs).ContinueWith(_ => { try { BeginInvoke(() =>
+        Task.Delay(SettleDelayMs).ContinueWith(_ => { try { BeginInvoke(() =>
         {
             // If the tab got a new pty in the meantime, stop here so Enter does not reach a
             // different process.
