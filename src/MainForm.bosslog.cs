@@ -148,7 +148,7 @@ sealed partial class MainForm
     static (bool found, string reply, string lastReply) TranscriptTurn(string sessionId, string? marker)
     {
         // 글 하나는 잘라 둔다
-        static string Cap(string s) => s.Length <= 20000 ? s : s[..20000] + " …";
+        static string Cap(string s) => s.Length <= LogTextMax ? s : s[..LogTextMax] + " …";
         try
         {
             var path = SessionFile(sessionId);
@@ -376,9 +376,9 @@ sealed partial class MainForm
                 // A null from NewReport ends here, so nothing is logged or sent to peers.
                 if (WebPush.NewReport(key, reply, CommanderName) == null || WebPush.Testing) return;
                 RvLog("사령관 보고 쌓음: " + (first.Length > 40 ? first[..40] + "…" : first));
-                var argR2 = JsonSerializer.Serialize(new { key, text = reply, from = CommanderName });
-                foreach (var p2 in await RvIdentity.Peers())
-                    _ = RemoteConnectDialog.Command(p2.host, "", "", "", false, "report", argR2);
+                var reportArg = JsonSerializer.Serialize(new { key, text = reply, from = CommanderName });
+                foreach (var p in await RvIdentity.Peers())
+                    _ = RemoteConnectDialog.Command(p.host, "", "", "", false, "report", reportArg);
                 return;
             }
             if (!await DecisionArrived(key, reply, CommanderName, origin: true)) return;

@@ -150,9 +150,7 @@ sealed partial class MainForm : Form
         var win = new DetachedWindow(t, Icon);
         Size DetSize()
         {
-            var cs = _cur != t ? _content.ClientSize : Size.Empty;
-            return cs.Width >= 200 ? new Size(Math.Max(640, Width * 2 / 3), Math.Max(420, Height * 2 / 3))
-                                   : new Size(Math.Max(640, Width * 2 / 3), Math.Max(420, Height * 2 / 3));
+            return new Size(Math.Max(640, Width * 2 / 3), Math.Max(420, Height * 2 / 3));
         }
         var size = DetSize();
         // Saved bounds win. Otherwise the window opens so the cursor sits near its title bar.
@@ -287,11 +285,11 @@ sealed partial class MainForm : Form
                 // buttons.
                 TextRenderer.DrawText(g, t.Name + " - 메모", font, new Rectangle((int)(34 * dpi), 0, bmp.Width - (int)(160 * dpi), cap),
                     Color.FromArgb(43, 43, 43), TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
-                using var cap2Font = new Font("Segoe MDL2 Assets", 8f);
+                using var glyphFont = new Font("Segoe MDL2 Assets", 8f);
                 int bw = (int)(46 * dpi);
                 var caps = new[] { "\uE921", "\uE922", "\uE8BB" };
                 for (int k = 0; k < 3; k++)
-                    TextRenderer.DrawText(g, caps[k], cap2Font, new Rectangle(bmp.Width - bw * (3 - k), 0, bw, cap),
+                    TextRenderer.DrawText(g, caps[k], glyphFont, new Rectangle(bmp.Width - bw * (3 - k), 0, bw, cap),
                         Color.FromArgb(68, 68, 68), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
             shot.Dispose();

@@ -88,7 +88,7 @@ sealed partial class MainForm {
     var selText = (sel ?? "").Trim();
     var replies = await Task.Run(() => src.Agent == "claude" ? ClaudeReplies(src.SessionId!, 30)
       : src.Agent == "codex" ? CodexReplies(CodexFileForTab(src) ?? "", 30) : new List<string>());   // 이 세션(경로) 것만
-    var opts = new List<(string, string)>();
+    var opts = new List<(string Label, string Text)>();
     if (selText.Length > 0) opts.Add(("끌어 선택한 글", selText));
     for (int i = 0; i < replies.Count; i++) opts.Add((i == 0 ? "마지막 답" : $"{i + 1}번째 전 답", replies[i]));
     // With no selection and no reply there is nothing to offer, so no picker opens.
@@ -101,7 +101,7 @@ sealed partial class MainForm {
     // Replaces any earlier action set for this tab. The same actions serve whichever option is
     // picked.
     var acts = _fwdActs[src.Id] = new Dictionary<string, Action<string, string>>();   // 이전 답을 골라 다시 보내도 쓰게
-    _fwdChoices[src.Id] = opts.Select(c => c.Item2).ToList();
+    _fwdChoices[src.Id] = opts.Select(c => c.Text).ToList();
     var groups = new List<object>();                                                 // [(type,agent,name,full,busy)]
     foreach (var dst in _tabs.Where(d => d != src && !d.IsBoard && d.Detached == null && !d.IsCui && d.Kind != "folder" && d.WorkMode != "cleanup"))
     {
@@ -110,9 +110,9 @@ sealed partial class MainForm {
       acts[aid] = (note, text) => ForwardLocal(src, dst, text, note);
       groups.Add(new { type = aid, agent = dst.Agent, name = SwitcherLabel(dst.Name), full = dst.Name, busy = RemoteState(dst) != "idle" });   // 바쁜 곳 표시
     }
-    var items = opts.Select((c, i) => new { i, label = c.Item1, summary = FwdSummary(c.Item2), full = c.Item2.Length, overflow = FwdOverflow(c.Item2) }).ToList();
+    var items = opts.Select((c, i) => new { i, label = c.Label, summary = FwdSummary(c.Text), full = c.Text.Length, overflow = FwdOverflow(c.Text) }).ToList();
     PostTo(src, JsonSerializer.Serialize(new { type = "fwdopen", oid, full = SwitcherLabel(src.Name), sel = (selText.Length > 0), warn,
-      opts = items, groups, pickFull = opts[0].Item2.Length, pickOver = FwdOverflow(opts[0].Item2) }));
+      opts = items, groups, pickFull = opts[0].Text.Length, pickOver = FwdOverflow(opts[0].Text) }));
     try {
       var ids = await RvIdentity.Peers(true);                                        // 켜진 내 기기(macOS 포함) — 내주기를 켠 기기만 세션을 준다
       int n = 0, k = 0;
