@@ -386,7 +386,7 @@ internal sealed partial class MainForm
             if (hit != null)
             {
                 var r = await RemoteConnectDialog.Command(host, hit.sid, hit.name, "", false, "rename", newName, null, false);
-                return Json(new { ok = r.Item1, msg = r.Item2, pc = label });
+                return Json(new { ok = r.ok, msg = r.msg, pc = label });
             }
         }
         return Json(new { ok = false, error = "'" + target + "' 세션을 못 찾았어요. pv.sh peers 로 이름을 확인하세요." });
@@ -405,7 +405,7 @@ internal sealed partial class MainForm
         if (hit == null)
             return Json(new { ok = false, error = "'" + pc + "' PC 를 못 찾았어요(켜져 있고 메모 터미널이 떠 있어야 해요). pv.sh peers 의 pc 이름이나 세션 이름 앞부분(예: 집PC)을 쓰세요." });
         var r = await RemoteConnectDialog.Command(hit.Value.host, "", "", "", false, "new", Json(new { name, dir }), null, false);
-        return Json(new { ok = r.Item1, msg = r.Item2, pc = hit.Value.label });
+        return Json(new { ok = r.ok, msg = r.msg, pc = hit.Value.label });
     }
 
     // '이 폴더를 믿나요?' 확인을 기다리는 탭이면 한 번 알린다

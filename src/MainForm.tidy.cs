@@ -333,8 +333,7 @@ sealed partial class MainForm : Form
             k == "copilot" || k == "opencode" || k == "qwen") return true;
         if (a == "custom")
         {
-            var cm = Environment.GetEnvironmentVariable("MEMO_TERMINAL_PROFILE");
-            return cm != null && cm.Length > 0;
+            return TestProfile;
         }
         return false;
     }

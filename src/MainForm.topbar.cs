@@ -78,17 +78,17 @@ namespace memo_terminal
             box.Focus();
             if (voice)
             {
-                var cur = new System.Windows.Forms.Timer { Interval = 350 };
-                cur.Tick += (s, ev) =>
+                var hintTimer = new System.Windows.Forms.Timer { Interval = 350 };
+                hintTimer.Tick += (s, ev) =>
                 {
                     // The timer has no other owner, so it stops and disposes itself once the
                     // window is gone.
-                    if (f.IsDisposed) { cur.Stop(); cur.Dispose(); return; }
+                    if (f.IsDisposed) { hintTimer.Stop(); hintTimer.Dispose(); return; }
                     // With no interim text and no active listening, the hint keeps whatever it
                     // last showed.
                     hint.Text = VoiceInput.Interim != "" ? "🎤 " + VoiceInput.Interim : (VoiceInput.On ? "듣는 중 — 이렇게 받아 적혀요 · Enter 보내기 · Shift+Enter 줄바꿈" : hint.Text);
                 };
-                cur.Start();
+                hintTimer.Start();
             }
         }
 
@@ -115,7 +115,7 @@ namespace memo_terminal
                 {
                     // The current tab, pinned tabs and command tabs are never offered for closing.
                     if (t == null || t == _cur || t.Pinned || IsRoleTab(t)) continue;
-                    // A tab that never sent anything has LastSentTime = MinValue, so its age is
+                    // A tab that never sent anything has LastUserAt = MinValue, so its age is
                     // huge and it is always listed, shown as "없음".
                     var age = (DateTime.Now - t.LastUserAt).TotalDays;
                     if (age < (double)nd.Value) continue;
