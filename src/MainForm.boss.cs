@@ -23,7 +23,7 @@ sealed partial class MainForm
     // ── 사장님 명령의 앞 단계 ──
     // 1) 이 PC 에서 바로 처리하는 명령 — 지금은 팀 명령("팀 상태" · "팀 <이름> 보기" · "팀 <이름>: <할 일>").
     //    TeamFromOrder 의 {type, msg} 를 BossOrder 의 {needed, say} 모양으로 바꿔 준다. 아니면 null.
-    Task<string?> BossOrder1On(string order, List<string>? photos)
+    Task<string?> BossOrderTeamOn(string order, List<string>? photos)
     {
         var team = TeamFromOrder(order);
         if (team == null) return Task.FromResult<string?>(null);
