@@ -190,7 +190,7 @@ sealed partial class MainForm : Form
                     e.Cancel = true;
                     // The merge is deferred with BeginInvoke so the controls are not moved while
                     // this window is still inside its closing event.
-                    BeginInvoke((Action)(() => MergeTabAnimated(t)));
+                    BeginInvoke(() => MergeTabAnimated(t));
                 }
             };
             win.FormClosed += (_, _) =>
@@ -222,7 +222,7 @@ sealed partial class MainForm : Form
                 // release.
                 if (win.Size == dragSz && win.Location != dragAt && t.Detached == win
                     && (OverTabStrip(Cursor.Position) || OverTabStrip(new Point(win.Left + win.Width / 2, win.Top + SystemInformation.CaptionHeight / 2 + 4))))
-                    BeginInvoke((Action)(() => MergeTabAnimated(t)));
+                    BeginInvoke(() => MergeTabAnimated(t));
             };
             win.Move += (_, _) => { PlaceDetachedBar(win); SaveLayoutSoon(); };   // 떼어진 창을 끌면 줄도 따라옴 + 레이아웃 저장
             win.Resize += (_, _) => { PlaceDetachedBar(win); SaveLayoutSoon(); };
