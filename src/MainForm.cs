@@ -76,7 +76,7 @@ sealed partial class MainForm : Form
     readonly System.Windows.Forms.Timer _mailTimer;
     readonly List<Assignment> _assign = new();
     readonly Dictionary<string, List<long>> _mailRate = new();
-    long _lastWatch;
+    long _lastReportHook;
     long _lastLogin;
     ToolStripMenuItem? _officerMenu;
     ToolStripMenuItem? _commanderMenu;

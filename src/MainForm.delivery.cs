@@ -447,14 +447,13 @@ sealed partial class MainForm
             }
             else
             {
-                var lateCopy = l;
                 _ = Task.Run(async () =>
                 {
-                    var (ok, msg) = await RemoteConnectDialog.Command(lateCopy.Host, lateCopy.RSid, lateCopy.Name, lateCopy.Body, true, null, images: BossPhotoPayload(lateCopy.Photos));
+                    var (ok, msg) = await RemoteConnectDialog.Command(l.Host, l.RSid, l.Name, l.Body, true, null, images: BossPhotoPayload(l.Photos));
                     BeginInvoke(new Action(() =>
                     {
-                        if (ok) MailNote(lateCopy.Id, lateCopy.From, lateCopy.Name, lateCopy.Host, lateCopy.Text);
-                        else { lateCopy.LastErr = msg; _mailLater.Add(lateCopy); MailSave(); }
+                        if (ok) MailNote(l.Id, l.From, l.Name, l.Host, l.Text);
+                        else { l.LastErr = msg; _mailLater.Add(l); MailSave(); }
                     }));
                 });
             }

@@ -114,10 +114,10 @@ sealed partial class MainForm {
     PostTo(src, JsonSerializer.Serialize(new { type = "fwdopen", oid, full = SwitcherLabel(src.Name), sel = (selText.Length > 0), warn,
       opts = items, groups, pickFull = opts[0].Text.Length, pickOver = FwdOverflow(opts[0].Text) }));
     try {
-      var ids = await RvIdentity.Peers(true);                                        // 켜진 내 기기(macOS 포함) — 내주기를 켠 기기만 세션을 준다
+      var peers = await RvIdentity.Peers(true);                                      // 켜진 내 기기(macOS 포함) — 내주기를 켠 기기만 세션을 준다
       int n = 0, k = 0;
-      await Task.WhenAll(ids.Select(async id => {                                   // 내 다른 기기들의 세션
-        var (host, label) = id;
+      await Task.WhenAll(peers.Select(async peer => {                              // 내 다른 기기들의 세션
+        var (host, label) = peer;
         var s = (await RvTransport.ListWeb(host)).Where(x => SessRun(x.sid) && !string.Equals(x.name, "_api_session", StringComparison.OrdinalIgnoreCase)).ToList();
         if (s.Count == 0) return;
         // n counts devices that have sessions, in finish order. The first posts after 1.5 s and

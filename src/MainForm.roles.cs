@@ -196,7 +196,7 @@ internal sealed partial class MainForm
         OfficerFeedTick(now);
         RefreshTopRoleButtons();
         // Periodic jobs run every 60 s, 30 s, 15 s and 30 s, timed with the monotonic TickCount64.
-        if (now - _lastWatch > 60_000) { _lastWatch = now; _ = RvReportHookAsync(); }
+        if (now - _lastReportHook > 60_000) { _lastReportHook = now; _ = RvReportHookAsync(); }
         if (now - _lastTidy > 30_000) { _lastTidy = now; RoleTidyTick(); }
         if (now - _lastTrack > 15_000){ _lastTrack = now; BossTrack(); }
         if (now - _lastLogin > 30_000) { _lastLogin = now; LoginWatch(); }
