@@ -133,7 +133,7 @@ sealed partial class MainForm {
       }));
       // Runs once every peer has answered or come back empty.
       BeginInvoke(ForwardAutoPick);
-    } catch { BeginInvoke(() => { if (!((src.View as Cui)?.FwdChoosing ?? true)) return; var oidA = oid; PostTo(src, $"{{\"type\":\"fwdgone\",\"oid\":\"{oidA}\"}}"); FlashLong("원격 기기를 못 부른 채 끝났어요 — 다시 ⑬을 눌러 주세요", 4000); }); }
+    } catch { BeginInvoke(() => { if (!((src.View as TermView)?.FwdChoosing ?? true)) return; var oidA = oid; PostTo(src, $"{{\"type\":\"fwdgone\",\"oid\":\"{oidA}\"}}"); FlashLong("원격 기기를 못 부른 채 끝났어요 — 다시 ⑬을 눌러 주세요", 4000); }); }
   }
 
   void ForwardGo(TabInfo src, string id, string note, int pick = 0) {

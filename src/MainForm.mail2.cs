@@ -112,7 +112,7 @@ sealed partial class MainForm
     {
         foreach (var t in _tabs.Where(x => _fwdActs.ContainsKey(x.Id)).ToList())
         {
-            if (t.View is Cui c && !c.FwdChoosing) continue;
+            if (t.View is TermView c && !c.FwdChoosing) continue;
             PostTo(t, JsonSerializer.Serialize(new { type = "fwdautopick" }));
         }
     }

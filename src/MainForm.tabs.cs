@@ -321,7 +321,7 @@ sealed partial class MainForm
     void EnsureView(TabInfo t)
     {
         if (t.View != null && !t.View.IsDisposed) return;
-        var v = new Cui { DefaultBackgroundColor = Color.White };
+        var v = new TermView { DefaultBackgroundColor = Color.White };
         var area = _content.ClientRectangle;
         v.Bounds = new Rectangle(-30000, 0, Math.Max(320, area.Width), Math.Max(200, area.Height));
         t.View = v;
@@ -395,7 +395,7 @@ sealed partial class MainForm
         var type = Str("type");
         if (type.Length > 0)
         {
-            if (t.View is Cui cv) cv.FwdChoosing = type == "fwdstart";   // 고르기 창이 떠 있는 동안만
+            if (t.View is TermView cv) cv.FwdChoosing = type == "fwdstart";   // 고르기 창이 떠 있는 동안만
             if (type == "fwdstart") _ = ForwardStart(t, Str("sel"), r.TryGetProperty("selFail", out var sf) && sf.ValueKind == JsonValueKind.True);
             else if (type == "fwdgo") ForwardGo(t, Str("id"), Str("note"), Int("pick"));
             else if (type == "fwdcancel") { _fwdActs.Remove(t.Id); _fwdChoices.Remove(t.Id); }
