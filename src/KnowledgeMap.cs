@@ -408,16 +408,16 @@ internal static class KnowledgeMap
             AddNode(new KmNode { Id = "t:" + t.Id, Type = "topic", Label = t.Name, Desc = t.Desc }, ref graph);
         if (topics.Topics.Count > 0)
         {
-            foreach (var id in graph.nodes.Values.Where(n => n.Type != "topic").ToList())
+            foreach (var node in graph.nodes.Values.Where(n => n.Type != "topic").ToList())
             {
                 var via = false;
                 // A file with no topics of its own inherits its folder's, and via gives that edge
                 // its own reason. ts stays null when both lookups fail.
-                if (!topics.Assign.TryGetValue(id.Id, out var ts) && id.Type == "file" && id.Parent.Length > 0)
-                    via = topics.Assign.TryGetValue(id.Parent, out ts);
+                if (!topics.Assign.TryGetValue(node.Id, out var ts) && node.Type == "file" && node.Parent.Length > 0)
+                    via = topics.Assign.TryGetValue(node.Parent, out ts);
                 // Only non-file nodes count as unsorted.
-                if (ts == null || ts.Count == 0) { if (id.Type != "file") unsorted++; continue; }
-                foreach (var t in ts) AddEdge(id.Id, "t:" + t, via ? "주제·폴더 따라" : "주제", ref graph);
+                if (ts == null || ts.Count == 0) { if (node.Type != "file") unsorted++; continue; }
+                foreach (var t in ts) AddEdge(node.Id, "t:" + t, via ? "주제·폴더 따라" : "주제", ref graph);
             }
         }
 
@@ -476,8 +476,8 @@ internal static class KnowledgeMap
     {
         // Only folders, work, memory and files directly under a root go out, at most 900. Deeper
         // files take their folder's topics at build time.
-        var far = map.Nodes.Where(n => n.Type is "root" or "folder" or "work" or "memory" || n.Type == "file" && n.Parent.StartsWith("r:")).Take(900).ToList();
-        if (far.Count == 0)
+        var items = map.Nodes.Where(n => n.Type is "root" or "folder" or "work" or "memory" || n.Type == "file" && n.Parent.StartsWith("r:")).Take(900).ToList();
+        if (items.Count == 0)
             throw new Exception("정리할 자료가 없어요 — 먼저 자료 폴더를 추가하세요");
         var kind = new Dictionary<string, string> { ["root"] = "자료폴더", ["folder"] = "폴더", ["file"] = "문서",
             ["work"] = "Claude작업", ["memory"] = "Claude기억" };
@@ -490,15 +490,15 @@ internal static class KnowledgeMap
         sb.AppendLine("- 출력은 JSON 하나만. 설명·코드펜스 금지. 형식:");
         sb.AppendLine("{\"topics\":[{\"id\":\"t1\",\"name\":\"…\",\"desc\":\"…\"}],\"assign\":{\"n0\":[\"t1\"],\"n1\":[\"t2\",\"t5\"]}}");
         sb.AppendLine(); sb.AppendLine("목록 (번호|종류|이름|설명):");
-        for (var i = 0; i < far.Count; i++)
+        for (var i = 0; i < items.Count; i++)
         {
-            var n = far[i]; var d = (n.Desc ?? "").Replace('\n', ' ').Replace('|', '/'); if (d.Length > 110) d = d[..110];
-            // Short ids n0, n1… map back by index into far, so far must keep its order until the
+            var n = items[i]; var d = (n.Desc ?? "").Replace('\n', ' ').Replace('|', '/'); if (d.Length > 110) d = d[..110];
+            // Short ids n0, n1… map back by index into items, so items must keep their order until the
             // answer is parsed. '|' separates columns, which is why it is replaced in
             // descriptions.
             sb.Append('n').Append(i).Append('|').Append(kind[n.Type]).Append('|').Append(n.Label).Append('|').AppendLine(d);
         }
-        progress($"Claude 가 {far.Count}개를 읽고 주제를 정하는 중… (1~3분)");
+        progress($"Claude 가 {items.Count}개를 읽고 주제를 정하는 중… (1~3분)");
         var txt = await RunClaude(sb.ToString(), 900);
         // Takes everything from the first '{' to the last '}', so prose or code fences around the
         // JSON are tolerated.
@@ -519,13 +519,13 @@ internal static class KnowledgeMap
         }
         foreach (var p in doc.RootElement.GetProperty("assign").EnumerateObject())
         {
-            // Keys other than n plus an index within far are ignored, as are topic ids the answer
+            // Keys other than n plus an index within items are ignored, as are topic ids the answer
             // did not declare.
-            if (!p.Name.StartsWith('n') || !int.TryParse(p.Name[1..], out var i) || i < 0 || i >= far.Count) continue;
+            if (!p.Name.StartsWith('n') || !int.TryParse(p.Name[1..], out var i) || i < 0 || i >= items.Count) continue;
             var list = p.Value.ValueKind == JsonValueKind.Array
                 ? p.Value.EnumerateArray().Select(v => v.GetString() ?? "").Where(x => have.Contains(x)).Distinct().ToList()
                 : new List<string>();
-            if (list.Count > 0) t.Assign[far[i].Id] = list;
+            if (list.Count > 0) t.Assign[items[i].Id] = list;
         }
         // Throws before saving, so an answer without topics leaves topics.json untouched. A
         // successful run replaces all topics and assignments.
