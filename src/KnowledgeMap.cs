@@ -628,36 +628,35 @@ internal static class KnowledgeMap
                 if (scope != null && !scope.Contains(n.Id) && (n.Parent.Length <= 0 || !scope.Contains(n.Parent))) return default;
                 var meta = Norm(n.Label + " " + n.Desc + " " + string.Join(" ", n.Asks) + " " + n.Path + KindWords(n), 4000);
                 var body = low.TryGetValue(n.Id, out var e) ? e.Low : "";
-                var tf = new int[terms.Length]; var lo = new int[terms.Length]; var any = false;
-                for (var i = 0; i < terms.Length; i++) { tf[i] = Tf(meta, i); lo[i] = body.Length > 0 ? Tf(body, i) : 0; if (tf[i] + lo[i] > 0) any = true; }
-                return any ? (n, tf, lo) : default;
+                var tf = new int[terms.Length]; var hb = new int[terms.Length]; var any = false;
+                for (var i = 0; i < terms.Length; i++) { tf[i] = Tf(meta, i); hb[i] = body.Length > 0 ? Tf(body, i) : 0; if (tf[i] + hb[i] > 0) any = true; }
+                return any ? (n, tf, hb) : default;
             }).Where(r => r.n != null).ToList();
         if (rows.Count == 0) return results;
         var N = map.Nodes.Count + map.Docs.Count;
         // Example: with 1,000 items, a term found in 9 gives log(1 + 1000/10) ≈ 4.62, and one
         // found in 499 gives log(3) ≈ 1.10.
-        var idf = Enumerable.Range(0, terms.Length).Select(i => Math.Log(1.0 + (double)N / (1 + rows.Count(r => r.tf[i] + r.lo[i] > 0)))).ToArray();   // rare words outweigh common ones
+        var idf = Enumerable.Range(0, terms.Length).Select(i => Math.Log(1.0 + (double)N / (1 + rows.Count(r => r.tf[i] + r.hb[i] > 0)))).ToArray();   // rare words outweigh common ones
         var avg = low.Count > 0 ? low.Values.Average(e => e.Low.Length) : 1.0;
         var score = new List<(KmNode n, double s, int m, int[] hb)>();
         foreach (var x in rows)
         {
             double s = 0; var m = 0;
-            double len;
-            if (low.TryGetValue(x.n.Id, out var e)) len = e.Low.Length; else len = 0;
+            double len = low.TryGetValue(x.n.Id, out var e) ? e.Low.Length : 0;
             // Example: a body of average length gives lenNorm 1.2. One body hit then adds 1 × 2.2
             // / 2.2 = 1.0, and ten add 22 / 11.2 ≈ 1.96, so the sum never reaches 2.2.
             var lenNorm = 1.2 * (0.25 + 0.75 * len / avg);
             var title = Regex.Replace(x.n.Label.ToLowerInvariant(), @"\s+", ""); // spaces in the file name must not hide a hit
             for (var i = 0; i < terms.Length; i++)
             {
-                if (x.tf[i] + x.lo[i] == 0) continue;
+                if (x.tf[i] + x.hb[i] == 0) continue;
                 m++;
                 double w = 0;
                 // A metadata hit adds 2.5 for one occurrence, rising to 4.0 from four occurrences
                 // on.
                 if (x.tf[i] > 0) w += 2.0 + 0.5 * Math.Min(x.tf[i], 4);                // repetitions count only up to a point
                 if (title.Contains(terms[i])) w += 2.0;                               // the name says it straight out
-                if (x.lo[i] > 0) w += x.lo[i] * 2.2 / (x.lo[i] + lenNorm);             // BM25-ish: more hits help, but not above a short exact hit
+                if (x.hb[i] > 0) w += x.hb[i] * 2.2 / (x.hb[i] + lenNorm);             // BM25-ish: more hits help, but not above a short exact hit
                 s += idf[i] * w;
             }
             var boost = x.n.Type switch { "topic" => 1.5, "memory" => 1.3, "root" or "folder" => 1.2, _ => 1.0 };
@@ -666,7 +665,7 @@ internal static class KnowledgeMap
             // shrinks by a factor of e every 365 days.
             if (DateTime.TryParse(x.n.Mtime, out var mt))                       // newer wins ties
                 s *= 1.0 + 0.15 * Math.Exp(-Math.Max(0, (DateTime.Now - mt).TotalDays) / 365.0);
-            score.Add((x.n, s, m, x.lo));
+            score.Add((x.n, s, m, x.hb));
         }
         // Only rows that hold the most terms survive. When any item has every term, partial
         // matches are not returned at all.
