@@ -600,9 +600,8 @@ sealed class KnowledgeMapForm : Form
     {
         var st = KnowledgeMap.LoadSettings();
         var menu = new ContextMenuStrip { Font = Font };
-        foreach (var r in st.Roots)
+        foreach (var root in st.Roots)
         {
-            var root = r;
             var it = new ToolStripMenuItem(root + (Directory.Exists(root) ? "" : "  (지금 안 보임)"));
             it.DropDownItems.Add("폴더 열기", null, (_, _) => { try { Process.Start(new ProcessStartInfo(root) { UseShellExecute = true }); } catch { } });
             it.DropDownItems.Add("지도에서 빼기", null, async (_, _) =>
