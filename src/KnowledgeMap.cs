@@ -131,21 +131,21 @@ internal static class KnowledgeMap
     static string Day(DateTime t) => t.ToString("yyyy-MM-dd");
 
     private static readonly object _buildGate = new();
-    static void AddNode(KmNode n, ref Graph a) { a.nodes[n.Id] = n; }
+    static void AddNode(KmNode n, ref Graph graph) { graph.nodes[n.Id] = n; }
     /// <summary>
     /// Self-links and links to ids not yet in nodes are ignored, so a node must be added before any
     /// edge that names it. The key orders the two ids ordinally, so A–B and B–A with the same
     /// reason count once, and edgeList keeps the direction seen first. The same pair with another
     /// reason becomes a second edge.
     /// </summary>
-    static void AddEdge(string a, string b, string why, ref Graph c)
+    static void AddEdge(string a, string b, string why, ref Graph graph)
     {
-        if (a == b || !c.nodes.ContainsKey(a) || !c.nodes.ContainsKey(b)) return;
+        if (a == b || !graph.nodes.ContainsKey(a) || !graph.nodes.ContainsKey(b)) return;
         var k = string.CompareOrdinal(a, b) < 0 ? (a, b, why) : (b, a, why);
-        if (c.edges.Add(k)) c.edgeList.Add((a, b, why));
+        if (graph.edges.Add(k)) graph.edgeList.Add((a, b, why));
     }
 
-    static void AddFiles(string dir, string owner, int depth, ref Graph a)
+    static void AddFiles(string dir, string owner, int depth, ref Graph graph)
     {
         List<FileInfo> fs;
         try
@@ -170,17 +170,17 @@ internal static class KnowledgeMap
         foreach (var f in fs.OrderByDescending(f => f.LastWriteTime))
         {
             var id = "f:" + f.FullName;
-            if (shown++ >= PerFolderDocs || a.docs >= MaxDocs)
+            if (shown++ >= PerFolderDocs || graph.docs >= MaxDocs)
             {
-                if (a.extra.Count < MaxSearchDocs && !a.nodes.ContainsKey(id))
+                if (graph.extra.Count < MaxSearchDocs && !graph.nodes.ContainsKey(id))
                 {
                     var rel0 = Path.GetRelativePath(dir, f.DirectoryName ?? dir);
-                    a.extra.Add(new KmNode { Id = id, Type = "file", Label = f.Name, Path = f.FullName, Mtime = Day(f.LastWriteTime),
+                    graph.extra.Add(new KmNode { Id = id, Type = "file", Label = f.Name, Path = f.FullName, Mtime = Day(f.LastWriteTime),
                         Parent = owner, Desc = (rel0 != "." ? rel0 + " · " : "") + $"{f.Extension.TrimStart('.').ToUpperInvariant()} · {Math.Max(1, f.Length / 1024):N0}KB" });
                 }
                 continue;
             }
-            a.docs++;
+            graph.docs++;
             // Example: a 2,500,000-byte PDF reads "PDF · 2,441KB", and anything under 1 KB shows
             // as 1KB.
             var desc = TextExt.Contains(f.Extension) ? Summary(ReadHead(f.FullName, 3000), 180)
@@ -188,8 +188,8 @@ internal static class KnowledgeMap
             var rel = Path.GetRelativePath(dir, f.DirectoryName ?? dir);
             if (rel != ".") desc = rel + " · " + desc;
             AddNode(new KmNode { Id = id, Type = "file", Label = f.Name, Desc = desc, Path = f.FullName,
-                Mtime = Day(f.LastWriteTime), Parent = owner }, ref a);
-            AddEdge(id, owner, "들어 있음", ref a);
+                Mtime = Day(f.LastWriteTime), Parent = owner }, ref graph);
+            AddEdge(id, owner, "들어 있음", ref graph);
         }
     }
 
