@@ -306,7 +306,7 @@ internal static class KnowledgeMap
         // ---- 2) Claude project records: one node per project + its memory notes ----
         var folders = graph.nodes.Values.Where(n => n.Type is "root" or "folder")
                           .OrderByDescending(n => n.Path.Length).ToList();
-        var having = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);   // memory names → memory ids
+        var memsByName = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);   // memory names → memory ids
         var bodies = new List<(string mem, string body)>();          // [[wikilink]] references
 
         if (Directory.Exists(ClaudeProjects))
@@ -368,11 +368,11 @@ internal static class KnowledgeMap
                             Path = f, Mtime = SafeDay(f), Parent = (graph.nodes.ContainsKey(wid) ? wid : "") }, ref graph);
                         // 이 작업에서만 연결
                         AddEdge(mid, wid, "이 작업의 기억", ref graph);
-                        // Distinct is case-sensitive while having is not, so the same id can land
+                        // Distinct is case-sensitive while memsByName is not, so the same id can land
                         // twice in one list. The Distinct before the same-name links absorbs that.
                         foreach (var key2 in new[] { title, Path.GetFileNameWithoutExtension(f) }.Distinct())
                         {
-                            if (!having.TryGetValue(key2, out var hl)) having[key2] = hl = new();
+                            if (!memsByName.TryGetValue(key2, out var hl)) memsByName[key2] = hl = new();
                             hl.Add(mid);
                         }
                         bodies.Add((mid, body));
@@ -383,21 +383,21 @@ internal static class KnowledgeMap
         progress("연결 찾는 중…");
 
         // ---- links: [[wikilink]], folder names mentioned in a note, same name ----
-        var ppats = folders.Where(p => p.Label.Length >= 4)           // whole names only — short ones would match inside longer words
+        var folderRx = folders.Where(p => p.Label.Length >= 4)           // whole names only — short ones would match inside longer words
             .Select(p => (p.Id, new Regex(@"(?<![\w-])" + Regex.Escape(p.Label) + @"(?![\w-])", RegexOptions.IgnoreCase))).ToList();
         foreach (var (mid, txt) in bodies)
         {
             // [[Name]], [[Name|alias]] and [[Name#heading]] all yield "Name".
             foreach (Match m in Regex.Matches(txt, @"\[\[([^\]|#]+)"))
-                if (having.TryGetValue(m.Groups[1].Value.Trim(), out var gg))
-                    foreach (var f in gg) AddEdge(mid, f, "[[링크]]", ref graph);
+                if (memsByName.TryGetValue(m.Groups[1].Value.Trim(), out var ids))
+                    foreach (var other in ids) AddEdge(mid, other, "[[링크]]", ref graph);
             // Example: the folder label "blog" matches "my blog post" but not "blogging" or
             // "my-blog".
-            foreach (var (pid, rx) in ppats) if (rx.IsMatch(txt)) AddEdge(mid, pid, "본문 언급", ref graph);
+            foreach (var (pid, rx) in folderRx) if (rx.IsMatch(txt)) AddEdge(mid, pid, "본문 언급", ref graph);
         }
-        foreach (var files in having.Values)
+        foreach (var ids in memsByName.Values)
         {
-            var dd = files.Distinct().ToList();
+            var dd = ids.Distinct().ToList();
             // Every other id links to the first, so n notes sharing a name give n − 1 edges.
             for (var i = 1; i < dd.Count; i++) AddEdge(dd[0], dd[i], "같은 이름", ref graph);
         }
