@@ -963,8 +963,7 @@ internal static class KnowledgeMap
     /// Files whose text can be extracted.
     public static bool HasBody(string path)
     {
-        var e = Path.GetExtension(path);
-        return BodyExt.Contains(e);
+        return BodyExt.Contains(Path.GetExtension(path));
     }
     static readonly HashSet<string> BodyExt = new(StringComparer.OrdinalIgnoreCase) { ".md",".txt",".csv",".hwpx",".docx",".pptx",".xlsx",".html",".htm",".pdf" };
 
@@ -1202,7 +1201,7 @@ internal static class KnowledgeMap
                      .Distinct().Select(w => MoneyRx(w) ?? new Regex(string.Join(@"\s*", w.Select(c => Regex.Escape(c.ToString()))))).ToArray();
         foreach (var q in qs)
         {
-            var r = KnowledgeMap.Search(map, q, scope, out var m, out var tt);
+            var r = Search(map, q, scope, out var m, out var tt);
             if (r.Count == 0 || m == 0) continue;
             // Example: 2 of 3 words found weighs 0.3 × 2 / 3 = 0.2, against 1.0 when all are
             // found.
