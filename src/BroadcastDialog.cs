@@ -22,7 +22,7 @@ sealed class BroadcastDialog : Form
 
         var hint = new Label { Text = "보낼 문장을 적고, 같이 보낼 세션을 고르세요. 한 세션은 한 번에 한 줄이 들어가며, '제출'은 쉼표로 한 칸씩 띄웁니다. 전송은 글을 그대로 보내요 — 끝에 알아서 붙는 것은 없습니다(빈 줄로 보내려면 칸에 적어 두고 보내세요). '쓰기 칸에 넣기'는 보내지 않고 채워 둡니다.", Left = Px(18), Top = Px(16), Width = Px(484), Height = Px(58) };
         var msg = new TextBox { Left = Px(18), Top = Px(76), Width = Px(484), Height = Px(70), Multiline = true, ScrollBars = ScrollBars.Vertical, Font = new("맑은 고딕", 9.5f), PlaceholderText = "모든 세션에 보낼 문장(Enter는 줄바꿈)" };
-        var lo = new Label { Text = "보낼 세션(체크된 곳에만 들어갑니다):", Left = Px(18), Top = Px(154), Width = Px(484) };
+        var listLabel = new Label { Text = "보낼 세션(체크된 곳에만 들어갑니다):", Left = Px(18), Top = Px(154), Width = Px(484) };
         var list = new CheckedListBox { Left = Px(18), Top = Px(174), Width = Px(484), Height = Px(160), CheckOnClick = true, Font = new("Consolas", 9f) };
         var ids = new List<string>();
         // ids runs parallel to the list items, so index i maps a checked row back to its session
@@ -48,7 +48,7 @@ sealed class BroadcastDialog : Form
         typeOnly.Click += OnOk;
         Shown += (_, __) => msg.Focus();
 
-        Controls.AddRange(new Control[] { hint, msg, lo, list, send, typeOnly, cancel });
+        Controls.AddRange(new Control[] { hint, msg, listLabel, list, send, typeOnly, cancel });
         AcceptButton = send; CancelButton = cancel;
     }
 }
