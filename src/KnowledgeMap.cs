@@ -23,7 +23,7 @@ internal static class KnowledgeMap
     /// Fields are serialized too, since KmFeedback keeps its data in fields. Names are camelCase on
     /// write and matched ignoring case on read, and relaxed escaping keeps Korean text unescaped.
     /// </summary>
-    public static readonly JsonSerializerOptions J = new()
+    public static readonly JsonSerializerOptions JsonOpts = new()
     {
         IncludeFields = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, PropertyNameCaseInsensitive = true,
@@ -54,7 +54,7 @@ internal static class KnowledgeMap
     /// </summary>
     private static T Load<T>(string name) where T : new()
     {
-        try { var f = Path.Combine(Dir, name); if (File.Exists(f)) return JsonSerializer.Deserialize<T>(File.ReadAllText(f), J) ?? new(); }
+        try { var f = Path.Combine(Dir, name); if (File.Exists(f)) return JsonSerializer.Deserialize<T>(File.ReadAllText(f), JsonOpts) ?? new(); }
         catch { }
         return new();
     }
@@ -63,7 +63,7 @@ internal static class KnowledgeMap
         var f = Path.Combine(Dir, name);
         // Written to .tmp and then moved over the old file, so an interrupted write leaves the
         // previous file readable.
-        File.WriteAllText(f + ".tmp", JsonSerializer.Serialize(v, J), new UTF8Encoding(false));
+        File.WriteAllText(f + ".tmp", JsonSerializer.Serialize(v, JsonOpts), new UTF8Encoding(false));
         File.Move(f + ".tmp", f, true);
     }
     public static KmSettings LoadSettings() => Load<KmSettings>("settings.json");
