@@ -217,15 +217,15 @@ internal static class KnowledgeMap
             if (keepN.Count > 0)
             {
                 map.Nodes.AddRange(keepN); foreach (var n in keepN) have.Add(n.Id);
-                var eh = map.Edges.Select(e => e.A + "\n" + e.B + "\n" + e.Why).ToHashSet();
+                var edgeKeys = map.Edges.Select(e => e.A + "\n" + e.B + "\n" + e.Why).ToHashSet();
                 // An edge is taken over only when both ends now exist and at least one end is a
-                // kept node. eh keys on "A\nB\nWhy", so edges already in the new map are not
+                // kept node. edgeKeys holds "A\nB\nWhy", so edges already in the new map are not
                 // doubled.
                 map.Edges.AddRange(cached.Edges.Where(e => have.Contains(e.A) && have.Contains(e.B)
                     && (keepN.Any(n => n.Id == e.A) || keepN.Any(n => n.Id == e.B))
-                    && eh.Add(e.A + "\n" + e.B + "\n" + e.Why)));
-                var dh = map.Docs.Select(d => d.Id).ToHashSet();
-                map.Docs.AddRange(cached.Docs.Where(d => missing.Any(r => IsUnder(d.Path, r)) && dh.Add(d.Id)));
+                    && edgeKeys.Add(e.A + "\n" + e.B + "\n" + e.Why)));
+                var docIds = map.Docs.Select(d => d.Id).ToHashSet();
+                map.Docs.AddRange(cached.Docs.Where(d => missing.Any(r => IsUnder(d.Path, r)) && docIds.Add(d.Id)));
                 LastBuildNote = $"연결 안 된 폴더 {missing.Count}개({string.Join(", ", missing.Select(Path.GetFileName))})는 지난 지도 그대로 둬요 — 드라이브가 빠졌는지 확인해 보세요";
             }
             return map;
@@ -618,7 +618,7 @@ internal static class KnowledgeMap
         // spaces inside a term may appear or not in the text
         var spaced = terms.Select(t => new Regex(string.Join(@"\s*", t.Select(c => Regex.Escape(c.ToString()))))).ToArray();
         var also = new Dictionary<string, List<string>>();   // main id → alts (folded by name into one row)
-        var low = IndexForSearch(map);
+        var idx = IndexForSearch(map);
         // Regex counts are capped at 50, while CountLoose stops at 200.
         int Tf(string s, int i) => rx[i] is null ? CountLoose(s, terms[i]) : Math.Min(rx[i]!.Matches(s).Count, 50);
         var rows = Enumerable.Concat(map.Nodes, map.Docs)
@@ -627,7 +627,7 @@ internal static class KnowledgeMap
                 // An item is in scope when its own id or its parent's id is in the set.
                 if (scope != null && !scope.Contains(n.Id) && (n.Parent.Length <= 0 || !scope.Contains(n.Parent))) return default;
                 var meta = Norm(n.Label + " " + n.Desc + " " + string.Join(" ", n.Asks) + " " + n.Path + KindWords(n), 4000);
-                var body = low.TryGetValue(n.Id, out var e) ? e.Low : "";
+                var body = idx.TryGetValue(n.Id, out var e) ? e.Low : "";
                 var tf = new int[terms.Length]; var hb = new int[terms.Length]; var any = false;
                 for (var i = 0; i < terms.Length; i++) { tf[i] = Tf(meta, i); hb[i] = body.Length > 0 ? Tf(body, i) : 0; if (tf[i] + hb[i] > 0) any = true; }
                 return any ? (n, tf, hb) : default;
@@ -637,12 +637,12 @@ internal static class KnowledgeMap
         // Example: with 1,000 items, a term found in 9 gives log(1 + 1000/10) ≈ 4.62, and one
         // found in 499 gives log(3) ≈ 1.10.
         var idf = Enumerable.Range(0, terms.Length).Select(i => Math.Log(1.0 + (double)N / (1 + rows.Count(r => r.tf[i] + r.hb[i] > 0)))).ToArray();   // rare words outweigh common ones
-        var avg = low.Count > 0 ? low.Values.Average(e => e.Low.Length) : 1.0;
+        var avg = idx.Count > 0 ? idx.Values.Average(e => e.Low.Length) : 1.0;
         var score = new List<(KmNode n, double s, int m, int[] hb)>();
         foreach (var x in rows)
         {
             double s = 0; var m = 0;
-            double len = low.TryGetValue(x.n.Id, out var e) ? e.Low.Length : 0;
+            double len = idx.TryGetValue(x.n.Id, out var e) ? e.Low.Length : 0;
             // Example: a body of average length gives lenNorm 1.2. One body hit then adds 1 × 2.2
             // / 2.2 = 1.0, and ten add 22 / 11.2 ≈ 1.96, so the sum never reaches 2.2.
             var lenNorm = 1.2 * (0.25 + 0.75 * len / avg);
@@ -1197,7 +1197,7 @@ internal static class KnowledgeMap
             .ToDictionary(g => g.Key, g => g.First().Type);
         var snips = new Dictionary<string, List<string>>();    // all teasers found per id
         var qs = queries.ToList();
-        var words = qs.SelectMany(q => q.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        var wordRx = qs.SelectMany(q => q.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries))
                      .Distinct().Select(w => MoneyRx(w) ?? new Regex(string.Join(@"\s*", w.Select(c => Regex.Escape(c.ToString()))))).ToArray();
         foreach (var q in qs)
         {
@@ -1213,8 +1213,8 @@ internal static class KnowledgeMap
                 // per query count.
                 var part = w * h.Score / max;
                 // a file found only by its name, not its text, counts half
-                var via = h.Body == 0 && kindOf.GetValueOrDefault(h.Id) == "file";
-                if (via) part *= 0.5;
+                var nameOnly = h.Body == 0 && kindOf.GetValueOrDefault(h.Id) == "file";
+                if (nameOnly) part *= 0.5;
                 var key = h.Key.Length > 0 ? h.Key : h.Id;
                 if (!acc.TryGetValue(key, out var a)) a = (0, new Dictionary<string, (int, Hit)>());
                 // Body hits add up across queries. The Hit kept is the one with a teaser and at
@@ -1233,7 +1233,7 @@ internal static class KnowledgeMap
             // breaking ties.
             var best = kv.Value.variants.OrderByDescending(p => p.Value.hits).ThenByDescending(p => p.Value.h.Snip.Length).First();
             var snip = snips.TryGetValue(best.Key, out var ss)
-                ? ss.OrderByDescending(sn => { var t = sn.ToLowerInvariant(); return words.Count(rx => rx.IsMatch(t)); }).First() : best.Value.h.Snip;
+                ? ss.OrderByDescending(sn => { var t = sn.ToLowerInvariant(); return wordRx.Count(rx => rx.IsMatch(t)); }).First() : best.Value.h.Snip;
             return new Hit(best.Key, kv.Value.s, snip) { Key = kv.Key, Body = best.Value.hits, Also = kv.Value.variants.Keys.Where(k => k != best.Key).ToArray() };
         }).ToList();
     }
