@@ -915,13 +915,13 @@ internal static class KnowledgeMap
     /// Loaded once, then only changed in memory and saved by AddFeedback. FeedbackFor works on a
     /// copy taken under the lock.
     /// </summary>
-    static List<KmFeedback> Fb() { lock (_fbGate) return _fb ??= Load<List<KmFeedback>>("feedback.json"); }
+    static List<KmFeedback> AllFeedback() { lock (_fbGate) return _fb ??= Load<List<KmFeedback>>("feedback.json"); }
     static List<KmFeedback>? _fb;
     public static void AddFeedback(string q, string id, int v)
     {
         lock (_fbGate)
         {
-            var all = Fb(); var key = string.Join(' ', FbWords(q));
+            var all = AllFeedback(); var key = string.Join(' ', FbWords(q));
             // One vote per item and question key: the earlier vote is removed, and v = 0 only
             // clears it. Only the sign is stored.
             all.RemoveAll(f => f.Id == id && string.Join(' ', FbWords(f.Q)) == key);
@@ -954,7 +954,7 @@ internal static class KnowledgeMap
     {
         var qw = FbWords(q); var d = new Dictionary<string, int>();
         List<KmFeedback> snapshot;
-        lock (_fbGate) snapshot = Fb().ToList();
+        lock (_fbGate) snapshot = AllFeedback().ToList();
         foreach (var f in snapshot)
             if (FbSimilar(qw, FbWords(f.Q))) d[f.Id] = d.GetValueOrDefault(f.Id) + f.V;
         return d;
