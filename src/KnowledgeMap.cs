@@ -1406,10 +1406,10 @@ internal static class KnowledgeMap
     {
         using var z = ZipFile.OpenRead(path);
         var shared = new List<string>();
-        var e0 = z.Entries.FirstOrDefault(e => e.FullName.Equals("xl/sharedStrings.xml", StringComparison.OrdinalIgnoreCase));
-        if (e0 != null)
+        var sharedPart = z.Entries.FirstOrDefault(e => e.FullName.Equals("xl/sharedStrings.xml", StringComparison.OrdinalIgnoreCase));
+        if (sharedPart != null)
         {
-            using var st = e0.Open();
+            using var st = sharedPart.Open();
             using var rd = XmlReader.Create(st, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore });
             // Text counts only inside <t> within an <si> and outside <rPh>, so phonetic readings
             // are left out.
@@ -1443,10 +1443,10 @@ internal static class KnowledgeMap
         var sheets = z.Entries.Where(e => Regex.IsMatch(e.FullName, @"^xl/worksheets/sheet\d+\.xml$", RegexOptions.IgnoreCase))
             .OrderBy(e => int.Parse(Regex.Match(e.FullName, @"\d+").Value)).ToList();
         var sb = new StringBuilder();
-        for (int si2 = 0; si2 < sheets.Count && sb.Length < 300000; si2++)
+        for (int sheetIx = 0; sheetIx < sheets.Count && sb.Length < 300000; sheetIx++)
         {
-            var s = sheets[si2]; if (s.Length > 50_000_000) continue;
-            if (si2 < names.Count) sb.Append("[시트 ").Append(names[si2]).Append("]\n");
+            var s = sheets[sheetIx]; if (s.Length > 50_000_000) continue;
+            if (sheetIx < names.Count) sb.Append("[시트 ").Append(names[sheetIx]).Append("]\n");
             using var st = s.Open();
             using var rd = XmlReader.Create(st, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore });
             var row = new List<string>(); string t = ""; var txt = new StringBuilder(); var vbuf = new StringBuilder();
