@@ -23,7 +23,7 @@ internal static class KnowledgeMap
     /// Fields are serialized too, since KmFeedback keeps its data in fields. Names are camelCase on
     /// write and matched ignoring case on read, and relaxed escaping keeps Korean text unescaped.
     /// </summary>
-    public static readonly JsonSerializerOptions J = new()
+    public static readonly JsonSerializerOptions JsonOpts = new()
     {
         IncludeFields = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, PropertyNameCaseInsensitive = true,
@@ -54,7 +54,7 @@ internal static class KnowledgeMap
     /// </summary>
     private static T Load<T>(string name) where T : new()
     {
-        try { var f = Path.Combine(Dir, name); if (File.Exists(f)) return JsonSerializer.Deserialize<T>(File.ReadAllText(f), J) ?? new(); }
+        try { var f = Path.Combine(Dir, name); if (File.Exists(f)) return JsonSerializer.Deserialize<T>(File.ReadAllText(f), JsonOpts) ?? new(); }
         catch { }
         return new();
     }
@@ -63,7 +63,7 @@ internal static class KnowledgeMap
         var f = Path.Combine(Dir, name);
         // Written to .tmp and then moved over the old file, so an interrupted write leaves the
         // previous file readable.
-        File.WriteAllText(f + ".tmp", JsonSerializer.Serialize(v, J), new UTF8Encoding(false));
+        File.WriteAllText(f + ".tmp", JsonSerializer.Serialize(v, JsonOpts), new UTF8Encoding(false));
         File.Move(f + ".tmp", f, true);
     }
     public static KmSettings LoadSettings() => Load<KmSettings>("settings.json");
@@ -131,21 +131,21 @@ internal static class KnowledgeMap
     static string Day(DateTime t) => t.ToString("yyyy-MM-dd");
 
     private static readonly object _buildGate = new();
-    static void AddNode(KmNode n, ref Graph a) { a.nodes[n.Id] = n; }
+    static void AddNode(KmNode n, ref Graph graph) { graph.nodes[n.Id] = n; }
     /// <summary>
     /// Self-links and links to ids not yet in nodes are ignored, so a node must be added before any
     /// edge that names it. The key orders the two ids ordinally, so A–B and B–A with the same
     /// reason count once, and edgeList keeps the direction seen first. The same pair with another
     /// reason becomes a second edge.
     /// </summary>
-    static void AddEdge(string a, string b, string why, ref Graph c)
+    static void AddEdge(string a, string b, string why, ref Graph graph)
     {
-        if (a == b || !c.nodes.ContainsKey(a) || !c.nodes.ContainsKey(b)) return;
+        if (a == b || !graph.nodes.ContainsKey(a) || !graph.nodes.ContainsKey(b)) return;
         var k = string.CompareOrdinal(a, b) < 0 ? (a, b, why) : (b, a, why);
-        if (c.edges.Add(k)) c.edgeList.Add((a, b, why));
+        if (graph.edges.Add(k)) graph.edgeList.Add((a, b, why));
     }
 
-    static void AddFiles(string dir, string owner, int depth, ref Graph a)
+    static void AddFiles(string dir, string owner, int depth, ref Graph graph)
     {
         List<FileInfo> fs;
         try
@@ -170,17 +170,17 @@ internal static class KnowledgeMap
         foreach (var f in fs.OrderByDescending(f => f.LastWriteTime))
         {
             var id = "f:" + f.FullName;
-            if (shown++ >= PerFolderDocs || a.docs >= MaxDocs)
+            if (shown++ >= PerFolderDocs || graph.docs >= MaxDocs)
             {
-                if (a.extra.Count < MaxSearchDocs && !a.nodes.ContainsKey(id))
+                if (graph.extra.Count < MaxSearchDocs && !graph.nodes.ContainsKey(id))
                 {
                     var rel0 = Path.GetRelativePath(dir, f.DirectoryName ?? dir);
-                    a.extra.Add(new KmNode { Id = id, Type = "file", Label = f.Name, Path = f.FullName, Mtime = Day(f.LastWriteTime),
+                    graph.extra.Add(new KmNode { Id = id, Type = "file", Label = f.Name, Path = f.FullName, Mtime = Day(f.LastWriteTime),
                         Parent = owner, Desc = (rel0 != "." ? rel0 + " · " : "") + $"{f.Extension.TrimStart('.').ToUpperInvariant()} · {Math.Max(1, f.Length / 1024):N0}KB" });
                 }
                 continue;
             }
-            a.docs++;
+            graph.docs++;
             // Example: a 2,500,000-byte PDF reads "PDF · 2,441KB", and anything under 1 KB shows
             // as 1KB.
             var desc = TextExt.Contains(f.Extension) ? Summary(ReadHead(f.FullName, 3000), 180)
@@ -188,8 +188,8 @@ internal static class KnowledgeMap
             var rel = Path.GetRelativePath(dir, f.DirectoryName ?? dir);
             if (rel != ".") desc = rel + " · " + desc;
             AddNode(new KmNode { Id = id, Type = "file", Label = f.Name, Desc = desc, Path = f.FullName,
-                Mtime = Day(f.LastWriteTime), Parent = owner }, ref a);
-            AddEdge(id, owner, "들어 있음", ref a);
+                Mtime = Day(f.LastWriteTime), Parent = owner }, ref graph);
+            AddEdge(id, owner, "들어 있음", ref graph);
         }
     }
 
@@ -217,15 +217,15 @@ internal static class KnowledgeMap
             if (keepN.Count > 0)
             {
                 map.Nodes.AddRange(keepN); foreach (var n in keepN) have.Add(n.Id);
-                var eh = map.Edges.Select(e => e.A + "\n" + e.B + "\n" + e.Why).ToHashSet();
+                var edgeKeys = map.Edges.Select(e => e.A + "\n" + e.B + "\n" + e.Why).ToHashSet();
                 // An edge is taken over only when both ends now exist and at least one end is a
-                // kept node. eh keys on "A\nB\nWhy", so edges already in the new map are not
+                // kept node. edgeKeys holds "A\nB\nWhy", so edges already in the new map are not
                 // doubled.
                 map.Edges.AddRange(cached.Edges.Where(e => have.Contains(e.A) && have.Contains(e.B)
                     && (keepN.Any(n => n.Id == e.A) || keepN.Any(n => n.Id == e.B))
-                    && eh.Add(e.A + "\n" + e.B + "\n" + e.Why)));
-                var dh = map.Docs.Select(d => d.Id).ToHashSet();
-                map.Docs.AddRange(cached.Docs.Where(d => missing.Any(r => IsUnder(d.Path, r)) && dh.Add(d.Id)));
+                    && edgeKeys.Add(e.A + "\n" + e.B + "\n" + e.Why)));
+                var docIds = map.Docs.Select(d => d.Id).ToHashSet();
+                map.Docs.AddRange(cached.Docs.Where(d => missing.Any(r => IsUnder(d.Path, r)) && docIds.Add(d.Id)));
                 LastBuildNote = $"연결 안 된 폴더 {missing.Count}개({string.Join(", ", missing.Select(Path.GetFileName))})는 지난 지도 그대로 둬요 — 드라이브가 빠졌는지 확인해 보세요";
             }
             return map;
@@ -306,7 +306,7 @@ internal static class KnowledgeMap
         // ---- 2) Claude project records: one node per project + its memory notes ----
         var folders = graph.nodes.Values.Where(n => n.Type is "root" or "folder")
                           .OrderByDescending(n => n.Path.Length).ToList();
-        var having = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);   // memory names → memory ids
+        var memsByName = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);   // memory names → memory ids
         var bodies = new List<(string mem, string body)>();          // [[wikilink]] references
 
         if (Directory.Exists(ClaudeProjects))
@@ -368,11 +368,11 @@ internal static class KnowledgeMap
                             Path = f, Mtime = SafeDay(f), Parent = (graph.nodes.ContainsKey(wid) ? wid : "") }, ref graph);
                         // 이 작업에서만 연결
                         AddEdge(mid, wid, "이 작업의 기억", ref graph);
-                        // Distinct is case-sensitive while having is not, so the same id can land
+                        // Distinct is case-sensitive while memsByName is not, so the same id can land
                         // twice in one list. The Distinct before the same-name links absorbs that.
                         foreach (var key2 in new[] { title, Path.GetFileNameWithoutExtension(f) }.Distinct())
                         {
-                            if (!having.TryGetValue(key2, out var hl)) having[key2] = hl = new();
+                            if (!memsByName.TryGetValue(key2, out var hl)) memsByName[key2] = hl = new();
                             hl.Add(mid);
                         }
                         bodies.Add((mid, body));
@@ -383,21 +383,21 @@ internal static class KnowledgeMap
         progress("연결 찾는 중…");
 
         // ---- links: [[wikilink]], folder names mentioned in a note, same name ----
-        var ppats = folders.Where(p => p.Label.Length >= 4)           // whole names only — short ones would match inside longer words
+        var folderRx = folders.Where(p => p.Label.Length >= 4)           // whole names only — short ones would match inside longer words
             .Select(p => (p.Id, new Regex(@"(?<![\w-])" + Regex.Escape(p.Label) + @"(?![\w-])", RegexOptions.IgnoreCase))).ToList();
         foreach (var (mid, txt) in bodies)
         {
             // [[Name]], [[Name|alias]] and [[Name#heading]] all yield "Name".
             foreach (Match m in Regex.Matches(txt, @"\[\[([^\]|#]+)"))
-                if (having.TryGetValue(m.Groups[1].Value.Trim(), out var gg))
-                    foreach (var f in gg) AddEdge(mid, f, "[[링크]]", ref graph);
+                if (memsByName.TryGetValue(m.Groups[1].Value.Trim(), out var ids))
+                    foreach (var other in ids) AddEdge(mid, other, "[[링크]]", ref graph);
             // Example: the folder label "blog" matches "my blog post" but not "blogging" or
             // "my-blog".
-            foreach (var (pid, rx) in ppats) if (rx.IsMatch(txt)) AddEdge(mid, pid, "본문 언급", ref graph);
+            foreach (var (pid, rx) in folderRx) if (rx.IsMatch(txt)) AddEdge(mid, pid, "본문 언급", ref graph);
         }
-        foreach (var files in having.Values)
+        foreach (var ids in memsByName.Values)
         {
-            var dd = files.Distinct().ToList();
+            var dd = ids.Distinct().ToList();
             // Every other id links to the first, so n notes sharing a name give n − 1 edges.
             for (var i = 1; i < dd.Count; i++) AddEdge(dd[0], dd[i], "같은 이름", ref graph);
         }
@@ -408,16 +408,16 @@ internal static class KnowledgeMap
             AddNode(new KmNode { Id = "t:" + t.Id, Type = "topic", Label = t.Name, Desc = t.Desc }, ref graph);
         if (topics.Topics.Count > 0)
         {
-            foreach (var id in graph.nodes.Values.Where(n => n.Type != "topic").ToList())
+            foreach (var node in graph.nodes.Values.Where(n => n.Type != "topic").ToList())
             {
                 var via = false;
                 // A file with no topics of its own inherits its folder's, and via gives that edge
                 // its own reason. ts stays null when both lookups fail.
-                if (!topics.Assign.TryGetValue(id.Id, out var ts) && id.Type == "file" && id.Parent.Length > 0)
-                    via = topics.Assign.TryGetValue(id.Parent, out ts);
+                if (!topics.Assign.TryGetValue(node.Id, out var ts) && node.Type == "file" && node.Parent.Length > 0)
+                    via = topics.Assign.TryGetValue(node.Parent, out ts);
                 // Only non-file nodes count as unsorted.
-                if (ts == null || ts.Count == 0) { if (id.Type != "file") unsorted++; continue; }
-                foreach (var t in ts) AddEdge(id.Id, "t:" + t, via ? "주제·폴더 따라" : "주제", ref graph);
+                if (ts == null || ts.Count == 0) { if (node.Type != "file") unsorted++; continue; }
+                foreach (var t in ts) AddEdge(node.Id, "t:" + t, via ? "주제·폴더 따라" : "주제", ref graph);
             }
         }
 
@@ -476,8 +476,8 @@ internal static class KnowledgeMap
     {
         // Only folders, work, memory and files directly under a root go out, at most 900. Deeper
         // files take their folder's topics at build time.
-        var far = map.Nodes.Where(n => n.Type is "root" or "folder" or "work" or "memory" || n.Type == "file" && n.Parent.StartsWith("r:")).Take(900).ToList();
-        if (far.Count == 0)
+        var items = map.Nodes.Where(n => n.Type is "root" or "folder" or "work" or "memory" || n.Type == "file" && n.Parent.StartsWith("r:")).Take(900).ToList();
+        if (items.Count == 0)
             throw new Exception("정리할 자료가 없어요 — 먼저 자료 폴더를 추가하세요");
         var kind = new Dictionary<string, string> { ["root"] = "자료폴더", ["folder"] = "폴더", ["file"] = "문서",
             ["work"] = "Claude작업", ["memory"] = "Claude기억" };
@@ -490,15 +490,15 @@ internal static class KnowledgeMap
         sb.AppendLine("- 출력은 JSON 하나만. 설명·코드펜스 금지. 형식:");
         sb.AppendLine("{\"topics\":[{\"id\":\"t1\",\"name\":\"…\",\"desc\":\"…\"}],\"assign\":{\"n0\":[\"t1\"],\"n1\":[\"t2\",\"t5\"]}}");
         sb.AppendLine(); sb.AppendLine("목록 (번호|종류|이름|설명):");
-        for (var i = 0; i < far.Count; i++)
+        for (var i = 0; i < items.Count; i++)
         {
-            var n = far[i]; var d = (n.Desc ?? "").Replace('\n', ' ').Replace('|', '/'); if (d.Length > 110) d = d[..110];
-            // Short ids n0, n1… map back by index into far, so far must keep its order until the
+            var n = items[i]; var d = (n.Desc ?? "").Replace('\n', ' ').Replace('|', '/'); if (d.Length > 110) d = d[..110];
+            // Short ids n0, n1… map back by index into items, so items must keep their order until the
             // answer is parsed. '|' separates columns, which is why it is replaced in
             // descriptions.
             sb.Append('n').Append(i).Append('|').Append(kind[n.Type]).Append('|').Append(n.Label).Append('|').AppendLine(d);
         }
-        progress($"Claude 가 {far.Count}개를 읽고 주제를 정하는 중… (1~3분)");
+        progress($"Claude 가 {items.Count}개를 읽고 주제를 정하는 중… (1~3분)");
         var txt = await RunClaude(sb.ToString(), 900);
         // Takes everything from the first '{' to the last '}', so prose or code fences around the
         // JSON are tolerated.
@@ -519,13 +519,13 @@ internal static class KnowledgeMap
         }
         foreach (var p in doc.RootElement.GetProperty("assign").EnumerateObject())
         {
-            // Keys other than n plus an index within far are ignored, as are topic ids the answer
+            // Keys other than n plus an index within items are ignored, as are topic ids the answer
             // did not declare.
-            if (!p.Name.StartsWith('n') || !int.TryParse(p.Name[1..], out var i) || i < 0 || i >= far.Count) continue;
+            if (!p.Name.StartsWith('n') || !int.TryParse(p.Name[1..], out var i) || i < 0 || i >= items.Count) continue;
             var list = p.Value.ValueKind == JsonValueKind.Array
                 ? p.Value.EnumerateArray().Select(v => v.GetString() ?? "").Where(x => have.Contains(x)).Distinct().ToList()
                 : new List<string>();
-            if (list.Count > 0) t.Assign[far[i].Id] = list;
+            if (list.Count > 0) t.Assign[items[i].Id] = list;
         }
         // Throws before saving, so an answer without topics leaves topics.json untouched. A
         // successful run replaces all topics and assignments.
@@ -618,7 +618,7 @@ internal static class KnowledgeMap
         // spaces inside a term may appear or not in the text
         var spaced = terms.Select(t => new Regex(string.Join(@"\s*", t.Select(c => Regex.Escape(c.ToString()))))).ToArray();
         var also = new Dictionary<string, List<string>>();   // main id → alts (folded by name into one row)
-        var low = IndexForSearch(map);
+        var idx = IndexForSearch(map);
         // Regex counts are capped at 50, while CountLoose stops at 200.
         int Tf(string s, int i) => rx[i] is null ? CountLoose(s, terms[i]) : Math.Min(rx[i]!.Matches(s).Count, 50);
         var rows = Enumerable.Concat(map.Nodes, map.Docs)
@@ -627,37 +627,36 @@ internal static class KnowledgeMap
                 // An item is in scope when its own id or its parent's id is in the set.
                 if (scope != null && !scope.Contains(n.Id) && (n.Parent.Length <= 0 || !scope.Contains(n.Parent))) return default;
                 var meta = Norm(n.Label + " " + n.Desc + " " + string.Join(" ", n.Asks) + " " + n.Path + KindWords(n), 4000);
-                var body = low.TryGetValue(n.Id, out var e) ? e.Low : "";
-                var tf = new int[terms.Length]; var lo = new int[terms.Length]; var any = false;
-                for (var i = 0; i < terms.Length; i++) { tf[i] = Tf(meta, i); lo[i] = body.Length > 0 ? Tf(body, i) : 0; if (tf[i] + lo[i] > 0) any = true; }
-                return any ? (n, tf, lo) : default;
+                var body = idx.TryGetValue(n.Id, out var e) ? e.Low : "";
+                var tf = new int[terms.Length]; var hb = new int[terms.Length]; var any = false;
+                for (var i = 0; i < terms.Length; i++) { tf[i] = Tf(meta, i); hb[i] = body.Length > 0 ? Tf(body, i) : 0; if (tf[i] + hb[i] > 0) any = true; }
+                return any ? (n, tf, hb) : default;
             }).Where(r => r.n != null).ToList();
         if (rows.Count == 0) return results;
         var N = map.Nodes.Count + map.Docs.Count;
         // Example: with 1,000 items, a term found in 9 gives log(1 + 1000/10) ≈ 4.62, and one
         // found in 499 gives log(3) ≈ 1.10.
-        var idf = Enumerable.Range(0, terms.Length).Select(i => Math.Log(1.0 + (double)N / (1 + rows.Count(r => r.tf[i] + r.lo[i] > 0)))).ToArray();   // rare words outweigh common ones
-        var avg = low.Count > 0 ? low.Values.Average(e => e.Low.Length) : 1.0;
+        var idf = Enumerable.Range(0, terms.Length).Select(i => Math.Log(1.0 + (double)N / (1 + rows.Count(r => r.tf[i] + r.hb[i] > 0)))).ToArray();   // rare words outweigh common ones
+        var avg = idx.Count > 0 ? idx.Values.Average(e => e.Low.Length) : 1.0;
         var score = new List<(KmNode n, double s, int m, int[] hb)>();
         foreach (var x in rows)
         {
             double s = 0; var m = 0;
-            double len;
-            if (low.TryGetValue(x.n.Id, out var e)) len = e.Low.Length; else len = 0;
+            double len = idx.TryGetValue(x.n.Id, out var e) ? e.Low.Length : 0;
             // Example: a body of average length gives lenNorm 1.2. One body hit then adds 1 × 2.2
             // / 2.2 = 1.0, and ten add 22 / 11.2 ≈ 1.96, so the sum never reaches 2.2.
             var lenNorm = 1.2 * (0.25 + 0.75 * len / avg);
             var title = Regex.Replace(x.n.Label.ToLowerInvariant(), @"\s+", ""); // spaces in the file name must not hide a hit
             for (var i = 0; i < terms.Length; i++)
             {
-                if (x.tf[i] + x.lo[i] == 0) continue;
+                if (x.tf[i] + x.hb[i] == 0) continue;
                 m++;
                 double w = 0;
                 // A metadata hit adds 2.5 for one occurrence, rising to 4.0 from four occurrences
                 // on.
                 if (x.tf[i] > 0) w += 2.0 + 0.5 * Math.Min(x.tf[i], 4);                // repetitions count only up to a point
                 if (title.Contains(terms[i])) w += 2.0;                               // the name says it straight out
-                if (x.lo[i] > 0) w += x.lo[i] * 2.2 / (x.lo[i] + lenNorm);             // BM25-ish: more hits help, but not above a short exact hit
+                if (x.hb[i] > 0) w += x.hb[i] * 2.2 / (x.hb[i] + lenNorm);             // BM25-ish: more hits help, but not above a short exact hit
                 s += idf[i] * w;
             }
             var boost = x.n.Type switch { "topic" => 1.5, "memory" => 1.3, "root" or "folder" => 1.2, _ => 1.0 };
@@ -666,7 +665,7 @@ internal static class KnowledgeMap
             // shrinks by a factor of e every 365 days.
             if (DateTime.TryParse(x.n.Mtime, out var mt))                       // newer wins ties
                 s *= 1.0 + 0.15 * Math.Exp(-Math.Max(0, (DateTime.Now - mt).TotalDays) / 365.0);
-            score.Add((x.n, s, m, x.lo));
+            score.Add((x.n, s, m, x.hb));
         }
         // Only rows that hold the most terms survive. When any item has every term, partial
         // matches are not returned at all.
@@ -916,13 +915,13 @@ internal static class KnowledgeMap
     /// Loaded once, then only changed in memory and saved by AddFeedback. FeedbackFor works on a
     /// copy taken under the lock.
     /// </summary>
-    static List<KmFeedback> Fb() { lock (_fbGate) return _fb ??= Load<List<KmFeedback>>("feedback.json"); }
+    static List<KmFeedback> AllFeedback() { lock (_fbGate) return _fb ??= Load<List<KmFeedback>>("feedback.json"); }
     static List<KmFeedback>? _fb;
     public static void AddFeedback(string q, string id, int v)
     {
         lock (_fbGate)
         {
-            var all = Fb(); var key = string.Join(' ', FbWords(q));
+            var all = AllFeedback(); var key = string.Join(' ', FbWords(q));
             // One vote per item and question key: the earlier vote is removed, and v = 0 only
             // clears it. Only the sign is stored.
             all.RemoveAll(f => f.Id == id && string.Join(' ', FbWords(f.Q)) == key);
@@ -955,7 +954,7 @@ internal static class KnowledgeMap
     {
         var qw = FbWords(q); var d = new Dictionary<string, int>();
         List<KmFeedback> snapshot;
-        lock (_fbGate) snapshot = Fb().ToList();
+        lock (_fbGate) snapshot = AllFeedback().ToList();
         foreach (var f in snapshot)
             if (FbSimilar(qw, FbWords(f.Q))) d[f.Id] = d.GetValueOrDefault(f.Id) + f.V;
         return d;
@@ -964,8 +963,7 @@ internal static class KnowledgeMap
     /// Files whose text can be extracted.
     public static bool HasBody(string path)
     {
-        var e = Path.GetExtension(path);
-        return BodyExt.Contains(e);
+        return BodyExt.Contains(Path.GetExtension(path));
     }
     static readonly HashSet<string> BodyExt = new(StringComparer.OrdinalIgnoreCase) { ".md",".txt",".csv",".hwpx",".docx",".pptx",".xlsx",".html",".htm",".pdf" };
 
@@ -1199,11 +1197,11 @@ internal static class KnowledgeMap
             .ToDictionary(g => g.Key, g => g.First().Type);
         var snips = new Dictionary<string, List<string>>();    // all teasers found per id
         var qs = queries.ToList();
-        var words = qs.SelectMany(q => q.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        var wordRx = qs.SelectMany(q => q.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries))
                      .Distinct().Select(w => MoneyRx(w) ?? new Regex(string.Join(@"\s*", w.Select(c => Regex.Escape(c.ToString()))))).ToArray();
         foreach (var q in qs)
         {
-            var r = KnowledgeMap.Search(map, q, scope, out var m, out var tt);
+            var r = Search(map, q, scope, out var m, out var tt);
             if (r.Count == 0 || m == 0) continue;
             // Example: 2 of 3 words found weighs 0.3 × 2 / 3 = 0.2, against 1.0 when all are
             // found.
@@ -1215,8 +1213,8 @@ internal static class KnowledgeMap
                 // per query count.
                 var part = w * h.Score / max;
                 // a file found only by its name, not its text, counts half
-                var via = h.Body == 0 && kindOf.GetValueOrDefault(h.Id) == "file";
-                if (via) part *= 0.5;
+                var nameOnly = h.Body == 0 && kindOf.GetValueOrDefault(h.Id) == "file";
+                if (nameOnly) part *= 0.5;
                 var key = h.Key.Length > 0 ? h.Key : h.Id;
                 if (!acc.TryGetValue(key, out var a)) a = (0, new Dictionary<string, (int, Hit)>());
                 // Body hits add up across queries. The Hit kept is the one with a teaser and at
@@ -1235,7 +1233,7 @@ internal static class KnowledgeMap
             // breaking ties.
             var best = kv.Value.variants.OrderByDescending(p => p.Value.hits).ThenByDescending(p => p.Value.h.Snip.Length).First();
             var snip = snips.TryGetValue(best.Key, out var ss)
-                ? ss.OrderByDescending(sn => { var t = sn.ToLowerInvariant(); return words.Count(rx => rx.IsMatch(t)); }).First() : best.Value.h.Snip;
+                ? ss.OrderByDescending(sn => { var t = sn.ToLowerInvariant(); return wordRx.Count(rx => rx.IsMatch(t)); }).First() : best.Value.h.Snip;
             return new Hit(best.Key, kv.Value.s, snip) { Key = kv.Key, Body = best.Value.hits, Also = kv.Value.variants.Keys.Where(k => k != best.Key).ToArray() };
         }).ToList();
     }
@@ -1408,10 +1406,10 @@ internal static class KnowledgeMap
     {
         using var z = ZipFile.OpenRead(path);
         var shared = new List<string>();
-        var e0 = z.Entries.FirstOrDefault(e => e.FullName.Equals("xl/sharedStrings.xml", StringComparison.OrdinalIgnoreCase));
-        if (e0 != null)
+        var sharedPart = z.Entries.FirstOrDefault(e => e.FullName.Equals("xl/sharedStrings.xml", StringComparison.OrdinalIgnoreCase));
+        if (sharedPart != null)
         {
-            using var st = e0.Open();
+            using var st = sharedPart.Open();
             using var rd = XmlReader.Create(st, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore });
             // Text counts only inside <t> within an <si> and outside <rPh>, so phonetic readings
             // are left out.
@@ -1445,10 +1443,10 @@ internal static class KnowledgeMap
         var sheets = z.Entries.Where(e => Regex.IsMatch(e.FullName, @"^xl/worksheets/sheet\d+\.xml$", RegexOptions.IgnoreCase))
             .OrderBy(e => int.Parse(Regex.Match(e.FullName, @"\d+").Value)).ToList();
         var sb = new StringBuilder();
-        for (int si2 = 0; si2 < sheets.Count && sb.Length < 300000; si2++)
+        for (int sheetIx = 0; sheetIx < sheets.Count && sb.Length < 300000; sheetIx++)
         {
-            var s = sheets[si2]; if (s.Length > 50_000_000) continue;
-            if (si2 < names.Count) sb.Append("[시트 ").Append(names[si2]).Append("]\n");
+            var s = sheets[sheetIx]; if (s.Length > 50_000_000) continue;
+            if (sheetIx < names.Count) sb.Append("[시트 ").Append(names[sheetIx]).Append("]\n");
             using var st = s.Open();
             using var rd = XmlReader.Create(st, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore });
             var row = new List<string>(); string t = ""; var txt = new StringBuilder(); var vbuf = new StringBuilder();
