@@ -94,6 +94,6 @@ internal static partial class NotifySettings
     {
         var own = Own();
         // With no config of its own, the answer carries empty url and token.
-        return RvProto.Frame(110, JsonSerializer.Serialize(new { url = own?.Url ?? "", token = own?.Token ?? "" }));
+        return RvProto.Frame(RvProto.NotifyCfg, JsonSerializer.Serialize(new { url = own?.Url ?? "", token = own?.Token ?? "" }));
     }
 }

@@ -90,7 +90,7 @@ internal sealed class RemoteConnectDialog : Form
                 : direct ? JsonSerializer.Serialize(new { sid, name, text, queue, images, direct = true })
                 : images != null ? JsonSerializer.Serialize(new { sid, name, text, queue, images })
                 : JsonSerializer.Serialize(new { sid, name, text, queue });
-            await s.WriteAsync(RvProto.Frame((byte)'K', body));
+            await s.WriteAsync(RvProto.Frame(RvProto.Command, body));
             // The clock starts after the frame is written.
             var to = op is "close" or "update" ? 45000 : 6000; // close·update 는 오래 걸린다
             using var cts = new CancellationTokenSource(to);
@@ -98,11 +98,11 @@ internal sealed class RemoteConnectDialog : Form
             // the read.
             while (true)
             {
-                var (ft, p) = await RvProto.ReadFrame(s, 16 * 1024 * 1024, cts.Token);
+                var (ft, p) = await RvProto.ReadFrame(s, RvProto.MaxFrame, cts.Token);
                 // The reply must hold "ok" and "msg". If either is missing, the throw is reported
                 // as an unreachable PC. A null msg becomes "".
-                if (ft == (byte)'k') { using var doc = JsonDocument.Parse(p); var e = doc.RootElement; return (e.GetProperty("ok").GetBoolean(), e.GetProperty("msg").GetString() ?? ""); }
-                if (ft == (byte)'e') return (false, Encoding.UTF8.GetString(p));
+                if (ft == RvProto.CommandResult) { using var doc = JsonDocument.Parse(p); var e = doc.RootElement; return (e.GetProperty("ok").GetBoolean(), e.GetProperty("msg").GetString() ?? ""); }
+                if (ft == RvProto.Error) return (false, Encoding.UTF8.GetString(p));
             }
         }
         catch (OperationCanceledException) { return (false, "그 PC 가 대답이 없어요. 그 PC 메모 터미널이 1.15.58 보다 옛 버전이면 명령을 못 받아요."); }
@@ -117,14 +117,14 @@ internal sealed class RemoteConnectDialog : Form
         {
             using var tcp = await RvProto.Connect(host, 4000, CancellationToken.None);
             var s = tcp.GetStream();
-            await s.WriteAsync(RvProto.Frame((byte)'L', detail ? "d" : ""));
+            await s.WriteAsync(RvProto.Frame(RvProto.List, detail ? "d" : ""));
             // Five seconds covers the whole wait loop, not each frame.
             using var cts = new CancellationTokenSource(5000);
             while (true)
             {
-                var (ft, p) = await RvProto.ReadFrame(s, 16 * 1024 * 1024, cts.Token);
+                var (ft, p) = await RvProto.ReadFrame(s, RvProto.MaxFrame, cts.Token);
                 // 다른 프레임은 건너뛰고 목록 프레임만 기다린다.
-                if (ft == (byte)'l')
+                if (ft == RvProto.ListResult)
                     return JsonSerializer.Deserialize<List<RvSessionInfo>>(p);
             }
         }

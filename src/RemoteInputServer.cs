@@ -170,8 +170,7 @@ sealed class RemoteInputServer {
     }
     // 本文は 64KB まで — ただし /boss/msg と /boss/decide は スクショの base64 を 運び得るので、それだけは 広い枠を 開ける。
     var bossPath = first[1].Split('?', 2)[0];
-    // 1 << 24 = 16,777,216 bytes, the same size as RvProto.MaxFrame.
-    int maxBody = (bossPath == "/boss/msg" || bossPath == "/boss/decide") ? (1 << 24) : 64 * 1024;
+    int maxBody = (bossPath == "/boss/msg" || bossPath == "/boss/decide") ? RvProto.MaxFrame : 64 * 1024;
     // A missing or unparsable Content-Length leaves len at 0, so the body is empty.
     if (len < 0 || len > maxBody) return null;
     // Bytes already read past the blank line count toward the body; Take(len) drops anything

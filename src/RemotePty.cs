@@ -122,11 +122,11 @@ sealed class RemotePty : ITermPty
                 // 이 소켓 전용 쓰기 큐 — 재접속 때마다 새로 만들어, 끊긴 소켓에 쌓인 프레임은 버린다.
                 var send = System.Threading.Channels.Channel.CreateUnbounded<byte[]>();
                 var hello = JsonSerializer.SerializeToUtf8Bytes(new { sid = _sid, name = _name, c = _c, r = _r });
-                await s.WriteAsync(RvProto.Frame((byte)'A', hello), conn.Token);
+                await s.WriteAsync(RvProto.Frame(RvProto.Attach, hello), conn.Token);
                 // Any reply type other than 'e' or 'a', or no reply within 10 s, throws and is
                 // handled by the catch filters below.
                 var (ack, reply) = await ReadWithTimeout(s, 10_000, conn.Token);
-                if (ack == (byte)'e')               // PC 쪽이 원격을 거절함 — 사유를 보이고 잠시 뒤 다시 시도
+                if (ack == RvProto.Error)               // PC 쪽이 원격을 거절함 — 사유를 보이고 잠시 뒤 다시 시도
                 {
                     Note("⚠ " + Encoding.UTF8.GetString(reply) + " — 잠시 뒤 다시 찾아요.");
                     // Setting noted means a failure right after a refusal is not announced a
@@ -135,7 +135,7 @@ sealed class RemotePty : ITermPty
                 }
                 else
                 {
-                    if (ack != (byte)'a')
+                    if (ack != RvProto.Attached)
                         throw new InvalidDataException();
                     noted = false;                        // 연결됐으니 다음에 끊기면 다시 안내한다
                     // _send is only set after the 'a' ack, so input and resizes sent before
@@ -145,7 +145,7 @@ sealed class RemotePty : ITermPty
                     _ = Task.Run(async () =>              // 보내기
                     { try { await foreach (var f in send.Reader.ReadAllAsync(conn.Token)) await s.WriteAsync(f, conn.Token); } catch { } conn.Cancel(); });
                     _ = Task.Run(async () =>              // 핑 — 10초 간격
-                    { try { while (true) { await Task.Delay(10_000, conn.Token); send.Writer.TryWrite(RvProto.Frame((byte)'p', [])); } } catch { } });
+                    { try { while (true) { await Task.Delay(10_000, conn.Token); send.Writer.TryWrite(RvProto.Frame(RvProto.Ping, [])); } } catch { } });
                     try
                     {
                         while (true)
@@ -153,11 +153,11 @@ sealed class RemotePty : ITermPty
                             // Each read gets a fresh 35 s limit. If no frame arrives within it,
                             // the read throws and this socket is abandoned.
                             var (t, body) = await ReadWithTimeout(s, 35_000, conn.Token);
-                            if (t == (byte)'o') Output?.Invoke(body, body.Length);
-                            else if (t == (byte)'s' && body.Length == 1) StateChanged?.Invoke(body[0]);
-                            else if (t == (byte)'u') UrlChanged?.Invoke(Encoding.UTF8.GetString(body));
-                            else if (t == (byte)'g') KindKnown?.Invoke(Encoding.UTF8.GetString(body));
-                            else if (t == (byte)'z') { try { using var d = JsonDocument.Parse(body); PtySized?.Invoke(d.RootElement.GetProperty("c").GetInt32(), d.RootElement.GetProperty("r").GetInt32()); } catch { } }
+                            if (t == RvProto.Output) Output?.Invoke(body, body.Length);
+                            else if (t == RvProto.State && body.Length == 1) StateChanged?.Invoke(body[0]);
+                            else if (t == RvProto.RcUrl) UrlChanged?.Invoke(Encoding.UTF8.GetString(body));
+                            else if (t == RvProto.Kind) KindKnown?.Invoke(Encoding.UTF8.GetString(body));
+                            else if (t == RvProto.PtySize) { try { using var d = JsonDocument.Parse(body); PtySized?.Invoke(d.RootElement.GetProperty("c").GetInt32(), d.RootElement.GetProperty("r").GetInt32()); } catch { } }
                         }
                     }
                     finally { _send = null; conn.Cancel(); }
@@ -184,7 +184,7 @@ sealed class RemotePty : ITermPty
         using var t = CancellationTokenSource.CreateLinkedTokenSource(ct);
         t.CancelAfter(ms);
         // Frames are capped at 16 * 1024 * 1024 = 16,777,216 bytes.
-        return await RvProto.ReadFrame(s, 16 * 1024 * 1024, t.Token);
+        return await RvProto.ReadFrame(s, RvProto.MaxFrame, t.Token);
     }
 
     /// <summary>
@@ -192,14 +192,14 @@ sealed class RemotePty : ITermPty
     /// </summary>
     void Push(byte type, ReadOnlySpan<byte> body) => _send?.Writer.TryWrite(RvProto.Frame(type, body));
 
-    public void Write(byte[] data) => Push((byte)'i', data);
+    public void Write(byte[] data) => Push(RvProto.Input, data);
     public void Resize(short cols, short rows)
     {
         _c = cols; _r = rows;
-        Push((byte)'r', JsonSerializer.SerializeToUtf8Bytes(new { c = (int)cols, r = (int)rows }));
+        Push(RvProto.Size, JsonSerializer.SerializeToUtf8Bytes(new { c = (int)cols, r = (int)rows }));
     }
-    public void Take() => Push((byte)'T', []);
-    public void SendImage(byte[] png) => Push((byte)'P', png);
+    public void Take() => Push(RvProto.Take, []);
+    public void SendImage(byte[] png) => Push(RvProto.Image, png);
     public void Dispose() { try { _stop.Cancel(); } catch { } }
 }
 
