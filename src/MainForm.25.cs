@@ -55,7 +55,7 @@ internal sealed partial class MainForm : Form
     {
         if (!_stripTeams.TryGetValue(key, out var th)) return;
         it.Title = th.Def.Name.EndsWith("팀") ? th.Def.Name : th.Def.Name + " 팀";
-        it.Kind = th.Work.Item.Kind; it.Kind2 = th.Review.Item.Kind; it.PcIcon = "none";
+        it.Kind = th.Work.Item.Kind; it.ReviewKind = th.Review.Item.Kind; it.PcIcon = "none";
         // The team reads busy if either member is busy, but remote only if both are remote.
         it.Busy = th.Work.Item.Busy || th.Review.Item.Busy;
         it.Dot = th.Work.Item.Dot.IsEmpty ? th.Review.Item.Dot : th.Work.Item.Dot;

@@ -38,7 +38,7 @@ sealed partial class MainForm
                     Active = SwOnShow(t), Pinned = t.Pinned, Dot = SwDot(t) });
             }
             else if (_stripTeams.TryGetValue(it.Id, out var th) && seen.Add(it.Id))
-                list.Add(new SwitchItem { Key = it.Id, Kind = it.Kind, Kind2 = it.Kind2, Label = it.Title,
+                list.Add(new SwitchItem { Key = it.Id, Kind = it.Kind, ReviewKind = it.ReviewKind, Label = it.Title,
                     Name = $"{it.Title}  (작업 {th.Item2.Name} · 검토 {th.Item3.Name})",
                     Active = SwOnShow(th.Item2) || SwOnShow(th.Item3), Pinned = th.Item2.Pinned && th.Item3.Pinned,
                     Dot = it.Dot });
@@ -100,7 +100,7 @@ sealed partial class MainForm
             };
             _switcherSig = "";
         }
-        var sig = string.Join("\n", items.Select(i => $"{i.Key}|{i.Label}|{i.Kind}|{i.Kind2}|{i.Active}|{i.Pinned}|{i.Dot.ToArgb()}"))
+        var sig = string.Join("\n", items.Select(i => $"{i.Key}|{i.Label}|{i.Kind}|{i.ReviewKind}|{i.Active}|{i.Pinned}|{i.Dot.ToArgb()}"))
             + "|" + _ui.SwitcherPinned;
         if (sig != _switcherSig)
         {

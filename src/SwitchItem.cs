@@ -13,6 +13,6 @@ sealed class SwitchItem
     public string Kind = "";
     public string Label = "";
     public string Name = "";
-    public string Kind2 = "";
+    public string ReviewKind = "";
     public Color Dot = Color.Empty;
 }

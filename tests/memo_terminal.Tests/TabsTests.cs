@@ -37,7 +37,7 @@ public class TabsTests
         var ts = new TabStrip { Dock = DockStyle.Top };
         f.Controls.Add(ts);
         var items = new[] { "a", "b", "c" }.Select(id => new TabStrip.Item { Id = id, Title = "탭 " + id, Kind = "claude" }).ToList();
-        items[1].PcIcon = "laptop"; items[1].Usage = "12k"; items[2].Kind2 = "codex"; items[2].Busy = true;
+        items[1].PcIcon = "laptop"; items[1].Usage = "12k"; items[2].ReviewKind = "codex"; items[2].Busy = true;
         ts.SetItems(items);
         ts.SelectedId = "a";
         var log = new List<string>();
