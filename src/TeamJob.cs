@@ -41,7 +41,7 @@ sealed class TeamJob
     public string OutErr = "";              // 보낼 말이 안 나간 이유 — 막힌 데를 숨기지 않는다
     /// <summary>보냈지만 회신을 못 받은 지각 주인 — 늦은 답을 흡수하려 Program에서 잡아 둔다.</summary>
     public bool Late;
-    /// <summary>진동으로 멈춘 주인(Phase 7) — false는 "기다리는" 정지.</summary>
+    /// <summary>진동으로 멈춘 주인 — false는 "기다리는" 정지.</summary>
     public bool Hold;
     public DateTime HoldUtc;
     /// <summary>회신(편지)을 처리한 열쇠 — id+스테이지+회차. 이것이 같으면 같은 옛 편지다.</summary>
