@@ -141,7 +141,7 @@ internal sealed class RemoteConnectDialog : Form
         _list.Items.Clear(); _msg.Text = "내 Tailscale PC 들을 찾는 중…";
         var peers = await RvIdentity.Peers(true);
         // 각 PC 는 (호스트, 표시 이름)
-        var rows = await Task.WhenAll(peers.Select(async p => (p, list: await Ask(p.Item1, false))));
+        var rows = await Task.WhenAll(peers.Select(async p => (p, list: await Ask(p.host, false))));
         // The dialog may have closed during the scan, so its controls must not be touched.
         // A scan started after this one (the setup guide closed meanwhile) fills the list instead.
         if (IsDisposed || mine != _scans) return;
@@ -154,14 +154,14 @@ internal sealed class RemoteConnectDialog : Form
             {
                 // State 3 takes precedence over busy.
                 var state = info.state == 3 ? "확인 필요" : info.busy ? "작업 중" : "대기";
-                _list.Items.Add(new ListViewItem(new[] { p.Item2, info.name, state, info.cwd })
-                    { Tag = (ValueTuple<string, RvSessionInfo>)(p.Item1, info), ToolTipText = info.cwd });
+                _list.Items.Add(new ListViewItem(new[] { p.name, info.name, state, info.cwd })
+                    { Tag = (p.host, info), ToolTipText = info.cwd });
                 shown++;
             }
         foreach (var (p, list) in rows.Where(r => r.list is { Count: 0 }))
-            AddInfo(p.Item2, "열린 세션 없음");
+            AddInfo(p.name, "열린 세션 없음");
         foreach (var (p, list) in rows.Where(r => r.list == null))
-            AddInfo(p.Item2, "응답 없음", "메모 터미널 꺼짐·옛 버전·내주기 꺼짐 중 하나예요");
+            AddInfo(p.name, "응답 없음", "메모 터미널 꺼짐·옛 버전·내주기 꺼짐 중 하나예요");
         // Message priority: no peers, then sessions found, then some peer answered, then none
         // answered.
         _msg.Text = peers.Count == 0
