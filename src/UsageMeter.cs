@@ -179,13 +179,11 @@ sealed class UsageMeter : Control
                 + (_codex.Secondary is { } s ? $"{CodexUsage.Name(s.Minutes)}: {s.Pct:0}% — {Human(s.Reset, ko)}\n" : "")
                 + $"{_codex.LoggedAt.LocalDateTime:M/d HH:mm} 기록 기준 — Codex 를 쓰면 바뀝니다";
         }
-        var content = new string[5];
-        content[0] = "Claude 사용량 (이 PC에 로그인된 계정)\n";
-        content[1] = $"세션(5시간): {_snap.Session:0}% — {Human(_snap.SessionReset, ko)}\n";
-        content[2] = $"주간: {_snap.Week:0}% — {Human(_snap.WeekReset, ko)}\n\n";
-        content[3] = $"{_snap.FetchedAt.LocalDateTime:HH:mm} 갱신 · 클릭하면 새로고침";
-        content[4] = rest;
-        return string.Concat(content);
+        return "Claude 사용량 (이 PC에 로그인된 계정)\n"
+            + $"세션(5시간): {_snap.Session:0}% — {Human(_snap.SessionReset, ko)}\n"
+            + $"주간: {_snap.Week:0}% — {Human(_snap.WeekReset, ko)}\n\n"
+            + $"{_snap.FetchedAt.LocalDateTime:HH:mm} 갱신 · 클릭하면 새로고침"
+            + rest;
     }
 
     static string Human(DateTimeOffset? r, System.Globalization.CultureInfo ko)
