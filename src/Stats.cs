@@ -8,7 +8,7 @@ namespace memo_terminal;
 /// </summary>
 static class Stats
 {
-    const string Path_ = "/alrebex-license/stat.php";
+    const string StatPath = "/alrebex-license/stat.php";
 
     /// <summary>
     /// Counts keyed by event name. Every access holds _lk.
@@ -86,7 +86,7 @@ static class Stats
         var ver = Uri.EscapeDataString(Ver());
         foreach (var kv in batch)
         {
-            var url = Path_ + "?e=ev&app=memoterminal&name=" + kv.Key
+            var url = StatPath + "?e=ev&app=memoterminal&name=" + kv.Key
                     + "&device=" + Uri.EscapeDataString(Device.Id)
                     + "&plan=" + plan + "&ver=" + ver + "&n=" + kv.Value;
             try { await Endpoints.GetStringAsync(_http, url).ConfigureAwait(false); }
