@@ -15,7 +15,7 @@ internal static class TextPack
     /// Guards every static member below. The stream, index and dead-byte counter change together,
     /// so they are only touched under this lock.
     /// </summary>
-    private static readonly object _g = new();
+    private static readonly object _lock = new();
     private static string PackFile => Path.Combine(KnowledgeMap.Dir, "text.pack");
     private static FileStream? _fs;
     private static Dictionary<string, (long Off, int Len, string Stamp)>? _ix;
@@ -64,7 +64,7 @@ internal static class TextPack
     public static bool TryGet(string key, string stamp, out string text)
     {
         text = "";
-        lock (_g)
+        lock (_lock)
         {
             try
             {
@@ -84,7 +84,7 @@ internal static class TextPack
     public static void Put(string key, string stamp, string text)
     {
         var b = Encoding.UTF8.GetBytes(text);
-        lock (_g)
+        lock (_lock)
         {
             try
             {
@@ -109,7 +109,7 @@ internal static class TextPack
     /// Eseguito solo su file di almeno 8 MB in cui le entry vive occupano al massimo 2/3.</summary>
     public static void Compact(HashSet<string> live)
     {
-        lock (_g)
+        lock (_lock)
         {
             try
             {
