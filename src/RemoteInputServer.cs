@@ -230,7 +230,7 @@ static class RvProto {
     return (head[0], b);
   }
 
-  /// <summary>100.64/10 — tailnet に居る者 だけを 「うぬのもの」と 数える。</summary>
+  /// <summary>100.64/10 — tailnet に居る者 だけを 自分の ものと 数える。</summary>
   public static bool IsTailscale(IPAddress a) {
     // Mapped addresses must be unwrapped first, or the IPv4 family test would reject them.
     if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();
@@ -253,7 +253,7 @@ static class RvProto {
   }
 
   public static async Task<TcpClient> Connect(string host, int timeoutMs, CancellationToken ct) {
-    // 我が₍うぬ₎ マシンでなければ 繋がない。
+    // 自分の マシンでなければ 繋がない。
     if (!await RvIdentity.IsMine(host)) throw new UnauthorizedAccessException();
     var c = new TcpClient { NoDelay = true };
     // On any failure the client is disposed before rethrowing; on success the caller owns it.
