@@ -8,7 +8,7 @@ namespace memo_terminal;
 // 원격 연결의 서버 쪽 연결 하나 — 쓰기 큐와 큐 상한을 관리한다.
 sealed class RvConn
 {
-    public required System.Net.Sockets.TcpClient Client;
+    public required TcpClient Client;
     public required string Peer;
     public TabInfo? Tab;      // 연결이 붙은 탭
     public int C, R;
@@ -68,7 +68,7 @@ sealed class RemotePty : ITermPty
     public int ProcessId => 0;                              // 원격 세션 — 로컬 프로세스 없음
 
     private readonly string _host, _sid, _name;
-    private volatile System.Threading.Channels.Channel<byte[]>? _send;   // 쓰기 루프가 입력·크기 프레임을 내보냄 (끊겨 있을 땐 null — 버린다)
+    private volatile Channel<byte[]>? _send;   // 쓰기 루프가 입력·크기 프레임을 내보냄 (끊겨 있을 땐 null — 버린다)
     private volatile int _c, _r;
     private volatile CancellationTokenSource? _conn;        // 현재 소켓 하나. Resync 가 이걸 끊어 즉시 다시 붙게 한다
     private volatile bool _resync;                          // 사용자가 요청해서 끊었을 때 — 자동 재접속 대기 시간을 짧게 줌
@@ -120,7 +120,7 @@ sealed class RemotePty : ITermPty
                 // linked to _stop, Dispose ends it too.
                 _conn = conn;
                 // 이 소켓 전용 쓰기 큐 — 재접속 때마다 새로 만들어, 끊긴 소켓에 쌓인 프레임은 버린다.
-                var send = System.Threading.Channels.Channel.CreateUnbounded<byte[]>();
+                var send = Channel.CreateUnbounded<byte[]>();
                 var hello = JsonSerializer.SerializeToUtf8Bytes(new { sid = _sid, name = _name, c = _c, r = _r });
                 await s.WriteAsync(RvProto.Frame(RvProto.Attach, hello), conn.Token);
                 // Any reply type other than 'e' or 'a', or no reply within 10 s, throws and is

@@ -6,12 +6,12 @@ namespace memo_terminal;
 
 // 내려받는 동안의 진행창 — 진도(총량·속도·남은시간)를 보여 준다.
 // 진행창은 앱 창 가운데에 둔다. 닫거나 취소(버튼·Esc)하면 받기를 멈춘다.
-sealed class UpdateProgressDialog : System.Windows.Forms.Form
+sealed class UpdateProgressDialog : Form
 {
     readonly Label _status;
     readonly ProgressBar _bar;
 
-    public UpdateProgressDialog(System.Windows.Forms.Form owner, string version, int dpi, System.Action cancel)
+    public UpdateProgressDialog(Form owner, string version, int dpi, Action cancel)
     {
         // DIP로 한 벌의 치수 — 96dpi 기준
         float s = Math.Max(1f, dpi / 96f);
@@ -19,9 +19,9 @@ sealed class UpdateProgressDialog : System.Windows.Forms.Form
 
         Text = "업데이트 v" + version;
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false; ShowInTaskbar = false;
-        ClientSize = new System.Drawing.Size(D(420), D(116));
-        BackColor = System.Drawing.Color.White; Font = new System.Drawing.Font("맑은 고딕", 9.5f);
-        try { Icon = new System.Drawing.Icon(System.IO.Path.Combine(Program.WorkDir, "memo_terminal.ico")); } catch {}
+        ClientSize = new Size(D(420), D(116));
+        BackColor = Color.White; Font = new Font("맑은 고딕", 9.5f);
+        try { Icon = new Icon(Path.Combine(Program.WorkDir, "memo_terminal.ico")); } catch {}
         // Manual is needed for the Location below to be used, which centres the outer window on
         // the owner's bounds.
         StartPosition = FormStartPosition.Manual;
