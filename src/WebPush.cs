@@ -16,7 +16,7 @@ using System.Windows.Forms;
 namespace memo_terminal;
 
 // 폰 푸시(웹 푸시 + VAPID + aes128gcm).
-// 라이브러리 0개(System.Security.Cryptography로 VAPID/HKDF/AES-GCM 직접 구현).
+// VAPID 서명·HKDF·AES-GCM 은 .NET 의 이름(ECDsa·HKDF·AesGcm)으로 쓴다 — net48 에서는 Compat.cs 가 BouncyCastle 로 채운다.
 static class WebPush
 {
     /// <summary>
@@ -379,7 +379,7 @@ static class WebPush
         var ok = false;
         // Only device keys of subscriptions recorded from the same peer IP are tried. This runs
         // outside the lock, and each Subs call takes it briefly.
-        foreach (var s in WebPush.Subs().Where(x => x.Ip == peer && x.Dev.Length > 0))
+        foreach (var s in Subs().Where(x => x.Ip == peer && x.Dev.Length > 0))
         {
             try
             {
