@@ -41,21 +41,21 @@ sealed class PrefixDialog : Form
             // of row 1.
             var b = new Button { Width = Px(btnW), Height = btnH, Tag = id, FlatStyle = FlatStyle.Flat, UseVisualStyleBackColor = false, Cursor = Cursors.Hand, Left = rowLeft + (i % cols) * (Px(btnW) + Px(gap)), Top = Px(92) + (i / cols) * (btnH + Px(gap)) };
             b.FlatAppearance.BorderSize = 0; b.FlatAppearance.MouseDownBackColor = b.FlatAppearance.MouseOverBackColor = Color.FromArgb(232, 240, 254);
-            b.Paint += (o, e) =>
+            b.Paint += (_, e) =>
             {
                 var g = e.Graphics;
                 // A tile is drawn as selected when its Tag equals the current choice.
-                bool on = (string)((Button)o!).Tag! == sel2;
+                bool on = (string)b.Tag! == sel2;
                 g.Clear(on ? Color.FromArgb(232, 240, 254) : Color.White);
-                using (var pen = new Pen(on ? Color.FromArgb(26, 115, 232) : Color.FromArgb(208, 212, 218), on ? 2 : 1)) g.DrawRectangle(pen, 1, 1, ((Button)o).Width - 3, ((Button)o).Height - 3);
-                float cy = ((Button)o).Height * 0.36f;
+                using (var pen = new Pen(on ? Color.FromArgb(26, 115, 232) : Color.FromArgb(208, 212, 218), on ? 2 : 1)) g.DrawRectangle(pen, 1, 1, b.Width - 3, b.Height - 3);
+                float cy = b.Height * 0.36f;
                 var glyph = Color.FromArgb(0x4a, 0x45, 0x3e);   // 탭 리본 글머리기호와 같은 색
                 // An empty id draws "A", "none" draws "PC_", and any other id draws its icon
                 // through TabStrip.DrawPcIcon.
-                if (id == "") using (var f = new Font("맑은 고딕", 11, FontStyle.Bold)) TextRenderer.DrawText(g, "A", f, new Rectangle(0, (int)(cy - 11 * s), ((Button)o).Width, (int)(22 * s)), glyph, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);   // 앞머리 없음 = 예전처럼 A
-                else if (id == "none") using (var f = new Font("맑은 고딕", 9f)) TextRenderer.DrawText(g, "PC_", f, new Rectangle(0, (int)(cy - 11 * s), ((Button)o).Width, (int)(22 * s)), glyph, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-                else TabStrip.DrawPcIcon(g, id, ((Button)o).Width / 2f - 6.5f * s * 1.3f, cy, s * 1.3f, glyph);
-                using (var f = new Font("맑은 고딕", 8f)) TextRenderer.DrawText(g, kr, f, new Rectangle(0, (int)(((Button)o).Height * 0.64f), ((Button)o).Width, (int)(((Button)o).Height * 0.32f)), Color.FromArgb(85, 91, 99), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                if (id == "") using (var f = new Font("맑은 고딕", 11, FontStyle.Bold)) TextRenderer.DrawText(g, "A", f, new Rectangle(0, (int)(cy - 11 * s), b.Width, (int)(22 * s)), glyph, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);   // 앞머리 없음 = 예전처럼 A
+                else if (id == "none") using (var f = new Font("맑은 고딕", 9f)) TextRenderer.DrawText(g, "PC_", f, new Rectangle(0, (int)(cy - 11 * s), b.Width, (int)(22 * s)), glyph, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                else TabStrip.DrawPcIcon(g, id, b.Width / 2f - 6.5f * s * 1.3f, cy, s * 1.3f, glyph);
+                using (var f = new Font("맑은 고딕", 8f)) TextRenderer.DrawText(g, kr, f, new Rectangle(0, (int)(b.Height * 0.64f), b.Width, (int)(b.Height * 0.32f)), Color.FromArgb(85, 91, 99), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             };
             // Repaint every tile so the previous choice loses its highlight.
             b.Click += (_, __) => { sel2 = id; foreach (var x in btns) x.Invalidate(); };
