@@ -179,12 +179,12 @@ internal sealed partial class MainForm
         if (t.Agent == "codex")
         {
             RvSendSize(t, conn);
-            RvLog($"{conn.Peer} 크기 요청 {conn.C}x{conn.R} — 코덱스라 주인 크기 유지: {t.Name}");
+            RvLog($"{conn.Peer} 크기 요청 {conn.Cols}x{conn.Rows} — 코덱스라 주인 크기 유지: {t.Name}");
             return;
         }
         // The viewer now owns the size until RvReclaimTick takes it back or the viewer detaches.
         t.RvOwner = conn;
-        RvApplySize(t, conn.C, conn.R);
+        RvApplySize(t, conn.Cols, conn.Rows);
     }
 
     // 이 PC 창에 이 세션 터미널이 보이나 — 창이 최소화되지 않았고, 터미널이 배치돼 있고(숨긴 탭은 음수 좌표),

@@ -183,7 +183,7 @@ internal sealed partial class MainForm
                     int c, r;
                     try { using var d = JsonDocument.Parse(body); c = d.RootElement.GetProperty("c").GetInt32(); r = d.RootElement.GetProperty("r").GetInt32(); }
                     catch { break; }
-                    conn.C = c; conn.R = r;
+                    conn.Cols = c; conn.Rows = r;
                     BeginInvoke(new Action(() =>
                     {
                         // 크기를 가져간 뷰어의 크기만 세션에 적용한다
@@ -233,7 +233,7 @@ internal sealed partial class MainForm
         if (t == null) return "'" + name + "' 세션이 이 PC 에 없어요";
         if (t.Pty == null) return "'" + t.Name + "' 세션이 꺼져 있어요";
         RvDetach(conn);                                   // 다른 세션에 붙어 있었으면 뗀다
-        conn.C = c; conn.R = r;
+        conn.Cols = c; conn.Rows = r;
         conn.Tab = t;
         conn.Send(RvProto.Frame(RvProto.Attached, ReadOnlySpan<byte>.Empty));
         lock (t.RvLock) { conn.Hold = new List<byte[]>(); t.RvViewers.Add(conn); }

@@ -11,7 +11,7 @@ sealed class RvConn
     public required TcpClient Client;
     public required string Peer;
     public TabInfo? Tab;      // 연결이 붙은 탭
-    public int C, R;
+    public int Cols, Rows;
     public List<byte[]>? Hold;
 
     // 출력 큐 상한 — 소비자가 느려 큐가 32MB 를 넘기면 연결을 끊는다.
