@@ -6,9 +6,9 @@ using System.Text;
 
 namespace memo_terminal;
 
-/// <summary>Cache del testo estratto in un PACK singolo (text.pack): una entry per doc (key+stamp),
-/// accesso random senza tenere tutto in RAM. Indice dict key→(offset,len,stamp) residente (O(1) lookup);
-/// replace = append, compact riscrive solo le entry vive.</summary>
+/// <summary>Cache of extracted text in a single pack file (text.pack): one record per document (key+stamp),
+/// read at random without holding everything in memory. The index key→(offset,len,stamp) stays in memory;
+/// a replacement is appended, and Compact rewrites only the live records.</summary>
 internal static class TextPack
 {
     /// <summary>
@@ -19,7 +19,7 @@ internal static class TextPack
     private static string PackFile => Path.Combine(KnowledgeMap.Dir, "text.pack");
     private static FileStream? _fs;
     private static Dictionary<string, (long Off, int Len, string Stamp)>? _ix;
-    private static long _dead;       // byte di entry sostituite
+    private static long _dead;       // payload bytes of replaced records
     private const int Magic = 0x4B4D5450;
 
     /// <summary>
@@ -105,8 +105,8 @@ internal static class TextPack
         }
     }
 
-    /// <summary>Riscrive il pack tenendo solo le entry con chiave in <paramref name="live"/>.
-    /// Eseguito solo su file di almeno 8 MB in cui le entry vive occupano al massimo 2/3.</summary>
+    /// <summary>Rewrites the pack keeping only the records whose key is in <paramref name="live"/>.
+    /// Runs only on a file of at least 8 MB in which live records take at most 2/3.</summary>
     public static void Compact(HashSet<string> live)
     {
         lock (_lock)
@@ -131,7 +131,7 @@ internal static class TextPack
                         var b = new byte[e.Len];
                         _fs.Position = e.Off; _fs.ReadExactly(b);
                         bw.Write(key); bw.Write(e.Stamp); bw.Write(e.Len);
-                        nix[key] = (ws.Position, e.Len, e.Stamp); // offset dopo l'intestazione della entry
+                        nix[key] = (ws.Position, e.Len, e.Stamp); // offset just after the record's header
                         bw.Write(b);
                     }
                     bw.Flush();
