@@ -12,7 +12,7 @@ namespace memo_terminal;
 /// </summary>
 sealed record RemoteResponse(int Status, string Json, string ContentType = "application/json; charset=utf-8", byte[] Bytes = null);
 
-/// <summary>伝言 を スマホ へ 届ける HTTP の 口 — loopback と Tailscale の NIC だけに 聞く。</summary>
+/// <summary>HTTP endpoint that carries messages to the phone — listens only on loopback and the Tailscale interfaces.</summary>
 sealed class RemoteInputServer {
   readonly RemoteInputConfig _cfg;
   readonly Func<RemoteRequest, CancellationToken, Task<RemoteResponse>> _handle;
@@ -34,21 +34,21 @@ sealed class RemoteInputServer {
         l.Start();
         _listeners.Add(l);
         _ = AcceptLoop(l);
-      } catch { /* 掴めない NIC は 飛ばす */ }
+      } catch { /* an interface that cannot be bound is skipped */ }
     Status = string.Join(", ", _listeners.Select(l => l.LocalEndpoint.ToString()));
     // StartTls runs without being awaited, so Status gains its https part only after the
     // certificate lookup finishes.
-    _ = StartTls();                          // ブラウザの 通知は https でしか 動かない (http は secure context じゃない)。
+    _ = StartTls();                          // Browser notifications work only over https (http is not a secure context).
   }
   public static int HttpsPort { get; private set; }
   async Task StartTls() {
     var cert = await TlsCert.Get();
     // If Stop ran while the certificate was loading, no listeners are opened after shutdown.
-    if (cert == null || _cts.IsCancellationRequested) return;   // 証明書が 無い — http だけで 走る。
+    if (cert == null || _cts.IsCancellationRequested) return;   // No certificate — runs on http only.
     // HTTPS sits at a fixed offset from the http port; for example, 8000 gives 8044.
     HttpsPort = _cfg.Port + 44;
     // Loopback gets no TLS listener, so local clients stay on plain http.
-    foreach (var ip in TailscaleAddresses())                        // ここに listen するのは tailnet へ 出した時だけ — LAN には出さない。
+    foreach (var ip in TailscaleAddresses())                        // Listens only on the tailnet addresses — never on the LAN.
       try {
         var l = new TcpListener(ip, HttpsPort);
         l.Start();
@@ -81,9 +81,9 @@ sealed class RemoteInputServer {
     using var _ = c;
     try {
       var ns = c.GetStream();
-      ns.ReadTimeout = 10000;                                    // 声を掛けただけで 黙る口 を 残さない。
+      ns.ReadTimeout = 10000;                                    // A client that connects and then sends nothing is not kept open.
       Stream s = ns;
-      if (cert != null) {                                       // tailnet — 証明書を 出して 暗号を 始める。
+      if (cert != null) {                                       // tailnet — present the certificate and start TLS.
         var ssl = new System.Net.Security.SslStream(ns, false);
         using var hs = new CancellationTokenSource(10000);
         await ssl.AuthenticateAsServerAsync(new System.Net.Security.SslServerAuthenticationOptions { ServerCertificate = cert }, hs.Token);
@@ -115,7 +115,7 @@ sealed class RemoteInputServer {
         try { res = await _handle(req.Value.Item1 with { Peer = peer }, _cts.Token); }
         catch (Exception e) { res = new RemoteResponse(500, Err(e.Message)); }
       }
-      var body = res.Bytes ?? Encoding.UTF8.GetBytes(res.Json);   // バイト列 の 返事 — Json 欄に 画像を 押し込まない。
+      var body = res.Bytes ?? Encoding.UTF8.GetBytes(res.Json);   // Byte replies — images are not squeezed into the Json field.
       // A one-day cache (86400 s) applies only to byte replies and to scripts other than the
       // service worker and bosslog. Everything else is no-store, and every non-200 status is
       // labelled "Error".
@@ -124,7 +124,7 @@ sealed class RemoteInputServer {
                  $"Content-Length: {body.Length}\r\nConnection: close\r\n\r\n";
       await s.WriteAsync(Encoding.ASCII.GetBytes(head));
       await s.WriteAsync(body);
-    } catch { /* 切れた 口 */ }
+    } catch { /* connection dropped */ }
   }
 
   bool Authorized(string auth) {
@@ -168,7 +168,7 @@ sealed class RemoteInputServer {
       if (key.Equals("Authorization", StringComparison.OrdinalIgnoreCase)) auth = val;
       else if (key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase)) int.TryParse(val, out len);
     }
-    // 本文は 64KB まで — ただし /boss/msg と /boss/decide は スクショの base64 を 運び得るので、それだけは 広い枠を 開ける。
+    // The body is capped at 64KB, except /boss/msg and /boss/decide, which may carry base64 screenshots and get the larger cap.
     var bossPath = first[1].Split('?', 2)[0];
     int maxBody = (bossPath == "/boss/msg" || bossPath == "/boss/decide") ? RvProto.MaxFrame : 64 * 1024;
     // A missing or unparsable Content-Length leaves len at 0, so the body is empty.

@@ -4,16 +4,16 @@ using System.Text;
 
 namespace memo_terminal;
 
-/// <summary>中継先と 同じ形 — magic の 後に 長さ付きの 枠。 16MB = 画像 枠。</summary>
+/// <summary>Same format as the peer: after the magic, length-prefixed frames. 16MB leaves room for an image frame.</summary>
 static class RvProto {
-  // 開発機を 本番と 同居させるため (kRvPortEnv と 揃える)。
+  // Lets a development build run beside the installed one (kept in line with kRvPortEnv).
   public static readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("MEMO_TERMINAL_RVPORT"), out var p) && p is > 1024 and < 65536 ? p : 47831;
   public const int MaxFrame = 16 * 1024 * 1024;
   public const string Magic = "memo-rv2\n";
   public const byte List = 76, Attach = 65, Input = 105, Size = 114, Take = 84, Image = 80, Command = 75, ListResult = 108, Attached = 97, Error = 101, Output = 111, State = 115, CommandResult = 107, PtySize = 122, NotifyAsk = 78, NotifyCfg = 110, Ping = 112;
-  /// <summary>id の 末尾 kind (kRvKindTag) — GUI 台帳を・セッションを 開かずに 返す。</summary>
+  /// <summary>The session's kind (kRvKindTag), answered from the GUI's records without opening the session.</summary>
   public const byte Kind = 103;
-  /// <summary>ブラウザ(=許可の発信元)の URL を 詰める — xdotool は フォーカスしか 見ない。</summary>
+  /// <summary>Carries the URL of the browser that asked for the permission — xdotool only sees the focus.</summary>
   public const byte RcUrl = 117;
 
   /// <summary>
@@ -41,7 +41,7 @@ static class RvProto {
     return (head[0], b);
   }
 
-  /// <summary>100.64/10 — tailnet に居る者 だけを 自分の ものと 数える。</summary>
+  /// <summary>100.64/10 — only hosts on the tailnet count as ours.</summary>
   public static bool IsTailscale(IPAddress a) {
     // Mapped addresses must be unwrapped first, or the IPv4 family test would reject them.
     if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();
@@ -50,7 +50,7 @@ static class RvProto {
     return b[0] == 100 && (b[1] & 0xC0) == 64;
   }
 
-  /// <summary>こちらの Tailscale 側 IP (100.64/10)。</summary>
+  /// <summary>This PC's Tailscale address (100.64/10).</summary>
   public static IPAddress LocalTailscaleIp() {
     try {
       foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()) {
@@ -64,18 +64,18 @@ static class RvProto {
   }
 
   public static async Task<TcpClient> Connect(string host, int timeoutMs, CancellationToken ct) {
-    // 自分の マシンでなければ 繋がない。
+    // Connects only to machines of this PC's own account.
     if (!await RvIdentity.IsMine(host)) throw new UnauthorizedAccessException();
     var c = new TcpClient { NoDelay = true };
     // On any failure the client is disposed before rethrowing; on success the caller owns it.
     try {
       using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-      cts.CancelAfter(timeoutMs);                                    // 繋ぎと 挨拶の 両方に 時間切れを 効かせる。
+      cts.CancelAfter(timeoutMs);                                    // The timeout covers both the connect and the greeting.
       await c.ConnectAsync(host, Port, cts.Token);
       var ns = c.GetStream();
       var hello = new byte[Magic.Length];
       try { await ns.ReadExactlyAsync(hello, cts.Token); }
-      // 枯れた記録を 引く / 別物が返した — どちらも 拒まれた ものと して 扱う。
+      // A stale address or some other program answering — both count as a refusal.
       catch (EndOfStreamException) { throw new UnauthorizedAccessException(); }
       catch (IOException) { throw new UnauthorizedAccessException(); }
       // A wrong greeting means the peer is not this protocol, which is distinct from the refusal
