@@ -90,7 +90,7 @@ internal sealed class RemoteConnectDialog : Form
                 : direct ? JsonSerializer.Serialize(new { sid, name, text, queue, images, direct = true })
                 : images != null ? JsonSerializer.Serialize(new { sid, name, text, queue, images })
                 : JsonSerializer.Serialize(new { sid, name, text, queue });
-            await s.WriteAsync(RvProto.Frame((byte)'K', body));
+            await s.WriteAsync(RvProto.Frame(RvProto.Command, body));
             // The clock starts after the frame is written.
             var to = op is "close" or "update" ? 45000 : 6000; // close·update 는 오래 걸린다
             using var cts = new CancellationTokenSource(to);
@@ -98,11 +98,11 @@ internal sealed class RemoteConnectDialog : Form
             // the read.
             while (true)
             {
-                var (ft, p) = await RvProto.ReadFrame(s, 16 * 1024 * 1024, cts.Token);
+                var (ft, p) = await RvProto.ReadFrame(s, RvProto.MaxFrame, cts.Token);
                 // The reply must hold "ok" and "msg". If either is missing, the throw is reported
                 // as an unreachable PC. A null msg becomes "".
-                if (ft == (byte)'k') { using var doc = JsonDocument.Parse(p); var e = doc.RootElement; return (e.GetProperty("ok").GetBoolean(), e.GetProperty("msg").GetString() ?? ""); }
-                if (ft == (byte)'e') return (false, Encoding.UTF8.GetString(p));
+                if (ft == RvProto.CommandResult) { using var doc = JsonDocument.Parse(p); var e = doc.RootElement; return (e.GetProperty("ok").GetBoolean(), e.GetProperty("msg").GetString() ?? ""); }
+                if (ft == RvProto.Error) return (false, Encoding.UTF8.GetString(p));
             }
         }
         catch (OperationCanceledException) { return (false, "그 PC 가 대답이 없어요. 그 PC 메모 터미널이 1.15.58 보다 옛 버전이면 명령을 못 받아요."); }
@@ -117,14 +117,14 @@ internal sealed class RemoteConnectDialog : Form
         {
             using var tcp = await RvProto.Connect(host, 4000, CancellationToken.None);
             var s = tcp.GetStream();
-            await s.WriteAsync(RvProto.Frame((byte)'L', detail ? "d" : ""));
+            await s.WriteAsync(RvProto.Frame(RvProto.List, detail ? "d" : ""));
             // Five seconds covers the whole wait loop, not each frame.
             using var cts = new CancellationTokenSource(5000);
             while (true)
             {
-                var (ft, p) = await RvProto.ReadFrame(s, 16 * 1024 * 1024, cts.Token);
+                var (ft, p) = await RvProto.ReadFrame(s, RvProto.MaxFrame, cts.Token);
                 // 다른 프레임은 건너뛰고 목록 프레임만 기다린다.
-                if (ft == (byte)'l')
+                if (ft == RvProto.ListResult)
                     return JsonSerializer.Deserialize<List<RvSessionInfo>>(p);
             }
         }
@@ -141,7 +141,7 @@ internal sealed class RemoteConnectDialog : Form
         _list.Items.Clear(); _msg.Text = "내 Tailscale PC 들을 찾는 중…";
         var peers = await RvIdentity.Peers(true);
         // 각 PC 는 (호스트, 표시 이름)
-        var rows = await Task.WhenAll(peers.Select(async p => (p, list: await Ask(p.Item1, false))));
+        var rows = await Task.WhenAll(peers.Select(async p => (p, list: await Ask(p.host, false))));
         // The dialog may have closed during the scan, so its controls must not be touched.
         // A scan started after this one (the setup guide closed meanwhile) fills the list instead.
         if (IsDisposed || mine != _scans) return;
@@ -154,14 +154,14 @@ internal sealed class RemoteConnectDialog : Form
             {
                 // State 3 takes precedence over busy.
                 var state = info.state == 3 ? "확인 필요" : info.busy ? "작업 중" : "대기";
-                _list.Items.Add(new ListViewItem(new[] { p.Item2, info.name, state, info.cwd })
-                    { Tag = (ValueTuple<string, RvSessionInfo>)(p.Item1, info), ToolTipText = info.cwd });
+                _list.Items.Add(new ListViewItem(new[] { p.name, info.name, state, info.cwd })
+                    { Tag = (p.host, info), ToolTipText = info.cwd });
                 shown++;
             }
         foreach (var (p, list) in rows.Where(r => r.list is { Count: 0 }))
-            AddInfo(p.Item2, "열린 세션 없음");
+            AddInfo(p.name, "열린 세션 없음");
         foreach (var (p, list) in rows.Where(r => r.list == null))
-            AddInfo(p.Item2, "응답 없음", "메모 터미널 꺼짐·옛 버전·내주기 꺼짐 중 하나예요");
+            AddInfo(p.name, "응답 없음", "메모 터미널 꺼짐·옛 버전·내주기 꺼짐 중 하나예요");
         // Message priority: no peers, then sessions found, then some peer answered, then none
         // answered.
         _msg.Text = peers.Count == 0

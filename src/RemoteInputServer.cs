@@ -12,7 +12,7 @@ namespace memo_terminal;
 /// </summary>
 sealed record RemoteResponse(int Status, string Json, string ContentType = "application/json; charset=utf-8", byte[] Bytes = null);
 
-/// <summary>伝言 を スマホ へ 届ける HTTP の 口 — loopback と Tailscale の NIC だけに 聞く。</summary>
+/// <summary>HTTP endpoint that carries messages to the phone — listens only on loopback and the Tailscale interfaces.</summary>
 sealed class RemoteInputServer {
   readonly RemoteInputConfig _cfg;
   readonly Func<RemoteRequest, CancellationToken, Task<RemoteResponse>> _handle;
@@ -34,21 +34,21 @@ sealed class RemoteInputServer {
         l.Start();
         _listeners.Add(l);
         _ = AcceptLoop(l);
-      } catch { /* 掴めない NIC は 飛ばす */ }
+      } catch { /* an interface that cannot be bound is skipped */ }
     Status = string.Join(", ", _listeners.Select(l => l.LocalEndpoint.ToString()));
     // StartTls runs without being awaited, so Status gains its https part only after the
     // certificate lookup finishes.
-    _ = StartTls();                          // ブラウザの 通知は https でしか 動かない (http は secure context じゃない)。
+    _ = StartTls();                          // Browser notifications work only over https (http is not a secure context).
   }
   public static int HttpsPort { get; private set; }
   async Task StartTls() {
     var cert = await TlsCert.Get();
     // If Stop ran while the certificate was loading, no listeners are opened after shutdown.
-    if (cert == null || _cts.IsCancellationRequested) return;   // 証明書が 無い — http だけで 走る。
+    if (cert == null || _cts.IsCancellationRequested) return;   // No certificate — runs on http only.
     // HTTPS sits at a fixed offset from the http port; for example, 8000 gives 8044.
     HttpsPort = _cfg.Port + 44;
     // Loopback gets no TLS listener, so local clients stay on plain http.
-    foreach (var ip in TailscaleAddresses())                        // ここに listen するのは tailnet へ 出した時だけ — LAN には出さない。
+    foreach (var ip in TailscaleAddresses())                        // Listens only on the tailnet addresses — never on the LAN.
       try {
         var l = new TcpListener(ip, HttpsPort);
         l.Start();
@@ -81,9 +81,9 @@ sealed class RemoteInputServer {
     using var _ = c;
     try {
       var ns = c.GetStream();
-      ns.ReadTimeout = 10000;                                    // 声を掛けただけで 黙る口 を 残さない。
+      ns.ReadTimeout = 10000;                                    // A client that connects and then sends nothing is not kept open.
       Stream s = ns;
-      if (cert != null) {                                       // tailnet — 証明書を 出して 暗号を 始める。
+      if (cert != null) {                                       // tailnet — present the certificate and start TLS.
         var ssl = new System.Net.Security.SslStream(ns, false);
         using var hs = new CancellationTokenSource(10000);
         await ssl.AuthenticateAsServerAsync(new System.Net.Security.SslServerAuthenticationOptions { ServerCertificate = cert }, hs.Token);
@@ -115,7 +115,7 @@ sealed class RemoteInputServer {
         try { res = await _handle(req.Value.Item1 with { Peer = peer }, _cts.Token); }
         catch (Exception e) { res = new RemoteResponse(500, Err(e.Message)); }
       }
-      var body = res.Bytes ?? Encoding.UTF8.GetBytes(res.Json);   // バイト列 の 返事 — Json 欄に 画像を 押し込まない。
+      var body = res.Bytes ?? Encoding.UTF8.GetBytes(res.Json);   // Byte replies — images are not squeezed into the Json field.
       // A one-day cache (86400 s) applies only to byte replies and to scripts other than the
       // service worker and bosslog. Everything else is no-store, and every non-200 status is
       // labelled "Error".
@@ -124,7 +124,7 @@ sealed class RemoteInputServer {
                  $"Content-Length: {body.Length}\r\nConnection: close\r\n\r\n";
       await s.WriteAsync(Encoding.ASCII.GetBytes(head));
       await s.WriteAsync(body);
-    } catch { /* 切れた 口 */ }
+    } catch { /* connection dropped */ }
   }
 
   bool Authorized(string auth) {
@@ -168,10 +168,9 @@ sealed class RemoteInputServer {
       if (key.Equals("Authorization", StringComparison.OrdinalIgnoreCase)) auth = val;
       else if (key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase)) int.TryParse(val, out len);
     }
-    // 本文は 64KB まで — ただし /boss/msg と /boss/decide は スクショの base64 を 運び得るので、それだけは 広い枠を 開ける。
+    // The body is capped at 64KB, except /boss/msg and /boss/decide, which may carry base64 screenshots and get the larger cap.
     var bossPath = first[1].Split('?', 2)[0];
-    // 1 << 24 = 16,777,216 bytes, the same size as RvProto.MaxFrame.
-    int maxBody = (bossPath == "/boss/msg" || bossPath == "/boss/decide") ? (1 << 24) : 64 * 1024;
+    int maxBody = (bossPath == "/boss/msg" || bossPath == "/boss/decide") ? RvProto.MaxFrame : 64 * 1024;
     // A missing or unparsable Content-Length leaves len at 0, so the body is empty.
     if (len < 0 || len > maxBody) return null;
     // Bytes already read past the blank line count toward the body; Take(len) drops anything
@@ -191,87 +190,5 @@ sealed class RemoteInputServer {
       if (j == n.Length) return i;
     }
     return -1;
-  }
-}
-
-/// <summary>中継先と 同じ形 — magic の 後に 長さ付きの 枠。 16MB = 画像 枠。</summary>
-static class RvProto {
-  // 開発機を 本番と 同居させるため (kRvPortEnv と 揃える)。
-  public static readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("MEMO_TERMINAL_RVPORT"), out var p) && p is > 1024 and < 65536 ? p : 47831;
-  public const int MaxFrame = 16 * 1024 * 1024;
-  public const string Magic = "memo-rv2\n";
-  public const byte List = 76, Attach = 65, Input = 105, Size = 114, Take = 84, Image = 80, Command = 75, ListResult = 108, Attached = 97, Error = 101, Output = 111, State = 115, CommandResult = 107, PtySize = 122, NotifyAsk = 78, NotifyCfg = 110, Ping = 112;
-  /// <summary>id の 末尾 kind (kRvKindTag) — GUI 台帳を・セッションを 開かずに 返す。</summary>
-  public const byte Kind = 103;
-  /// <summary>ブラウザ(=許可の発信元)の URL を 詰める — xdotool は フォーカスしか 見ない。</summary>
-  public const byte RcUrl = 117;
-
-  /// <summary>
-  /// Layout is one type byte, a 4-byte big-endian length, then the body. A 3-byte body gives an
-  /// 8-byte frame with length bytes 00 00 00 03.
-  /// </summary>
-  public static byte[] Frame(byte type, ReadOnlySpan<byte> body) {
-    var f = new byte[5 + body.Length];
-    f[0] = type;
-    System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(f.AsSpan(1), body.Length);
-    body.CopyTo(f.AsSpan(5));
-    return f;
-  }
-  public static byte[] Frame(byte type, string text) => Frame(type, Encoding.UTF8.GetBytes(text));
-
-  public static async Task<(byte type, byte[] body)> ReadFrame(Stream s, int max, CancellationToken ct) {
-    var head = new byte[5];
-    await s.ReadExactlyAsync(head, ct);
-    int len = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(1));
-    // The length is rejected before allocation, so a hostile header cannot force a large buffer.
-    if (len < 0 || len > max) throw new InvalidDataException("frame too big");
-    var b = new byte[len];
-    // Zero-length frames are valid and skip the body read.
-    if (len > 0) await s.ReadExactlyAsync(b, ct);
-    return (head[0], b);
-  }
-
-  /// <summary>100.64/10 — tailnet に居る者 だけを 「うぬのもの」と 数える。</summary>
-  public static bool IsTailscale(IPAddress a) {
-    // Mapped addresses must be unwrapped first, or the IPv4 family test would reject them.
-    if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();
-    if (a.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) return false;
-    var b = a.GetAddressBytes();
-    return b[0] == 100 && (b[1] & 0xC0) == 64;
-  }
-
-  /// <summary>こちらの Tailscale 側 IP (100.64/10)。</summary>
-  public static IPAddress LocalTailscaleIp() {
-    try {
-      foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()) {
-        if (nic.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
-        foreach (var ua in nic.GetIPProperties().UnicastAddresses)
-          if (IsTailscale(ua.Address)) return ua.Address;
-      }
-    } catch { }
-    // Null when no up interface has a 100.64/10 address or enumeration throws.
-    return null;
-  }
-
-  public static async Task<TcpClient> Connect(string host, int timeoutMs, CancellationToken ct) {
-    // 我が₍うぬ₎ マシンでなければ 繋がない。
-    if (!await RvIdentity.IsMine(host)) throw new UnauthorizedAccessException();
-    var c = new TcpClient { NoDelay = true };
-    // On any failure the client is disposed before rethrowing; on success the caller owns it.
-    try {
-      using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-      cts.CancelAfter(timeoutMs);                                    // 繋ぎと 挨拶の 両方に 時間切れを 効かせる。
-      await c.ConnectAsync(host, Port, cts.Token);
-      var ns = c.GetStream();
-      var hello = new byte[Magic.Length];
-      try { await ns.ReadExactlyAsync(hello, cts.Token); }
-      // 枯れた記録を 引く / 別物が返した — どちらも 拒まれた ものと して 扱う。
-      catch (EndOfStreamException) { throw new UnauthorizedAccessException(); }
-      catch (IOException) { throw new UnauthorizedAccessException(); }
-      // A wrong greeting means the peer is not this protocol, which is distinct from the refusal
-      // cases above.
-      if (Encoding.ASCII.GetString(hello) != Magic) throw new InvalidDataException();
-      return c;
-    } catch { c.Dispose(); throw; }
   }
 }
