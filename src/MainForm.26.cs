@@ -52,11 +52,11 @@ internal sealed partial class MainForm : Form
 
     /// <summary>
     /// With `a &amp;&amp; b || c`, the plain command also runs when the `--remote` form itself
-    /// fails, not only when `paths.ready` fails. `paths.nd` and `paths.f` are appended in both
+    /// fails, not only when `paths.Ready` fails. `paths.Delete` and `paths.Socket` are appended in both
     /// cases.
     /// </summary>
-    private static string WrapRemoteCommand(string command, ref sz plan, ref tb paths)
-        => $"{(plan.t.Remote ? $"{paths.ready} >nul 2>&1 && {command} --remote unix://{paths.f} || {command}" : command)}{paths.nd}{paths.f}";
+    private static string WrapRemoteCommand(string command, ref RemotePlan plan, ref RemotePaths paths)
+        => $"{(plan.Tab.Remote ? $"{paths.Ready} >nul 2>&1 && {command} --remote unix://{paths.Socket} || {command}" : command)}{paths.Delete}{paths.Socket}";
 
     internal static bool PathExists(string path) => File.Exists(path) || Directory.Exists(path);
 
