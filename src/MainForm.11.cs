@@ -288,7 +288,7 @@ sealed partial class MainForm
             if (!BoxIsMail(box, m.Text, CxIsLastPaste(t, m.Id, pty)))
             {
                 var boxN = MailNorm(box.t); var texN = MailNorm(m.Text);
-                RoleLog($"코덱스 편지 #{m.Id}: 입력칸 글이 편지와 달라 Enter 안 누름 — {t.Name} · 칸 {boxN.Length}자 [{bes(boxN, false)} | {bes(boxN, true)}] 위잘림={box.cu} 아래잘림={box.cd} · 편지 {texN.Length}자 [{bes(texN, false)} | {bes(texN, true)}]");
+                RoleLog($"코덱스 편지 #{m.Id}: 입력칸 글이 편지와 달라 Enter 안 누름 — {t.Name} · 칸 {boxN.Length}자 [{LogSnippet(boxN, false)} | {LogSnippet(boxN, true)}] 위잘림={box.cu} 아래잘림={box.cd} · 편지 {texN.Length}자 [{LogSnippet(texN, false)} | {LogSnippet(texN, true)}]");
                 return;
             }
             var ok = await OnUiAsync(() => CxUiFinal(t, m, pty, tick, outTick, genBefore, myGen));
@@ -467,16 +467,16 @@ sealed partial class MainForm
         var sending = _mailQ.SelectMany(kv =>
         {
             var t = _tabs.FirstOrDefault(x => x.Id == kv.Key);
-            return kv.Value.Select(m => new { to = t?.Name ?? "?", id = m.Id, state = m.State, ago = m.State == "sent" ? (now - m.SentTick) / 1000 : 0, text = bet(m.Text) });
+            return kv.Value.Select(m => new { to = t?.Name ?? "?", id = m.Id, state = m.State, ago = m.State == "sent" ? (now - m.SentTick) / 1000 : 0, text = MailqText(m.Text) });
         }).ToList();
-        var unconf = _mailUnconfirmed.Select(x => new { to = x.Name, id = x.Item.Id, why = x.Item.Why, at = x.Item.SentUtc, text = bet(x.Item.Text) }).ToList();
+        var unconf = _mailUnconfirmed.Select(x => new { to = x.Name, id = x.Item.Id, why = x.Item.Why, at = x.Item.SentUtc, text = MailqText(x.Item.Text) }).ToList();
         var later = _mailLater.Select(l =>
         {
             // Minutes until the oldest send in the window turns an hour old. If the oldest was 50
             // min ago, that is 600000 ms, shown as 10. The history is not pruned here, so older
             // entries give 0 through `Math.Max`.
             var wait = _mailRate.TryGetValue(l.Key, out var h) && h.Count >= 30 ? Math.Max(0, 3_600_000 - (now - h.Min())) : 0;
-            return new { to = l.Name, id = l.Id, from = l.From, mins = (int)Math.Ceiling(wait / 60000.0), err = l.LastErr, text = bet(l.Text) };
+            return new { to = l.Name, id = l.Id, from = l.From, mins = (int)Math.Ceiling(wait / 60000.0), err = l.LastErr, text = MailqText(l.Text) };
         }).ToList();
         return Json(new { ok = true, sending, unconfirmed = unconf, later });
     }

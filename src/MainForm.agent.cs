@@ -194,9 +194,9 @@ internal sealed partial class MainForm
                         var line = Encoding.UTF8.GetString(buf, 0, n);
                         var nl = line.IndexOf('\n');
                         if (nl > 0) line = line.Substring(0, nl);
-                        var id = bdp(line, "id");
-                        var cwd = bdp(line, "cwd");
-                        var ts = bdp(line, "timestamp");
+                        var id = RolloutField(line, "id");
+                        var cwd = RolloutField(line, "cwd");
+                        var ts = RolloutField(line, "timestamp");
                         // 시각은 UTC로 해석하고, 읽지 못하면 파일 생성 시각을 쓴다.
                         var st = DateTime.TryParse(ts, null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var stp) ? stp : fi.CreationTimeUtc;
                         // Files without an id or cwd are never cached, so they are read again on
@@ -369,7 +369,7 @@ internal sealed partial class MainForm
             // A session must start no earlier than 2 seconds before the process and share its cwd.
             // Only a single match is accepted, because ambiguity gives no result.
             var near = all.Where(x => x.StartUtc >= st.AddSeconds(-2)
-                && bdq(x.Cwd).Equals(bdq(cwd), StringComparison.OrdinalIgnoreCase)).ToList();
+                && ComparablePath(x.Cwd).Equals(ComparablePath(cwd), StringComparison.OrdinalIgnoreCase)).ToList();
             if (near.Count == 1) return (near[0], false);
         }
         return (null, false);

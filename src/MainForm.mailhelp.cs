@@ -31,7 +31,7 @@ sealed partial class MainForm
     }
 
     // 로그에 남길 앞(end=false)·뒤(end=true) 조각 — 12자
-    static string bes(string s, bool end)
+    static string LogSnippet(string s, bool end)
     {
         s ??= "";
         if (s.Length <= 12) return s;
@@ -39,7 +39,7 @@ sealed partial class MainForm
     }
 
     // 편지 목록(pv.sh mailq)에 보일 짧은 글 — 한 줄로 펴서 앞 80자
-    static string bet(string? s) => BossCut(s, 80, "…");
+    static string MailqText(string? s) => BossCut(s, 80, "…");
 
     // ── Codex 세션 묶기 ──
     // 탭별 묶인 세션 id(sid_<열쇠>.txt)를 두는 폴더 — 못 만들면 null
@@ -62,10 +62,10 @@ sealed partial class MainForm
         return k.Length > 0 ? k : "tab";
     }
 
-    static readonly Regex BdpRe = new(@"""(?<k>[A-Za-z_]+)""\s*:\s*""(?<v>(?:\\.|[^""\\])*)""", RegexOptions.Compiled);
+    static readonly Regex RolloutFieldRe = new(@"""(?<k>[A-Za-z_]+)""\s*:\s*""(?<v>(?:\\.|[^""\\])*)""", RegexOptions.Compiled);
     // rollout 첫 줄(session_meta)의 글 값 하나 — id·cwd 는 payload 안의 것, timestamp 는 맨 앞 것.
     // 줄이 64KB 에서 잘려 JSON 으로 못 읽어도 앞에서부터 찾아 준다. 없으면 null.
-    static string? bdp(string line, string key)
+    static string? RolloutField(string line, string key)
     {
         try
         {
@@ -77,7 +77,7 @@ sealed partial class MainForm
             return null;
         }
         catch { }
-        foreach (Match m in BdpRe.Matches(line))
+        foreach (Match m in RolloutFieldRe.Matches(line))
         {
             if (m.Groups["k"].Value != key) continue;
             try { return JsonSerializer.Deserialize<string>("\"" + m.Groups["v"].Value + "\""); }
@@ -87,7 +87,7 @@ sealed partial class MainForm
     }
 
     // 비교용 경로 — 구분자를 하나로, \\?\ 머리와 끝 구분자를 뗀다(대소문자는 부르는 쪽이 무시)
-    static string bdq(string? path)
+    static string ComparablePath(string? path)
     {
         var p = (path ?? "").Trim().Trim('"');
         if (p.StartsWith(@"\\?\", StringComparison.Ordinal)) p = p[4..];
