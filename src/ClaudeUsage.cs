@@ -83,7 +83,7 @@ static class ClaudeUsage
                 bool fail = r.TryGetProperty("error", out var er) && er.ValueKind == JsonValueKind.String && er.GetString() == "authentication_failed";
                 if (at >= lastAt) { lastAt = at; lastAuthFail = fail; }
                 if (at <= now - WeekSpan || !r.TryGetProperty("message", out var m) || !m.TryGetProperty("usage", out var u)) continue;
-                long n = MainForm.N(u, "input_tokens") + MainForm.N(u, "output_tokens") + MainForm.N(u, "cache_creation_input_tokens");
+                long n = MainForm.TokenCount(u, "input_tokens") + MainForm.TokenCount(u, "output_tokens") + MainForm.TokenCount(u, "cache_creation_input_tokens");
                 if (n > 0) uses.Add((at, n));
             }
             catch { }

@@ -317,7 +317,7 @@ sealed partial class MainForm
                             System.Globalization.DateTimeStyles.RoundtripKind, out var dt)
                         || dt.ToLocalTime().Date != today) continue;  // 지난 날은 보지 않음
                     if (!root.TryGetProperty("message", out var msg) || !msg.TryGetProperty("usage", out var u)) continue;
-                    st.sum += N(u, "input_tokens") + N(u, "output_tokens") + N(u, "cache_creation_input_tokens");
+                    st.sum += TokenCount(u, "input_tokens") + TokenCount(u, "output_tokens") + TokenCount(u, "cache_creation_input_tokens");
                     // cache_read_input_tokens는 합산하지 않는다
                 }
                 catch { }

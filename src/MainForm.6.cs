@@ -217,7 +217,7 @@ sealed partial class MainForm : Form
         {
             // There are three steps in order: the first handler, then a direct targeted order,
             // then the commander picking sessions. dryRun skips the first two and any logging.
-            var local = await OnUiAsync(() => BossOrder1On(order!, photos));
+            var local = await OnUiAsync(() => BossOrderLocalOn(order!, photos));
             if (local != null) return local;
         }
         if (!dryRun)

@@ -23,7 +23,7 @@ sealed partial class MainForm
     // ── 사장님 명령의 앞 단계 ──
     // 1) 이 PC 에서 바로 처리하는 명령 — 지금은 팀 명령("팀 상태" · "팀 <이름> 보기" · "팀 <이름>: <할 일>").
     //    TeamFromOrder 의 {type, msg} 를 BossOrder 의 {needed, say} 모양으로 바꿔 준다. 아니면 null.
-    Task<string?> BossOrder1On(string order, List<string>? photos)
+    Task<string?> BossOrderLocalOn(string order, List<string>? photos)
     {
         var team = TeamFromOrder(order);
         if (team == null) return Task.FromResult<string?>(null);
@@ -149,7 +149,7 @@ sealed partial class MainForm
     }
 
     // 지식 지도 마디 종류의 한국어 이름
-    static string KmTypeK(string type) => type switch
+    static string KmTypeName(string type) => type switch
     {
         "topic" => "주제", "root" => "자료 폴더", "folder" => "폴더", "file" => "문서",
         "work" => "Claude 작업", "memory" => "Claude 기억", _ => type,
@@ -171,5 +171,5 @@ sealed partial class MainForm
     }
 
     // 지식 지도·팀 만들기에서 '지금 고른 탭' — 지금 탭의 Id(없으면 "").
-    string KiselectedTabId => (_focused ?? _cur)?.Id ?? "";
+    string SelectedTabId => (_focused ?? _cur)?.Id ?? "";
 }

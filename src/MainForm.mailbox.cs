@@ -58,7 +58,7 @@ sealed partial class MainForm
         {
             if (!byId.TryGetValue(h.Id, out var n)) continue;
             sb.AppendLine();
-            sb.AppendLine($"{++shown}. [{KmTypeK(n.Type)}] {n.Label}  {n.Mtime}");
+            sb.AppendLine($"{++shown}. [{KmTypeName(n.Type)}] {n.Label}  {n.Mtime}");
             // Descriptions longer than 160 characters are cut and end with "…".
             if (n.Desc.Length > 0) sb.AppendLine("   " + (n.Desc.Length > 160 ? n.Desc[..160] + "…" : n.Desc));
             if (h.Snip.Length > 0) sb.AppendLine("   …" + h.Snip + "…");
@@ -69,7 +69,7 @@ sealed partial class MainForm
                 var topics = rel.Where(x => byId.TryGetValue(x.Other, out var t) && t.Type == "topic")
                                 .Select(x => byId[x.Other].Label).Distinct().ToList();
                 var others = rel.Where(x => byId.TryGetValue(x.Other, out var t) && t.Type != "topic")
-                                .Select(x => byId[x.Other].Label + "(" + KmTypeK(byId[x.Other].Type) + ")").Distinct().Take(5).ToList();
+                                .Select(x => byId[x.Other].Label + "(" + KmTypeName(byId[x.Other].Type) + ")").Distinct().Take(5).ToList();
                 if (topics.Count > 0) sb.AppendLine("   주제: " + string.Join(", ", topics));
                 if (others.Count > 0) sb.AppendLine("   연결: " + string.Join(" · ", others));
             }

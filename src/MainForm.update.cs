@@ -170,7 +170,7 @@ sealed partial class MainForm
     }
 
     /// <summary>usage 의 토큰 수 한 칸(없거나 숫자가 아니면 0) — 탭별 오늘 사용량(TodayUsage)과 ClaudeUsage 가 쓴다.</summary>
-    internal static long N(System.Text.Json.JsonElement u, string name) => u.TryGetProperty(name, out var v) && v.TryGetInt64(out var n) ? n : 0;
+    internal static long TokenCount(System.Text.Json.JsonElement u, string name) => u.TryGetProperty(name, out var v) && v.TryGetInt64(out var n) ? n : 0;
 
     /// <summary>때가 된 쪽만 다시 센다 — Claude 는 UsageEveryMs(리셋 시각이 지났으면 바로), Codex 는 CodexEveryMs.</summary>
     async void UsageTick()
