@@ -118,7 +118,7 @@ sealed partial class MainForm {
       int n = 0, k = 0;
       await Task.WhenAll(ids.Select(async id => {                                   // 내 다른 기기들의 세션
         var (host, label) = id;
-        var s = (await RvTransport.ListWeb(host)).Where(x => SessRun(x.sid) && !string.Equals(x.name, "_api_session", StringComparison.OrdinalIgnoreCase)).ToList();
+        var s = (await RvTransport.ListSessions(host)).Where(x => IsSessionGuid(x.sid) && !string.Equals(x.name, "_api_session", StringComparison.OrdinalIgnoreCase)).ToList();
         if (s.Count == 0) return;
         // n counts devices that have sessions, in finish order. The first posts after 1.5 s and
         // the second after 2 s, always after the local list.

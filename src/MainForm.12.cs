@@ -203,7 +203,7 @@ sealed partial class MainForm : Form
             text = CleanRemoteText(text);
             if (text.Length == 0) return new RemoteResponse(400, RemoteInputServer.Err("text 비어 있음"), "application/json; charset=utf-8");
             if (string.IsNullOrWhiteSpace(tabKey)) tabKey = (RemoteInputConfig.Load() ?? cfg).VoiceTab;
-            var t = OnUi(() => TabSnapshot(tabKey));
+            var t = OnUi(() => SendTargetTab(tabKey));
             if (t == null)
                 return new RemoteResponse(404, Status("no-tab", $"{tabKey} 탭을 못 찾았어.", ""),
                                           "application/json; charset=utf-8");

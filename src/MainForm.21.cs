@@ -105,7 +105,7 @@ internal sealed partial class MainForm
                 bossInfo = BossListInfo(),
                 data = await OnUiAsync<object[]>(async () => new object[]
                 {
-                    Revision, ReadChat(), UserStore.OpenList("phone.js"),
+                    BossLogRevision, ReadChat(), UserStore.OpenList("phone.js"),
                     UserStore.OpenList("contact.js"), (await Mood.LoadAll()).Count(m => m.Unread > 0)
                 }),
                 pups = WebPush.Pending(),

@@ -105,7 +105,7 @@ sealed partial class MainForm
     static bool FwdOverflow(string text) => (text ?? "").Length > FwdMaxChars;
 
     // 세션이 돌고 있는지(대화가 있는 세션 id) — 빈 탭(탭 Id)이나 빈 값은 전달 대상에서 뺀다
-    static bool SessRun(string? sid) => !string.IsNullOrEmpty(sid) && Guid.TryParse(sid, out _);
+    static bool IsSessionGuid(string? sid) => !string.IsNullOrEmpty(sid) && Guid.TryParse(sid, out _);
 
     // 다른 PC 를 다 물은 뒤 — 아직 고르고 있는 창에 목록이 다 모였다고 알려 기본 대상을 고르게 한다
     void ForwardAutoPick()

@@ -22,7 +22,7 @@ internal sealed partial class MainForm
         JsonSerializer.Serialize(new { ok = false, state, error = state, tab, reply = text });
 
     // /send 의 대상 탭 — 고유 ID·이름으로 찾는다
-    TabInfo? TabSnapshot(string key) => FindRemoteTab(key);
+    TabInfo? SendTargetTab(string key) => FindRemoteTab(key);
 
     // GET /boss/room — 대장실 지도(이 PC·다른 PC 세션, 기기, 결정)
     Task<string> BossRoomJson() => RvPeersJson(RvProto.LocalTailscaleIp()?.ToString() ?? "", true);
@@ -104,7 +104,7 @@ internal sealed partial class MainForm
     }
 
     // 대장실 지도의 data 칸(RvPeersJson) — 기록이 바뀌면 화면이 /boss/log 를 다시 읽게 하는 판 번호
-    static long Revision => File.Exists(BossLogPath) ? File.GetLastWriteTimeUtc(BossLogPath).Ticks : 0;
+    static long BossLogRevision => File.Exists(BossLogPath) ? File.GetLastWriteTimeUtc(BossLogPath).Ticks : 0;
 
     // 대장실 대화 — 대장실 폴더의 chat.jsonl 마지막 50줄(없으면 빈 목록)
     static List<string> ReadChat()

@@ -65,7 +65,7 @@ sealed partial class MainForm
                     int n = s.Read(one, 0, one.Length);
                     if (n <= 0 || buf.Count > 1 << 20) return;
                     buf.AddRange(one.Take(n));
-                    end = PvIndexOf(buf, 0);
+                    end = PvHeadEnd(buf, 0);
                 }
                 string head = Encoding.UTF8.GetString(buf.GetRange(0, end).ToArray());
                 int eol = head.IndexOf("\r\n", StringComparison.Ordinal);
@@ -109,7 +109,7 @@ sealed partial class MainForm
         }
     }
 
-    static int PvIndexOf(List<byte> b, int from)
+    static int PvHeadEnd(List<byte> b, int from)
     {
         for (int i = from; i + 3 < b.Count; i++)
             if (b[i] == '\r' && b[i + 1] == '\n' && b[i + 2] == '\r' && b[i + 3] == '\n') return i;

@@ -387,6 +387,6 @@ internal sealed partial class MainForm
 // 다른 PC 세션 목록 — 세션 전달(⑬)이 쓴다. 대답이 없으면 빈 목록.
 static class RvTransport
 {
-    public static async Task<List<RvSessionInfo>> ListWeb(string host)
+    public static async Task<List<RvSessionInfo>> ListSessions(string host)
         => await RemoteConnectDialog.Ask(host, false) ?? new List<RvSessionInfo>();
 }
