@@ -50,9 +50,7 @@ sealed partial class MainForm
         if (cmd != null)
         {
             var body = BossWithPhotos(text, photos);
-            bool ok;
-            if (RemoteState(cmd) == "idle" && cmd.HookSeen) ok = BossTypeInto(cmd, body).Ok;
-            else ok = false;
+            bool ok = RemoteState(cmd) == "idle" && cmd.HookSeen && BossTypeInto(cmd, body).Ok;
             // 일하는 중·시작 중이면 대기열에 넣어 끝난 뒤 들어가게 한다
             if (!ok) { MailEnqueue(cmd, CleanRemoteText(body), null, ""); ok = true; }
             return Json(new { ok, pc = PcNick(), to = cmd.Name, host = (string?)null, sid = cmd.SessionId, id });

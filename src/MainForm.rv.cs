@@ -259,8 +259,7 @@ internal sealed partial class MainForm
             string? ask = null, reply = null;
             if (t.SessionId.Length > 0)
             {
-                var (said, did) = TranscriptTail(t.SessionId);
-                ask = said; reply = did;
+                (ask, reply) = TranscriptTail(t.SessionId);
             }
             var mails = detail ? RecentMails(t.Name) : null;
             var last = mails?.LastOrDefault();

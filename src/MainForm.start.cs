@@ -1044,7 +1044,7 @@ sealed partial class MainForm
                 try
                 {
                     var f = Path.Combine(dir.Trim().Trim('"'), name + ext);
-                    if (File.Exists(f) && (win ? ext.Length > 0 : true)) return f;
+                    if (File.Exists(f) && (!win || ext.Length > 0)) return f;
                 }
                 catch { }
             }

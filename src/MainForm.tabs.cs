@@ -553,7 +553,7 @@ sealed partial class MainForm
             if (img == null) return false;
             // 원격 탭 — 그림 자체를 그 PC 로 보내면 그 PC 가 파일로 두고 경로를 넣는다(P 프레임)
             if (t.Pty is RemotePty rp) { using var ms = new MemoryStream(); img.Save(ms, System.Drawing.Imaging.ImageFormat.Png); rp.SendImage(ms.ToArray()); return true; }
-            var dir = Path.Combine(Program.LocalDir, "paste");
+            var dir = PasteSpoolDir;
             Directory.CreateDirectory(dir);
             var file = Path.Combine(dir, $"image-{++_pasteSeq}.png");
             img.Save(file, System.Drawing.Imaging.ImageFormat.Png);
