@@ -55,7 +55,7 @@ internal sealed partial class MainForm : Form
     /// fails, not only when `paths.Ready` fails. `paths.Delete` and `paths.Socket` are appended in both
     /// cases.
     /// </summary>
-    private static string WrapRemoteCommand(string command, ref RemotePlan plan, ref RemotePaths paths)
+    private static string WrapRemoteCommand(string command, ref RemoteLaunch plan, ref RemotePaths paths)
         => $"{(plan.Tab.Remote ? $"{paths.Ready} >nul 2>&1 && {command} --remote unix://{paths.Socket} || {command}" : command)}{paths.Delete}{paths.Socket}";
 
     internal static bool PathExists(string path) => File.Exists(path) || Directory.Exists(path);

@@ -176,7 +176,7 @@ sealed partial class MainForm
                 {
                     // 폰 원격(시험) — 준비된 PC 면 --remote 소켓으로, 아니면 그냥 켠다. 끝나면 소켓 파일을 지운다
                     var sock = Path.Combine(Path.GetTempPath(), "memo-cx-" + t.Id + ".sock");
-                    var plan = new RemotePlan { Tab = t };
+                    var plan = new RemoteLaunch { Tab = t };
                     var paths = new RemotePaths
                     {
                         Ready = Q(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName ?? "memo_terminal.exe") + " --cx-remote-ready",
@@ -1037,7 +1037,7 @@ sealed partial class MainForm
     }
 
     /// <summary>WrapRemoteCommand 의 계획 — 어느 탭을 켜는지.</summary>
-    struct RemotePlan { public TabInfo Tab; }
+    struct RemoteLaunch { public TabInfo Tab; }
     /// <summary>WrapRemoteCommand 의 경로들 — 준비 확인 명령(Ready), 끝난 뒤 지우기(Delete)와 소켓 파일(Socket).</summary>
     struct RemotePaths { public string Ready, Delete, Socket; }
 }
