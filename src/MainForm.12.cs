@@ -205,15 +205,15 @@ sealed partial class MainForm : Form
             if (string.IsNullOrWhiteSpace(tabKey)) tabKey = (RemoteInputConfig.Load() ?? cfg).VoiceTab;
             var t = OnUi(() => SendTargetTab(tabKey));
             if (t == null)
-                return new RemoteResponse(404, Status("no-tab", $"{tabKey} 탭을 못 찾았어.", ""),
+                return new RemoteResponse(404, SendRefusal("no-tab", $"{tabKey} 탭을 못 찾았어.", ""),
                                           "application/json; charset=utf-8");
             if (OnUi(() => t.TermHost.IsDisposed))
-                return new RemoteResponse(409, Status("stopped", $"{t.Name} 탭이 꺼져 있어.", t.Name),
+                return new RemoteResponse(409, SendRefusal("stopped", $"{t.Name} 탭이 꺼져 있어.", t.Name),
                                           "application/json; charset=utf-8");
             if (!force && OnUi(() => RemoteState(t)) is "busy" or "needs-approval")
             {
                 return new RemoteResponse(409,
-                    Status("busy", $"{t.Name} 탭이 아직 다른 일 하는 중이야. 조금 있다 다시 말해줘.", t.Name),
+                    SendRefusal("busy", $"{t.Name} 탭이 아직 다른 일 하는 중이야. 조금 있다 다시 말해줘.", t.Name),
                     "application/json; charset=utf-8");
             }
 

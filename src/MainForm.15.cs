@@ -189,7 +189,7 @@ namespace memo_terminal
                 // Tag keeps the full label so compact mode can shorten Text and restore it later.
                 var b = new Button { Text = text, Height = Sc(40), Padding = new System.Windows.Forms.Padding(Sc(12), 0, Sc(12), 0), Margin = new System.Windows.Forms.Padding(Sc(3), Sc(2), Sc(3), Sc(2)), FlatStyle = FlatStyle.Flat, Font = new System.Drawing.Font("Malgun Gothic", 9.5F), UseMnemonic = false, Tag = text };
                 b.Width = TextRenderer.MeasureText(text, b.Font).Width + Sc(24) + 10;
-                toolTip1.SetToolTip(b, tip);
+                FormTip.SetToolTip(b, tip);
                 b.Click += (s, ev) => act();
                 target.Controls.Add(b);
                 _topBtns.Add(b);

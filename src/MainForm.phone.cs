@@ -18,7 +18,7 @@ internal sealed partial class MainForm
     }
 
     // /send 가 보내지 못한 까닭 — state: no-tab·stopped·busy
-    static string Status(string state, string text, string tab) =>
+    static string SendRefusal(string state, string text, string tab) =>
         JsonSerializer.Serialize(new { ok = false, state, error = state, tab, reply = text });
 
     // /send 의 대상 탭 — 고유 ID·이름으로 찾는다

@@ -15,7 +15,7 @@ sealed partial class MainForm
 {
     const string AppName = "메모";
     /// <summary>폼의 풍선 도움말 — SetTip 확장도 이것을 쓴다.</summary>
-    internal readonly ToolTip toolTip1 = new() { AutoPopDelay = 12000, InitialDelay = 400, ReshowDelay = 150 };
+    internal readonly ToolTip FormTip = new() { AutoPopDelay = 12000, InitialDelay = 400, ReshowDelay = 150 };
 
     FormWindowState _preMinState = FormWindowState.Normal;   // 최소화 직전 상태(트레이에서 되살릴 때)
     bool _showRestored;                                        // 숨긴 뒤 다시 보일 때 최소화를 풀고 보일지
@@ -476,7 +476,7 @@ sealed partial class MainForm
             var b = new Button { Text = text, AutoSize = true, Font = font, FlatStyle = FlatStyle.Flat, UseMnemonic = false, Height = Sc(28),
                 MinimumSize = new Size(Sc(30), Sc(28)), Margin = new Padding(Sc(2), Sc(1), Sc(2), 0), Cursor = Cursors.Hand, TabStop = false };
             b.FlatAppearance.BorderSize = 1;
-            toolTip1.SetToolTip(b, tip);
+            FormTip.SetToolTip(b, tip);
             b.Click += (_, _) => act();
             return b;
         }
@@ -1052,7 +1052,7 @@ sealed partial class MainForm
     }
 }
 
-/// <summary>컨트롤에 풍선 도움말을 단다 — 주인 창(MainForm 이면 그 toolTip1, 아니면 그 폼 하나당 하나)의 ToolTip 으로.</summary>
+/// <summary>컨트롤에 풍선 도움말을 단다 — 주인 창(MainForm 이면 그 FormTip, 아니면 그 폼 하나당 하나)의 ToolTip 으로.</summary>
 internal static class TipExtensions
 {
     static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Control, ToolTip> Tips = new();
@@ -1060,7 +1060,7 @@ internal static class TipExtensions
     public static void SetTip(this Control c, Control owner, string text)
     {
         var form = owner as Form ?? owner.FindForm() ?? owner;
-        var tip = form is MainForm m ? m.toolTip1 : Tips.GetValue(form, _ => new ToolTip { AutoPopDelay = 12000, InitialDelay = 400 });
+        var tip = form is MainForm m ? m.FormTip : Tips.GetValue(form, _ => new ToolTip { AutoPopDelay = 12000, InitialDelay = 400 });
         tip.SetToolTip(c, text);
     }
 }
