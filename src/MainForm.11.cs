@@ -291,7 +291,7 @@ sealed partial class MainForm
                 RoleLog($"코덱스 편지 #{m.Id}: 입력칸 글이 편지와 달라 Enter 안 누름 — {t.Name} · 칸 {boxN.Length}자 [{LogSnippet(boxN, false)} | {LogSnippet(boxN, true)}] 위잘림={box.cu} 아래잘림={box.cd} · 편지 {texN.Length}자 [{LogSnippet(texN, false)} | {LogSnippet(texN, true)}]");
                 return;
             }
-            var ok = await OnUiAsync(() => CxUiFinal(t, m, pty, tick, outTick, genBefore, myGen));
+            var ok = await OnUiAsync(() => CxFinalEnter(t, m, pty, tick, outTick, genBefore, myGen));
             if (!ok) { RoleLog("코덱스 편지 #" + m.Id + ": Enter 안 누름(상한·사람 입력·쓰기 실패) — " + t.Name); return; }
             pressed = true;
         }

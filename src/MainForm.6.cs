@@ -244,9 +244,9 @@ sealed partial class MainForm : Form
         // try.
         try { using var sdoc = JsonDocument.Parse(await OnUiAsync(() => BossOrderSessionsOn())); sessions = sdoc.RootElement.GetProperty("sessions").EnumerateArray().Select(x => x.Clone()).ToList(); }
         catch { return JsonSerializer.Serialize(new { needed = "plan", ok = false, say = "세션 목록을 못 읽었어요." }); }
-        var list = sessions.Select((e, i) => new { id = i, name = BossOf(e, "name"), pc = BossOf(e, "pc"),
-            state = BossOf(e, "state"), folder = Path.GetFileName(BossOf(e, "cwd").TrimEnd('\\', '/')),
-            lastRequest = BossCut(BossOf(e, "lastRequest"), 120), lastReply = BossCut(BossOf(e, "lastReply"), 160) }).ToList();
+        var list = sessions.Select((e, i) => new { id = i, name = SessionField(e, "name"), pc = SessionField(e, "pc"),
+            state = SessionField(e, "state"), folder = Path.GetFileName(SessionField(e, "cwd").TrimEnd('\\', '/')),
+            lastRequest = BossCut(SessionField(e, "lastRequest"), 120), lastReply = BossCut(SessionField(e, "lastReply"), 160) }).ToList();
         var prompt = "너는 사용자의 '사령관'이다. 사용자는 여러 PC 에서 Claude Code 세션 여러 개를 굴린다. 아래 명령을 맡을 세션을 골라라.\n" +
             "규칙:\n" +
             "- 세션 이름·PC·폴더·최근 요청/답을 보고 그 일을 하던(또는 할) 세션을 고른다. 명령에 세션 이름이 나오면 그 세션.\n" +
@@ -279,8 +279,8 @@ sealed partial class MainForm : Form
                     {
                         var tx = t.TryGetProperty("text", out var txEl) && txEl.ValueKind == JsonValueKind.String ? txEl.GetString() ?? order : order;
                         var e = sessions[id];
-                        var ehost = BossOf(e, "host");
-                        keep.Add(new { sid = BossOf(e, "sid"), host = string.IsNullOrEmpty(ehost) ? null : ehost, name = BossOf(e, "name"), pc = BossOf(e, "pc"), text = tx });
+                        var ehost = SessionField(e, "host");
+                        keep.Add(new { sid = SessionField(e, "sid"), host = string.IsNullOrEmpty(ehost) ? null : ehost, name = SessionField(e, "name"), pc = SessionField(e, "pc"), text = tx });
                     }
             var choices = new List<object>();
             if (root.TryGetProperty("choices", out var chs) && chs.ValueKind == JsonValueKind.Array)

@@ -111,7 +111,7 @@ sealed partial class MainForm
     }
 
     // 세션 목록(JsonElement)의 글 값 — 없거나 글이 아니면 "".
-    static string BossOf(JsonElement e, string key)
+    static string SessionField(JsonElement e, string key)
         => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     // 줄바꿈을 한 칸으로 편 앞 n 자 — 넘치면 more(" …")를 붙인다.
@@ -131,7 +131,7 @@ sealed partial class MainForm
 
     // ── 중대장 서랍 ──
     // 서랍 윗줄의 작은 단추(오른쪽에 붙음)
-    Control BtnKit(string text, string tip, Action act)
+    Control DrawerBtn(string text, string tip, Action act)
     {
         var b = new FlatBtn
         {

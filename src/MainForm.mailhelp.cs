@@ -8,7 +8,7 @@ sealed partial class MainForm
 {
     // 입력칸이 편지와 같음을 확인한 뒤 Enter 한 번 — 그사이 사람이 키를 눌렀거나, 다른 글이 붙여졌거나
     // (붙여넣기 차례가 우리 것이 아님), 화면이 바뀌었거나, Enter 상한이면 누르지 않는다.
-    Task<bool> CxUiFinal(TabInfo t, MailItem m, ITermPty? pty, long tick, long outTick, long genBefore, long myGen)
+    Task<bool> CxFinalEnter(TabInfo t, MailItem m, ITermPty? pty, long tick, long outTick, long genBefore, long myGen)
     {
         if (pty == null || t.Pty != pty || t.LastKeyTick >= tick) return Task.FromResult(false);
         if (myGen <= genBefore || CxPasteGen(t) != myGen)

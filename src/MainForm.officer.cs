@@ -32,9 +32,9 @@ internal sealed partial class MainForm
             ForeColor = Color.FromArgb(58, 47, 92),
         };
         bar.Controls.Add(_offTitle);
-        bar.Controls.Add(BtnKit("터미널 ↕", "아래 터미널 크게·작게",
+        bar.Controls.Add(DrawerBtn("터미널 ↕", "아래 터미널 크게·작게",
             () => OffSplit(_offBody?.Height > 60 && _offBody.SplitterDistance > _offBody.Height * 7 / 10 ? _offBody.Height * 7 / 10 : _offBody!.Height - _offBody.Panel2MinSize - _offBody.SplitterWidth - 40)));
-        bar.Controls.Add(BtnKit("✕", "서랍 닫기 (Esc) — 세션은 계속", HideOfficerSide));
+        bar.Controls.Add(DrawerBtn("✕", "서랍 닫기 (Esc) — 세션은 계속", HideOfficerSide));
         Panel grip = new() { Dock = DockStyle.Left, Width = Dp(7), Cursor = Cursors.SizeWE, BackColor = Color.FromArgb(184, 178, 204) };
         new ToolTip().SetToolTip(grip, "끌어서 서랍 폭 바꾸기 (두 번 누르면 기본 폭)");
         bool drag = false;
