@@ -109,12 +109,11 @@ sealed partial class MainForm
             string path = Path.Combine(codex, "AGENTS.md");
             string old = File.Exists(path) ? File.ReadAllText(path) : "";
 
-            string t = old;
-            int i = t.IndexOf(CodexStart, StringComparison.Ordinal), e = t.IndexOf(CodexEnd, StringComparison.Ordinal);
+            int i = old.IndexOf(CodexStart, StringComparison.Ordinal), e = old.IndexOf(CodexEnd, StringComparison.Ordinal);
             // Cuts out our old block only when the end marker follows the start marker.
             // "A\n<start>…<end>\nB" becomes "A\n\nB", so repeated runs don't stack blocks.
-            string bodyOld = (i < 0 || e <= i) ? t.Trim()
-                : (t[..i].TrimEnd() + "\n\n" + t[(e + CodexEnd.Length)..].TrimStart()).Trim();
+            string bodyOld = (i < 0 || e <= i) ? old.Trim()
+                : (old[..i].TrimEnd() + "\n\n" + old[(e + CodexEnd.Length)..].TrimStart()).Trim();
 
             // Git Bash is looked for under Program Files, then LocalAppData\Programs. Without it,
             // the block is removed even when on is true.
@@ -174,10 +173,9 @@ sealed partial class MainForm
             string path = Path.Combine(codex, "AGENTS.md");
             string old = File.Exists(path) ? File.ReadAllText(path) : "";
 
-            string t = old;
-            int i = t.IndexOf(KoStart, StringComparison.Ordinal), e = t.IndexOf(KoEnd, StringComparison.Ordinal);
-            string bodyOld = (i < 0 || e <= i) ? t.Trim()
-                : (t[..i].TrimEnd() + "\n\n" + t[(e + KoEnd.Length)..].TrimStart()).Trim();
+            int i = old.IndexOf(KoStart, StringComparison.Ordinal), e = old.IndexOf(KoEnd, StringComparison.Ordinal);
+            string bodyOld = (i < 0 || e <= i) ? old.Trim()
+                : (old[..i].TrimEnd() + "\n\n" + old[(e + KoEnd.Length)..].TrimStart()).Trim();
 
             string? add = KoreanRule();
             string block = add is null ? "" : $"{KoStart}\n## 언어 (메모 터미널이 넣은 규칙 — 이 표시 사이는 앱이 고쳐 쓴다)\n\n{add}\n{KoEnd}";

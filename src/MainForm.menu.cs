@@ -747,15 +747,13 @@ sealed partial class MainForm
             return;
         }
         m.DropDownItems.Add(Sep());
-        foreach (var n in names)
+        foreach (var name in names)
         {
-            var name = n;
             m.DropDownItems.Add(Item(Pro.Label("📂 " + name), (_, _) => OpenWorkspace(name), Keys.None));
         }
         var del = new ToolStripMenuItem("지우기");
-        foreach (var n in names)
+        foreach (var name in names)
         {
-            var name = n;
             del.DropDownItems.Add(Item(name, (_, _) =>
             {
                 if (MessageBox.Show(this, $"워크스페이스 '{name}' 을 지울까요? (열린 탭은 그대로)", "워크스페이스", MessageBoxButtons.OKCancel) != DialogResult.OK) return;
@@ -845,8 +843,7 @@ sealed partial class MainForm
         m.DropDownItems.Add(Sep());
         foreach (var (id, label) in list)
         {
-            var mid = id;
-            var it = Item(label, (_, _) => SetTabModel(mid), Keys.None);
+            var it = Item(label, (_, _) => SetTabModel(id), Keys.None);
             it.Checked = string.Equals(cur, id, StringComparison.OrdinalIgnoreCase);
             it.Enabled = t?.Pty != null && (cx || t.Agent == "claude");
             _modelItems.Add((it, id));
