@@ -10,7 +10,7 @@ namespace memo_terminal;
 
 sealed partial class MainForm : Form
 {
-    private readonly ConcurrentDictionary<int, (string Text, bool Complete, long At)> _cxRecCache = new();
+    private readonly ConcurrentDictionary<int, (string? File, bool Live, long At)> _cxRecCache = new();
     private readonly ConcurrentDictionary<int, byte> _cxRecBusy = new();
     private long _cxBindGap = 5000;
 

@@ -180,7 +180,7 @@ internal sealed partial class MainForm
                 // Only the head fields are cached. Last write time is read fresh on every scan
                 // because the file keeps growing.
                 if (_cxHeadCache.TryGetValue(fi.FullName, out var hit))
-                    ret.Add(new CxSession(hit.Item1, hit.Item2, hit.Item3, fi.LastWriteTimeUtc, fi.FullName));
+                    ret.Add(new CxSession(hit.Id, hit.Cwd, hit.StartUtc, fi.LastWriteTimeUtc, fi.FullName));
                 else
                 {
                     // 첫 줄(최대 64KB)에서 id·cwd·timestamp를 읽고, id나 cwd가 없으면 건너뛴다.
@@ -304,7 +304,7 @@ internal sealed partial class MainForm
         var key = string.Join("|", files);
         lock (_rmLock)
         {
-            if (_rmLast.Item1 == key && Environment.TickCount64 - _rmLast.Item3 < 10000) return _rmLast.Item2;
+            if (_rmLast.Key == key && Environment.TickCount64 - _rmLast.At < 10000) return _rmLast.Pids;
             var fresh = FileHolders(files);
             _rmLast = (key, fresh, Environment.TickCount64);
             return fresh;
@@ -381,9 +381,9 @@ internal sealed partial class MainForm
         var now = Environment.TickCount64;
         var hit = _cxRecCache.TryGetValue(ptyPid, out var rec);
         // An entry recorded at or before the newerThan tick counts as a miss.
-        if (hit && newerThan > 0 && rec.Item3 <= newerThan) hit = false;
+        if (hit && newerThan > 0 && rec.At <= newerThan) hit = false;
         // The TryAdd allows at most one background refresh per PTY at a time.
-        if ((!hit || now - rec.Item3 > 30000) && _cxRecBusy.TryAdd(ptyPid, 0))
+        if ((!hit || now - rec.At > 30000) && _cxRecBusy.TryAdd(ptyPid, 0))
         {
             Task.Run(() =>
             {
@@ -397,7 +397,7 @@ internal sealed partial class MainForm
         }
         // A stale entry is still returned while it refreshes. A miss gives (null, false) until the
         // background work finishes.
-        return hit ? (rec.Item1, rec.Item2) : (null, false);
+        return hit ? (rec.File, rec.Live) : (null, false);
     }
 
     /// codex 탭마다 열린 세션 ID를 sid 파일에 적고, 끝난 응답이 있으면 알린다.

@@ -9,7 +9,7 @@ sealed partial class MainForm : Form
     // 값을 받는 옵션(--model/--effort/--permission-mode 등)
     static readonly HashSet<string> CxValueOpts = new() { "--model", "-m", "--effort", "-c", "--permission-mode", "--add-dir", "--settings" };
     // Codex 세션 UUID → (이름, 머리글, 시각) 캐시
-    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, (string Name, string Head, DateTime At)> _cxHeadCache = new();
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, (string Id, string Cwd, DateTime StartUtc)> _cxHeadCache = new();
     /// <summary>
     /// Whole-string match for a version-4 UUID only: the third group must start with 4 and the
     /// fourth with 8, 9, a or b. Case is ignored, so upper-case ids pass as well.

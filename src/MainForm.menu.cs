@@ -487,7 +487,7 @@ sealed partial class MainForm
 
     // ───────────────────────────── 권한 ─────────────────────────────
 
-    int PermIndex(TabInfo? t) => t == null ? -1 : Array.FindIndex(PermModes, m => m.Item1 == t.Mode);
+    int PermIndex(TabInfo? t) => t == null ? -1 : Array.FindIndex(PermModes, m => m.Mode == t.Mode);
 
     void PermHeader_Click(object? sender, EventArgs e)
     {
@@ -507,10 +507,10 @@ sealed partial class MainForm
         if (steps == 0) { RefreshPermChecks(); return; }
         try { for (int k = 0; k < steps; k++) t.Pty.Write(ShiftTab); } catch { }
         t.LastInputTick = Environment.TickCount64;
-        t.Mode = PermModes[i].Item1;
+        t.Mode = PermModes[i].Mode;
         RefreshPermChecks();
         SaveLayout();
-        FlashStatus("'" + t.Name + "' 권한: " + PermModes[i].Item2);
+        FlashStatus("'" + t.Name + "' 권한: " + PermModes[i].Label);
     }
 
     void MenuNextPermMode_Click(object? sender, EventArgs e)

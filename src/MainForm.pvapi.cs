@@ -262,7 +262,7 @@ sealed partial class MainForm
         if (CodexBoxEmpty(box)) return Json(new { ok = false, msg = "'" + t.Name + "' 입력칸이 비어 있어요 — 누를 것이 없어요" });
 
         var cands = (_mailQ.TryGetValue(t.Id, out var q) ? q.Where(m => m.State == "sent") : Enumerable.Empty<MailItem>())
-            .Concat(_mailUnconfirmed.Where(u => u.Item1 == t.SessionId).Select(u => u.Item3));
+            .Concat(_mailUnconfirmed.Where(u => u.Sid == t.SessionId).Select(u => u.Item));
         var (hit, many) = PressEnterMatch(box, cands, m => CxRecoverable(t, m));
         if (many) return Json(new { ok = false, msg = "입력칸 글이 편지 여럿과 맞아 고를 수 없어요 — 사람이 봐 주세요" });
         if (hit == null) return Json(new { ok = false, msg = "입력칸 글이 그 탭에 보낸 편지와 달라요 — 사람이 쓰는 중일 수 있어 안 눌러요" });

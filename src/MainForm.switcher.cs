@@ -39,8 +39,8 @@ sealed partial class MainForm
             }
             else if (_stripTeams.TryGetValue(it.Id, out var th) && seen.Add(it.Id))
                 list.Add(new SwitchItem { Key = it.Id, Kind = it.Kind, Kind2 = it.Kind2, Label = it.Title,
-                    Name = $"{it.Title}  (작업 {th.Item2.Name} · 검토 {th.Item3.Name})",
-                    Active = SwOnShow(th.Item2) || SwOnShow(th.Item3), Pinned = th.Item2.Pinned && th.Item3.Pinned,
+                    Name = $"{it.Title}  (작업 {th.Work.Name} · 검토 {th.Review.Name})",
+                    Active = SwOnShow(th.Work) || SwOnShow(th.Review), Pinned = th.Work.Pinned && th.Review.Pinned,
                     Dot = it.Dot });
         }
         foreach (var w in _detached.ToList())
