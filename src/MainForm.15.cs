@@ -47,10 +47,10 @@ namespace memo_terminal
                         // button calls Begin directly, so a send without a listen press adds no
                         // timing.
                         var ms = voiceStopSw != null ? voiceStopSw.ElapsedMilliseconds : -1;
-                        VoiceInput.ToLen += txt.TrimEnd().Length;
+                        VoiceInput.SentChars += txt.TrimEnd().Length;
                         if (ms >= 0)
                         {
-                            VoiceInput.ToStop += ms;
+                            VoiceInput.StopToSendMs += ms;
                             RoleLog("음성 입력 측정: 마지막 말 → 보내기 " + ms + "ms");
                         }
                     }

@@ -299,7 +299,7 @@ sealed partial class MainForm : Form
     TabInfo? _focused;
     long _coverDue;
     bool _coverQueued;
-    readonly int _winBuild = memo_terminal.RunCore.WinBuild;       // 윈도우 빌드 번호
+    readonly int _winBuild = memo_terminal.OsInfo.WinBuild;       // 윈도우 빌드 번호
     System.Windows.Forms.Timer? _statusTimer;
     System.Windows.Forms.Timer? _updateTimer;
     string? _lastStateText;

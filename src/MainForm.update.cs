@@ -250,15 +250,15 @@ sealed partial class MainForm
 
     /// <summary>
     /// 큰 입력창의 말하기 — 윈도 받아쓰기(Win+H)를 켜서 초점이 있는 입력칸에 받아 적게 한다.
-    /// 받아쓰기는 글을 바로 칸에 넣으므로 Interim(중간 글)은 따로 오지 않는다. ToLen·ToStop 은 측정 누계
+    /// 받아쓰기는 글을 바로 칸에 넣으므로 Interim(중간 글)은 따로 오지 않는다. SentChars·StopToSendMs 는 측정 누계
     /// (말로 보낸 글자 수, 마지막 말에서 보내기까지 ms).
     /// </summary>
     static class VoiceInput
     {
         public static bool On { get; private set; }
         public static string Interim { get; private set; } = "";
-        public static long ToLen;
-        public static long ToStop;
+        public static long SentChars;
+        public static long StopToSendMs;
         static TabInfo? _tab;
         static TaskCompletionSource<bool>? _done;
         // 받아쓰기는 말이 멎으면 스스로 듣기를 멈춘다 — 그 뒤로는 기다리지 않는다

@@ -65,7 +65,7 @@ sealed partial class MainForm
 }
 
 /// <summary>이 컴퓨터의 실행 환경 — 윈도우 빌드 번호(윈도우가 아니면 그 OS 의 버전 번호).</summary>
-static class RunCore
+static class OsInfo
 {
     public static readonly int WinBuild = Environment.OSVersion.Version.Build;
 }
