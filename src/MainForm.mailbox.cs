@@ -146,18 +146,18 @@ sealed partial class MainForm
             }
 
             string body = (bodyOld.Length > 0 && add.Length > 0 ? bodyOld + "\n\n" + add : bodyOld + add).Trim();
-            string nn = body.Trim().Length == 0 ? "" : body + "\n";
+            string newText = body.Trim().Length == 0 ? "" : body + "\n";
             // If nothing is left, the file is emptied only when it held our block. A file we never
             // wrote to is left alone.
-            if (nn.Trim().Length == 0)
+            if (newText.Trim().Length == 0)
             {
                 if (File.Exists(path) && i >= 0) SafeWrite(path, "", old);
                 return;
             }
             // Comparing without CR keeps a CRLF file from being rewritten only because of line
             // endings.
-            if (nn.Replace("\r", "") == old.Replace("\r", "")) return;
-            SafeWrite(path, nn, old);
+            if (newText.Replace("\r", "") == old.Replace("\r", "")) return;
+            SafeWrite(path, newText, old);
         }
         catch { /* 실패해도 흐름을 막지 않는다 */ }
     }
@@ -182,10 +182,10 @@ sealed partial class MainForm
             // The language block always goes first, ahead of the rest of AGENTS.md, including the
             // knowledge-map block.
             string body = (block.Length > 0 && bodyOld.Length > 0 ? block + "\n\n" + bodyOld : block + bodyOld).Trim();
-            string nn = body.Trim().Length == 0 ? "" : body + "\n";
-            if (nn.Trim().Length == 0) { if (File.Exists(path) && i >= 0) SafeWrite(path, "", old); return; }
-            if (nn.Replace("\r", "") == old.Replace("\r", "")) return;
-            SafeWrite(path, nn, old);
+            string newText = body.Trim().Length == 0 ? "" : body + "\n";
+            if (newText.Trim().Length == 0) { if (File.Exists(path) && i >= 0) SafeWrite(path, "", old); return; }
+            if (newText.Replace("\r", "") == old.Replace("\r", "")) return;
+            SafeWrite(path, newText, old);
         }
         catch { }
     }
@@ -201,7 +201,7 @@ sealed partial class MainForm
             string path = Path.Combine(dir, "SKILL.md");
             // Turning this off deletes the whole skill folder, but only when SKILL.md is there.
             if (!on) { if (File.Exists(path)) Directory.Delete(dir, true); return; }
-            string nn = $@"---
+            string newText = $@"---
 name: memo-knowledge-map
 description: 이 PC 의 프로젝트 폴더·문서·지난 Claude 작업·Claude 기억(여러 세션에 흩어진 memory)을 한 번에 본문까지 검색한다. 기기 접속법·서버 주소·예전에 고친 방법·어느 폴더에 무엇이 있는지·지난 대화처럼 '어디 있더라' 싶은 정보를 찾을 때, Grep·Glob·Explore 로 폴더를 뒤지기 전에 먼저 쓴다 — 사용자가 지식 지도를 말하지 않아도.
 ---
@@ -219,9 +219,9 @@ bash ""{PvShPath}"" find 낱말 [낱말…]
 ";
             string old = File.Exists(path) ? File.ReadAllText(path) : "";
             // This is an exact comparison, so even a line-ending difference causes a rewrite.
-            if (old == nn) return;
+            if (old == newText) return;
             Directory.CreateDirectory(dir);
-            SafeWrite(path, nn, old);
+            SafeWrite(path, newText, old);
         }
         catch { }
     }
