@@ -9,7 +9,7 @@ internal sealed partial class MainForm
 {
     /// <summary>
     /// Lookup order decides ties: exact Id, exact name, case-insensitive name, case-insensitive
-    /// Cleanup(name), then substring match where the shortest name wins. An empty key matches every
+    /// PlainName(name), then substring match where the shortest name wins. An empty key matches every
     /// name in the substring step, so it returns the tab with the shortest name. Preview and web
     /// tabs are never matched.
     /// </summary>
@@ -19,7 +19,7 @@ internal sealed partial class MainForm
         return list.FirstOrDefault(x => x.Id == key)
             ?? list.FirstOrDefault(x => x.Name == key)
             ?? list.FirstOrDefault(x => x.Name.Equals(key, StringComparison.OrdinalIgnoreCase))
-            ?? list.FirstOrDefault(x => Cleanup(x.Name).Equals(key, StringComparison.OrdinalIgnoreCase))
+            ?? list.FirstOrDefault(x => PlainName(x.Name).Equals(key, StringComparison.OrdinalIgnoreCase))
             ?? list.Where(x => x.Name.Contains(key, StringComparison.OrdinalIgnoreCase)).OrderBy(x => x.Name.Length).FirstOrDefault();
     }
     object[] TabsSnapshot() => _tabs.Where(x => x.Agent is not "preview" and not "web")

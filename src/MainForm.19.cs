@@ -205,7 +205,7 @@ internal sealed partial class MainForm : Form
         if (!multi)
         {
             PvMi("열기", "Enter", PvListActivate);
-            if (!isDir) PvMi("기본 프로그램으로 열기", "", () => Shell(path));
+            if (!isDir) PvMi("기본 프로그램으로 열기", "", () => ShellOpen(path));
         }
         PvMi("터미널에 경로 넣기" + many, "", () => PvTerm(sel, isDir), _cur?.Pty is not null);
         PvMi("경로 복사" + many, "Ctrl+Shift+C", () => PvCopyPath(sel));

@@ -137,7 +137,7 @@ sealed partial class MainForm
         using var dlg = new SaveFileDialog
         {
             Title = "대화 내보내기", Filter = fp != null ? "마크다운 (*.md)|*.md|글 (*.txt)|*.txt" : "글 (*.txt)|*.txt",
-            FileName = Cleanup(t.Name) + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + (fp != null ? ".md" : ".txt"),
+            FileName = PlainName(t.Name) + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + (fp != null ? ".md" : ".txt"),
         };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         try

@@ -70,7 +70,7 @@ sealed partial class MainForm
     }
 
     /// <summary>이름 비교용으로 정리: 단축 표시·그림 글자·기호를 빼고 공백을 하나로. "⭐ 사령관!" → "사령관".</summary>
-    static string Cleanup(string? name)
+    static string PlainName(string? name)
     {
         var sb = new StringBuilder();
         foreach (var ch in CleanAmp(name))
@@ -82,7 +82,7 @@ sealed partial class MainForm
     int Dp(int v) => Sc(v);
 
     /// <summary>파일·폴더·주소를 시스템 기본 프로그램으로 연다(리눅스의 Mono 에선 xdg-open).</summary>
-    bool Shell(string path)
+    bool ShellOpen(string path)
     {
         try
         {
