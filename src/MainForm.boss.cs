@@ -23,7 +23,7 @@ sealed partial class MainForm
     // ── 사장님 명령의 앞 단계 ──
     // 1) 이 PC 에서 바로 처리하는 명령 — 지금은 팀 명령("팀 상태" · "팀 <이름> 보기" · "팀 <이름>: <할 일>").
     //    TeamFromOrder 의 {type, msg} 를 BossOrder 의 {needed, say} 모양으로 바꿔 준다. 아니면 null.
-    Task<string?> BossOrderTeamOn(string order, List<string>? photos)
+    Task<string?> BossOrderLocalOn(string order, List<string>? photos)
     {
         var team = TeamFromOrder(order);
         if (team == null) return Task.FromResult<string?>(null);
@@ -50,9 +50,7 @@ sealed partial class MainForm
         if (cmd != null)
         {
             var body = BossWithPhotos(text, photos);
-            bool ok;
-            if (RemoteState(cmd) == "idle" && cmd.HookSeen) ok = BossTypeInto(cmd, body).Ok;
-            else ok = false;
+            bool ok = RemoteState(cmd) == "idle" && cmd.HookSeen && BossTypeInto(cmd, body).Ok;
             // 일하는 중·시작 중이면 대기열에 넣어 끝난 뒤 들어가게 한다
             if (!ok) { MailEnqueue(cmd, CleanRemoteText(body), null, ""); ok = true; }
             return Json(new { ok, pc = PcNick(), to = cmd.Name, host = (string?)null, sid = cmd.SessionId, id });
@@ -113,7 +111,7 @@ sealed partial class MainForm
     }
 
     // 세션 목록(JsonElement)의 글 값 — 없거나 글이 아니면 "".
-    static string BossOf(JsonElement e, string key)
+    static string SessionField(JsonElement e, string key)
         => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     // 줄바꿈을 한 칸으로 편 앞 n 자 — 넘치면 more(" …")를 붙인다.
@@ -133,7 +131,7 @@ sealed partial class MainForm
 
     // ── 중대장 서랍 ──
     // 서랍 윗줄의 작은 단추(오른쪽에 붙음)
-    Control BtnKit(string text, string tip, Action act)
+    Control DrawerBtn(string text, string tip, Action act)
     {
         var b = new FlatBtn
         {
@@ -149,7 +147,7 @@ sealed partial class MainForm
     }
 
     // 지식 지도 마디 종류의 한국어 이름
-    static string KmTypeK(string type) => type switch
+    static string KmTypeName(string type) => type switch
     {
         "topic" => "주제", "root" => "자료 폴더", "folder" => "폴더", "file" => "문서",
         "work" => "Claude 작업", "memory" => "Claude 기억", _ => type,
@@ -161,7 +159,7 @@ sealed partial class MainForm
 
     // ── 팀 ──
     // 탭의 기본 AI — claude·codex 탭은 그대로, 직접 명령 탭은 명령의 첫 낱말로 판단한다.
-    static string bid(TabInfo t)
+    static string RealAgentOf(TabInfo t)
     {
         var a = t.Agent ?? "";
         if (a != "custom") return a;
@@ -171,5 +169,5 @@ sealed partial class MainForm
     }
 
     // 지식 지도·팀 만들기에서 '지금 고른 탭' — 지금 탭의 Id(없으면 "").
-    string KiselectedTabId => (_focused ?? _cur)?.Id ?? "";
+    string SelectedTabId => (_focused ?? _cur)?.Id ?? "";
 }

@@ -137,7 +137,7 @@ sealed partial class MainForm
         using var dlg = new SaveFileDialog
         {
             Title = "대화 내보내기", Filter = fp != null ? "마크다운 (*.md)|*.md|글 (*.txt)|*.txt" : "글 (*.txt)|*.txt",
-            FileName = Cleanup(t.Name) + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + (fp != null ? ".md" : ".txt"),
+            FileName = PlainName(t.Name) + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + (fp != null ? ".md" : ".txt"),
         };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         try
@@ -487,7 +487,7 @@ sealed partial class MainForm
 
     // ───────────────────────────── 권한 ─────────────────────────────
 
-    int PermIndex(TabInfo? t) => t == null ? -1 : Array.FindIndex(PermModes, m => m.Item1 == t.Mode);
+    int PermIndex(TabInfo? t) => t == null ? -1 : Array.FindIndex(PermModes, m => m.Mode == t.Mode);
 
     void PermHeader_Click(object? sender, EventArgs e)
     {
@@ -507,10 +507,10 @@ sealed partial class MainForm
         if (steps == 0) { RefreshPermChecks(); return; }
         try { for (int k = 0; k < steps; k++) t.Pty.Write(ShiftTab); } catch { }
         t.LastInputTick = Environment.TickCount64;
-        t.Mode = PermModes[i].Item1;
+        t.Mode = PermModes[i].Mode;
         RefreshPermChecks();
         SaveLayout();
-        FlashStatus("'" + t.Name + "' 권한: " + PermModes[i].Item2);
+        FlashStatus("'" + t.Name + "' 권한: " + PermModes[i].Label);
     }
 
     void MenuNextPermMode_Click(object? sender, EventArgs e)
@@ -747,15 +747,13 @@ sealed partial class MainForm
             return;
         }
         m.DropDownItems.Add(Sep());
-        foreach (var n in names)
+        foreach (var name in names)
         {
-            var name = n;
             m.DropDownItems.Add(Item(Pro.Label("📂 " + name), (_, _) => OpenWorkspace(name), Keys.None));
         }
         var del = new ToolStripMenuItem("지우기");
-        foreach (var n in names)
+        foreach (var name in names)
         {
-            var name = n;
             del.DropDownItems.Add(Item(name, (_, _) =>
             {
                 if (MessageBox.Show(this, $"워크스페이스 '{name}' 을 지울까요? (열린 탭은 그대로)", "워크스페이스", MessageBoxButtons.OKCancel) != DialogResult.OK) return;
@@ -845,8 +843,7 @@ sealed partial class MainForm
         m.DropDownItems.Add(Sep());
         foreach (var (id, label) in list)
         {
-            var mid = id;
-            var it = Item(label, (_, _) => SetTabModel(mid), Keys.None);
+            var it = Item(label, (_, _) => SetTabModel(id), Keys.None);
             it.Checked = string.Equals(cur, id, StringComparison.OrdinalIgnoreCase);
             it.Enabled = t?.Pty != null && (cx || t.Agent == "claude");
             _modelItems.Add((it, id));

@@ -176,12 +176,12 @@ sealed partial class MainForm
                 {
                     // 폰 원격(시험) — 준비된 PC 면 --remote 소켓으로, 아니면 그냥 켠다. 끝나면 소켓 파일을 지운다
                     var sock = Path.Combine(Path.GetTempPath(), "memo-cx-" + t.Id + ".sock");
-                    var plan = new sz { t = t };
-                    var paths = new tb
+                    var plan = new RemoteLaunch { Tab = t };
+                    var paths = new RemotePaths
                     {
-                        ready = Q(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName ?? "memo_terminal.exe") + " --cx-remote-ready",
-                        nd = OnWindows ? " & del /q " : " ; rm -f ",
-                        f = sock,
+                        Ready = Q(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName ?? "memo_terminal.exe") + " --cx-remote-ready",
+                        Delete = OnWindows ? " & del /q " : " ; rm -f ",
+                        Socket = sock,
                     };
                     line = WrapRemoteCommand(line, ref plan, ref paths);
                     if (!OnWindows) line = line.Replace(">nul", ">/dev/null");
@@ -553,7 +553,7 @@ sealed partial class MainForm
             if (img == null) return false;
             // 원격 탭 — 그림 자체를 그 PC 로 보내면 그 PC 가 파일로 두고 경로를 넣는다(P 프레임)
             if (t.Pty is RemotePty rp) { using var ms = new MemoryStream(); img.Save(ms, System.Drawing.Imaging.ImageFormat.Png); rp.SendImage(ms.ToArray()); return true; }
-            var dir = Path.Combine(Program.LocalDir, "paste");
+            var dir = PasteSpoolDir;
             Directory.CreateDirectory(dir);
             var file = Path.Combine(dir, $"image-{++_pasteSeq}.png");
             img.Save(file, System.Drawing.Imaging.ImageFormat.Png);
@@ -1037,7 +1037,7 @@ sealed partial class MainForm
     }
 
     /// <summary>WrapRemoteCommand 의 계획 — 어느 탭을 켜는지.</summary>
-    struct sz { public TabInfo t; }
-    /// <summary>WrapRemoteCommand 의 경로들 — 준비 확인 명령(ready), 끝난 뒤 지우기(nd)와 소켓 파일(f).</summary>
-    struct tb { public string ready, nd, f; }
+    struct RemoteLaunch { public TabInfo Tab; }
+    /// <summary>WrapRemoteCommand 의 경로들 — 준비 확인 명령(Ready), 끝난 뒤 지우기(Delete)와 소켓 파일(Socket).</summary>
+    struct RemotePaths { public string Ready, Delete, Socket; }
 }

@@ -47,10 +47,10 @@ namespace memo_terminal
                         // button calls Begin directly, so a send without a listen press adds no
                         // timing.
                         var ms = voiceStopSw != null ? voiceStopSw.ElapsedMilliseconds : -1;
-                        VoiceInput.ToLen += txt.TrimEnd().Length;
+                        VoiceInput.SentChars += txt.TrimEnd().Length;
                         if (ms >= 0)
                         {
-                            VoiceInput.ToStop += ms;
+                            VoiceInput.StopToSendMs += ms;
                             RoleLog("음성 입력 측정: 마지막 말 → 보내기 " + ms + "ms");
                         }
                     }
@@ -189,7 +189,7 @@ namespace memo_terminal
                 // Tag keeps the full label so compact mode can shorten Text and restore it later.
                 var b = new Button { Text = text, Height = Sc(40), Padding = new System.Windows.Forms.Padding(Sc(12), 0, Sc(12), 0), Margin = new System.Windows.Forms.Padding(Sc(3), Sc(2), Sc(3), Sc(2)), FlatStyle = FlatStyle.Flat, Font = new System.Drawing.Font("Malgun Gothic", 9.5F), UseMnemonic = false, Tag = text };
                 b.Width = TextRenderer.MeasureText(text, b.Font).Width + Sc(24) + 10;
-                toolTip1.SetToolTip(b, tip);
+                FormTip.SetToolTip(b, tip);
                 b.Click += (s, ev) => act();
                 target.Controls.Add(b);
                 _topBtns.Add(b);

@@ -180,7 +180,7 @@ internal sealed partial class MainForm
                 // Only the head fields are cached. Last write time is read fresh on every scan
                 // because the file keeps growing.
                 if (_cxHeadCache.TryGetValue(fi.FullName, out var hit))
-                    ret.Add(new CxSession(hit.Item1, hit.Item2, hit.Item3, fi.LastWriteTimeUtc, fi.FullName));
+                    ret.Add(new CxSession(hit.Id, hit.Cwd, hit.StartUtc, fi.LastWriteTimeUtc, fi.FullName));
                 else
                 {
                     // 첫 줄(최대 64KB)에서 id·cwd·timestamp를 읽고, id나 cwd가 없으면 건너뛴다.
@@ -194,9 +194,9 @@ internal sealed partial class MainForm
                         var line = Encoding.UTF8.GetString(buf, 0, n);
                         var nl = line.IndexOf('\n');
                         if (nl > 0) line = line.Substring(0, nl);
-                        var id = bdp(line, "id");
-                        var cwd = bdp(line, "cwd");
-                        var ts = bdp(line, "timestamp");
+                        var id = RolloutField(line, "id");
+                        var cwd = RolloutField(line, "cwd");
+                        var ts = RolloutField(line, "timestamp");
                         // 시각은 UTC로 해석하고, 읽지 못하면 파일 생성 시각을 쓴다.
                         var st = DateTime.TryParse(ts, null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var stp) ? stp : fi.CreationTimeUtc;
                         // Files without an id or cwd are never cached, so they are read again on
@@ -304,7 +304,7 @@ internal sealed partial class MainForm
         var key = string.Join("|", files);
         lock (_rmLock)
         {
-            if (_rmLast.Item1 == key && Environment.TickCount64 - _rmLast.Item3 < 10000) return _rmLast.Item2;
+            if (_rmLast.Key == key && Environment.TickCount64 - _rmLast.At < 10000) return _rmLast.Pids;
             var fresh = FileHolders(files);
             _rmLast = (key, fresh, Environment.TickCount64);
             return fresh;
@@ -369,7 +369,7 @@ internal sealed partial class MainForm
             // A session must start no earlier than 2 seconds before the process and share its cwd.
             // Only a single match is accepted, because ambiguity gives no result.
             var near = all.Where(x => x.StartUtc >= st.AddSeconds(-2)
-                && bdq(x.Cwd).Equals(bdq(cwd), StringComparison.OrdinalIgnoreCase)).ToList();
+                && ComparablePath(x.Cwd).Equals(ComparablePath(cwd), StringComparison.OrdinalIgnoreCase)).ToList();
             if (near.Count == 1) return (near[0], false);
         }
         return (null, false);
@@ -381,9 +381,9 @@ internal sealed partial class MainForm
         var now = Environment.TickCount64;
         var hit = _cxRecCache.TryGetValue(ptyPid, out var rec);
         // An entry recorded at or before the newerThan tick counts as a miss.
-        if (hit && newerThan > 0 && rec.Item3 <= newerThan) hit = false;
+        if (hit && newerThan > 0 && rec.At <= newerThan) hit = false;
         // The TryAdd allows at most one background refresh per PTY at a time.
-        if ((!hit || now - rec.Item3 > 30000) && _cxRecBusy.TryAdd(ptyPid, 0))
+        if ((!hit || now - rec.At > 30000) && _cxRecBusy.TryAdd(ptyPid, 0))
         {
             Task.Run(() =>
             {
@@ -397,7 +397,7 @@ internal sealed partial class MainForm
         }
         // A stale entry is still returned while it refreshes. A miss gives (null, false) until the
         // background work finishes.
-        return hit ? (rec.Item1, rec.Item2) : (null, false);
+        return hit ? (rec.File, rec.Live) : (null, false);
     }
 
     /// codex 탭마다 열린 세션 ID를 sid 파일에 적고, 끝난 응답이 있으면 알린다.
