@@ -26,14 +26,12 @@ internal sealed class NasBackend
 
     private readonly string _path;
 
-    //? Dernière raison renvoyée par le serveur : sert à afficher un vrai
-    // message à l'utilisateur au lieu du silence. Null si le serveur n'en
-    // donne pas.
+    // The last reason the server sent back: lets the user see a real
+    // message instead of silence. Null when the server gives none.
     public static string? LastReason;
 
-    //? Dernier maxDevices renvoyé par le serveur. Sert à afficher la
-    // limite correcte de l'utilisateur (3 par défaut, sinon la valeur
-    // renvoyée par le serveur).
+    // The last maxDevices the server sent back. Shows the user's real
+    // limit (3 by default, otherwise the server's value).
     public static int LastMaxDevices = 3;
 
     public NasBackend(string checkPath) => _path = checkPath;
@@ -81,8 +79,8 @@ internal sealed class NasBackend
     public async Task ReleaseAsync(string email, string token, CancellationToken ct)
         => await ReleaseDeviceAsync(email, token, Device.Id, ct);
 
-    //? Liste les appareils enregistrés pour cette licence. Renvoie
-    // IReadOnlyList<DeviceInfo> ; vide si non connecté.
+    // Lists the devices registered for this licence. Returns
+    // IReadOnlyList<DeviceInfo>; empty when not signed in.
     public async Task<IReadOnlyList<DeviceInfo>> ListDevicesAsync(
         string email, string token, CancellationToken ct)
     {
@@ -121,7 +119,7 @@ internal sealed class NasBackend
         return list;
     }
 
-    //? Libère un appareil spécifique (qui n'est pas forcément l'appareil local).
+    // Releases one given device (not necessarily this one).
     public async Task ReleaseDeviceAsync(string email, string token, string deviceId, CancellationToken ct)
     {
         email = (email ?? "").Trim(); token = (token ?? "").Trim(); deviceId = (deviceId ?? "").Trim();
