@@ -38,7 +38,7 @@ namespace memo_terminal {
         if (busy != null) return Json(new { ok = false, msg = Running(busy)
             ? $"그 탭은 '{busy.Team}' 팀 일 {busy.Id} 가 쓰는 중이에요"
             : "그 탭은 멈춘 일 " + busy.Id + " 의 편지를 아직 처리 중일 수 있어요 — 탭이 쉬면 다시 해 주세요" });
-        string id; string dir;                          // 표 121 — 쓰지 않은 일 번호를 찾아 써요
+        string id; string dir;                          // 쓰지 않은 일 번호를 찾아 써요
         // A second-resolution time plus 4 hex chars can repeat, so the loop runs until the folder
         // name is unused.
         do { id = DateTime.Now.ToString("yyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..4];
@@ -52,7 +52,7 @@ namespace memo_terminal {
         j.History.Add(DateTime.Now.ToString("HH:mm:ss") + " 시작");
         // The job is saved before it joins _teamJobs, so a job that could not be recorded never
         // runs.
-        if (!TeamJobSave(j)) return Json(new { ok = false, msg = "일 기록(job.json)을 저장하지 못했어요" });  // q20
+        if (!TeamJobSave(j)) return Json(new { ok = false, msg = "일 기록(job.json)을 저장하지 못했어요" });
         _teamJobs.Add(j);
         TeamSendStage(j);                                             // 첫 단계(보통 작업) — 큐에만 넣어요
         return Json(new { ok = true, id, dir = j.Dir, msg = $"팀 '{t.Name}' 에 맡겼어요(일 {id}) — {j.WorkName} 작업 → {j.ReviewName} 검토(최대 {3}번) → {j.ReportTo} 에게 한 번 보고" });
@@ -60,7 +60,7 @@ namespace memo_terminal {
     /// <summary>
     /// Any stage other than work, review or done, such as "stopped", reads as 멈춤.
     /// </summary>
-    static string TeamStageWord(TeamJob j) => j.Stage switch {       // 표 50
+    static string TeamStageWord(TeamJob j) => j.Stage switch {
         "work" => j.Round == 1 ? "1차 작업" : $"{j.Round}차 고치기",
         "review" => $"{j.Round}차 검토",
         "done" => "끝",
@@ -104,7 +104,7 @@ namespace memo_terminal {
     }
     void TeamSendWork(TeamJob j) {                                  // 작업 글
         var t = TeamTab(j.WorkSid);
-        if (t == null) { TeamStop(j, "작업 탭 '" + j.WorkName + "' 이 닫힘", report: true); return; }  // 표 92
+        if (t == null) { TeamStop(j, "작업 탭 '" + j.WorkName + "' 이 닫힘", report: true); return; }
         var f = j.Dir;
         var wfile = Path.Combine(f, $"work-{j.Round}.md");            // 이 차수 작업 보고 — 마지막 줄이 '끝'인지로 판단
         var tag = $"[팀 {j.Team} · 일 #{TeamMailId(j)} · {TeamStageWord(j)} — {TeamTag(j)}]";
@@ -123,7 +123,7 @@ namespace memo_terminal {
     }
     void TeamSendReview(TeamJob j) {                               // 검토 글
         var t = TeamTab(j.ReviewSid);
-        if (t == null) { TeamStop(j, "검토 탭 '" + j.ReviewName + "' 이 닫힘", report: true); return; }  // 표 92
+        if (t == null) { TeamStop(j, "검토 탭 '" + j.ReviewName + "' 이 닫힘", report: true); return; }
         var f = j.Dir; var rfile = Path.Combine(f, $"review-{j.Round}.md");
         // 이름표 뒤에 작업 보고 파일이 붙어요
         var tag = $"[팀 {j.Team} · 일 #{TeamMailId(j)} · {j.Round}차 검토 — {TeamTag(j)}] 작업 탭({j.WorkName})이 {Path.Combine(j.Dir, "task.md")} 의 일을 했어요. 작업 보고: {Path.Combine(j.Dir, $"work-{j.Round}.md")}";
@@ -135,7 +135,7 @@ namespace memo_terminal {
     }
     bool TeamLetterConfirmed(string tag) {                          // 그 단계의 편지를 넣었다고 job.json 에 적어요 — 못 적으면 false
         if (tag.Length == 0) return true;                             // 식별표 없는 심부름은 옛일
-        TeamLoadJobs();                                                // 다른 창구가 새로 만든 일도 보이도록(표 116)
+        TeamLoadJobs();                                                // 다른 창구가 새로 만든 일도 보이도록
         // The id is matched together with the following '|', so job "A" never claims a tag of job
         // "AB".
         var j = _teamJobs.FirstOrDefault(x => tag.StartsWith(x.Id + "|", StringComparison.Ordinal));
@@ -319,7 +319,7 @@ namespace memo_terminal {
     static void TeamOut(TeamJob j, string kind, string text) {
         // The id mixes the job, the kind, and the Outbox and History counts, so two notices in one
         // job get different ids.
-        j.Outbox.Add(StableDigits(j.Id + "|out|" + kind + "|" + j.Outbox.Count + "|" + j.History.Count) + "\x1F" + text);  // q20
+        j.Outbox.Add(StableDigits(j.Id + "|out|" + kind + "|" + j.Outbox.Count + "|" + j.History.Count) + "\x1F" + text);
     }
     /// <summary>Outbox 항목을 id와 본문으로 갈라요 — 예전 원소(id 없음)는 그 자리에서 표를 붙여 줘요.</summary>
     static (string id, string text) TeamOutSplit(TeamJob j, int i) {
@@ -329,7 +329,7 @@ namespace memo_terminal {
         if (p > 0) return (raw.Substring(0, p), raw[(p + 1)..]);
         var id = StableDigits(j.Id + "|old|" + i + "|" + raw.Length);
         // The id is written back into the entry, so later reads return the same id.
-        j.Outbox[i] = id + "\x1F" + raw;        /* 표 123 — 다음 번의 모임도 같은 표를 써요(흔들리지 않음) */
+        j.Outbox[i] = id + "\x1F" + raw;        /* 다음 번의 모임도 같은 표를 써요(흔들리지 않음) */
         return (id, raw);
     }
     bool MailKnown(string id, string to) {
