@@ -76,7 +76,7 @@ internal sealed partial class MainForm : Form
         return tabId;
     }
 
-    // ---- Bundle 3 team strips: interaction ----------------------------------------------------
+    // ---- team strips: interaction ------------------------------------------------------------
 
     private bool TeamViewOn => _teamViewSnap is not null && _layoutActive;
 
@@ -124,7 +124,7 @@ internal sealed partial class MainForm : Form
         menu.Show(Cursor.Position);
     }
 
-    /// <summary>Verb 2 from the strip = same as the switcher: disband (tabs live) — busy members confirm & interrupt first.</summary>
+    /// <summary>Splits a team from the strip, as the switcher does: the team is disbanded and its tabs stay open.</summary>
     private void TeamStripSplit(string name)
     {
         if (TeamViewOn && _teamViewName!.Equals(name, StringComparison.OrdinalIgnoreCase)) TeamView(""); // ride back to 1+1 first (never disband an open team)
@@ -154,7 +154,7 @@ internal sealed partial class MainForm : Form
         CloseTab(th.Work.Id, warn: true); CloseTab(th.Review.Id, warn: true);
     }
 
-    /// <summary>Expand strip ids (team keys included) into real tab ids for commands that take a list — team members included, so "war 성공 시 DUO 끝내기"'s slot-composed ORDER ALLMSG reaches both teammates.</summary>
+    /// <summary>Expands strip ids into real tab ids: a team item's id becomes its work and review tab ids, so reordering the strip moves both members.</summary>
     private IReadOnlyList<string> ExpandStripIds(IReadOnlyList<string> ids)
     {
         var outIds = new List<string>();

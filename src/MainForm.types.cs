@@ -41,7 +41,7 @@ internal sealed partial class MainForm : Form
 
     private void UpdatePaneMenuItem(ToolStripMenuItem item, TabInfo? tab, string who, bool show = true)
     {
-        item.Visible = tab != null && show;   // show=false = v2-4-50(KI-4-49-2): 외부 창 칸은 메뉴에서 뺀다
+        item.Visible = tab != null && show;   // show=false: 외부 창 칸은 메뉴에서 뺀다
         if (tab == null) return;
         // Any state other than the three named ones reads as waiting for input.
         var st = RemoteState(tab) == "busy" ? "일하는 중" : RemoteState(tab) == "needs-approval" ? "허락 대기" : RemoteState(tab) == "stopped" ? "꺼짐" : "입력 대기";
