@@ -55,7 +55,7 @@ namespace memo_terminal {
         if (!TeamJobSave(j)) return Json(new { ok = false, msg = "일 기록(job.json)을 저장하지 못했어요" });
         _teamJobs.Add(j);
         TeamSendStage(j);                                             // 첫 단계(보통 작업) — 큐에만 넣어요
-        return Json(new { ok = true, id, dir = j.Dir, msg = $"팀 '{t.Name}' 에 맡겼어요(일 {id}) — {j.WorkName} 작업 → {j.ReviewName} 검토(최대 {3}번) → {j.ReportTo} 에게 한 번 보고" });
+        return Json(new { ok = true, id, dir = j.Dir, msg = $"팀 '{t.Name}' 에 맡겼어요(일 {id}) — {j.WorkName} 작업 → {j.ReviewName} 검토(최대 {TeamMaxRounds}번) → {j.ReportTo} 에게 한 번 보고" });
     }
     /// <summary>
     /// Any stage other than work, review or done, such as "stopped", reads as 멈춤.
@@ -229,9 +229,9 @@ namespace memo_terminal {
             return (true, "검토 통과 — 보고 받는 곳에 올렸어요");
         }
         // A third review that still finds issues ends the job instead of starting a fourth round.
-        if (j.Stage == "review" && j.Round >= 3) {
-            TeamFinish(j, $"{3}차 검토 뒤에도 지적이 남음");
-            return (true, $"{3}번 돌았어요 — 남은 지적과 함께 보고했어요");
+        if (j.Stage == "review" && j.Round >= TeamMaxRounds) {
+            TeamFinish(j, $"{TeamMaxRounds}차 검토 뒤에도 지적이 남음");
+            return (true, $"{TeamMaxRounds}번 돌았어요 — 남은 지적과 함께 보고했어요");
         }
         // If the save fails, the stage and round are restored and no letter is sent, so memory and
         // job.json stay in step.
