@@ -99,9 +99,7 @@ CommonGuide();
         {
             get
             {
-                // The cast makes this a reference comparison between the tab's Detached control
-                // and the panel body.
-                return _pvBody == null ? null : _tabs.FirstOrDefault(x => x.Detached != null && x.Detached == (Control)_pvBody);
+                return _pvBody == null ? null : _tabs.FirstOrDefault(x => x.Detached != null && x.Detached == _pvBody);
             }
         }
 
@@ -137,7 +135,7 @@ CommonGuide();
                 if (wantT.View == null) EnsureView(wantT); // 새로 만든 소대장 탭(아직 안 뜸)
                 // This must run before the next block, which only moves a tab whose Detached is
                 // null into the right panel.
-                if (wantT.Detached != null && wantT.Detached == (Control)_offPanel) // 옛날 감시자 패널에 있으면 되돌림
+                if (wantT.Detached != null && wantT.Detached == _offPanel) // 옛날 감시자 패널에 있으면 되돌림
                 {
                     ReturnFromOfficerSide(wantT);
                     if (_offPanel != null) _offPanel.Visible = false;
@@ -181,10 +179,10 @@ CommonGuide();
             else if (_pvOffHead != null) _pvOffHead.Visible = false;
             if (_pvOffBtn != null)
             {
-                var imTeam2 = dOnCur != null;
+                var inTeam = dOnCur != null;
                 // The separator is shown and hidden together with the button, and only when the
                 // state actually changes.
-                if (_pvOffBtn.Visible != imTeam2) { _pvOffBtn.Visible = imTeam2; if (_pvOffSep != null) _pvOffSep.Visible = imTeam2; }
+                if (_pvOffBtn.Visible != inTeam) { _pvOffBtn.Visible = inTeam; if (_pvOffSep != null) _pvOffSep.Visible = inTeam; }
                 _pvOffBtn.Text = "🎖";
                 _pvOffBtn.BackColor = wantT != null ? Color.FromArgb(236, 232, 246) : Color.Transparent;
                 _pvTip.SetToolTip(_pvOffBtn, wantT != null ? "팀 소대장 보는 중 — 누르면 폴더 보기 (소대장은 계속 일해요)"
@@ -322,15 +320,15 @@ CommonGuide();
             f.AcceptButton = ok; f.CancelButton = ca;
             // 기본안: 고르던 탭을 작업 탭으로, 반대 AI 의 나머지 탭을 검토 탭으로.
             var firstIsCx = first.Agent == "codex";
-            var fi = cands.IndexOf(first);
+            var firstIndex = cands.IndexOf(first);
             // The proposed partner is the first candidate of the other agent kind, or any other tab
             // when there is none. Tabs noted "검토용" come first, then the tab whose id is KiselectedTabId.
-            var oi = cands.Where(x => IsCxAgent(x.Agent ?? "") != firstIsCx).OrderByDescending(x => string.Equals(x.Note ?? "", "검토용", StringComparison.OrdinalIgnoreCase)).ThenByDescending(x => x.Id == KiselectedTabId).FirstOrDefault() ?? cands.First(x => x != first);
-            var oii = cands.IndexOf(oi);
+            var partner = cands.Where(x => IsCxAgent(x.Agent ?? "") != firstIsCx).OrderByDescending(x => string.Equals(x.Note ?? "", "검토용", StringComparison.OrdinalIgnoreCase)).ThenByDescending(x => x.Id == KiselectedTabId).FirstOrDefault() ?? cands.First(x => x != first);
+            var partnerIndex = cands.IndexOf(partner);
             // A Codex tab that was right-clicked goes to the review slot and the partner goes to
             // the work slot. Otherwise the right-clicked tab does the work.
-            cw.SelectedIndex = firstIsCx ? oii : fi;
-            cr.SelectedIndex = firstIsCx ? fi : oii;
+            cw.SelectedIndex = firstIsCx ? partnerIndex : firstIndex;
+            cr.SelectedIndex = firstIsCx ? firstIndex : partnerIndex;
             tn.Text = TeamSuggestName(cands[cw.SelectedIndex]);
             // The name is re-suggested only while both picks are set and different. Changing the
             // review pick never changes the name.
@@ -408,7 +406,7 @@ CommonGuide();
                     else { x.Placed = false; x.Excluded = false; }
                 }
                 _gridCols = _teamViewCols; _gridRows = _teamViewRows;
-                var tv0 = _teamViewName;
+                var closedName = _teamViewName;
                 _teamViewSnap = null; _teamViewName = "";
                 _ui.LayoutView = _teamViewUiGrid; SaveUi();
                 if (_teamViewWasGrid) EnterGridView();
@@ -424,7 +422,7 @@ CommonGuide();
                     SaveLayout();
                 }
                 RebuildTabStrip();
-                return Json(new { ok = true, msg = "팀 '" + tv0 + "' 보기를 닫고 원래 배치로 돌렸어요" });
+                return Json(new { ok = true, msg = "팀 '" + closedName + "' 보기를 닫고 원래 배치로 돌렸어요" });
             }
             var d = Teams().FirstOrDefault(x => x.Name.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase));
             if (d == null) return Json(new { ok = false, msg = "'" + name + "' 팀이 없어요" + (Teams().Count > 0 ? " (있는 팀: " + string.Join(", ", Teams().Select(x => x.Name)) + ")" : "") });
