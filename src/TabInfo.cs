@@ -51,7 +51,7 @@ internal sealed class BrowserBar : Panel
 {
     public readonly Button Back, Fwd, Reload;
     public readonly TextBox Addr;
-    private readonly int _bw, _s6;   // 버튼 너비/왼쪽 여백
+    private readonly int _bw, _padLeft;   // 버튼 너비/왼쪽 여백
     private readonly int _pillPadX, _pillPadY;   // 주소창을 감싼 흰 필(pill) 여백
     private Color _field, _border;   // 흰 필과 테두리 — 테마가 바뀌면 같이 바뀐다
     public BrowserBar(int dpi)
@@ -63,7 +63,7 @@ internal sealed class BrowserBar : Panel
         int btn;
         int etop = (int)(7 * s);
 
-        _s6 = (int)(8 * s);
+        _padLeft = (int)(8 * s);
         _pillPadX = (int)(10 * s);   // 필 가로 여백
         _pillPadY = (int)(4 * s);    // 필 세로 여백
         BackColor = Color.FromArgb(246, 247, 249);
@@ -75,7 +75,6 @@ internal sealed class BrowserBar : Panel
         };
         int textH = Addr.PreferredHeight + (int)(5 * s);
         btn = textH + _pillPadY * 2;
-        etop = (int)(7 * s);
         Height = etop * 2 + btn;
         _bw = btn + (int)(2 * s);
 
@@ -86,9 +85,9 @@ internal sealed class BrowserBar : Panel
             FlatStyle = FlatStyle.Flat, Font = iconF, BackColor = BackColor, TabStop = false,
             ForeColor = Color.FromArgb(60, 64, 70), TextAlign = ContentAlignment.MiddleCenter, Cursor = Cursors.Hand
         };
-        Back = Btn("", _s6);
-        Fwd = Btn("\uE72A", _s6 + _bw);
-        Reload = Btn("\uE72C", _s6 + _bw * 2);
+        Back = Btn("", _padLeft);
+        Fwd = Btn("\uE72A", _padLeft + _bw);
+        Reload = Btn("\uE72C", _padLeft + _bw * 2);
         foreach (var b in new[] { Back, Fwd, Reload })
         {
             b.FlatAppearance.BorderSize = 0;
@@ -104,7 +103,7 @@ internal sealed class BrowserBar : Panel
         // 폭이 바뀌면 주소창 폭과 필을 다시 맞춘다
         SizeChanged += (_, __) =>
         {
-            Addr.Width = Math.Max((int)(60 * s), Width - Addr.Left - _pillPadX - _s6);
+            Addr.Width = Math.Max((int)(60 * s), Width - Addr.Left - _pillPadX - _padLeft);
             Invalidate();
         };
     }
@@ -233,7 +232,7 @@ internal sealed class TabInfo
     public bool IsBoard => Agent == "boss";
     public string Kind => Item.Kind;
     /// <summary>탭 화면 — 아직 없으면 버려진 것으로 본다.</summary>
-    public Control TermHost => (Control?)View ?? NoHost;
+    public Control TermHost => View ?? NoHost;
     static readonly Control NoHost = MakeNoHost();
     static Control MakeNoHost() { var c = new Control(); c.Dispose(); return c; }
     public void RecordMacroSend(string text)
