@@ -35,7 +35,7 @@ sealed partial class MainForm : Form
             g.FillRectangle(bg, cell);
 
         Font font = _pvList?.Font ?? UiFont;
-        var (path, isDir) = ((string, bool))item.Tag!;
+        var (path, isDir) = PvTag(item);
 
         if (e.ColumnIndex == 0)
         {
@@ -180,7 +180,7 @@ sealed partial class MainForm : Form
 
         foreach (ListViewItem item in _pvList.Items)
         {
-            var (path, isDir) = ((string, bool))item.Tag!;
+            var (path, isDir) = PvTag(item);
             if (!isDir && path.Equals(t.PvTarget, StringComparison.OrdinalIgnoreCase))
             {
                 item.Selected = true;
@@ -247,7 +247,7 @@ sealed partial class MainForm : Form
         if (_cur == null || _pvList.SelectedItems.Count == 0)
             return;
 
-        var (path, isDir) = ((string, bool))_pvList.SelectedItems[0].Tag!;
+        var (path, isDir) = PvTag(_pvList.SelectedItems[0]);
         if (isDir)
         {
             _cur.PvDir = path;
