@@ -77,10 +77,10 @@ internal sealed partial class MainForm : Form
             using var doc = JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync("Page.captureScreenshot", capture));
             var png = Convert.FromBase64String(doc.RootElement.GetProperty("data").GetString()!);
             var dir = Path.Combine(Program.LocalDir, "preview"); Directory.CreateDirectory(dir);
-            var p2 = a["out"];
+            var outPath = a["out"];
             // A relative "out" path resolves against the process current directory. Without "out",
             // every capture overwrites the same shot.png.
-            var file = p2 is { Length: > 0 } ? Path.GetFullPath(p2) : Path.Combine(dir, "shot.png");
+            var file = outPath is { Length: > 0 } ? Path.GetFullPath(outPath) : Path.Combine(dir, "shot.png");
             File.WriteAllBytes(file, png);
             return JsonSerializer.Serialize(new { path = file, bytes = png.Length, target = p.Target, open = p.Tab.PvOpen, log = p.LogSnapshot() });
         }

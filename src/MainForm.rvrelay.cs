@@ -335,8 +335,8 @@ internal sealed partial class MainForm
         List<RvConn> conns;
         // The connection list is copied under the lock, and sending happens outside it.
         lock (_rvConns) conns = _rvConns.ToList();
-        byte[] pin = RvProto.Frame((byte)'p', ReadOnlySpan<byte>.Empty);
-        foreach (var conn in conns) conn.Send(pin);
+        byte[] ping = RvProto.Frame((byte)'p', ReadOnlySpan<byte>.Empty);
+        foreach (var conn in conns) conn.Send(ping);
     }
 
     // === PTY 출력 중계 ===

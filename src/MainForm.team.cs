@@ -28,8 +28,8 @@ namespace memo_terminal {
             + (Teams().Count > 0 ? " (있는 팀: " + string.Join(", ", Teams().Select(x => x.Name)) + ")" : "") });
         if (task.Length == 0) return Json(new { ok = false, msg = "맡길 일을 써 주세요" });
         // 이 팀이 이미 일하는 중이면 새로 시작하지 않아요
-        var busy0 = _teamJobs.FirstOrDefault(j => Running(j) && j.Team == t.Name);
-        if (busy0 != null) return Json(new { ok = false, msg = $"'{t.Name}' 팀은 일 {busy0.Id} 를 하는 중이에요({TeamStageWord(busy0)}) — 끝난 뒤 또는 pv.sh team-stop {busy0.Id}" });
+        var runningJob = _teamJobs.FirstOrDefault(j => Running(j) && j.Team == t.Name);
+        if (runningJob != null) return Json(new { ok = false, msg = $"'{t.Name}' 팀은 일 {runningJob.Id} 를 하는 중이에요({TeamStageWord(runningJob)}) — 끝난 뒤 또는 pv.sh team-stop {runningJob.Id}" });
         var w = TeamTab(t.WorkSid); var r = TeamTab(t.ReviewSid);
         if (w == null) return Json(new { ok = false, msg = "작업 탭 '" + t.WorkName + "' 이 닫혀 있어요 — 열고 pv.sh team-set 으로 다시 묶어 주세요" });
         if (r == null) return Json(new { ok = false, msg = "검토 탭 '" + t.ReviewName + "' 이 닫혀 있어요 — 열고 pv.sh team-set 으로 다시 묶어 주세요" });

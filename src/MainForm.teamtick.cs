@@ -22,7 +22,7 @@ namespace memo_terminal
                     var (key, msg) = TeamOutSplit(j, 0);
                     string to = j.ReportTo;
                     var boss = to.StartsWith("사장님");
-                    bool ok = false; string msg2 = "";
+                    bool ok = false; string replyMsg = "";
                     if (!boss && MailKnown(key, to))
                     {
                         // 받은편지함에 이미 있으면 다시 보내지 않고(편지 개수 부풀림) 성공으로 넘긴다.
@@ -39,7 +39,7 @@ namespace memo_terminal
                         {
                             using var d = JsonDocument.Parse(r);
                             ok = d.RootElement.TryGetProperty("ok", out var e) && e.ValueKind == JsonValueKind.True;
-                            msg2 = d.RootElement.TryGetProperty("msg", out var m) ? m.GetString() ?? "" : "";
+                            replyMsg = d.RootElement.TryGetProperty("msg", out var m) ? m.GetString() ?? "" : "";
                         }
                         catch { }
                         // Shows only the first 120 characters plus an ellipsis for 15 seconds,
@@ -48,9 +48,9 @@ namespace memo_terminal
                     }
                     if (!ok)
                     {
-                        j.OutErr = $"{DateTime.Now:HH:mm} {to} 에게 못 보냄: {msg2}";
+                        j.OutErr = $"{DateTime.Now:HH:mm} {to} 에게 못 보냄: {replyMsg}";
                         TeamJobSave(j);
-                        RoleLog($"팀 {j.Team} 일 {j.Id}: 보고 못 보냄 — {msg2}");
+                        RoleLog($"팀 {j.Team} 일 {j.Id}: 보고 못 보냄 — {replyMsg}");
                         // The failed entry stays at index 0 and is retried by the one-minute loop
                         // in TeamTick.
                         return;
@@ -86,7 +86,7 @@ namespace memo_terminal
                 var item = new MailItem { Id = TeamMailId(j), Text = "#" + TeamMailId(j) };
                 // knownEnd is 0 until a job has been put on hold below. After that it holds the
                 // tick of that hold and is passed on to MailRecordFileEx.
-                long knownEnd = _teamReconAsk.TryGetValue(j.Id, out var known0) ? known0 : 0;
+                long knownEnd = _teamReconAsk.TryGetValue(j.Id, out var heldAt) ? heldAt : 0;
                 var (stage, saw) = MailRecordFileEx(t, knownEnd);
                 if (stage == null || !File.Exists(stage))
                 {
