@@ -71,7 +71,7 @@ internal sealed partial class MainForm : Form
     /// </summary>
     internal static string AgentOf(TabInfo tab) => string.IsNullOrEmpty(tab.Agent) ? "claude" : tab.Agent;
 
-    internal static string TabLabel(TabInfo tab) => tab.Name + "  (" + AgentWord(string.IsNullOrEmpty(tab.Agent) ? "claude" : tab.Agent) + ")";
+    internal static string TabLabel(TabInfo tab) => tab.Name + "  (" + AgentWord(AgentOf(tab)) + ")";
 
     private sealed record CxSession(string Id, string Cwd, DateTime StartUtc, DateTime WriteUtc, string File);
 

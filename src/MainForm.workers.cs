@@ -167,7 +167,7 @@ internal sealed partial class MainForm : Form
             return (false, "자기 탭은 닫지 않아요");
         if (IsRoleDir(tab.WorkDir))
             return (false, "사령관·중대장·팀 소대장 탭은 닫지 않아요");
-        if ((string.IsNullOrEmpty(tab.Agent) ? "claude" : tab.Agent) != "claude")
+        if (AgentOf(tab) != "claude")
             return (false, "claude 가 아닌 탭은 닫지 않아요");
         // Only tabs named by command or auto-named may be closed here.
         if (!tab.CmdNamed && !IsAutoName(tab.Name))
