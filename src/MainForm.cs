@@ -502,7 +502,7 @@ sealed partial class MainForm : Form
     long _teamOutLast;
     HashSet<string>? _teamAutoSkip;
     long _teamAutoNext;
-    Dictionary<string, (int b, int r, int c, int h, bool cur, bool tab)>? _teamViewSnap;
+    Dictionary<string, (int Col, int Row, int ColSpan, int RowSpan, bool Placed, bool Excluded)>? _teamViewSnap;
     int _teamViewCols;
     int _teamViewRows; bool _teamViewWasGrid, _teamViewUiGrid;
     string? _teamViewCur, _teamViewName;

@@ -402,7 +402,7 @@ CommonGuide();
                 {
                     // Tabs opened after the snapshot have no entry, so they come back unplaced and
                     // not excluded, the same as a fresh tab.
-                    if (_teamViewSnap.TryGetValue(x.Id, out var s0)) { x.Col = s0.Item1; x.Row = s0.Item2; x.ColSpan = s0.Item3; x.RowSpan = s0.Item4; x.Placed = s0.Item5; x.Excluded = s0.Item6; }
+                    if (_teamViewSnap.TryGetValue(x.Id, out var saved)) { x.Col = saved.Col; x.Row = saved.Row; x.ColSpan = saved.ColSpan; x.RowSpan = saved.RowSpan; x.Placed = saved.Placed; x.Excluded = saved.Excluded; }
                     else { x.Placed = false; x.Excluded = false; }
                 }
                 _gridCols = _teamViewCols; _gridRows = _teamViewRows;
