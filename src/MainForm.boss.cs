@@ -161,7 +161,7 @@ sealed partial class MainForm
 
     // ── 팀 ──
     // 탭의 기본 AI — claude·codex 탭은 그대로, 직접 명령 탭은 명령의 첫 낱말로 판단한다.
-    static string bid(TabInfo t)
+    static string BaseAgent(TabInfo t)
     {
         var a = t.Agent ?? "";
         if (a != "custom") return a;

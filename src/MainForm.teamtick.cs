@@ -295,11 +295,11 @@ namespace memo_terminal
             bool InTeam(TabInfo t) => teams.Any(d => d.WorkSid == t.SessionId || d.ReviewSid == t.SessionId
                 || t.PrevSessionIds.Contains(d.WorkSid) || t.PrevSessionIds.Contains(d.ReviewSid));
             foreach (var grp in _tabs.Where(t => RvHostable(t) && t.Pty != null && t.SessionId.Length > 0
-                && !IsRoleTab(t) && bid(t) is "claude" or "codex")
+                && !IsRoleTab(t) && BaseAgent(t) is "claude" or "codex")
                 .GroupBy(t => t.Name, StringComparer.OrdinalIgnoreCase))
             {
-                var claudes = grp.Where(t => bid(t) == "claude").ToList();
-                var codexes = grp.Where(t => bid(t) == "codex").ToList();
+                var claudes = grp.Where(t => BaseAgent(t) == "claude").ToList();
+                var codexes = grp.Where(t => BaseAgent(t) == "codex").ToList();
                 // A name with two claude tabs, or with no codex tab, is ambiguous and is skipped.
                 if (claudes.Count != 1 || codexes.Count != 1) continue;
                 var claude = claudes[0]; var codex = codexes[0];
