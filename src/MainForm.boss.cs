@@ -171,5 +171,5 @@ sealed partial class MainForm
     }
 
     // 지식 지도·팀 만들기에서 '지금 고른 탭' — 지금 탭의 Id(없으면 "").
-    string KiselectedTabId => (_focused ?? _cur)?.Id ?? "";
+    string FocusedTabId => (_focused ?? _cur)?.Id ?? "";
 }

@@ -322,8 +322,8 @@ CommonGuide();
             var firstIsCx = first.Agent == "codex";
             var firstIndex = cands.IndexOf(first);
             // The proposed partner is the first candidate of the other agent kind, or any other tab
-            // when there is none. Tabs noted "검토용" come first, then the tab whose id is KiselectedTabId.
-            var partner = cands.Where(x => IsCxAgent(x.Agent ?? "") != firstIsCx).OrderByDescending(x => string.Equals(x.Note ?? "", "검토용", StringComparison.OrdinalIgnoreCase)).ThenByDescending(x => x.Id == KiselectedTabId).FirstOrDefault() ?? cands.First(x => x != first);
+            // when there is none. Tabs noted "검토용" come first, then the tab whose id is FocusedTabId.
+            var partner = cands.Where(x => IsCxAgent(x.Agent ?? "") != firstIsCx).OrderByDescending(x => string.Equals(x.Note ?? "", "검토용", StringComparison.OrdinalIgnoreCase)).ThenByDescending(x => x.Id == FocusedTabId).FirstOrDefault() ?? cands.First(x => x != first);
             var partnerIndex = cands.IndexOf(partner);
             // A Codex tab that was right-clicked goes to the review slot and the partner goes to
             // the work slot. Otherwise the right-clicked tab does the work.
