@@ -12,7 +12,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace memo_terminal;
 
-// 메인 하단 미리보기 패널 — 파일 목록 그리기, 폴더 감시, WebView2 미리보기
+// 메인 오른쪽 미리보기 패널 — 파일 목록 그리기, 폴더 감시, WebView2 미리보기
 sealed partial class MainForm : Form
 {
     // ------------------------------------------- 목록 그리기 --------------------------------------------------------------------
