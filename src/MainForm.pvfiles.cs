@@ -122,7 +122,7 @@ internal sealed partial class MainForm : Form
         {
             var it = PvSelItem(list);
             var paths = PvSelPaths(list);
-            bool h = true;
+            bool handled = true;
             // Order matters: Ctrl+Shift+C must be tested before plain Ctrl+C, or it would copy
             // files instead of paths. Backspace navigates back only without Alt or Ctrl.
             if (_cur is not null && ((e.Alt && e.KeyCode == Keys.Left) || e.KeyCode == Keys.BrowserBack
@@ -140,8 +140,8 @@ internal sealed partial class MainForm : Form
                 // selection.
                 foreach (ListViewItem item in list.Items) item.Selected = item.Name is not (PvUpRow or PvErrRow);
             }
-            else h = false;
-            if (h)
+            else handled = false;
+            if (handled)
             {
                 e.Handled = true;          // 비프·키 누출 방지
                 e.SuppressKeyPress = true;

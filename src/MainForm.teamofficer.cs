@@ -119,11 +119,11 @@ CommonGuide();
         private void TeamOfficerPvSync()
         {
             if (_pvBody == null) return;
-            var dOnCur = TeamOf(_cur);
+            var curTeam = TeamOf(_cur);
             TabInfo wantT = null;
             if (PvOfficerWanted(_cur))
             {
-                var off = TeamOfficerTab(dOnCur);
+                var off = TeamOfficerTab(curTeam);
                 if (off != null && !(off.Detached is DetachedWindow)) wantT = off;
             }
             var curOff = PvOfficerTab;
@@ -172,21 +172,21 @@ CommonGuide();
                     };
                     _pvBody.Controls.Add(_pvOffHead);
                 }
-                _pvOffHead.Text = "🎖 소대장 — " + dOnCur.Name + " 팀";
+                _pvOffHead.Text = "🎖 소대장 — " + curTeam.Name + " 팀";
                 _pvOffHead.Visible = true;
                 _pvOffHead.SendToBack(); // 먼저 도킹되어 맨 위 줄을 차지한다
             }
             else if (_pvOffHead != null) _pvOffHead.Visible = false;
             if (_pvOffBtn != null)
             {
-                var inTeam = dOnCur != null;
+                var inTeam = curTeam != null;
                 // The separator is shown and hidden together with the button, and only when the
                 // state actually changes.
                 if (_pvOffBtn.Visible != inTeam) { _pvOffBtn.Visible = inTeam; if (_pvOffSep != null) _pvOffSep.Visible = inTeam; }
                 _pvOffBtn.Text = "🎖";
                 _pvOffBtn.BackColor = wantT != null ? Color.FromArgb(236, 232, 246) : Color.Transparent;
                 _pvTip.SetToolTip(_pvOffBtn, wantT != null ? "팀 소대장 보는 중 — 누르면 폴더 보기 (소대장은 계속 일해요)"
-                    : (dOnCur != null ? dOnCur.Name : null) + " 팀 소대장 보기");
+                    : (curTeam != null ? curTeam.Name : null) + " 팀 소대장 보기");
             }
             RefreshTopRoleButtons();
         }
