@@ -471,7 +471,7 @@ sealed partial class MainForm : Form
             // A for loop shares one variable across iterations. Without this copy, every item's
             // click would call SetPermMode(PermModes.Length) once the loop ends.
             var idx = m;
-            var item = Item(PermModes[m].Item2, (_, _) => SetPermMode(idx), Keys.None);
+            var item = Item(PermModes[m].Label, (_, _) => SetPermMode(idx), Keys.None);
             item.Tag = idx;
             _modeItems.Add(item);
             permMenu.DropDownItems.Add(item);
