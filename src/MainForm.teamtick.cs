@@ -159,7 +159,7 @@ namespace memo_terminal
                     var (done, res) = TeamReadStage(f, j.Stage == "review");
                     // continue skips the late check for a job that just advanced.
                     if (done && res != "unknown") { RoleLog($"팀 {j.Team} 일 {j.Id}: team-done 없이 {Path.GetFileName(f)} 확인" + (letterOk ? "" : "(편지 제출은 확인 못 했지만 단계 파일이 다 됨)") + " → 다음 단계"); TeamAdvance(j, res); continue; }
-                    else if (done && res == "unknown" && !j.Note.Contains("판정 불명")) { j.Note = "판정 불명: " + Path.GetFileName(f) + " 첫 줄이 \u0027통과\u0027·\u0027지적 N건\u0027 이 아님"; TeamJobSave(j); FlashLong("팀 " + j.Team + ": " + j.Note, 8000); }
+                    else if (done && res == "unknown" && !j.Note.Contains("판정 불명")) { j.Note = "판정 불명: " + Path.GetFileName(f) + " 첫 줄이 '통과'·'지적 N건' 이 아님"; TeamJobSave(j); FlashLong("팀 " + j.Team + ": " + j.Note, 8000); }
                 }
                 // Late is set once per stage. The outbox key includes round and stage, so each
                 // stage's warning is a separate report.
