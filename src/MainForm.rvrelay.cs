@@ -164,7 +164,7 @@ internal sealed partial class MainForm
                 // The screen goes out in 1 MiB frames. A 2,500,000-byte screen becomes frames of
                 // 1,048,576, 1,048,576 and 402,848 bytes.
                 for (int p = 0; p < b.Length; p += 1048576)
-                    conn.Send(RvProto.Frame((byte)'o', b.AsSpan(p, Math.Min(1048576, b.Length - p))));
+                    conn.Send(RvProto.Frame(RvProto.Output, b.AsSpan(p, Math.Min(1048576, b.Length - p))));
             }
             foreach (var fr in conn.Hold ?? new List<byte[]>())
                 conn.Send(fr);
@@ -261,7 +261,7 @@ internal sealed partial class MainForm
         // terminal's size is used.
         int c = t.RvPtyC > 0 ? t.RvPtyC : t.LastCols, r = t.RvPtyR > 0 ? t.RvPtyR : t.LastRows;
         if (c <= 0 || r <= 0) return;
-        byte[] sz = RvProto.Frame((byte)'z', JsonSerializer.SerializeToUtf8Bytes(new { c, r }));
+        byte[] sz = RvProto.Frame(RvProto.PtySize, JsonSerializer.SerializeToUtf8Bytes(new { c, r }));
         if (only != null) { only.Send(sz); return; }
         lock (t.RvLock) foreach (var conn in t.RvViewers) conn.Send(sz);
     }
@@ -326,7 +326,7 @@ internal sealed partial class MainForm
             if (t.RvSentState != t.HookState)
             {
                 t.RvSentState = t.HookState;
-                lock (t.RvLock) foreach (var conn in t.RvViewers) conn.Send(RvProto.Frame((byte)'s', new[] { (byte)t.HookState }));
+                lock (t.RvLock) foreach (var conn in t.RvViewers) conn.Send(RvProto.Frame(RvProto.State, new[] { (byte)t.HookState }));
             }
     }
 
@@ -335,7 +335,7 @@ internal sealed partial class MainForm
         List<RvConn> conns;
         // The connection list is copied under the lock, and sending happens outside it.
         lock (_rvConns) conns = _rvConns.ToList();
-        byte[] ping = RvProto.Frame((byte)'p', ReadOnlySpan<byte>.Empty);
+        byte[] ping = RvProto.Frame(RvProto.Ping, ReadOnlySpan<byte>.Empty);
         foreach (var conn in conns) conn.Send(ping);
     }
 
@@ -348,7 +348,7 @@ internal sealed partial class MainForm
         {
             if (t.RvViewers.Count == 0) return;
             // The frame is built once per chunk and shared by every viewer.
-            byte[] frame = RvProto.Frame((byte)'o', buf.AsSpan(0, len));  // 뷰어 간 공유되는 프레임
+            byte[] frame = RvProto.Frame(RvProto.Output, buf.AsSpan(0, len));  // 뷰어 간 공유되는 프레임
             foreach (var conn in t.RvViewers)
             {
                 if (conn.Hold != null) conn.Hold.Add(frame);   // 화면을 기다리는 중 — 화면 뒤에 붙도록 모은다(RvSnapSend)
@@ -438,7 +438,7 @@ internal sealed partial class MainForm
         {
             // On the PC that owns the session, the URL is forwarded to viewers. On a viewer, the
             // web view follows the new URL on the UI thread.
-            byte[] f = RvProto.Frame((byte)'u', url);
+            byte[] f = RvProto.Frame(RvProto.RcUrl, url);
             lock (t.RvLock) foreach (var conn in t.RvViewers) conn.Send(f);
         }
         else { try { BeginInvoke(() => RvWebFollow(t)); } catch { } }
