@@ -18,8 +18,8 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;           // persistent CDP channel for selection + Enter send
-using System.Text.Json;                      // tiny JSON for CDP params/results
+using Microsoft.Web.WebView2.Core;
+using System.Text.Json;
 
 namespace memo_terminal;
 
