@@ -18,8 +18,8 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;           // persistent CDP channel for selection + Enter send
-using System.Text.Json;                      // tiny JSON for CDP params/results
+using Microsoft.Web.WebView2.Core;
+using System.Text.Json;
 
 namespace memo_terminal;
 
@@ -77,10 +77,10 @@ internal sealed partial class MainForm : Form
             using var doc = JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync("Page.captureScreenshot", capture));
             var png = Convert.FromBase64String(doc.RootElement.GetProperty("data").GetString()!);
             var dir = Path.Combine(Program.LocalDir, "preview"); Directory.CreateDirectory(dir);
-            var p2 = a["out"];
+            var outPath = a["out"];
             // A relative "out" path resolves against the process current directory. Without "out",
             // every capture overwrites the same shot.png.
-            var file = p2 is { Length: > 0 } ? Path.GetFullPath(p2) : Path.Combine(dir, "shot.png");
+            var file = outPath is { Length: > 0 } ? Path.GetFullPath(outPath) : Path.Combine(dir, "shot.png");
             File.WriteAllBytes(file, png);
             return JsonSerializer.Serialize(new { path = file, bytes = png.Length, target = p.Target, open = p.Tab.PvOpen, log = p.LogSnapshot() });
         }
@@ -122,7 +122,7 @@ internal sealed partial class MainForm : Form
         {
             var it = PvSelItem(list);
             var paths = PvSelPaths(list);
-            bool h = true;
+            bool handled = true;
             // Order matters: Ctrl+Shift+C must be tested before plain Ctrl+C, or it would copy
             // files instead of paths. Backspace navigates back only without Alt or Ctrl.
             if (_cur is not null && ((e.Alt && e.KeyCode == Keys.Left) || e.KeyCode == Keys.BrowserBack
@@ -140,8 +140,8 @@ internal sealed partial class MainForm : Form
                 // selection.
                 foreach (ListViewItem item in list.Items) item.Selected = item.Name is not (PvUpRow or PvErrRow);
             }
-            else h = false;
-            if (h)
+            else handled = false;
+            if (handled)
             {
                 e.Handled = true;          // 비프·키 누출 방지
                 e.SuppressKeyPress = true;
