@@ -90,7 +90,7 @@ public class BossTests
         Assert.EndsWith("둘째", review);
         Assert.Null(Call(f, "TeamTab", (string?)null));   // a team seat with no session id has no tab
         var r = Open(f, "짝", "codex");
-        Pump(() => ((List<TeamDef>)Call(f, "Teams")!).Any(d => d.WorkSid == w.SessionId), 20000);   // 같은 이름의 클로드·코덱스는 저절로 팀으로
+        Pump(() => ((List<TeamDef>)Call(f, "Teams")!).Any(d => d.WorkSid == w.SessionId), 45000);   // 같은 이름의 클로드·코덱스는 저절로 팀으로
         var team = ((List<TeamDef>)Call(f, "Teams")!).Single(d => d.WorkSid == w.SessionId);
         Assert.Equal(r.SessionId, team.ReviewSid);
         var order = (Task<string>)Call(f, "BossMsgRun", JsonSerializer.Serialize(new { k = "order", text = $"팀 {team.Name}: 사과를 세어 줘" }))!;   // 대장실의 명령

@@ -117,7 +117,7 @@ public class UpdateUsageTests
             if (x is not LicenseDialog d) return;
             F<TextBox>(d, "_email").Text = "me@example.com";
             F<TextBox>(d, "_key").Text = "ABCD-EFGH-IJKL-MNOP";
-            F<Button>(d, "_activate").PerformClick();
+            d.BeginInvoke(new Action(() => F<Button>(d, "_activate").PerformClick()));   // not inside this timer's tick: the answer box it opens needs the timer
         });
         var closer = new System.Windows.Forms.Timer { Interval = 100 };
         closer.Tick += (_, _) => { if (boxes.Count > 0) { closer.Stop(); Application.OpenForms.OfType<LicenseDialog>().FirstOrDefault()?.Close(); } };
