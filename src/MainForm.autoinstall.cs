@@ -217,7 +217,7 @@ internal sealed partial class MainForm : Form
         _ui.LastRunVer = cur; SaveUi();                 // 판이 바뀐 시작 때 한 번만 적어요
         // With no earlier version known, only the current one is recorded.
         if (prev.Length == 0) { AutoLog("설치 완료 알림: 지난 판 기록 없음 — 지금 판 " + cur + " 만 적음"); return; }
-        await Task.Delay(TimeSpan.FromSeconds(20));
+        await Task.Delay(PressEnterGapMs);
         var sent = _tabs.ToList().Where(t => RvHostable(t) && t.Pty != null).Count();
         var msg = $"{PcNick()} memo_terminal {prev} → {cur} 설치 완료, 탭 {sent}개 복귀";
         var fail = await Notify("설치 완료 · " + PcNick(), msg, "", CancellationToken.None, false, "/boss");

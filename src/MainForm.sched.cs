@@ -326,7 +326,7 @@ internal sealed partial class MainForm : Form
         // 버튼 — 추가 · 고치기 · 지우기 · 지금 돌리기 · 닫기
         void Btn(string text, int x, Action act)
         {
-            var b = new Button { Text = text, Bounds = new(Sc(x), Sc(392), Sc(110), Sc(34)), Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
+            var b = new Button { Text = text, Bounds = new(Sc(x), Sc(392), Sc(110), Sc(BrowserBarH)), Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
             // Every button reloads the list after its action, whether or not anything changed.
             f.Controls.Add(b); b.Click += (_, _) => { act(); Reload(); };
         }
@@ -352,7 +352,7 @@ internal sealed partial class MainForm : Form
             _ = SchedRun(j.Id);
             FlashStatus("'" + j.Name + "' 을(를) 불렀어요 — 끝나면 대장실 📜 기록에 남아요");
         });
-        var close = new Button { Text = "닫기", DialogResult = DialogResult.Cancel, Bounds = new(Sc(638), Sc(392), Sc(110), Sc(34)), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+        var close = new Button { Text = "닫기", DialogResult = DialogResult.Cancel, Bounds = new(Sc(638), Sc(392), Sc(110), Sc(BrowserBarH)), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
         f.Controls.Add(close); f.CancelButton = close;
         f.Controls.Add(lv);
         // Unlike the edit button, a double-click save does not re-add a job that was deleted
