@@ -128,11 +128,11 @@ internal sealed partial class MainForm : Form
     private void TeamStripSplit(string name)
     {
         if (TeamViewOn && _teamViewName!.Equals(name, StringComparison.OrdinalIgnoreCase)) TeamView(""); // ride back to 1+1 first (never disband an open team)
-        // The first try does not force. Only a failure flagged `busy` leads to the confirm and the
+        // The first try does not force. Only a failure flagged `ask` (a job is running) leads to the confirm and the
         // forced retry. Declining returns with no message and no rebuild.
         var r = TeamDisband(name, false);
         using (var doc = JsonDocument.Parse(r))
-            if (!doc.RootElement.GetProperty("ok").GetBoolean() && doc.RootElement.TryGetProperty("busy", out var b) && b.ValueKind == JsonValueKind.True)
+            if (!doc.RootElement.GetProperty("ok").GetBoolean() && doc.RootElement.TryGetProperty("ask", out var b) && b.ValueKind == JsonValueKind.True)
             {
                 if (MessageBox.Show(this, doc.RootElement.GetProperty("msg").GetString() + "\n\n멈추고 팀을 분리할까요?", "팀 분리하기", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
                 r = TeamDisband(name, true);

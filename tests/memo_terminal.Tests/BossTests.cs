@@ -109,6 +109,15 @@ public class BossTests
         Pump(() => job.Outbox.Count == 0, 30000);   // 결과 보고가 보고 받는 곳(중대장)에 넘어감
         Assert.Empty(job.Outbox);
         Assert.Contains($"[팀 {team.Name} 결과", File.ReadAllText(Path.Combine(CmdRoot, "mail.jsonl")));
+
+        order = (Task<string>)Call(f, "BossMsgRun", JsonSerializer.Serialize(new { k = "order", text = $"팀 {team.Name}: 배를 세어 줘" }))!;
+        Pump(() => order.IsCompleted, 10000);
+        var busy = Field<List<TeamJob>>(f, "_teamJobs").Single(j => j.Team == team.Name && j != job);
+        MenuTests.WhenUp(d => d.GetType().Name.Contains("MessageBox"), d => d.Controls.OfType<Button>().First(b => b.DialogResult == DialogResult.Yes || b.Text.Contains("Yes") || b.Text.Contains("예")).PerformClick());
+        Call(f, "TeamStripSplit", team.Name);   // 팀 분리하기 on a working team: asked, answered 예
+        Assert.Equal(("stopped", "팀 해체로 멈춤"), (busy.Stage, busy.Result));
+        Assert.DoesNotContain((List<TeamDef>)Call(f, "Teams")!, d => d.Name == team.Name);
+        Assert.Contains(w, Tabs(f));
         End(f);
     }
 
