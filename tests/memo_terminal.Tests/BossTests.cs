@@ -113,8 +113,9 @@ public class BossTests
         order = (Task<string>)Call(f, "BossMsgRun", JsonSerializer.Serialize(new { k = "order", text = $"팀 {team.Name}: 배를 세어 줘" }))!;
         Pump(() => order.IsCompleted, 10000);
         var busy = Field<List<TeamJob>>(f, "_teamJobs").Single(j => j.Team == team.Name && j != job);
-        MenuTests.WhenUp(d => d.GetType().Name.Contains("MessageBox"), d => d.Controls.OfType<Button>().First(b => b.DialogResult == DialogResult.Yes || b.Text.Contains("Yes") || b.Text.Contains("예")).PerformClick());
-        Call(f, "TeamStripSplit", team.Name);   // 팀 분리하기 on a working team: asked, answered 예
+        var asked = new List<string>();
+        using (UpdateUsageTests.Answer(asked)) Call(f, "TeamStripSplit", team.Name);   // 팀 분리하기 on a working team: asked, answered 예
+        Assert.Contains("멈추고 팀을 분리할까요?", Assert.Single(asked));
         Assert.Equal(("stopped", "팀 해체로 멈춤"), (busy.Stage, busy.Result));
         Assert.DoesNotContain((List<TeamDef>)Call(f, "Teams")!, d => d.Name == team.Name);
         Assert.Contains(w, Tabs(f));

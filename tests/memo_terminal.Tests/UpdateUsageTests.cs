@@ -15,7 +15,7 @@ public class UpdateUsageTests
         F<MenuStrip>(f, "_menu").Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>()).First(i => i.Text.StartsWith(text, StringComparison.Ordinal));
 
     /// <summary>Answers each message box as it comes up (Yes, else OK) and keeps its text.</summary>
-    static System.Windows.Forms.Timer Answer(List<string> boxes, Action<Form>? other = null)
+    internal static System.Windows.Forms.Timer Answer(List<string> boxes, Action<Form>? other = null)
     {
         var seen = new HashSet<Form>();
         var tm = new System.Windows.Forms.Timer { Interval = 30 };
